@@ -1,0 +1,6 @@
+using DynamicObjects;
+
+namespace DynamicObjects
+{
+	public delegate void CacheEventDelegate(object sender, CacheEventArgs e);
+}

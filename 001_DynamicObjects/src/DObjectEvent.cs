@@ -1,0 +1,5 @@
+namespace DynamicObjects
+{
+	public delegate void DObjectEvent(object sender, DObjectEventArgs e);
+	
+}

@@ -1,0 +1,5 @@
+namespace DynamicObjects
+{
+    public delegate void DObjectSerializationEvent(object sender, DObjectSerializationEventArgs e);
+    
+}

@@ -1,0 +1,4 @@
+namespace DynamicObjects
+{
+	public delegate void DSelectedObjectChanged(object sender, DSelectedObjectChangedEventArgs e);
+}

@@ -1,0 +1,51 @@
+using System;
+
+namespace DynamicObjects
+{
+	/// <summary>
+	/// Define a field
+	/// </summary>
+	public enum FieldType
+	{
+		/// <summary>
+		/// 0 - 255 bytes
+		/// </summary>
+		String = 1, 
+		/// <summary>
+		/// Plain integer
+		/// </summary>
+		Integer = 2, 
+		/// <summary>
+		/// Boolean
+		/// </summary>
+		Boolean = 3, 
+		/// <summary>
+		/// Plain float
+		/// </summary>
+		Float = 4, 
+		/// <summary>
+		/// Plain double
+		/// </summary>
+		Double = 5, 
+		/// <summary>
+		/// Datetime
+		/// </summary>
+		DateTime = 6, 
+		/// <summary>
+		/// 0 - 65000 bytes
+		/// </summary>
+		LongString = 7, 
+		/// <summary>
+		/// unlimited. Can be indexed in some databases
+		/// </summary>
+		Text = 8, 
+		/// <summary>
+		/// Binary data
+		/// </summary>
+		BinaryData = 9,
+		/// <summary>
+		/// Plain long integer
+		/// </summary>
+		LongInt=10
+	}
+}

@@ -1,0 +1,6 @@
+using System.Web;
+using System.Web.SessionState;
+
+namespace DynamicObjects
+{
+}

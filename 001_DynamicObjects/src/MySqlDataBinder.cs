@@ -1,0 +1,187 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+using MySql.Data.MySqlClient;
+using System.Data;
+
+namespace DynamicObjects
+{
+    public class MySqlDataBinder : SqlBinderBase
+    {
+        public MySqlDataBinder(string connectionstring)
+            : base(connectionstring)
+        {
+        }
+
+        protected override DbConnection createConnectionInternal()
+        {
+            MySqlConnection connection = new MySqlConnection(connectionstring);
+            connection.Open();
+            return connection;
+        }
+        protected override void addParams(DbCommand cmd, List<SelectParam> pars)
+        {
+            string tmp = cmd.CommandText;
+            // MySQL "?" placeholders are positional, so parameters are sorted by where they appear
+            // in the text. Each occurrence is added again, so a name used twice is bound twice.
+            SortedList<int, SelectParam> order = new SortedList<int, SelectParam>();
+            foreach (SelectParam p in pars)
+            {
+                int i = tmp.IndexOf(p.Name);
+                while (i > -1)
+                { //can be setted multiple times
+                    // Two names starting at the same position make SortedList.Add throw.
+                    order.Add(i, p);
+                    i = tmp.IndexOf(p.Name, i + 1);
+                }
+                // Names are replaced in list order, so a name that is a prefix of a later one,
+                // such as "@par1" before "@par10", damages the longer name.
+                tmp = tmp.Replace(p.Name, "?");
+            }
+            for (int i = 0; i < order.Count; i++)
+                cmd.Parameters.Add(new MySqlParameter(order.Values[i].Name, order.Values[i].Value));
+            cmd.CommandText = tmp;
+        }
+        protected override sqlData getSql(string sql, List<SelectParam> pars)
+        {
+            sqlData d = null;
+            MySqlConnection c = null;
+            MySqlTransaction t = (MySqlTransaction)Transaction;
+            try
+            {
+                // Inside a transaction the transaction's connection is reused and left open.
+                // Otherwise a new connection is opened and closed in finally.
+                if (t != null)
+                    c = t.Connection;
+                else
+                    c = (MySqlConnection)createConnection();
+                d = new sqlData();
+                d.sql = sql;
+                using (MySqlDataAdapter da = new MySqlDataAdapter(sql, c))
+                {
+                    if (pars != null)
+                        addParams(da.SelectCommand, pars);
+                    setAdapterTransaction(da, t);
+                    d.table = new DataTable();
+                    da.Fill(d.table);
+                }
+                d.dv = new DataView(d.table);
+            }
+            catch (Exception e)
+            {
+                // The failing SQL is included in lastMessage.
+                lastMessage = "Error in sql: '" + sql + "' :" + e.Message;
+                throwLastMessage();
+                return null;
+            }
+            finally
+            {
+                // When createConnection fails, c is null and Close throws, hiding the original
+                // error.
+                if (t == null)
+                    c.Close();
+            }
+            return d;
+        }
+        protected override bool updateData(DBDataBinder.IobjectData d)
+        {
+            sqlData data = (sqlData)d;
+            MySqlConnection c = null;
+            MySqlTransaction t = (MySqlTransaction)Transaction;
+            try
+            {
+                if (t != null)
+                    c = t.Connection;
+                else
+                    c = (MySqlConnection)createConnection();
+                using (MySqlDataAdapter da = new MySqlDataAdapter(data.sql, c))
+                {
+                    setAdapterTransaction(da, t);
+                    // The command builder derives the insert, update and delete commands from
+                    // data.sql, which must be a single-table select that includes the key.
+                    setAdapterCommands(da, new MySqlCommandBuilder(da));
+                    da.Update(data.table);
+                }
+            }
+            catch (Exception e)
+            {
+                lastMessage = e.Message;
+                throwLastMessage();
+                return false;
+            }
+            finally
+            {
+                if (t == null)
+                    c.Close();
+            }
+            return true;
+        }
+
+        protected override DObjectDefinition getDefinition(string name)
+        {
+            DObjectDefinition def = definition[name];
+            if (def == null)
+            {
+                using (MySqlConnection connection = (MySqlConnection)createConnection())
+                {
+                    DataView dv = new DataView(connection.GetSchema("Tables", new string[] { null, null, null, "BASE TABLE" }));
+                    // The name is inserted into the filter unescaped, so a quote in it breaks the
+                    // filter.
+                    dv.RowFilter = "TABLE_NAME='" + name + "'";
+                    if (dv.Count == 0)
+                    {
+                        ThrowMessage("Nenalezen objekt s názvem: " + name);
+                        return null;
+                    }
+                    def = new DObjectDefinition(this);
+                    def.Name = name;
+                    definition.Add(def);
+
+                    //retrieve columns
+                    dv = new DataView(connection.GetSchema("Columns", new string[] { null, null, name, null }));
+                    dv.RowFilter = "TABLE_NAME='" + name + "'";
+                    foreach (DataRowView drv in dv)
+                    {
+                        def.AddField(drv["COLUMN_NAME"].ToString(),
+                            getTypeFromInternal(drv["DATA_TYPE"].ToString()), getBoolean(drv["IS_NULLABLE"]));
+                        // The key is the column marked PRI. With a composite key, the last one is
+                        // kept.
+                        if (drv["COLUMN_KEY"].ToString() == "PRI")
+                            def.KeyName = drv["COLUMN_NAME"].ToString();
+                    }
+                }
+            }
+            return def;
+        }
+        protected override Type getTypeFromInternal(string typeName)
+        {
+            switch (typeName.ToLower())
+            {
+                // tinyint maps to int, bool-style columns included.
+                case "tinyint":
+                case "int":
+                    return typeof(int);
+                case "bigint":
+                    return typeof(long);
+                case "nvarchar":
+                case "ntext":
+                case "varchar":
+                case "longtext":
+                case "text":
+                    return typeof(string);
+                case "datetime":
+                case "time":
+                case "date":
+                case "timestamp":
+                    return typeof(DateTime);
+                case "float":
+                case "decimal":
+                case "double":
+                    return typeof(double);
+                case "enum":
+                    return typeof(string);
+            }
+            return base.getTypeFromInternal(typeName);
+        }
+    }
+}

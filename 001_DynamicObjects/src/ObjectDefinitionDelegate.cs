@@ -1,0 +1,5 @@
+namespace DynamicObjects
+{
+	public delegate void ObjectDefinitionDelegate(object sender, DObjectDefinition def);
+	
+}

@@ -1,0 +1,230 @@
+namespace DynamicObjects
+{
+    using System;
+    using System.Data;
+    using System.Data.Common;
+    using System.Collections.Generic;
+    using System.Data.SQLite;
+
+    public class SqLiteDataBinder : SqlBinderBase
+    {
+        public SqLiteDataBinder(string connectionstring)
+            : base(connectionstring)
+        {
+
+        }
+
+        protected override void addParams(DbCommand cmd, List<SelectParam> pars)
+        {
+            foreach (SelectParam item in pars)
+                cmd.Parameters.Add(new SQLiteParameter(item.Name, item.Value));
+        }
+
+        protected override DbConnection createConnectionInternal()
+        {
+            SQLiteConnection conn = new SQLiteConnection(connectionstring);
+            conn.Open();
+            return conn;
+        }
+
+        /// <summary>
+        /// return recordset of opened transaction
+        /// </summary>
+        protected override sqlData getSql(string sql, List<SelectParam> pars)
+        {
+
+            sqlData sqldata = null;
+            SQLiteConnection conn = null;
+            // An open transaction's connection is reused and kept open; otherwise a fresh
+            // connection is closed in finally.
+            SQLiteTransaction tran = (SQLiteTransaction)Transaction;
+            try
+            {
+                if (tran != null)
+                    conn = tran.Connection;
+                else
+                    conn = (SQLiteConnection)createConnection();
+
+                sqldata = new sqlData();
+                sqldata.sql = sql;
+
+                using (SQLiteDataAdapter adapter = new SQLiteDataAdapter(sql, conn))
+                {
+                    if (pars != null)
+                        addParams(adapter.SelectCommand, pars);                    
+
+                    sqldata.table = new DataTable();
+                    // The adapter's command is bound to the open transaction so it runs inside it.
+                    setAdapterTransaction(adapter, tran);
+
+                    adapter.Fill(sqldata.table);
+                }
+                sqldata.dv = new DataView(sqldata.table);
+            }
+            catch (Exception ex)
+            {
+                lastMessage = "Error in sql: '" + sql + "' :" + ex.Message;
+                throwLastMessage();
+                // Reached only if throwLastMessage does not throw; the caller receives null.
+                return null;
+            }
+            finally
+            {
+                if (tran == null && conn != null)
+                    conn.Close();
+            }
+            return sqldata;
+        }
+
+        protected override bool updateData(DBDataBinder.IobjectData d)
+        {
+            sqlData sqlData = (sqlData)d;
+            SQLiteConnection conn = null;
+            SQLiteTransaction tran = (SQLiteTransaction)Transaction;
+            try
+            {
+                if (tran != null)
+                    conn = tran.Connection;
+                else
+                    conn = (SQLiteConnection)createConnection();
+
+                using (SQLiteDataAdapter adapter = new SQLiteDataAdapter(sqlData.sql, conn))
+                {
+                    setAdapterTransaction(adapter, tran);
+                    // Write commands are built from the stored select, which must read from one
+                    // table with a key.
+                    setAdapterCommands(adapter, new SQLiteCommandBuilder(adapter));                    
+                    adapter.Update(sqlData.table);
+                }
+            }
+            catch (Exception ex)
+            {
+                lastMessage = ex.Message;
+                throwLastMessage();
+                return false;
+            }
+            finally
+            {
+                if (tran == null && conn != null)
+                    conn.Close();
+            }
+            return true;
+        }
+
+        protected override DObjectDefinition getDefinition(string name)
+        {
+            DObjectDefinition objdef = definition[name];
+            if (objdef == null)
+            {
+                // Single quotes are doubled because the name goes into RowFilter expressions and
+                // SQL text; a null name becomes empty and matches no table.
+                string escapedName = (name ?? "").Replace("'", "''");
+                // Metadata uses its own connection, separate from any open transaction.
+                using (SQLiteConnection conn = (SQLiteConnection)createConnection())
+                {
+                    DataView dv = new DataView(conn.GetSchema("Tables"));
+                    dv.RowFilter = "TABLE_NAME='" + escapedName + "'";
+                    if (dv.Count == 0)
+                    {
+                        this.ThrowMessage("Nenalezen objekt s názvem: " + name);
+                        return null;
+                    }
+
+                    objdef = new DObjectDefinition(this);
+                    objdef.Name = name;
+                    // The definition is cached before columns are added, so a partial failure
+                    // still leaves it in the cache.
+                    definition.Add(objdef);
+
+                    dv = new DataView(conn.GetSchema("Columns"));
+                    dv.RowFilter = "TABLE_NAME='" + escapedName + "'";
+                    foreach (DataRowView item in dv)
+                        objdef.AddField(
+                            item["COLUMN_NAME"].ToString(),
+                            getTypeFromInternal(item["DATA_TYPE"].ToString()),
+                            getBoolean(item["IS_NULLABLE"])
+                            );
+
+                    // This query reads SQL Server catalog views; it is run through getSql on this
+                    // SQLite connection.
+                    string sql = @"select pc.name as key_column 
+, rc.name as referenced_column 
+, parent.name as key_table
+, referenced.name as referenced_table
+, foreign_keys.name as key_name 
+from sys.foreign_key_columns as cols 
+left join sys.foreign_keys 
+on foreign_keys.object_id = cols.constraint_object_id 
+left join sys.tables as parent 
+on parent.object_id = cols.parent_object_id 
+left join sys.tables as referenced 
+on referenced.object_id = cols.referenced_object_id 
+left join sys.columns as pc 
+on pc.column_id = cols.parent_column_id and pc.object_id = cols.parent_object_id 
+left join sys.columns as rc 
+on rc.column_id = cols.referenced_column_id and rc.object_id = cols.referenced_object_id where parent.name='" + escapedName + "'";
+                    dv = getSql(sql, null).dv;
+                    foreach (DataRowView dr in dv)
+                        objdef.AddReference(
+                            dr["key_name"].ToString(),
+                            dr["key_column"].ToString(),
+                            dr["referenced_table"].ToString(),
+                            dr["referenced_column"].ToString());
+                }
+            }
+            return objdef;
+        }
+
+        protected override Type getTypeFromInternal(string typeName)
+        {
+            switch (typeName.ToLower())
+            {
+                case "int":
+                // bit is exposed as int rather than bool.
+                case "bit":
+                    return typeof(int);
+
+                case "nvarchar":
+                case "varchar":
+                case "char":
+                    return typeof(string);
+                case "datetime":
+                    return typeof(DateTime);
+                case "float":                
+                    return typeof(double);
+                case "uniqueidentifier":
+                    return typeof(Guid);
+                case "ntext":
+                    return typeof(string);
+                case "image":
+                    return typeof(byte[]);
+
+                default:
+                    return base.getTypeFromInternal(typeName);
+            }
+        }
+
+        /// <summary>
+        /// The next id is one more than the value SQLite keeps in sqlite_sequence for the table; a
+        /// table with no row there, as before its first AUTOINCREMENT insert, starts at 1. For
+        /// example seq 41 gives 42.
+        /// </summary>
+        protected override void setObjectID(DObject obj)
+        {
+            // The table name has its single quotes doubled because it is placed inside a quoted
+            // SQL literal.
+            DataTable t = this.GetRawSql("SELECT * FROM SQLITE_SEQUENCE WHERE name='{0}'", (obj.Definition.Name ?? "").Replace("'", "''"));
+            if (t.Rows.Count > 0)
+            {
+                object o = t.Rows[0]["seq"];
+                // The sequence value is converted to Int32, so values above Int32.MaxValue
+                // overflow.
+                obj[obj.primaryKeyName].Value =Convert.ToInt32(o) + 1;
+            }
+            else
+                obj[obj.primaryKeyName].Value = 1;            
+        }
+    }
+
+
+}

@@ -1,0 +1,5 @@
+using DynamicObjects;
+
+namespace DynamicObjects
+{
+}

@@ -1,0 +1,39 @@
+using System.CodeDom.Compiler;
+using System.Diagnostics;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+
+[System.Diagnostics.DebuggerStepThroughAttribute()]
+[System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "3.0.0.0")]
+public class CMSServiceInterfaceClient : System.ServiceModel.ClientBase<ICMSServiceInterface>, ICMSServiceInterface {
+    public CMSServiceInterfaceClient() {
+    }
+
+    public CMSServiceInterfaceClient(string endpointConfigurationName) :
+            base(endpointConfigurationName) {
+    }
+
+    public CMSServiceInterfaceClient(string endpointConfigurationName, string remoteAddress) :
+            base(endpointConfigurationName, remoteAddress) {
+    }
+
+    public CMSServiceInterfaceClient(string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) :
+            base(endpointConfigurationName, remoteAddress) {
+    }
+
+    public CMSServiceInterfaceClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) :
+            base(binding, remoteAddress) {
+    }
+
+    public int GetScheduleCount() {
+        return base.Channel.GetScheduleCount();
+    }
+
+    public void Restart() {
+        base.Channel.Restart();
+    }
+
+    public void RunHttpRequest(string url, bool logInfo) {
+        base.Channel.RunHttpRequest(url, logInfo);
+    }
+}

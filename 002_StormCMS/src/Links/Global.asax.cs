@@ -1,0 +1,62 @@
+using System;
+using System.Web;
+using System.Web.Configuration;
+using StormCMS;
+using System.IO;
+using System.Reflection;
+
+namespace StormCMS.Links {
+   public class Global {
+      static HttpApplication application;
+
+      private static Assembly AppDomain_CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args) {
+        string path = WebConfigurationManager.AppSettings["CMSLibraries"].ToString();
+        string[] parts = args.Name.Split(",".ToCharArray());
+        string path2 = Path.Combine(path, parts[0] + ".dll");
+        if (!File.Exists(path2)) {
+          throw new Exception("Assembly " + parts[0] + " not found.");
+        }
+        return Assembly.Load(File.ReadAllBytes(path2));
+      }
+
+      public static void InitApplication(HttpApplication app) {
+        if (WebConfigurationManager.AppSettings["CMSLibraries"] != null)
+          AppDomain.CurrentDomain.AssemblyResolve += AppDomain_CurrentDomain_AssemblyResolve;
+
+        AppDomain.CurrentDomain.Load("StormCMS");
+        AppDomain.CurrentDomain.Load("DynamicObjects");
+
+        application = app;
+
+        app.PreRequestHandlerExecute += app_PreRequestHandlerExecute;
+        app.BeginRequest += app_BeginRequest;
+        app.Error += new EventHandler(app_Error);
+      }
+
+      static void app_Error(object sender, EventArgs e) {
+        Exception ex = application.Server.GetLastError();
+        if (ex != null)
+          application.Session["CMS_LastException"] = ex;
+        application.Session["CMS_LastExceptionURL"] = application.Request.Url.ToString();
+      }
+
+      static void app_BeginRequest(object sender, EventArgs e) {
+        if (StormCMSSystem.Debug) {
+          HttpContext.Current.Response.Expires = 0;
+          HttpContext.Current.Response.ExpiresAbsolute = DateTime.Now.AddDays(-2);
+          HttpContext.Current.Response.CacheControl = "private";
+          HttpContext.Current.Response.AddHeader("pragma", "no-cache");
+        }
+      }
+
+      static void app_PreRequestHandlerExecute(object sender, EventArgs e) {
+        if (WebConfigurationManager.AppSettings["ForceHttps"] != null) {
+          if (!application.Request.Url.ToString().ToLower().Contains("cmssystem.aspx")) {
+            if (!application.Request.IsSecureConnection) {
+              application.Response.Redirect("CMSSystem.aspx?cm_action=checkCertificate", true);
+            }
+          }
+        }
+      }
+   }
+}

@@ -1,0 +1,7 @@
+using DynamicObjects;
+
+namespace EvnoTia {
+	public class StormGlobal {
+
+	}
+}
