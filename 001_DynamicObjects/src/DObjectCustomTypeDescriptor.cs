@@ -17,7 +17,7 @@ namespace DynamicObjects {
     /// </summary>
     public DObjectCustomTypeDescriptor(ICustomTypeDescriptor parent, object instance): base(parent) {
             DObject dobject = (DObject)instance;
-            customFields.AddRange(dobject.Properties);
+            customFields.AddRange(dobject.Properties.Select(p => (PropertyDescriptor)p.Field));
     }
 
     public override PropertyDescriptorCollection GetProperties() {

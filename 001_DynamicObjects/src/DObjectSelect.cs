@@ -108,6 +108,7 @@ namespace DynamicObjects
           partial = checkExpression(cond, obj);
         }
         switch (oper) {
+          case DObjectSelectOperator.None:
           case DObjectSelectOperator.AND:
             result &= partial;
             break;
@@ -116,7 +117,7 @@ namespace DynamicObjects
             break;
         }
         // A condition's operator applies to the following item; the last one's operator is
-        // ignored, and None leaves the result unchanged.
+        // ignored, and None joins like AND.
         oper = cond.oper;
       }
       return result;
@@ -269,10 +270,8 @@ namespace DynamicObjects
         string text = "";
         if (value != null) text = value.ToString();
         string op = "";
-        // The optional group is tried alternative by alternative, so "<=5" matches "<" first and
-        // leaves "=5" as the value; two-character operators whose first character is also an
-        // operator are not recognised.
-        Regex regex = new Regex("(=|==|!=|<>|<=|<|>=|>|\\*|%)?(.*)");
+        // The optional group is tried alternative by alternative, so "==" stands before "=".
+        Regex regex = new Regex("(==|=|!=|<>|<=|<|>=|>|\\*|%)?(.*)");
         Match match = regex.Match(text);
         if (match.Success && match.Groups.Count > 2) {
           op = match.Groups[1].ToString();

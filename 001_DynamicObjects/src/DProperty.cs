@@ -350,7 +350,7 @@ namespace DynamicObjects
 			} else {
 				if ((obj == null) || Convert.IsDBNull(obj)) res = 1;
 				else if (Value is string) res = AsString.CompareTo(obj);
-				else if (Value is int) res = AsInt32.CompareTo(obj);
+				else if (Value is int) res = AsInt32.CompareTo(Convert.ToInt32(obj));
 				else if (Value is DateTime) {
 					try {
 						if (obj is string) {
@@ -365,7 +365,7 @@ namespace DynamicObjects
 						res = AsStringN.CompareTo(obj.ToString());
 					}
 				}
-				else if (Value is double) res = AsDouble.CompareTo(obj);
+				else if (Value is double) res = AsDouble.CompareTo(Convert.ToDouble(obj));
 				else throw new Exception(string.Format("Neznámý typ pro porovnání '{0}'", Type.ToString()));
 			}
 			return res;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DynamicObjects;
-using DynamicObjects.DataModelExpressions;
 using System.Reflection;
 using System.IO;
 
@@ -74,10 +73,10 @@ namespace EvnoTia
 
         public StormTreeItem(DObject obj)
         {
-            TreeID = obj["id"].AsInt32Null;
+            TreeID = obj["id"].AsInt32Null_1;
             Type = (StormTreeItemType)obj["Typ"].AsInt32;
             Title = obj["Title"].AsStringN;
-            Index = obj["Index"].AsInt32Null;
+            Index = obj["Index"].AsInt32Null_1;
             string objectName = "";
             // A linked SD01 record takes precedence over the free-text Object field; its name is
             // built as Prefix_Name.
@@ -257,7 +256,7 @@ namespace EvnoTia
         /// <summary>
         /// With higerPriority, each right that addRights sets (not None) overwrites this one.
         /// Otherwise a right is taken only where this one is still None or where addRights grants
-        /// Full. Example: Read=Partial combined with Read=Full at lower priority becomes Full;
+        /// Allow. Example: Read=Deny combined with Read=Allow at lower priority becomes Allow;
         /// combined with Read=None it becomes None only if it was None already.
         /// </summary>
         public void CombineWith(IRights addRights, bool higerPriority)
@@ -272,11 +271,11 @@ namespace EvnoTia
             }
             else
             {
-                if (Read == RightsType.None || addRights.Read == RightsType.Full) Read = addRights.Read;
-                if (Write == RightsType.None || addRights.Write == RightsType.Full) Write = addRights.Write;
-                if (New == RightsType.None || addRights.New == RightsType.Full) New = addRights.New;
-                if (Delete == RightsType.None || addRights.Delete == RightsType.Full) Delete = addRights.Delete;
-                if (Special == RightsType.None || addRights.Special == RightsType.Full) Special = addRights.Special;
+                if (Read == RightsType.None || addRights.Read == RightsType.Allow) Read = addRights.Read;
+                if (Write == RightsType.None || addRights.Write == RightsType.Allow) Write = addRights.Write;
+                if (New == RightsType.None || addRights.New == RightsType.Allow) New = addRights.New;
+                if (Delete == RightsType.None || addRights.Delete == RightsType.Allow) Delete = addRights.Delete;
+                if (Special == RightsType.None || addRights.Special == RightsType.Allow) Special = addRights.Special;
             }
         }
     }
@@ -527,8 +526,8 @@ namespace EvnoTia
 
         public static void LogMessage(LogType type, string msg, string detail)
         {
-            // Messages of type None are written only in Debug mode and are stored with type 1.
-            if (type == LogType.None && !Debug) return;
+            // Messages of type Debug are written only in Debug mode and are stored with type 1.
+            if (type == LogType.Debug && !Debug) return;
             try
             {
                 // Logging is skipped when there is no binder or no S002_EventLog definition, and
@@ -537,7 +536,7 @@ namespace EvnoTia
                 {
                     DObject log = Binder.NewObject("S002_EventLog");
                     log["Date"].Value = DateTime.Now;
-                    if (type == LogType.None) log["Type"].Value = 1;
+                    if (type == LogType.Debug) log["Type"].Value = 1;
                     else log["Type"].Value = (int)type;
                     log["Message"].Value = msg;
                     log["Detail"].Value = detail;
@@ -585,7 +584,7 @@ namespace EvnoTia
                         if (prop.Changed && prop.ValueBeforeChange != null && !prop.Calculated && !prop.Localized)
                         {
                             zm = true;
-                            if (prop.Field.DataType != FieldType.Binary || FullChangeLog)
+                            if (prop.Field.DataType != FieldType.BinaryData || FullChangeLog)
                                 value += prop.Name + "=" + prop.ValueBeforeChange.ToString().Replace(";", "\\x3B") + ";";
                         }
                     }
