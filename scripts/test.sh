@@ -1,20 +1,32 @@
 #!/usr/bin/env bash
 # Builds the solution and runs the xunit tests under Mono; the last line reads "N passed, N failed".
-# On a new machine it first installs what it needs from Debian's packages.
+# On a new machine it first installs what it needs from Debian's packages. It starts PostgreSQL and
+# MariaDB on loopback for the tests (scripts/services.sh) and stops them at the end.
 set -euo pipefail
 cd "$(dirname "$0")/.."
+source scripts/services.sh
 
 need=()
 command -v mono >/dev/null || need+=(mono-complete)
+[ -n "$PG_BIN" ] || need+=(postgresql)
+command -v mariadbd >/dev/null || need+=(mariadb-server)
+[ -e /usr/lib/x86_64-linux-gnu/libsqlite3.so.0 ] || [ -e /usr/lib/aarch64-linux-gnu/libsqlite3.so.0 ] || need+=(libsqlite3-0)
 if [ ${#need[@]} -gt 0 ]; then
   export DEBIAN_FRONTEND=noninteractive
   apt-get update -qq
   apt-get install -y -qq "${need[@]}" >/dev/null
+  PG_BIN=$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -n 1)
 fi
 
 dotnet build StormCMS.sln -nologo -v q
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+
+trap 'pg_stop; maria_stop' EXIT
+pg_start
+pg_createdb stormtest
+maria_start
+maria_sql -e "CREATE DATABASE IF NOT EXISTS stormtest"
 
 export MONO_IOMAP=all
 set +e

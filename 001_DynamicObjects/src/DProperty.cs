@@ -294,6 +294,8 @@ namespace DynamicObjects
 			try {
 				// Values that are not IConvertible go through ToString first; conversion errors
 				// are rethrown naming the property.
+				// A value already of the type (byte[], Guid) is returned as it is.
+				if (t.IsInstanceOfType(value)) return value;
 				if (value is IConvertible) {
 					return System.Convert.ChangeType(value, t);
 				} else {

@@ -53,7 +53,7 @@ namespace DynamicObjects
                 }
 
                 sb.Append("SELECT ");
-                if (this.top > 0)
+                if (this.top > 0 && !((SqlBinderBase)binder).limitRows)
                 {
                     sb.Append(" TOP(");
                     sb.Append(this.top);
@@ -165,6 +165,8 @@ namespace DynamicObjects
                 sb.Append(" ORDER BY ");
                 sb.Append(sortString);
             }
+            if (this.top > 0 && ((SqlBinderBase)binder).limitRows)
+                sb.Append(" LIMIT " + this.top);
             return sb.ToString();
         }
     }

@@ -42,6 +42,18 @@ namespace DynamicObjects
                 cmd.Parameters.Add(new MySqlParameter(order.Values[i].Name, order.Values[i].Value));
             cmd.CommandText = tmp;
         }
+        /// <summary>
+        /// The id generator is the single S001_generator row; LAST_INSERT_ID(expr) keeps the new
+        /// value for this connection.
+        /// </summary>
+        protected override string newIdSql
+        {
+            get { return "UPDATE S001_generator SET S001_id = LAST_INSERT_ID(S001_id + 1); SELECT LAST_INSERT_ID()"; }
+        }
+        protected internal override bool limitRows
+        {
+            get { return true; }
+        }
         protected override sqlData getSql(string sql, List<SelectParam> pars)
         {
             sqlData d = null;
@@ -96,6 +108,7 @@ namespace DynamicObjects
                     c = (MySqlConnection)createConnection();
                 using (MySqlDataAdapter da = new MySqlDataAdapter(data.sql, c))
                 {
+                    if (data.pars != null) addParams(da.SelectCommand, data.pars);
                     setAdapterTransaction(da, t);
                     // The command builder derives the insert, update and delete commands from
                     // data.sql, which must be a single-table select that includes the key.

@@ -84,6 +84,7 @@ namespace DynamicObjects
                     conn = (OleDbConnection)createConnection();
                 using (OleDbDataAdapter adapter = new OleDbDataAdapter(dat.sql, conn))
                 {
+                    if (dat.pars != null) addParams(adapter.SelectCommand, dat.pars);
                     setAdapterTransaction(adapter, trans);
                     setAdapterCommands(adapter, new OleDbCommandBuilder(adapter));
                     adapter.Update(dat.table);

@@ -12,8 +12,24 @@ namespace DynamicObjects
             : base(cs) { }
         protected override void addParams(DbCommand cmd, List<SelectParam> pars)
         {
+            // Strings go as "unknown", so PostgreSQL reads them as the type of what they are
+            // compared with ("12" against an integer key), as SQL Server converts them.
             foreach (SelectParam p in pars)
-                cmd.Parameters.Add(new NpgsqlParameter(p.Name, p.Value));
+                if (p.Value is string)
+                    cmd.Parameters.Add(new NpgsqlParameter(p.Name, NpgsqlTypes.NpgsqlDbType.Unknown) { Value = p.Value });
+                else
+                    cmd.Parameters.Add(new NpgsqlParameter(p.Name, p.Value));
+        }
+        /// <summary>
+        /// The id generator is the single S001_generator row, counted up under its row lock.
+        /// </summary>
+        protected override string newIdSql
+        {
+            get { return "UPDATE S001_generator SET S001_id = S001_id + 1 RETURNING S001_id"; }
+        }
+        protected internal override bool limitRows
+        {
+            get { return true; }
         }
         protected override DbConnection createConnectionInternal()
         {
@@ -72,6 +88,7 @@ namespace DynamicObjects
                     conn = (NpgsqlConnection)createConnection();
                 using (NpgsqlDataAdapter adapter = new NpgsqlDataAdapter(dat.sql, conn))
                 {
+                    if (dat.pars != null) addParams(adapter.SelectCommand, dat.pars);
                     setAdapterTransaction(adapter, trans);
                     setAdapterCommands(adapter, new NpgsqlCommandBuilder(adapter));
                     adapter.Update(dat.table);
@@ -135,7 +152,11 @@ namespace DynamicObjects
             switch (typeName.ToLower())
             {
                 case "int4":
+                case "int2":
+                case "smallint":
                 case "integer": return typeof(Int32);
+                case "int8":
+                case "bigint": return typeof(Int64);
                 case "bpchar":
                 case "varchar":
                 case "char":
@@ -143,8 +164,12 @@ namespace DynamicObjects
                 case "datetime":
                 case "timestamp":
                 case "timestamp without time zone":
+                case "timestamp with time zone":
+                case "date":
                     return typeof(DateTime);
                 case "float":
+                case "numeric":
+                case "real":
                 case "double precision":
                     return typeof(Double);
                 case "uniqueidentifier":
@@ -157,6 +182,8 @@ namespace DynamicObjects
                     return typeof(String);
                 case "boolean":
                     return typeof(Boolean);
+                case "bytea":
+                    return typeof(byte[]);
             }
             return base.getTypeFromInternal(typeName);
         }

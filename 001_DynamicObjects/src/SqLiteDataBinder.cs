@@ -14,6 +14,10 @@ namespace DynamicObjects
 
         }
 
+        protected internal override bool limitRows
+        {
+            get { return true; }
+        }
         protected override void addParams(DbCommand cmd, List<SelectParam> pars)
         {
             foreach (SelectParam item in pars)
@@ -90,6 +94,7 @@ namespace DynamicObjects
 
                 using (SQLiteDataAdapter adapter = new SQLiteDataAdapter(sqlData.sql, conn))
                 {
+                    if (sqlData.pars != null) addParams(adapter.SelectCommand, sqlData.pars);
                     setAdapterTransaction(adapter, tran);
                     // Write commands are built from the stored select, which must read from one
                     // table with a key.
@@ -139,37 +144,24 @@ namespace DynamicObjects
                     dv = new DataView(conn.GetSchema("Columns"));
                     dv.RowFilter = "TABLE_NAME='" + escapedName + "'";
                     foreach (DataRowView item in dv)
+                    {
                         objdef.AddField(
                             item["COLUMN_NAME"].ToString(),
                             getTypeFromInternal(item["DATA_TYPE"].ToString()),
                             getBoolean(item["IS_NULLABLE"])
                             );
+                        if (getBoolean(item["PRIMARY_KEY"]))
+                            objdef.KeyName = item["COLUMN_NAME"].ToString();
+                    }
 
-                    // This query reads SQL Server catalog views; it is run through getSql on this
-                    // SQLite connection.
-                    string sql = @"select pc.name as key_column 
-, rc.name as referenced_column 
-, parent.name as key_table
-, referenced.name as referenced_table
-, foreign_keys.name as key_name 
-from sys.foreign_key_columns as cols 
-left join sys.foreign_keys 
-on foreign_keys.object_id = cols.constraint_object_id 
-left join sys.tables as parent 
-on parent.object_id = cols.parent_object_id 
-left join sys.tables as referenced 
-on referenced.object_id = cols.referenced_object_id 
-left join sys.columns as pc 
-on pc.column_id = cols.parent_column_id and pc.object_id = cols.parent_object_id 
-left join sys.columns as rc 
-on rc.column_id = cols.referenced_column_id and rc.object_id = cols.referenced_object_id where parent.name='" + escapedName + "'";
-                    dv = getSql(sql, null).dv;
+                    dv = new DataView(conn.GetSchema("ForeignKeys"));
+                    dv.RowFilter = "TABLE_NAME='" + escapedName + "'";
                     foreach (DataRowView dr in dv)
                         objdef.AddReference(
-                            dr["key_name"].ToString(),
-                            dr["key_column"].ToString(),
-                            dr["referenced_table"].ToString(),
-                            dr["referenced_column"].ToString());
+                            dr["CONSTRAINT_NAME"].ToString(),
+                            dr["FKEY_FROM_COLUMN"].ToString(),
+                            dr["FKEY_TO_TABLE"].ToString(),
+                            dr["FKEY_TO_COLUMN"].ToString());
                 }
             }
             return objdef;
@@ -180,6 +172,7 @@ on rc.column_id = cols.referenced_column_id and rc.object_id = cols.referenced_o
             switch (typeName.ToLower())
             {
                 case "int":
+                case "integer":
                 // bit is exposed as int rather than bool.
                 case "bit":
                     return typeof(int);
@@ -187,16 +180,19 @@ on rc.column_id = cols.referenced_column_id and rc.object_id = cols.referenced_o
                 case "nvarchar":
                 case "varchar":
                 case "char":
+                case "text":
                     return typeof(string);
                 case "datetime":
                     return typeof(DateTime);
                 case "float":                
+                case "real":
                     return typeof(double);
                 case "uniqueidentifier":
                     return typeof(Guid);
                 case "ntext":
                     return typeof(string);
                 case "image":
+                case "blob":
                     return typeof(byte[]);
 
                 default:
@@ -211,9 +207,7 @@ on rc.column_id = cols.referenced_column_id and rc.object_id = cols.referenced_o
         /// </summary>
         protected override void setObjectID(DObject obj)
         {
-            // The table name has its single quotes doubled because it is placed inside a quoted
-            // SQL literal.
-            DataTable t = this.GetRawSql("SELECT * FROM SQLITE_SEQUENCE WHERE name='{0}'", (obj.Definition.Name ?? "").Replace("'", "''"));
+            DataTable t = this.GetRawSql("SELECT * FROM SQLITE_SEQUENCE WHERE name={0}", obj.Definition.Name ?? "");
             if (t.Rows.Count > 0)
             {
                 object o = t.Rows[0]["seq"];

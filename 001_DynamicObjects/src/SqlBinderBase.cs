@@ -16,6 +16,10 @@ namespace DynamicObjects
             /// </summary>
             public string sql;
             /// <summary>
+            /// Parametry SQL příkazu (pro zápis změn)
+            /// </summary>
+            public List<SelectParam> pars;
+            /// <summary>
             /// Tabulka (DataTable) vybraných dat
             /// </summary>
             public DataTable table;
@@ -87,7 +91,7 @@ namespace DynamicObjects
         {
             try
             {
-                object o = ExecSql("exec GEN_ID", true);
+                object o = ExecSql(newIdSql, true);
                 if (o == null)
                 {
                     ThrowMessage("Chyba generování ID. Procedura nevrátila hodnotu.");
@@ -105,6 +109,20 @@ namespace DynamicObjects
                 ThrowMessage("Chyba generování ID. Chyba procedury: " + ex.Message);
                 return null;
             }
+        }
+        /// <summary>
+        /// SQL that returns the next id (SQL Server: the GEN_ID procedure over S001_generator).
+        /// </summary>
+        protected virtual string newIdSql
+        {
+            get { return "exec GEN_ID"; }
+        }
+        /// <summary>
+        /// Row limit of Top(): SQL Server's "TOP(n)" after SELECT, or "LIMIT n" at the end.
+        /// </summary>
+        protected internal virtual bool limitRows
+        {
+            get { return false; }
         }
         protected DbConnection createConnection()
         {
@@ -149,6 +167,7 @@ namespace DynamicObjects
             List<SelectParam> pars = new List<SelectParam>();
             pars.Add(new SelectParam("@id", key));
             sqlData dat = getSql("SELECT * FROM " + name + " WHERE " + def.KeyName + "=@id", pars);
+            if (dat != null) dat.pars = pars;
             return dat;
         }
         public override DataTable GetRawSql(string sql, List<SelectParam> pars)
@@ -167,7 +186,9 @@ namespace DynamicObjects
             {
                 List<SelectParam> pars = new List<SelectParam>();
                 pars.Add(new SelectParam("@id", obj.PrimaryKey));
-                return getSql("SELECT * FROM " + obj.Name + " WHERE " + obj.primaryKeyName + "=@id", pars);
+                sqlData dat = getSql("SELECT * FROM " + obj.Name + " WHERE " + obj.primaryKeyName + "=@id", pars);
+                if (dat != null) dat.pars = pars;
+                return dat;
             }
         }
         protected string getKeyName(string objName)
@@ -297,9 +318,9 @@ namespace DynamicObjects
                 DbCommand cmd = conn.CreateCommand();
                 if (trans != null)
                     cmd.Transaction = trans;
+                cmd.CommandText = sql;
                 if(pars!=null)
                     addParams(cmd, pars);
-                cmd.CommandText = sql;
                 cmd.CommandTimeout = this.commandTimeOut;
                 if (hasResult)
                 {

@@ -92,6 +92,7 @@ namespace DynamicObjects
 
                 using (SqlDataAdapter adapter = new SqlDataAdapter(sqlData.sql, conn))
                 {
+                    if (sqlData.pars != null) addParams(adapter.SelectCommand, sqlData.pars);
                     setAdapterTransaction(adapter, tran);
                     // Insert, update and delete commands are generated from the stored select
                     // statement, so it must read from a single table that has a key.

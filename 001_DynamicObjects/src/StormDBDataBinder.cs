@@ -58,6 +58,9 @@ namespace DynamicObjects
         case StormBinderType.DataSet: dataBinder = new DatasetBinder((System.Data.DataSet)parm); break;
         case StormBinderType.Resource: dataBinder = new XMLDataBinder(parm.ToString()); break;
         case StormBinderType.SqLite: dataBinder = new SqLiteDataBinder(parm.ToString()); break;
+        // Linq is the CMS's data database (PostgreSQL here); StormXml a manifest resource name.
+        case StormBinderType.Linq: dataBinder = new PGSqlDataBinder(parm.ToString()); break;
+        case StormBinderType.StormXml: dataBinder = new XMLDataBinder(parm.ToString()); break;
       }
       // defaults
       dataBinder.PrefixLength = prefixLength;
