@@ -5,7 +5,7 @@
 RUN_DIR=${STORMCMS_RUN:-/tmp/stormcms-run}
 PG_PORT=${PG_PORT:-5544}
 MARIA_PORT=${MARIA_PORT:-3344}
-PG_BIN=$(ls -d /usr/lib/postgresql/*/bin 2>/dev/null | sort -V | tail -n 1)
+PG_BIN=$(ls -d /usr/lib/postgresql/*/bin 2>/dev/null | sort -V | tail -n 1 || true)
 
 pg_start() {
   mkdir -p "$RUN_DIR" && chmod 755 "$RUN_DIR"
