@@ -13,6 +13,7 @@ pg_start() {
     install -d -o postgres -g postgres "$RUN_DIR/pg"
     su postgres -s /bin/sh -c "$PG_BIN/initdb -D '$RUN_DIR/pg' -A trust -E UTF8 --locale=C.UTF-8" >/dev/null
   fi
+  su postgres -s /bin/sh -c "$PG_BIN/pg_ctl -D '$RUN_DIR/pg' status" >/dev/null 2>&1 && return 0
   su postgres -s /bin/sh -c "$PG_BIN/pg_ctl -D '$RUN_DIR/pg' -l '$RUN_DIR/pg/server.log' -w \
     -o \"-c listen_addresses=127.0.0.1 -p $PG_PORT -k '$RUN_DIR/pg'\" start" >/dev/null
 }
@@ -22,7 +23,7 @@ pg_stop() {
 # pg_sql DB SQL...: runs SQL as postgres on database DB
 pg_sql() {
   local db=$1; shift
-  psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -p "$PG_PORT" -U postgres -d "$db" "$@"
+  PGOPTIONS=--client-min-messages=warning psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -p "$PG_PORT" -U postgres -d "$db" "$@"
 }
 pg_createdb() {
   pg_sql postgres -tAc "select 1 from pg_database where datname='$1'" | grep -q 1 || pg_sql postgres -c "create database $1"
@@ -33,6 +34,7 @@ maria_start() {
   if [ ! -d "$RUN_DIR/maria/mysql" ]; then
     mariadb-install-db --no-defaults --datadir="$RUN_DIR/maria" --user=root --auth-root-authentication-method=normal >/dev/null
   fi
+  mariadb-admin --no-defaults -h 127.0.0.1 -P "$MARIA_PORT" -u root ping >/dev/null 2>&1 && return 0
   (mariadbd --no-defaults --datadir="$RUN_DIR/maria" --user=root --bind-address=127.0.0.1 --port="$MARIA_PORT" \
     --socket="$RUN_DIR/maria.sock" --pid-file="$RUN_DIR/maria.pid" --log-error="$RUN_DIR/maria.log" >/dev/null 2>&1 &)
   for _ in $(seq 60); do

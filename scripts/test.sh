@@ -25,6 +25,8 @@ runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 trap 'pg_stop; maria_stop' EXIT
 pg_start
 pg_createdb stormtest
+pg_sql postgres -c "DROP DATABASE IF EXISTS stormsystest" -c "CREATE DATABASE stormsystest"
+pg_sql stormsystest -f 002_StormCMS/db/schema.sql
 maria_start
 maria_sql -e "CREATE DATABASE IF NOT EXISTS stormtest"
 

@@ -198,6 +198,10 @@ namespace DynamicObjects
         DFieldDefinition nfdef = defdef.AddField(fdef.Name, fdef.type, fdef.allowNull, fdef.AutoIncrement, fdef.isBrowsable, fdef.displayName, fdef.description);
         nfdef.dataType = fdef.DataType;
         nfdef.editorType = fdef.editorType;
+        nfdef.isReadOnly = fdef.isReadOnly;
+        nfdef.defaultValue = fdef.defaultValue;
+        nfdef.group = fdef.group;
+        nfdef.calculated = fdef.calculated;
         foreach (string p in fdef.Params.Keys)
           nfdef.Params[p] = fdef.Params[p];
       }

@@ -69,7 +69,7 @@ namespace EvnoTia
         public DObjectDefinition ObjectDef;
         public int TreeID = -1;
         public List<StormTreeItem> SubItems = new List<StormTreeItem>();
-        public Dictionary<string, string> Params = new Dictionary<string, string>();
+        public Dictionary<string, string> Params = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public StormTreeItem(DObject obj)
         {

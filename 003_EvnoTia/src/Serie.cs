@@ -24,7 +24,10 @@ namespace EvnoTia {
             // Each digit becomes one LIKE character class, so only values of exactly length digits
             // are counted.
             for (int i = 0; i < length; i++) dig += "[0-9]";
-            ISelect sel = binder[objectname].Where(String.Format("{0} LIKE '{1}{2}{3}'", propertyname, prefix, dig, suffix));
+            // PostgreSQL's LIKE has no character classes; its SIMILAR TO has them.
+            IDataBinder db = binder is StormDBDataBinder ? ((StormDBDataBinder)binder).BaseDataBinder : binder;
+            string like = db is PGSqlDataBinder ? "SIMILAR TO" : "LIKE";
+            ISelect sel = binder[objectname].Where(String.Format("{0} {4} '{1}{2}{3}'", propertyname, prefix, dig, suffix, like));
             if (!string.IsNullOrEmpty(filter))
             {
                 sel = sel.Where(filter);

@@ -75,7 +75,7 @@ namespace EvnoTia
         }
 
         /// <summary>
-        /// Combines all matching right records at lower priority, so Full wins. With
+        /// Combines all matching right records at lower priority, so Allow wins. With
         /// conditionObject set, the part after '$' in RightTarget is filled from that record and
         /// the rule is applied only when the condition holds. Returns null when no rule applies.
         /// </summary>
@@ -83,9 +83,8 @@ namespace EvnoTia
         {
             ISelect sel = userObject.Binder["SD23_Right"].Where(filter);
             StormRights result = new StormRights();
-            // The backing record is attached only when there are two or more matches, so combining
-            // then writes into the first record.
-            if (sel.Objects.Count > 1)
+            // The first matching record backs the result, so combining writes into it.
+            if (sel.Objects.Count > 0)
                 result.obj = sel.Objects[0];
             int okCount = 0;
 
