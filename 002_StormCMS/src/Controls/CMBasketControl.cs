@@ -7,7 +7,6 @@ using StormCMS.Controls.AdministratorControlsTools;
 using Storm.Net.Utils.DynamicObjects;
 using DynamicObjects;
 using Anthem;
-using Moxiecode.Manager;
 using System.Globalization;
 using System.Web.UI.WebControls;
 using System.Net.Mail;
