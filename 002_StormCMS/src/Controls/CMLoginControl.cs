@@ -106,7 +106,7 @@ namespace StormCMS.Controls
                 Control c = StormCMSSystem.FindControlRecursive(this, submitId);
                 if (c != null)
                 {
-                    if (c is Button) { ((Button)c).Click += new EventHandler(CMLoginControl_Click); }
+                    if (c is System.Web.UI.WebControls.Button) { ((System.Web.UI.WebControls.Button)c).Click += new EventHandler(CMLoginControl_Click); }
                     if (c is HtmlInputButton) { ((HtmlInputButton)c).ServerClick += new EventHandler(CMLoginControl_Click); }
                 }
             }
