@@ -59,7 +59,7 @@ namespace DynamicObjects
     /// </summary>
     /// <param name="name"></param>
     /// <returns></returns>
-    public virtual DObjectDefinition DefinitionByName(string name, bool ignorecase, bool partial)
+    public virtual DObjectDefinition DefinitionByName(string name, bool ignorecase = true, bool partial = false)
     {
       if (ignorecase)
         name = name.ToUpper();

@@ -647,7 +647,7 @@ namespace DynamicObjects
         /// </summary>
         /// <param name="src">source object</param>
         /// <param name="except">except these properties (case insesitive)</param>
-        public void CopyFrom(DObject src, string[] except)
+        public void CopyFrom(DObject src, params string[] except)
         {
             Dictionary<string, int> exp = new Dictionary<string,int>();
             if (except != null)

@@ -31,7 +31,7 @@ namespace DynamicObjects
     /// <summary>
     /// Conditions go into the currently open group, or into the top level when no group is open.
     /// </summary>
-    public void AddFilter(string propertyName, DObjectSelectCompare compare, object value, bool negatted) {
+    public void AddFilter(string propertyName, DObjectSelectCompare compare, object value, bool negatted = false) {
       if (currentGroup != null)
         currentGroup.conditions.Add(new filterCondition(propertyName, compare, value, currentGroup, negatted));
       else

@@ -46,6 +46,11 @@ namespace DynamicObjects
 		/// <summary>
 		/// Plain long integer
 		/// </summary>
-		LongInt=10
+		LongInt=10,
+		/// <summary>
+		/// Kind 5 of a user field (WM30_UserField.Type): a list whose items come from the field's
+		/// text; user-field kinds are numbered on their own, so it shares 5 with Double
+		/// </summary>
+		ListFromText = 5
 	}
 }

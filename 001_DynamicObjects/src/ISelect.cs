@@ -183,5 +183,5 @@ namespace DynamicObjects
 	/// <summary>
 	/// The type of data store engine used.
 	/// </summary>
-	public enum StormBinderType { Sql, Oledb, XML, Resource, DataSet, SqLite }
+	public enum StormBinderType { Sql, Oledb, XML, Resource, DataSet, SqLite, Linq }
 }

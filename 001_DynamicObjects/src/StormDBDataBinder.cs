@@ -58,6 +58,7 @@ namespace DynamicObjects
         case StormBinderType.DataSet: dataBinder = new DatasetBinder((System.Data.DataSet)parm); break;
         case StormBinderType.Resource: dataBinder = new XMLDataBinder(parm.ToString()); break;
         case StormBinderType.SqLite: dataBinder = new SqLiteDataBinder(parm.ToString()); break;
+        case StormBinderType.Linq: dataBinder = new PGSqlDataBinder(parm.ToString()); break;
       }
       // defaults
       dataBinder.PrefixLength = prefixLength;

@@ -524,7 +524,7 @@ namespace EvnoTia
         }
         #endregion
 
-        public static void LogMessage(LogType type, string msg, string detail)
+        public static void LogMessage(LogType type, string msg, string detail = "")
         {
             // Messages of type Debug are written only in Debug mode and are stored with type 1.
             if (type == LogType.Debug && !Debug) return;

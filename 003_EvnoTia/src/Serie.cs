@@ -15,7 +15,7 @@ namespace EvnoTia {
         /// <param name="length">Délka číslice v číselné řadě</param>
         /// <param name="fill_gap">Hledat v sérii mezery</param>
         /// <returns>String, obsahující další číslo série</returns>
-        public static string GetNextSerieNumber(string objectname, string propertyname, IDataBinder binder, string prefix, string suffix, int length, bool fill_gap) {
+        public static string GetNextSerieNumber(string objectname, string propertyname, IDataBinder binder, string prefix, string suffix, int length, bool fill_gap = false) {
             return GetNextSerieNumber(objectname, propertyname, binder, prefix, suffix, length, fill_gap, "");
         }
         public static string GetNextSerieNumber(string objectname, string propertyname, IDataBinder binder, string prefix, string suffix, int length, bool fill_gap, string filter)
