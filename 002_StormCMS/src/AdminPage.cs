@@ -77,7 +77,7 @@ namespace StormCMS
                 return true;
 
             IRights rights = LoggedUser.GetRights("ADMIN%", true);
-            if (rights != null && rights.Read == RightsType.Type1)
+            if (rights != null && rights.Read == RightsType.Allow)
             {
                 return true;
             }

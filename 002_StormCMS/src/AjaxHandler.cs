@@ -484,7 +484,7 @@ namespace StormCMS
 
 				foreach (DFieldDefinition d in ob.Definition.Fields.Values)
 				{
-					DataType t = d.DataType;
+					FieldType t = d.DataType;
 
 					context.Response.Write("    '" + d.Name + "' : '" + ob[d.Name].AsStringN + "'," + Environment.NewLine);
 				}

@@ -3,6 +3,9 @@ using EvnoTia;
 
 namespace StormCMS
 {
+    /// <summary>What an application request opens: the system list, the login form or a task.</summary>
+    public enum AppRequestType { System, Login, Task }
+
     public class AppRequest
     {
         public Guid Id;

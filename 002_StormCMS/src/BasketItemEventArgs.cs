@@ -2,6 +2,11 @@ using System;
 
 namespace StormCMS
 {
+    /// <summary>Change of a basket item that raises CatalogBasket.OnItemChange.</summary>
+    public enum BasketItemEventType { Deserialize, AddItem, RemoveItem, AddRezervation, ChangeItem }
+
+    public delegate void BasketItemEventHandler(object sender, BasketItemEventArgs e);
+
     /// <summary>
     /// argumenty pro BasketItem event
     /// </summary>

@@ -3,6 +3,19 @@ using System.Diagnostics;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 
+/// <summary>Contract of the CMS Windows service (scheduler) that CMSServiceProxy reaches over basicHttp.</summary>
+[System.ServiceModel.ServiceContractAttribute(ConfigurationName="ICMSServiceInterface")]
+public interface ICMSServiceInterface {
+    [System.ServiceModel.OperationContractAttribute()]
+    int GetScheduleCount();
+
+    [System.ServiceModel.OperationContractAttribute()]
+    void Restart();
+
+    [System.ServiceModel.OperationContractAttribute()]
+    void RunHttpRequest(string url, bool logInfo);
+}
+
 [System.Diagnostics.DebuggerStepThroughAttribute()]
 [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "3.0.0.0")]
 public class CMSServiceInterfaceClient : System.ServiceModel.ClientBase<ICMSServiceInterface>, ICMSServiceInterface {

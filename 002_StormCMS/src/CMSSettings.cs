@@ -6,11 +6,8 @@ using PM11_Utils;
 using System.Web;
 using System.Web.UI;
 using PM10_Utils;
-using PM10_Settings;
-using Anthem;
 using DynamicObjects;
 using PM01_Locales;
-using PM13_HRKernel;
 
 namespace StormCMS
 {

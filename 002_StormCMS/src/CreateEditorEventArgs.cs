@@ -2,6 +2,8 @@ using DynamicObjects;
 
 namespace StormCMS
 {
+    public delegate void CreateEditorEventHandler(object sender, CreateEditorEventArgs e);
+
     public class CreateEditorEventArgs
     {
         DFieldDefinition field;

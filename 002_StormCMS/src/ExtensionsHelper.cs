@@ -16,5 +16,11 @@ namespace StormCMS
 				obj[p.Key].Value = p.Value;
 			}
 		}
+
+		/// <summary>The url with the keys removed and the parameters of change set (URL.ChangeQuery).</summary>
+		public static string ChangeQuery(this string url, string change, params string[] removeKeys)
+		{
+			return URL.ChangeQuery(url, change, removeKeys);
+		}
 	}
 }

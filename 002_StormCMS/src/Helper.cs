@@ -630,6 +630,42 @@ namespace StormCMS
  
     }
 
+    /// <summary>
+    /// The current request's page, original URL and parameters.
+    /// </summary>
+    public class UrlHelper
+    {
+        /// <summary>The page handling the current request, or null.</summary>
+        public static System.Web.UI.Page CurrentPage
+        {
+            get { return HttpContext.Current == null ? null : HttpContext.Current.Handler as System.Web.UI.Page; }
+        }
+
+        /// <summary>The requested URL before rewriting (StormCMSSystem.OriginalUrl).</summary>
+        public static string OriginalUrl
+        {
+            get { return StormCMSSystem.OriginalUrl.ToString(); }
+        }
+
+        /// <summary>A request parameter, or null when the request has none of that name.</summary>
+        public static string GetParam(string name)
+        {
+            return HttpContext.Current.Request[name];
+        }
+
+        /// <summary>Redirects to the original URL, so that a refresh does not repeat a post.</summary>
+        public static void ReloadPage()
+        {
+            HttpContext.Current.Response.Redirect(OriginalUrl, false);
+        }
+
+        /// <summary>The original URL with the keys removed and the parameters of change set.</summary>
+        public static string ChangeUrl(string change, params string[] removeKeys)
+        {
+            return StormCMSSystem.ChangeUrl(change, false, removeKeys);
+        }
+    }
+
     public class WebProjectsHelper
     {
         private static WebProjectsService service = new WebProjectsService();

@@ -4,6 +4,9 @@ using System.Web.UI;
 
 namespace StormCMS
 {
+	/// <summary>Where a [PersistField] value is kept between requests.</summary>
+	public enum PersistLocation { Nowhere, ViewState, Context, Session, Application }
+
 	[AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
 	public class PersistFieldAttribute : Attribute
 	{

@@ -1,6 +1,5 @@
 using System;
 using System.Web;
-using PM10_BaseWeb.Controls;
 using PM10_StormCMS;
 
 namespace StormCMS

@@ -13,6 +13,9 @@ using DynamicObjects;
 
 namespace StormCMS
 {
+    /// <summary>SMS gateway; the names are read from appSettings "SMS.ServiceType".</summary>
+    public enum SMSServiceType { SMSKA_CZ, SMS_SLUZBA_CZ, ELROTEC, ELROTEC_INTERNAL }
+
     /// <summary>
     /// Trida pro odesilani sms.
     ///

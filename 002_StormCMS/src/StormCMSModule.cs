@@ -5,7 +5,6 @@ using JeffWilcox.Controls.Compression.Internal;
 using Newtonsoft.Json;
 using OfficeOpenXml;
 using StormCMS.Controls;
-using StormCMS.RssControl;
 using EvnoTia;
 using System;
 using System.Collections.Generic;
@@ -281,7 +280,7 @@ namespace StormCMS
 
                 if (StormSystem.LoggedUser != null)
                 {
-                    StormSystem.LogMessage(LogType.Information, String.Format("Přihlášení uživatele: {0} ({1})", StormSystem.LoggedUser.FullName, StormSystem.LoggedUser.UserName), info);
+                    StormSystem.LogMessage(LogType.Info, String.Format("Přihlášení uživatele: {0} ({1})", StormSystem.LoggedUser.FullName, StormSystem.LoggedUser.UserName), info);
                 }
             }
 
@@ -509,11 +508,11 @@ namespace StormCMS
                 ISelect sel = binder["WM16_Contact"].Where("WM16_SD21_id={0}", e.Obj.PrimaryKey);
                 if (sel.Objects.Count > 0)
                 {
-                    e.Obj.AddCalcProperty("WM16_contact", FieldType.Long, sel.Objects[0].PrimaryKey);
+                    e.Obj.AddCalcProperty("WM16_contact", FieldType.LongInt, sel.Objects[0].PrimaryKey);
                 }
                 else
                 {
-                    e.Obj.AddCalcProperty("WM16_contact", FieldType.Long, DBNull.Value);
+                    e.Obj.AddCalcProperty("WM16_contact", FieldType.LongInt, DBNull.Value);
                 }
             }
             if (e.Obj.Name.ToLower() == "sd21_user")

@@ -14,11 +14,9 @@ using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using StormCMS.Properties;
 using DynamicObjects;
-using DynamicObjects.Properties;
 using EvnoTia;
 using StormCMS.Controls;
 using Anthem;
-using Microsoft.Web.Administration;
 using System.IO;
 
 namespace StormCMS
@@ -254,7 +252,7 @@ namespace StormCMS
         {
             if (string.IsNullOrEmpty(parameters))
                 return null;
-            Dictionary<string, string> list = EvnoTia.StringHelper.SplitDictionary(parameters);
+            Dictionary<string, string> list = StringHelper.SplitDictionary(parameters);
            if(list.ContainsKey(name))
                return list[name];
            return null;

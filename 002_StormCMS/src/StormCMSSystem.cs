@@ -34,10 +34,8 @@ using System.Globalization;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using PdfSharp.Drawing;
-using Moxiecode;
 using System.Reflection.Emit;
 using System.Threading;
-using EvnoTia.WebProjects;
 using System.Web.Caching;
 using Image = System.Drawing.Image;
 
@@ -46,6 +44,12 @@ using Image = System.Drawing.Image;
 /// </summary>
 namespace StormCMS
 {
+    /// <summary>Where the NVelocity engine is kept: in a static field, or per request in HttpContext.Items.</summary>
+    public enum VelocityStore { Static, PerRequest }
+
+    /// <summary>Users that Login checks: the CMS's own (SD21_User) or the YAF forum's.</summary>
+    public enum UserStore { Storm, Yaf }
+
     /// <summary>
     /// Definuje základní rozhraní Strom CMS
     /// </summary>
@@ -677,7 +681,7 @@ namespace StormCMS
         /// <param name="virtualUrl">URL adresa</param>
         /// <param name="page">Referenční obsahující nadřazenou stránku</param>
         /// <returns>Plná URL adresa</returns>
-        public static string GetFullUrl(string virtualUrl, Page page)
+        public static string GetFullUrl(string virtualUrl, Page page = null)
         {
             if (page != null)
                 virtualUrl = page.ResolveUrl(virtualUrl);
@@ -1395,7 +1399,7 @@ namespace StormCMS
         /// </summary>
         /// <param name="msg">Chybová hláška</param>
         /// <param name="ex">Exception</param>
-        public static void ThrowException(string msg, Exception ex)
+        public static void ThrowException(string msg, Exception ex = null)
         {
             if (ex != null)
             {
@@ -1532,24 +1536,24 @@ namespace StormCMS
                     if (obj != null)
                     {
                         rights = EvnoTia.StormSystem.LoggedUser.GetRights(obj, true);
-                        if (rights.Read == RightsType.Allowed && rights.Write == RightsType.Allowed)
+                        if (rights.Read == RightsType.Allow && rights.Write == RightsType.Allow)
                             ret = true;
                     }
 
                     if (!ret)
                     {
                         rights = EvnoTia.StormSystem.LoggedUser.GetRights(string.Format("{0}$\"{{ModuleKey}}\"=\"{1}\"", objectName, moduleKey), true);
-                        if (rights.Read == RightsType.Allowed && rights.Write == RightsType.Allowed)
+                        if (rights.Read == RightsType.Allow && rights.Write == RightsType.Allow)
                             ret = true;
                         else
                         {
                             rights = EvnoTia.StormSystem.LoggedUser.GetRights(objectName, true);
-                            if (rights.Read == RightsType.Allowed && rights.Write == RightsType.Allowed)
+                            if (rights.Read == RightsType.Allow && rights.Write == RightsType.Allow)
                                 ret = true;
                             else
                             {
                                 rights = EvnoTia.StormSystem.LoggedUser.GetRights("*", true);
-                                if (rights.Read == RightsType.Allowed && rights.Write == RightsType.Allowed)
+                                if (rights.Read == RightsType.Allow && rights.Write == RightsType.Allow)
                                     ret = true;
                             }
                         }
@@ -1562,7 +1566,7 @@ namespace StormCMS
                         for (DObject subMenu = obj; subMenu != null; subMenu = subMenu["WM01_WM01_id"].LinkObject)
                         {
                             rights = EvnoTia.StormSystem.LoggedUser.GetRights(string.Format("SUBMENU={0}", subMenu.PrimaryKey), true);
-                            if (rights.Read == RightsType.Allowed && rights.Write == RightsType.Allowed)
+                            if (rights.Read == RightsType.Allow && rights.Write == RightsType.Allow)
                             {
                                 ret = true;
                                 break;
@@ -1584,10 +1588,10 @@ namespace StormCMS
 
                 switch (url.Rights.Write)
                 {
-                    case RightsType.Allowed:
+                    case RightsType.Allow:
                         ret = true;
                         break;
-                    case RightsType.Denied:
+                    case RightsType.Deny:
                         ret = false;
                         break;
                 }
@@ -1636,7 +1640,7 @@ namespace StormCMS
         /// <param name="secure">Definuje, zda Url má být "secured" (pomocí parametru mac)</param>
         /// <param name="removeKeys">Seznam parametrů odstraněných z URL</param>
         /// <returns>Nová URL aktuální stránky</returns>
-        public static string ChangeUrl(string change, bool secure, params string[] removeKeys)
+        public static string ChangeUrl(string change, bool secure = false, params string[] removeKeys)
         {
             return ChangeUrl(OriginalUrl.ToString(), change, secure, removeKeys);
         }
@@ -1828,7 +1832,7 @@ namespace StormCMS
                                 }
                             }
                         }
-                        if (f != null && f.EditorType == FieldEditorType.LinkIndex)
+                        if (f != null && f.EditorType == FieldEditorType.Lookup)
                         {
                             string linkPrefix = field["LinkObject"].AsStringN.Substring(0, binder.PrefixLength);
                             string keyFieldName = linkPrefix + "id";
@@ -1914,8 +1918,8 @@ namespace StormCMS
                     def.DefaultFilter = "";
                 }
 
-            EvnoTia.StormSystem.AddTree(new StormDBDataBinder(StormBinderType.StormXml, "DynamicObjects.EvnoTia.xml", 3, 5), 1);
-            EvnoTia.StormSystem.AddTree(new StormDBDataBinder(StormBinderType.StormXml, "StormCMS.System.StormCMSDesign.xml", 3, 5), 100001);
+            EvnoTia.StormSystem.AddTree(new StormDBDataBinder(StormBinderType.Resource, "DynamicObjects.EvnoTia.xml", 3, 5), 1);
+            EvnoTia.StormSystem.AddTree(new StormDBDataBinder(StormBinderType.Resource, "StormCMS.System.StormCMSDesign.xml", 3, 5), 100001);
 
             //settingu
             settings = new CMSSettings(EvnoTia.StormSystem.Binder);
@@ -2249,10 +2253,10 @@ namespace StormCMS
                     string url = formatCoolUrl(obj, fieldName);
                     if (string.IsNullOrEmpty(url))
                     {
-                        obj.AddCalcProperty("NiceUrl", FieldType.ftString, DBNull.Value);
-                        obj.AddCalcProperty("SeoTitle", FieldType.ftString, DBNull.Value);
-                        obj.AddCalcProperty("SeoDescription", FieldType.ftString, DBNull.Value);
-                        obj.AddCalcProperty("SeoKeywords", FieldType.ftString, DBNull.Value);
+                        obj.AddCalcProperty("NiceUrl", FieldType.String, DBNull.Value);
+                        obj.AddCalcProperty("SeoTitle", FieldType.String, DBNull.Value);
+                        obj.AddCalcProperty("SeoDescription", FieldType.String, DBNull.Value);
+                        obj.AddCalcProperty("SeoKeywords", FieldType.String, DBNull.Value);
                     }
                     else
                     {
@@ -2269,10 +2273,10 @@ namespace StormCMS
 
             if (cachedUrl != null)
             {
-                obj.AddCalcProperty("NiceUrl", FieldType.ftString, cachedUrl["NiceUrl"].AsStringN);
-                obj.AddCalcProperty("SeoTitle", FieldType.ftString, cachedUrl["PageTitle"].AsStringN);
-                obj.AddCalcProperty("SeoDescription", FieldType.ftString, cachedUrl["PageDescription"].AsStringN);
-                obj.AddCalcProperty("SeoKeywords", FieldType.ftString, cachedUrl["PageKeywords"].AsStringN);
+                obj.AddCalcProperty("NiceUrl", FieldType.String, cachedUrl["NiceUrl"].AsStringN);
+                obj.AddCalcProperty("SeoTitle", FieldType.String, cachedUrl["PageTitle"].AsStringN);
+                obj.AddCalcProperty("SeoDescription", FieldType.String, cachedUrl["PageDescription"].AsStringN);
+                obj.AddCalcProperty("SeoKeywords", FieldType.String, cachedUrl["PageKeywords"].AsStringN);
 
                 return cachedUrl["NiceUrl"].AsStringN;
             }
@@ -2487,7 +2491,7 @@ namespace StormCMS
             return GetSecureReqest(URL.ChangeQuery(page_str, args, null));
         }
 
-        public static string GetDetailHref(string objectName, string objectId, Page page)
+        public static string GetDetailHref(string objectName, string objectId, Page page = null)
         {
             return GetDetailHref(objectName, objectId, "", "", "", "", "", page);
         }
@@ -2821,7 +2825,7 @@ namespace StormCMS
             return FormatTemplate(sender, t, obj, formats);
         }
 
-        public static string FormatTemplate(object sender, string t, DObject obj, Dictionary<string, object> formats)
+        public static string FormatTemplate(object sender, string t, DObject obj = null, Dictionary<string, object> formats = null)
         {
             if (formats == null)
                 formats = new Dictionary<string, object>();
@@ -3202,7 +3206,7 @@ namespace StormCMS
                 ((HtmlAnchor)b).Attributes.Add("onclick", clientScript);
         }
 
-        public static void AddClientMessage(Page page, string message, string templateFile, int timeout, string changeUrl)
+        public static void AddClientMessage(Page page, string message, string templateFile, int timeout = 5000, string changeUrl = "")
         {
             string script = "";
             if (Settings.AsBool(CMSSettings.SettingsType.jQueryGritterMessages))
@@ -3333,7 +3337,7 @@ namespace StormCMS
                     {
                         int pad = -1;
                         StringAlignment align = StringAlignment.Near;
-                        XFontStyle fontStyle = XFontStyle.Regular;
+                        XFontStyleEx fontStyle = XFontStyleEx.Regular;
 
                         foreach (string param in par[3].Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                         {
@@ -3352,7 +3356,7 @@ namespace StormCMS
                                         align = StringAlignment.Center;
                                         break;
                                     default:
-                                        fontStyle = fontStyle | (XFontStyle)Enum.Parse(typeof(XFontStyle), param);
+                                        fontStyle = fontStyle | (XFontStyleEx)Enum.Parse(typeof(XFontStyleEx), param);
                                         break;
                                 }
                         }
@@ -3366,7 +3370,7 @@ namespace StormCMS
                             color = Color.FromName(par[4]);
                         XPdfFontOptions opt = new XPdfFontOptions(PdfFontEncoding.Unicode, PdfFontEmbedding.Default);
                         XFont font = new XFont(par[1], Convert.ToSingle(par[2]), fontStyle, opt);
-                        XBrush brush = new XSolidBrush(XColor.FromArgb(color));
+                        XBrush brush = new XSolidBrush(XColor.FromArgb(color.A, color.R, color.G, color.B));
                         string text = par[0];
                         if (text == "" && par.Length > 6)
                         {
@@ -3386,7 +3390,7 @@ namespace StormCMS
                             else if (align == StringAlignment.Far)
                                 extra = (float)graph.MeasureString(textLine, font).Width;
 
-                            PointF point = new PointF((x - extra), y);
+                            XPoint point = new XPoint((x - extra), y);
                             graph.DrawString(textLine, font, brush, point);
                             y += font.Height;
                         }

@@ -3,6 +3,8 @@ using DynamicObjects;
 
 namespace StormCMS
 {
+    public delegate void GetUserRightsEventHandler(object sender, UserRightsArgs e);
+
     public class UserRightsArgs
     {
 

@@ -2,8 +2,6 @@ using System;
 using DynamicObjects;
 using System.Web.UI.HtmlControls;
 using System.Web;
-using NVelocity.App;
-using NVelocity;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using EvnoTia;

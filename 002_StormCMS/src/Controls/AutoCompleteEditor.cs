@@ -57,7 +57,7 @@ namespace StormCMS.Controls
                     }
                 }
 
-                Label label = new Label();
+                System.Web.UI.WebControls.Label label = new System.Web.UI.WebControls.Label();
                 label.Text = text;
                 e.Item.Controls.Add(label);
             }

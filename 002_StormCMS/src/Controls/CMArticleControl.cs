@@ -2,9 +2,7 @@ using System;
 using System.Linq;
 using System.Web;
 using System.Web.UI;
-using Storm.Net.Utils.DynamicObjects;
 using System.Web.Extensions;
-using Anthem;
 using DynamicObjects;
 using System.Web.UI.WebControls;
 

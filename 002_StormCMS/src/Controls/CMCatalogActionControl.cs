@@ -4,8 +4,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Data.SqlClient;
 using DynamicObjects;
-using Storm.Net.Utils.DynamicObjects;
-using Storm.Net.Utils;
 using System.Web.UI.HtmlControls;
 
 namespace StormCMS.Controls

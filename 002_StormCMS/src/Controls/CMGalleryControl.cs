@@ -87,6 +87,8 @@ namespace StormCMS.Controls
         private int pageSize = 50;
         private string watermark = "";
         private string titlePrefix = "";
+        /// <summary>The photos shown, built in createControl; the postback "remove_all" deletes them.</summary>
+        private ISelect gallery;
 
 		public CMGalleryControl()
 		{

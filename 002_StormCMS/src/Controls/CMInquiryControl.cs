@@ -11,6 +11,9 @@ using DynamicObjects;
 
 namespace StormCMS.Controls
 {
+    /// <summary>Order of a poll's answers by their votes.</summary>
+    public enum InquirySort { None, Asc, Desc }
+
     public class CMInquiryControl : ModuleControl, IPostBackEventHandler
     {
         private InquirySort sort;
@@ -109,7 +112,7 @@ namespace StormCMS.Controls
                         inquiryItem.SetVariants(obj, variants);
                         this.Session["Inquiry_" + id] = obj.PrimaryKey;
                     }
-                    this.Response.Redirect(this.UrlHelper.OriginalUrl);
+                    this.Response.Redirect(UrlHelper.OriginalUrl);
                 }
             }
         }

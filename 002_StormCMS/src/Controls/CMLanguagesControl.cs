@@ -84,7 +84,7 @@ namespace StormCMS.Controls
                     heading = "";
                     foreach (string language in languages)
                     {
-                        string url = this.UrlHelper.OriginalUrl.ToLower();
+                        string url = UrlHelper.OriginalUrl.ToLower();
                         if (url.Contains("/" + StormCMSSystem.Language + "/"))
                         {
                             url = url.Replace("/" + StormCMSSystem.Language + "/", "/" + language + "/");

@@ -8,7 +8,6 @@ using System.Web.UI.HtmlControls;
 using System.IO;
 using Ionic.Zip;
 using System.Drawing.Imaging;
-using Anthem;
 using Newtonsoft.Json.Linq;
 
 namespace StormCMS.Controls
@@ -99,7 +98,7 @@ namespace StormCMS.Controls
             }
             if (this.refererUrl == "")
             {
-                this.refererUrl = this.UrlHelper.OriginalUrl;
+                this.refererUrl = UrlHelper.OriginalUrl;
             }
             if (!string.IsNullOrEmpty(submitId))
             {

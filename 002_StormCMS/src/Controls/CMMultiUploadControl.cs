@@ -9,6 +9,9 @@ using System.IO;
 
 namespace StormCMS.Controls
 {
+    /// <summary>How CMMultiUploadControl uploads: by Anthem callback (StormCMS) or through the BlueImp uploader.</summary>
+    public enum MultiUploadProvider { StormCMS, BlueImp }
+
     /// <summary>
     /// Uploads several files into records of ObjectName, one record per file, through either the
     /// Anthem callback path (StormCMS) or the BlueImp uploader.

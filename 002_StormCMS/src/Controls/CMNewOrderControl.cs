@@ -15,6 +15,9 @@ using System.Xml.Linq;
 
 namespace StormCMS.Controls
 {
+    /// <summary>Where a logged-in user's order form is filled from: the contact or the last order.</summary>
+    public enum PrevLoadedFilds { Contact, Order }
+
     public class CMNewOrderControl : ModuleControl, IPostBackEventHandler
     {
         string blankTemplateFile = "";
@@ -1110,7 +1113,7 @@ namespace StormCMS.Controls
                                                    clientMailIsHtml, mailAttachements, true, (int)order.PrimaryKey);
                     }
 
-                    if (muzoPaymentType > -1 && order["Payment"].AsInt32Null == muzoPaymentType)
+                    if (muzoPaymentType > -1 && order["Payment"].AsInt32Null_1 == muzoPaymentType)
                     {
                         WebPay.PayOrder(Page, order);                        
                     }

@@ -547,7 +547,7 @@ namespace StormCMS.Controls
 					return;
 				}
 				if (StormCMSSystem.Debug)
-					StormSystem.LogMessage(LogType.Message, order.ToString("CMOrderControl: Vytvořena objednávka {Number}"), order.ToString());
+					StormSystem.LogMessage(LogType.Info, order.ToString("CMOrderControl: Vytvořena objednávka {Number}"), order.ToString());
 				
 				if (OnOrderAfterSave != null)
 					OnOrderAfterSave(this, new DObjectEventArgs(order));

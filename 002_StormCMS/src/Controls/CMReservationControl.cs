@@ -7,9 +7,7 @@ using System.Web.UI;
 using System.Data;
 using DynamicObjects;
 using EvnoTia;
-using Anthem;
 using StormCMS;
-using StormCMS.Ecommerce;
 using StormCMS.Core;
 
 namespace StormCMS.Controls

@@ -97,7 +97,7 @@ namespace StormCMS.Controls
             }
             else
             {
-                Page.Response.Redirect(DynamicObjects.URL.ChangeQuery(Page.Request.Url.ToString(), join), false);            
+                Page.Response.Redirect(URL.ChangeQuery(Page.Request.Url.ToString(), join), false);            
             }
         }
 
@@ -111,6 +111,9 @@ namespace StormCMS.Controls
 
         #endregion
     }
+
+    /// <summary>The source a CMSearchContent searches.</summary>
+    public enum CMSearchContentType { Content, Article, Category, Catalog, Gallery, Files, GoogleSearch }
 
     public class CMSearchContent
     {

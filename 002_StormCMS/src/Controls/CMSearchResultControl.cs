@@ -7,6 +7,9 @@ using DynamicObjects;
 
 namespace StormCMS.Controls
 {    
+    /// <summary>Full-text match: BroadMatch also weighs each word and its prefix, PhraseMatch only the words near each other.</summary>
+    public enum SearchType { BroadMatch, PhraseMatch }
+
     /// <summary>
     /// Markup children of the control fill SearchContents, so each search source is declared as an
     /// inner element rather than as an attribute.

@@ -1,6 +1,7 @@
 namespace StormCMS.Controls {
 	using System;
 	using System.Collections.Generic;
+	using System.Data;
 	using System.Linq;
 	using System.Web.UI;
 	using System.Web;
@@ -8,6 +9,9 @@ namespace StormCMS.Controls {
 	using StormCMSResources;
 	using DynamicObjects;
 	using StormCMS;
+
+	/// <summary>How CMTreeControl shows the path to the selected item: as a list of its ancestors or in the tree.</summary>
+	public enum TreePathType { List, Tree }
 
 	public class CMTreeControl : ModuleControl {
 		private string treeParamName = "treeParent";

@@ -10,7 +10,6 @@ using StormCMS.Modules.Elements.Content;
 using System.Reflection;
 using System.ComponentModel;
 using System.Web.SessionState;
-using StormCMS.Modules.Elements.Module;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 
@@ -231,7 +230,7 @@ namespace StormCMS.Controls
                             bool hasGroup = false;
                             foreach (DObject membership in obj.Slaves["SD22_Membership", "SD22_SD21_id"])
                             {
-                                if (membership["SD21_Group"].AsInt32Null == (int)g.PrimaryKey)
+                                if (membership["SD21_Group"].AsInt32Null_1 == (int)g.PrimaryKey)
                                 {
                                     hasGroup = true;
                                     break;

@@ -5,7 +5,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using DynamicObjects;
-using NVelocity;
 using System.Web;
 using GlobalLib;
 using System.Runtime.InteropServices;
@@ -75,6 +74,9 @@ namespace StormCMS.Controls
         }
 
         #endregion
+
+        /// <summary>The user fields (WM30) shown, read in createControl and saved by Save.</summary>
+        private ISelect az;
 
         public CMUserFieldsControl()
             : base()

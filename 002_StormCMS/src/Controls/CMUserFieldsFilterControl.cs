@@ -8,7 +8,6 @@ using System.Web.UI.WebControls;
 using System.Text.RegularExpressions;
 using DynamicObjects;
 using GlobalLib;
-using NVelocity;
 using System.Runtime.InteropServices;
 using System.Web.Configuration;
 

@@ -4,7 +4,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using DynamicObjects;
-using NVelocity;
 using System.Web;
 
 namespace StormCMS.Controls

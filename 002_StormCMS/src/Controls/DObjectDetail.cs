@@ -15,6 +15,9 @@ using System.Globalization;
 
 namespace StormCMS.Controls
 {
+    /// <summary>Makes the editor of a field for ApplyEditors, or returns null for the default editor.</summary>
+    public delegate Control CreateEditorDelegate(string editorPrefix, DFieldDefinition field, DObject obj, ParamList paramList);
+
     [ViewState]
     public  class DObjectDetail : ResourceControl, IPostBackEventHandler
     {
@@ -509,8 +512,8 @@ namespace StormCMS.Controls
             switch (editor)
             {
 
-                case FieldEditorType.AjaxFile:
-                case FieldEditorType.File:
+                case FieldEditorType.ImageURL:
+                case FieldEditorType.FileName:
                     if (forceParams["AjaxUpload"]=="1")
                     {
                         AjaxUpload au = new AjaxUpload();
@@ -535,15 +538,15 @@ namespace StormCMS.Controls
 
                     break;
 
-                case FieldEditorType.Boolean:
+                case FieldEditorType.CheckBox:
                     CheckBox chb = new CheckBox();
                     chb.Checked = obj[field.Name].AsBoolNullFalse;
                     c = chb;
                     break;
 
-                case FieldEditorType.Enum:
+                case FieldEditorType.ComboBoxWithValues:
                 case FieldEditorType.Lookup:
-                case FieldEditorType.Combo:
+                case FieldEditorType.ComboBox:
                     DropDownList ddl = new DropDownList();
                     ddl.Items.Clear();
 
@@ -685,7 +688,7 @@ namespace StormCMS.Controls
                     }
                     break;
 
-                case FieldEditorType.TinyMCE:
+                case FieldEditorType.HTML:
                     Moxiecode.TinyMCE.Web.TextArea tbMCE = new Moxiecode.TinyMCE.Web.TextArea();
                     string path = HttpContext.Current.Request.ApplicationPath + "/js/tiny_mce";
                     path = path.Replace("//", "/");
@@ -743,7 +746,7 @@ namespace StormCMS.Controls
                     break;
 
                 case FieldEditorType.Password:
-                case FieldEditorType.MultiLine:
+                case FieldEditorType.Memo:
                 default:
                     TextBox tb = new TextBox();
                     if (editor == FieldEditorType.Password)
@@ -752,7 +755,7 @@ namespace StormCMS.Controls
                     if (!string.IsNullOrEmpty(forceParams["DisplayFormat"]))
                         tb.Text = string.Format(forceParams["DisplayFormat"].Replace("[","{").Replace("]","}"), obj[field.Name].Value);
                     c = tb;
-                    if (editor == FieldEditorType.MultiLine)
+                    if (editor == FieldEditorType.Memo)
                     {
                         tb.TextMode = TextBoxMode.MultiLine;
                         tb.Rows = 8;
@@ -1191,7 +1194,7 @@ namespace StormCMS.Controls
                     div.Controls.Add(divLabel);
 
                     // zalomeni radku pokud je vetsi zadávávací policko
-                    if (field.EditorType == FieldEditorType.TinyMCE || field.EditorType == FieldEditorType.MultiLine)
+                    if (field.EditorType == FieldEditorType.HTML || field.EditorType == FieldEditorType.Memo)
                         div.Controls.Add(new LiteralControl("<div class=\"cleaner\"></div>"));
 
                     div.Controls.Add(derivedControl);
@@ -1434,7 +1437,7 @@ namespace StormCMS.Controls
 
                     switch (field.EditorType)
                     {
-                        case FieldEditorType.File:
+                        case FieldEditorType.FileName:
                             if (val is HttpPostedFile)
                             {
                                 pf = (HttpPostedFile)val;
@@ -1459,7 +1462,7 @@ namespace StormCMS.Controls
                             }
                             break;
 
-                        case FieldEditorType.AjaxFile:
+                        case FieldEditorType.ImageURL:
                             if (val is HttpPostedFile)
                             {
                                 pf = (HttpPostedFile)val;
@@ -1480,7 +1483,7 @@ namespace StormCMS.Controls
 
                             break;
 
-                        case FieldEditorType.Enum:
+                        case FieldEditorType.ComboBoxWithValues:
                             if (field.PropertyType.IsEnum && !string.IsNullOrEmpty(val.ToString()) && Enum.IsDefined(field.PropertyType, val))
                                 val = Enum.Parse(field.PropertyType, val.ToString()); // bez tohoto neprojde dámě
                             break;
@@ -1497,7 +1500,7 @@ namespace StormCMS.Controls
                             {
                                 if (field.EditorType == FieldEditorType.Integer)
                                     val = val.ToString().Replace(" ", "");
-                                if (field.EditorType == FieldEditorType.Float)
+                                if (field.EditorType == FieldEditorType.Double)
                                     val = val.ToString().Replace(" ", "").Replace(".", NumberFormatInfo.CurrentInfo.NumberDecimalSeparator).Replace(",", NumberFormatInfo.CurrentInfo.NumberDecimalSeparator);
                             }
                             break;

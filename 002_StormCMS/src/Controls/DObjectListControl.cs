@@ -489,19 +489,19 @@ namespace StormCMS.Controls
                             {
                                 case FieldEditorType.Text:
                                 case FieldEditorType.Memo:
-                                case FieldEditorType.DropDown:
+                                case FieldEditorType.ComboBox:
                                 case FieldEditorType.ListBox:
                                 case FieldEditorType.RadioButtons:
                                     continue;
-                                case FieldEditorType.YesNo:
+                                case FieldEditorType.CheckBox:
                                     value = value.ToLower().Replace("ano", "1").Replace("true", "1");
                                     value = value.Replace("ne", "0").Replace("false", "0").Replace("f", "0");
                                     value = value.Replace("n", "0").Replace("a", "1").Replace("y", "1");
 
                                     break;
                                 case FieldEditorType.Integer:
-                                case FieldEditorType.Money:
-                                case FieldEditorType.Number:
+                                case FieldEditorType.Currency:
+                                case FieldEditorType.Double:
                                     string sym="";
                                     string val= item.Value.ToString();
 
@@ -617,7 +617,7 @@ namespace StormCMS.Controls
                         switch (fieldDef.EditorType)
                         {
 
-                            case FieldEditorType.DropDown:
+                            case FieldEditorType.ComboBox:
                             case FieldEditorType.ListBox:
                             case FieldEditorType.RadioButtons:
                                 processList = true;
@@ -631,8 +631,8 @@ namespace StormCMS.Controls
                                 continue;
 
                             case FieldEditorType.Integer:
-                            case FieldEditorType.Money:
-                            case FieldEditorType.Number:
+                            case FieldEditorType.Currency:
+                            case FieldEditorType.Double:
                                 if (fieldDef.IsCalculated)
                                 {
                                     processList = true;
@@ -666,28 +666,28 @@ namespace StormCMS.Controls
                                     switch (sym)
                                     {
                                         case "=":
-                                            objects.AddFilter(item.Key, DObjectSelectCompare.Equals, num);
+                                            objects.AddFilter(item.Key, DObjectSelectCompare.Equal, num);
                                             continue;
                                         case "==":
-                                            objects.AddFilter(item.Key, DObjectSelectCompare.Equals, num);
+                                            objects.AddFilter(item.Key, DObjectSelectCompare.Equal, num);
                                             continue;
                                         case "<>":
-                                            objects.AddFilter(item.Key, DObjectSelectCompare.Equals, num, true);
+                                            objects.AddFilter(item.Key, DObjectSelectCompare.Equal, num, true);
                                             continue;
                                         case "!=":
-                                            objects.AddFilter(item.Key, DObjectSelectCompare.Equals, num, true);
+                                            objects.AddFilter(item.Key, DObjectSelectCompare.Equal, num, true);
                                             continue;
                                         case "<":
-                                            objects.AddFilter(item.Key, DObjectSelectCompare.LessThan, num);
+                                            objects.AddFilter(item.Key, DObjectSelectCompare.Less, num);
                                             continue;
                                         case "<=":
-                                            objects.AddFilter(item.Key, DObjectSelectCompare.LessEqual, num);
+                                            objects.AddFilter(item.Key, DObjectSelectCompare.LessOrEqual, num);
                                             continue;
                                         case ">":
-                                            objects.AddFilter(item.Key, DObjectSelectCompare.GreaterThan, num);
+                                            objects.AddFilter(item.Key, DObjectSelectCompare.Grater, num);
                                             continue;
                                         case ">=":
-                                            objects.AddFilter(item.Key, DObjectSelectCompare.GreaterEqual, num);
+                                            objects.AddFilter(item.Key, DObjectSelectCompare.GreaterOrEqual, num);
                                             continue;
                                         default:
                                             continue;
@@ -1046,7 +1046,7 @@ namespace StormCMS.Controls
 				
 				switch (def.EditorType)
 				{
-					case FieldEditorType.YesNo:
+					case FieldEditorType.CheckBox:
 						CheckBox ch = new CheckBox();
 						
 						ch.Text = def.Name;

@@ -3,6 +3,9 @@ using System.Web.UI.WebControls;
 using System;
 
 namespace StormCMS.Controls { 
+	/// <summary>What EvalControl does with its source: compute a number, test a condition, format a template or sign a request.</summary>
+	public enum EvalType { Numeric, Condition, FormatTemplate, SecureRequest }
+
 	/// <summary>
 	/// Control sloužící k jednodušším výpočtům v šablonách
 	/// </summary>

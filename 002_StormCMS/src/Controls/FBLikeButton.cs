@@ -7,6 +7,9 @@ using System.IO;
 
 namespace StormCMS.Controls
 {
+    public enum LikeButtonLayout { Standard, ButtonCount, BoxCount }
+    public enum LikeButtonVerb { Like, Recommend }
+    public enum LikeButtonColorScheme { Light, Dark }
    
     public class FBLikeButton : System.Web.UI.Control, INamingContainer
     {

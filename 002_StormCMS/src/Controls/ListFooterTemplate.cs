@@ -99,7 +99,7 @@ namespace StormCMS.Controls
             }
             DFieldDefinition field = list.definition.Fields[l.Text];
             FieldEditorType type = field.EditorType;
-            if (type == FieldEditorType.Integer || type == FieldEditorType.Decimal)
+            if (type == FieldEditorType.Integer || type == FieldEditorType.Double)
             {
                 try
                 {

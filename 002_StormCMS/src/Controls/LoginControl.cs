@@ -81,7 +81,7 @@ namespace StormCMS.Controls
                     Page.Session[sessionObjectKey] = new StormUserInfo(s.Objects[0]);
                     StormSystem.InvokeAfterLogin(this);
 
-                    StormSystem.LogMessage(LogType.SecurityCheck, "Přihlášen uživatel '" + StormSystem.LoggedUser.UserName + "'", "Page: '" + Request.Url.ToString() + "'");
+                    StormSystem.LogMessage(LogType.Security, "Přihlášen uživatel '" + StormSystem.LoggedUser.UserName + "'", "Page: '" + Request.Url.ToString() + "'");
 
                     this.Page.Response.Redirect(redirectPage, true);
                 }

@@ -1,5 +1,5 @@
 using System.Web.UI;
-using Storm.Net.Utils.DynamicObjects;
+using DynamicObjects;
 using System.Web;
 
 namespace StormCMS.Controls
@@ -145,7 +145,7 @@ namespace StormCMS.Controls
                 // The sender is built by formatting senderMailAddress against the object, so it
                 // may hold field placeholders; with no attachments the primary key goes along with
                 // the mail.
-                StormCMSSystem.SendMail(_obj.ToString(senderMailAddress), AdminMailAddress, StormCMSSystem.FormatTemplate(this, adminMailSubject, _obj), templateContent, adminMailIsHtml, new string[0], true, _obj.PrimaryKey);
+                StormCMSSystem.SendMail(_obj.ToString(senderMailAddress), AdminMailAddress, StormCMSSystem.FormatTemplate(this, adminMailSubject, _obj), templateContent, adminMailIsHtml, new string[0], true, (int)_obj.PrimaryKey);
                 
                 return true;
             }else return false;
@@ -168,7 +168,7 @@ namespace StormCMS.Controls
             // The recipient address is handed to the template as the extra field "mail" so the
             // body can show it.
             templateContent = StormCMSSystem.FormatTemplate(this, templateContent, _obj, new string[] { "mail" }, new object[] { mail }); // fill fields of current object in this form into template.
-            StormCMSSystem.SendMail(_obj.ToString(senderMailAddress), mail, StormCMSSystem.FormatTemplate(this, subject, _obj), templateContent, clientMailIsHtml, new string[0], true, _obj.PrimaryKey);
+            StormCMSSystem.SendMail(_obj.ToString(senderMailAddress), mail, StormCMSSystem.FormatTemplate(this, subject, _obj), templateContent, clientMailIsHtml, new string[0], true, (int)_obj.PrimaryKey);
                 
             return true;
             

@@ -906,7 +906,7 @@ namespace StormCMS.Controls {
         /// Řeší pouze otevření stránky pro editaci, vracejíci url s id modulekey, binder a jazyk
         /// </summary>
         /// <param name="objectId">-1 pro add nebo stringid</param>
-        protected string getDetailHref(string objectName, string objectId, string values) {
+        protected string getDetailHref(string objectName, string objectId, string values = "") {
             // For a new object (id "-1") with no values given, the control's NewValues are used as
             // defaults.
             if (objectId == "-1" && string.IsNullOrEmpty(values) && !string.IsNullOrEmpty(newValues)) {
@@ -985,7 +985,7 @@ namespace StormCMS.Controls {
             return getTemplateContent(template, getDefaultTemplate(obj), templateFile);
         }
 
-        protected string formatTemplate(string t, DObject obj, string[] keys, object[] values) {
+        protected string formatTemplate(string t, DObject obj, string[] keys = null, object[] values = null) {
             return StormCMSSystem.FormatTemplate(this, t, obj, keys, values);
         }
 
@@ -1000,7 +1000,7 @@ namespace StormCMS.Controls {
             return createTemplateControl(getTemplate(null), obj, ref items, null, null);
         }
 
-        protected System.Web.UI.Control createMainTemplateControl(DObject obj, ref string itemsId, string[] keys, object[] values) {
+        protected System.Web.UI.Control createMainTemplateControl(DObject obj, ref string itemsId, string[] keys = null, params object[] values) {
             return createTemplateControl(getTemplate(null), obj, ref itemsId, keys, values);
         }
 
@@ -1156,7 +1156,12 @@ namespace StormCMS.Controls {
             return formats;
         }
         
-        protected System.Web.UI.Control createTemplateControl(string templateContent, DObject obj, ref string itemsId, string[] keys, object[] values) {
+        protected System.Web.UI.Control createTemplateControl(string templateContent) {
+            string items = "";
+            return createTemplateControl(templateContent, null, ref items);
+        }
+
+        protected System.Web.UI.Control createTemplateControl(string templateContent, DObject obj, ref string itemsId, string[] keys = null, params object[] values) {
 
             Dictionary<string, object> formats = createFormats(ref itemsId, ref templateContent, keys, values, obj);
 

@@ -13,6 +13,9 @@ using GlobalLib;
 
 namespace StormCMS.Controls
 {
+    /// <summary>Page stage at which the controller's events are processed (NVControl creates the control on Init or on Load).</summary>
+    public enum ProcessEvents { OnInit, OnLoad }
+
     public class NVControllerControl : NVControl
     {
         /// <summary>

@@ -110,7 +110,7 @@ namespace StormCMS.Controls {
         private RightsType getRightValue(string prefix) {
             if (((HtmlInputCheckBox)this.FindControl(prefix + "Deny")).Checked) return RightsType.Deny;
             if (((HtmlInputCheckBox)this.FindControl(prefix + "Allow")).Checked) return RightsType.Allow;
-            return RightsType.Inherit;
+            return RightsType.None;
         }
 
         protected override void OnLoad(EventArgs e) {

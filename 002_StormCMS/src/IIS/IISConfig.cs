@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Microsoft.Web.Administration;
-using System.Configuration;
 using System.Threading;
 
 namespace StormCMS.IIS {

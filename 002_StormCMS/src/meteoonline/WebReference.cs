@@ -267,6 +267,23 @@ namespace StormCMS.meteoonline {
         }
     }
 
+    /// <summary>
+    /// How a station field's value is shown (column WT04_Type): Hodnota as stored, Vitr summed
+    /// over today, Srazky with one decimal, Smer as a compass direction.
+    /// </summary>
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://tempuri.org/")]
+    public enum StationFieldType {
+        
+        Hodnota,
+        
+        Vitr,
+        
+        Srazky,
+        
+        Smer,
+    }
+
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.0.30319.1")]
     public delegate void AddDataCompletedEventHandler(object sender, AddDataCompletedEventArgs e);
     

@@ -1,4 +1,4 @@
-namespace SytaVio.Controls
+namespace StormCMS.Controls
 {
 	using System.Web;
 	using System;
@@ -24,8 +24,8 @@ namespace SytaVio.Controls
 		/// <summary>
 		/// Upload limits default to the system settings and can be overridden per control.
 		/// </summary>
-		private int maxUploadWidth = SytaVioSystem.Settings.AsInt32(CMSSettings.SettingsType.MaxUploadImageWidth);
-		private int maxUploadHeight = SytaVioSystem.Settings.AsInt32(CMSSettings.SettingsType.MaxUploadImageHeight); 
+		private int maxUploadWidth = StormCMSSystem.Settings.AsInt32(CMSSettings.SettingsType.MaxUploadImageWidth);
+		private int maxUploadHeight = StormCMSSystem.Settings.AsInt32(CMSSettings.SettingsType.MaxUploadImageHeight); 
 
 		private bool allowRoot = false;
 		private bool showChildCategories = true;
@@ -467,7 +467,7 @@ namespace SytaVio.Controls
 			
 			defaultItemTemplate = getDefaultResourceTemplate("CatalogItem.html");
 			defaultDetailTemplate = getDefaultResourceTemplate("CatalogDetail.html");
-			allowBarCode = SytaVioSystem.Settings.AsBool(CMSSettings.SettingsType.AllowBarCode);
+			allowBarCode = StormCMSSystem.Settings.AsBool(CMSSettings.SettingsType.AllowBarCode);
 		} 
 
 		protected override string getDefaultTemplate(DObject obj) {
@@ -479,7 +479,7 @@ namespace SytaVio.Controls
 			string variantId = basketVariantId.Replace("{id}", id.ToString());
 			// The variant control is located by replacing {id} in basketVariantId. If no control
 			// is found, an empty variant is returned.
-			System.Web.UI.Control control = SytaVioSystem.FindControlFullRecursive(this, variantId);
+			System.Web.UI.Control control = StormCMSSystem.FindControlFullRecursive(this, variantId);
 			variantId = "";
 			if (control != null) {
 				if (control is HtmlInputControl)
@@ -550,18 +550,18 @@ namespace SytaVio.Controls
 					createItemEdit(c, "catalogItemEdit_" + obj.PrimaryKey + "_" + editIndex, new string[]{EditMenuItemTitle, "Tisk štítku"}, new object[]{getDetailHref("WM05_Catalog", obj.PrimaryKey.ToString(), null), new EventHandler(addPrintCode)});
 				}
 				else {
-					createItemEdit(c, "catalogItemEdit_" + obj.PrimaryKey + "_" + editIndex, new string[]{EditMenuItemTitle}, new object[]{SytaVioSystem.GetDetailHref(obj,Page)});
+					createItemEdit(c, "catalogItemEdit_" + obj.PrimaryKey + "_" + editIndex, new string[]{EditMenuItemTitle}, new object[]{StormCMSSystem.GetDetailHref(obj,Page)});
 				}
 			}
 			if (!string.IsNullOrEmpty(basketButtonId)) {
-				c = SytaVioSystem.FindControlRecursive(this, basketButtonId.Replace("{id}", obj.PrimaryKey.ToString()));
+				c = StormCMSSystem.FindControlRecursive(this, basketButtonId.Replace("{id}", obj.PrimaryKey.ToString()));
 				if (c != null && c is HtmlInputButton)
 					((HtmlInputButton)c).ServerClick += new EventHandler(addToBasket);
 				if (c != null && c is Button)
 					((Button)c).Click += new EventHandler(addToBasket);
 			}
 			if (!string.IsNullOrEmpty(basketVariantId)) {
-				c = SytaVioSystem.FindControlRecursive(this, basketVariantId.Replace("{id}", obj.PrimaryKey.ToString()));
+				c = StormCMSSystem.FindControlRecursive(this, basketVariantId.Replace("{id}", obj.PrimaryKey.ToString()));
 				// The variant selector is hidden when the product has no Variants text.
 				if (c != null && obj["Variants"].AsStringN == "")
 					c.Visible = false;
@@ -603,7 +603,7 @@ namespace SytaVio.Controls
 				}
 			}
 			// add new
-			foreach (DObject obj_var in SytaVioSystem.Binder["WM34_Variant"].Where("WM34_WM05_id={0} and WM34_Visibility=1",obj.PrimaryKey).Order("WM34_Position, WM34_Title").Objects) {
+			foreach (DObject obj_var in StormCMSSystem.Binder["WM34_Variant"].Where("WM34_WM05_id={0} and WM34_Visibility=1",obj.PrimaryKey).Order("WM34_Position, WM34_Title").Objects) {
 				variants.Add(new ProductVariant(obj_var, 0));
 			}
 			return variants;
@@ -655,11 +655,11 @@ namespace SytaVio.Controls
 		private bool checkRights(DObject obj) {
 			if (!CheckObjectsRights)
 				return true;
-			if (SytaVioSystem.LoggedUser != null) {
-				switch (SytaVioSystem.LoggedUser.GetRights(obj, true).Read) {
-					case RightsType.AllY:
+			if (StormCMSSystem.LoggedUser != null) {
+				switch (StormCMSSystem.LoggedUser.GetRights(obj, true).Read) {
+					case RightsType.Allow:
 						return true;
-					case RightsType.AllN:
+					case RightsType.Deny:
 						return false;
 					default:
 						switch (obj.Name.ToLower()) {
@@ -681,21 +681,21 @@ namespace SytaVio.Controls
 		private DObject detailObject = null;
 		
 		protected override void createControl() {
-			SytaVioSystem.AddLightBox(this.Page);
+			StormCMSSystem.AddLightBox(this.Page);
 			int treeId = rootId;
 			bool multicat = false;
-			if (SytaVioSystem.Settings.AsBool(CMSSettings.SettingsType.MultiCategory))
+			if (StormCMSSystem.Settings.AsBool(CMSSettings.SettingsType.MultiCategory))
 				if (Binder.Definition.DefinitionByName("WM32_CatalogTree", false, false) != null)
 					multicat = true;
 			// default WM05 select
-			DObject select = Binder["WM05_Catalog"];
+			ISelect select = Binder["WM05_Catalog"];
 			select = getSelect(select, productSort);
 			select = select.Order(productSort);
 			if (moduleKey != "")
 				select = select.Where("WM05_ModuleKey={0}", moduleKey);
 			// tree control
 			if (treeParamName != "") {
-				if (SytaVioSystem.IsLPTree()) {
+				if (StormCMSSystem.IsLPTree()) {
 					if (Page.Request[treeParamName] != null && Page.Request[treeParamName] != "")
 						treeId = Convert.ToInt32(Page.Request[treeParamName]);
 					if (showChildCategories) {
@@ -774,8 +774,8 @@ namespace SytaVio.Controls
 					string value = param.Trim();
 					if (value != "") {
 						filterParams.Add(new SelectParam("@search" + i, "%" + value + "%"));
-						if (SytaVioSystem.Localized) {
-							filterParams.Add(new SelectParam("@language" + i, SytaVioSystem.Language));
+						if (StormCMSSystem.Localized) {
+							filterParams.Add(new SelectParam("@language" + i, StormCMSSystem.Language));
 							// In localized mode the search runs against WM09 localization texts in
 							// the current language instead of the WM05 columns.
 							query += (query == "" ? "" : " OR ") + " ( WM05_id in (SELECT WM09_L_id FROM WM09_Localization WHERE WM09_Localization=@language" + i + " AND WM09_Object='wm05_catalog' AND WM09_Text LIKE @search" + i + " ) ) ";
@@ -857,7 +857,7 @@ namespace SytaVio.Controls
 			// from moduleKey so that several catalogs on one page do not clash.
 			System.Web.UI.Control main = createMainTemplateControl(null, ref containerUrl, new String[]{"count", "pageStart", "pageEnd", "Pages"}, new object[] {count, pageStart, pageEnd, "<asp:PlaceHolder id=\"" + pagesContainerUrl + "\" runat=\"server\" />"});
 			this.Controls.Add(main);
-			System.Web.UI.Control container = SytaVioSystem.FindControlFullRecursive(main, containerUrl);
+			System.Web.UI.Control container = StormCMSSystem.FindControlFullRecursive(main, containerUrl);
 			if (allowEditMenu && HasEditorRights("WM05_Catalog"))
 				if (treeId > -1 || allowRoot) {
 					String filterQuery = "ModuleKey=" + moduleKey;
@@ -887,7 +887,7 @@ namespace SytaVio.Controls
 						// product's data.
 						variants = GetProductVariants(obj);
 						userFields = GetUserFields(obj);
-						Control c = createTemplateControl(getTemplateContent(detailTemplate, defaultDetailTemplate, detailTemplateFile), obj, ref containerUrl, new String[]{"Lightbox", "DetailUrl", "PreviewUrl", "UserFields"}, new object[]{"lightbox[" + obj.PrimaryKey + "]", SytaVioSystem.GetCachedImageURL(obj["Image"].AsStringN, displayWidth, displayHeight, watermark), SytaVioSystem.GetCachedImageURL(obj["Image"].AsStringN, previewWidth, previewHeight), userFields});
+						Control c = createTemplateControl(getTemplateContent(detailTemplate, defaultDetailTemplate, detailTemplateFile), obj, ref containerUrl, new String[]{"Lightbox", "DetailUrl", "PreviewUrl", "UserFields"}, new object[]{"lightbox[" + obj.PrimaryKey + "]", StormCMSSystem.GetCachedImageURL(obj["Image"].AsStringN, displayWidth, displayHeight, watermark), StormCMSSystem.GetCachedImageURL(obj["Image"].AsStringN, previewWidth, previewHeight), userFields});
 						container.Controls.Add(c);
 						addItemEditAndBasket(c, obj);
 					}
@@ -928,12 +928,12 @@ namespace SytaVio.Controls
 									setSEO(obj["WM04_id"].LinkObject);
 									categoryTitleSet = true;
 								}
-								Control c = createTemplateControl(getTemplateContent(itemTemplate, defaultItemTemplate, itemTemplateFile), obj, ref containerUrl, new String[]{"ImageUrl", "DetailUrl", "index", "count", "page"}, new object[]{SytaVioSystem.GetCachedImageURL(obj["Image"].AsStringN, previewWidth, previewHeight), SytaVioSystem.GetCachedImageURL(obj["Image"].AsStringN, displayWidth, displayHeight, watermark), index, count, page});
+								Control c = createTemplateControl(getTemplateContent(itemTemplate, defaultItemTemplate, itemTemplateFile), obj, ref containerUrl, new String[]{"ImageUrl", "DetailUrl", "index", "count", "page"}, new object[]{StormCMSSystem.GetCachedImageURL(obj["Image"].AsStringN, previewWidth, previewHeight), StormCMSSystem.GetCachedImageURL(obj["Image"].AsStringN, displayWidth, displayHeight, watermark), index, count, page});
 								container.Controls.Add(c);
 								addItemEditAndBasket(c, obj);
 							}
 						}
-						System.Web.UI.Control pagesContainer = SytaVioSystem.FindControlFullRecursive(this, pagesContainerUrl);
+						System.Web.UI.Control pagesContainer = StormCMSSystem.FindControlFullRecursive(this, pagesContainerUrl);
 						if (pagesContainer != null)
 							pagesContainer.Controls.Add(createPages(pageSize, count, page, "catalogPages"));
 					}
@@ -975,7 +975,7 @@ namespace SytaVio.Controls
 			int productId = Convert.ToInt32(id);
 			// get count
 			id = basketCountId.Replace("{id}", productId.ToString());
-			System.Web.UI.Control control = SytaVioSystem.FindControlFullRecursive(this, id);
+			System.Web.UI.Control control = StormCMSSystem.FindControlFullRecursive(this, id);
 			id = "1";
 			if (control != null) {
 				if (control is HtmlInputText)
@@ -991,17 +991,17 @@ namespace SytaVio.Controls
 			// variant
 			id = getVariantInput(productId);
 			// add to basket
-			SytaVioSystem.GetBasket(moduleKey).AddProduct(productId, count, -1, id);
+			StormCMSSystem.GetBasket(moduleKey).AddProduct(productId, count, -1, id);
 			// redirect or display message
 			if (!string.IsNullOrEmpty(this.RedirectUrl))
-				SytaVioSystem.AddClientMessage(this.Page, "Zboží bylo přidáno do košíku.", "", MessageTimeout, RedirectUrl);
+				StormCMSSystem.AddClientMessage(this.Page, "Zboží bylo přidáno do košíku.", "", MessageTimeout, RedirectUrl);
 			else
-				SytaVioSystem.AddClientMessage(this.Page, "Zboží bylo přidáno do košíku.", "", MessageTimeout, this.Page.Request.Url.ToString());
+				StormCMSSystem.AddClientMessage(this.Page, "Zboží bylo přidáno do košíku.", "", MessageTimeout, this.Page.Request.Url.ToString());
 		}
 
 		// returns the price with tax from WM05 catalog entry
 		public static double GetPriceWithTax(int id) {
-			DObject cat_data = SytaVioSystem.Binder.GetObject("WM05_Catalog", id);
+			DObject cat_data = StormCMSSystem.Binder.GetObject("WM05_Catalog", id);
 			double price_with_tax = 0;
 			if (cat_data != null) {
 				// A stored PriceWithTax wins. Otherwise Price is raised by the linked rate, so
@@ -1020,7 +1020,7 @@ namespace SytaVio.Controls
 		}
 
 		public static double GetVariantPriceWithTax(int id) {
-			DObject v_data = SytaVioSystem.Binder.GetObject("WM34_Variant", id);
+			DObject v_data = StormCMSSystem.Binder.GetObject("WM34_Variant", id);
 			double price_with_tax = 0;
 			if (v_data != null) {
 				var catalog = v_data["WM05_id"].LinkObject;

@@ -6,7 +6,7 @@ using System.Web.UI;
 using DynamicObjects;
 using System.Net.Configuration;
 
-namespace SytaVio.Controls {
+namespace StormCMS.Controls {
 	/// <summary>
 	/// CMS control for Newsletter management
 	/// </summary>
@@ -50,7 +50,7 @@ namespace SytaVio.Controls {
 				Controls.Add(control);
 				// The anti-spam hidden field is added only when the template produced a control,
 				// so the post-back handler relies on the same condition.
-				this.antiSpamInput = SytaVioSystem.AddAntiSpam(this);
+				this.antiSpamInput = StormCMSSystem.AddAntiSpam(this);
 			}
 		}		
 
@@ -63,11 +63,11 @@ namespace SytaVio.Controls {
 			// Only arguments starting with "save" are handled; the OnSave template tag posts back
 			// exactly "save".
 			if (eventArgument.StartsWith(saveStr)) {
-				Control edit_email = SytaVioSystem.FindControlFullRecursive(this, "Edit_Email");
+				Control edit_email = StormCMSSystem.FindControlFullRecursive(this, "Edit_Email");
 				if (edit_email != null) {
 					// A failed anti-spam check aborts the whole post-back with an exception
 					// instead of showing a message.
-					if (!SytaVioSystem.CheckAntiSpam(this.antiSpamInput, AntispamTimeout))
+					if (!StormCMSSystem.CheckAntiSpam(this.antiSpamInput, AntispamTimeout))
 						throw new NotSupportedException();
 
 					string email = "";
@@ -99,7 +99,7 @@ namespace SytaVio.Controls {
 							throw new Exception(subscriber.Binder.GetLastMessage());
 
 						if (clientMessage != "") {
-							SytaVioSystem.AddClientMessage(Page, clientMessage, "", MessageTimeout, Request.Url.ToString());
+							StormCMSSystem.AddClientMessage(Page, clientMessage, "", MessageTimeout, Request.Url.ToString());
 						} else {
 							// Without a client message the page is reloaded through a redirect so
 							// a browser refresh does not repost the form.

@@ -3,7 +3,7 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using DynamicObjects;
 
-namespace SytaVio.Controls {
+namespace StormCMS.Controls {
 	/// <summary>
 	/// Control of one DynamicObject
 	/// </summary>

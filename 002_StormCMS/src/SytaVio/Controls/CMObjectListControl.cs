@@ -4,7 +4,7 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using DynamicObjects;
 
-namespace SytaVio.Controls {
+namespace StormCMS.Controls {
 	/// <summary>
 	/// Control listing of DynamicObjects
 	/// </summary>
@@ -14,6 +14,11 @@ namespace SytaVio.Controls {
 		/// Main query
 		/// </summary>
 		ISelect dataSel;
+
+		/// <summary>
+		/// Query given to the constructor; it replaces the query built from ObjectName
+		/// </summary>
+		ISelect cmSelect;
 
 		private string objectName = "";
 		/// <summary>

@@ -11,7 +11,7 @@ using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using System.Collections.Specialized;
 
-namespace SytaVio.Controls {
+namespace StormCMS.Controls {
 	/// <summary>
 	/// Inner content of the control tag is parsed into RowsDefinition, a semicolon-separated list
 	/// of row ids.
@@ -255,7 +255,7 @@ namespace SytaVio.Controls {
 			if (control != null) {
 				Controls.Add(control);
 
-				Control items = SytaVioSystem.FindControlFullRecursive(control, templateTag);
+				Control items = StormCMSSystem.FindControlFullRecursive(control, templateTag);
 
 				if (items != null) {
 					this.items.Clear();
@@ -281,7 +281,7 @@ namespace SytaVio.Controls {
 						// so 1 maps to Monday 4 June.
 						if (Regex.IsMatch(title, @"\b[1-7]{1}\b")) {
 							DateTime dt = new DateTime(2012, 6, 3 + Convert.ToInt32(title));
-							title = dt.ToString(this.dayFormat, SytaVioSystem.Culture);
+							title = dt.ToString(this.dayFormat, StormCMSSystem.Culture);
 						}
 
 						// Layout: slots 0..2n-1 hold from/to pairs per interval, followed by
@@ -293,7 +293,7 @@ namespace SytaVio.Controls {
 						tags[2 * IntervalsCount + 1] = "item";
 						values[2 * IntervalsCount + 1] = kvp.Value;
 						tags[2 * IntervalsCount + 2] = "rowid";
-						string controlId = SytaVioSystem.GetControlId(kvp.Key);
+						string controlId = StormCMSSystem.GetControlId(kvp.Key);
 						values[2 * IntervalsCount + 2] = controlId;
 						for (int i = 0; i < this.IntervalsCount; i++) {
 							string dropDownValue = "";
@@ -366,7 +366,7 @@ namespace SytaVio.Controls {
 
 		public bool LoadPostData(string postDataKey, System.Collections.Specialized.NameValueCollection postCollection) {
 			foreach (KeyValuePair<string, OpenHourItem> kvp in this.items) {
-				string controlId = SytaVioSystem.GetControlId(kvp.Key);
+				string controlId = StormCMSSystem.GetControlId(kvp.Key);
 				for (int i = 0; i < this.intervalsCount; i++) {
 					string key = String.Format("{2}$openHourEdit_from_{0}_{1}", controlId, i, postDataKey);
 					if (postCollection[key] != null) {

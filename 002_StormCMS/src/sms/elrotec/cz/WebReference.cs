@@ -158,4 +158,28 @@ namespace StormCMS.sms.elrotec.cz {
         
         public int Id;
     }
+
+    /// <summary>State of a message at the gateway: a sent one is Waiting, Sent, Delivered or Failed; a received one is marked Read.</summary>
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="Elrotec.SMS")]
+    public enum MessageStatus {
+        
+        Waiting,
+        
+        Sent,
+        
+        Delivered,
+        
+        Failed,
+        
+        Read,
+    }
+
+    /// <summary>Statistic that GetStatistics returns: TotalCount is the number of messages sent this month.</summary>
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="Elrotec.SMS")]
+    public enum StatisticType {
+        
+        TotalCount,
+    }
 }
