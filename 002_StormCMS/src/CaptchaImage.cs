@@ -87,14 +87,25 @@ namespace StormCMS
                         format.Alignment = StringAlignment.Center;
                         format.LineAlignment = StringAlignment.Center;
                         path.AddString(text[i].ToString(), family, (int)FontStyle.Bold, Height * 0.7f, box, format);
-                        if (warp > 0)
+                        if (warp > 0 && path.PointCount > 0)
                         {
-                            PointF[] corners = {
-                                shift(box.Left, box.Top, warp), shift(box.Right, box.Top, warp),
-                                shift(box.Left, box.Bottom, warp), shift(box.Right, box.Bottom, warp) };
-                            path.Warp(corners, box, new Matrix(), WarpMode.Perspective, 0);
+                            // The box's corners move at random and each point of the outline
+                            // follows bilinearly (GraphicsPath.Warp is missing from libgdiplus).
+                            PointF tl = shift(box.Left, box.Top, warp), tr = shift(box.Right, box.Top, warp);
+                            PointF bl = shift(box.Left, box.Bottom, warp), br = shift(box.Right, box.Bottom, warp);
+                            PointF[] points = path.PathPoints;
+                            for (int j = 0; j < points.Length; j++)
+                            {
+                                float u = (points[j].X - box.Left) / box.Width, v = (points[j].Y - box.Top) / box.Height;
+                                points[j] = new PointF(
+                                    (1 - u) * (1 - v) * tl.X + u * (1 - v) * tr.X + (1 - u) * v * bl.X + u * v * br.X,
+                                    (1 - u) * (1 - v) * tl.Y + u * (1 - v) * tr.Y + (1 - u) * v * bl.Y + u * v * br.Y);
+                            }
+                            using (GraphicsPath warped = new GraphicsPath(points, path.PathTypes))
+                                g.FillPath(b, warped);
                         }
-                        g.FillPath(b, path);
+                        else
+                            g.FillPath(b, path);
                     }
                 }
             }
