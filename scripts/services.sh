@@ -7,6 +7,26 @@ PG_PORT=${PG_PORT:-5544}
 MARIA_PORT=${MARIA_PORT:-3344}
 PG_BIN=$(ls -d /usr/lib/postgresql/*/bin 2>/dev/null | sort -V | tail -n 1 || true)
 
+# install_missing: installs from Debian's packages what the tests and the site need and this machine lacks
+install_missing() {
+  local need=()
+  command -v mono >/dev/null || need+=(mono-complete)
+  [ -n "$PG_BIN" ] || need+=(postgresql)
+  command -v mariadbd >/dev/null || need+=(mariadb-server)
+  ls /usr/lib/*-linux-gnu/libsqlite3.so.0 >/dev/null 2>&1 || need+=(libsqlite3-0)
+  command -v fastcgi-mono-server4 >/dev/null || need+=(mono-fastcgi-server4)
+  command -v nginx >/dev/null || need+=(nginx-light)
+  ls /usr/lib/libgdiplus.so* /usr/lib/*-linux-gnu/libgdiplus.so* >/dev/null 2>&1 || need+=(libgdiplus)
+  [ -d /usr/share/fonts/truetype/dejavu ] || need+=(fonts-dejavu-core)
+  command -v curl >/dev/null || need+=(curl)
+  if [ ${#need[@]} -gt 0 ]; then
+    export DEBIAN_FRONTEND=noninteractive
+    apt-get update -qq
+    apt-get install -y -qq "${need[@]}" >/dev/null
+    PG_BIN=$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -n 1)
+  fi
+}
+
 pg_start() {
   mkdir -p "$RUN_DIR" && chmod 755 "$RUN_DIR"
   if [ ! -s "$RUN_DIR/pg/PG_VERSION" ]; then
@@ -48,4 +68,55 @@ maria_stop() {
 }
 maria_sql() {
   mariadb --no-defaults -h 127.0.0.1 -P "$MARIA_PORT" -u root "$@"
+}
+
+# site_start SITE_DIR PORT: fastcgi-mono-server4 with the site behind nginx on 127.0.0.1:PORT
+site_start() {
+  local site=$1 port=$2 fcgi=$(( $2 + 1000 )) conf="$RUN_DIR/nginx-$2"
+  mkdir -p "$conf"
+  cat > "$conf/nginx.conf" <<NGINX
+daemon on;
+pid $conf/nginx.pid;
+error_log $conf/error.log;
+events { worker_connections 256; }
+http {
+  access_log off;
+  client_max_body_size 100m;
+  client_body_temp_path $conf/body;
+  fastcgi_temp_path $conf/fastcgi;
+  proxy_temp_path $conf/proxy;
+  uwsgi_temp_path $conf/uwsgi;
+  scgi_temp_path $conf/scgi;
+  server {
+    listen 127.0.0.1:$port;
+    root $site;
+    location / {
+      fastcgi_pass 127.0.0.1:$fcgi;
+      include /etc/nginx/fastcgi_params;
+      fastcgi_param PATH_INFO "";
+      fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+      fastcgi_read_timeout 300;
+    }
+  }
+}
+NGINX
+  (cd "$site" && MONO_IOMAP=all exec fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:$fcgi \
+     > "$conf/fastcgi.log" 2>&1) &
+  echo $! > "$conf/fastcgi.pid"
+  nginx -c "$conf/nginx.conf"
+}
+site_stop() {
+  local conf="$RUN_DIR/nginx-$1"
+  [ -f "$conf/nginx.pid" ] && kill "$(cat "$conf/nginx.pid")" 2>/dev/null
+  [ -f "$conf/fastcgi.pid" ] && kill "$(cat "$conf/fastcgi.pid")" 2>/dev/null
+  rm -f "$conf/nginx.pid" "$conf/fastcgi.pid"
+  return 0
+}
+# site_wait PORT: waits until the site answers (the first request compiles and starts it)
+site_wait() {
+  for _ in $(seq 120); do
+    curl -s -o /dev/null -m 60 "http://127.0.0.1:$1/" && return 0
+    sleep 1
+  done
+  echo "The site on port $1 did not answer; see $RUN_DIR/nginx-$1/fastcgi.log" >&2; return 1
 }

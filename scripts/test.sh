@@ -6,29 +6,29 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 source scripts/services.sh
 
-need=()
-command -v mono >/dev/null || need+=(mono-complete)
-[ -n "$PG_BIN" ] || need+=(postgresql)
-command -v mariadbd >/dev/null || need+=(mariadb-server)
-[ -e /usr/lib/x86_64-linux-gnu/libsqlite3.so.0 ] || [ -e /usr/lib/aarch64-linux-gnu/libsqlite3.so.0 ] || need+=(libsqlite3-0)
-if [ ${#need[@]} -gt 0 ]; then
-  export DEBIAN_FRONTEND=noninteractive
-  apt-get update -qq
-  apt-get install -y -qq "${need[@]}" >/dev/null
-  PG_BIN=$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -n 1)
-fi
+install_missing
 
 dotnet build StormCMS.sln -nologo -v q
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 
-trap 'pg_stop; maria_stop' EXIT
+trap 'site_stop 8090; pg_stop; maria_stop' EXIT
 pg_start
 pg_createdb stormtest
 pg_sql postgres -c "DROP DATABASE IF EXISTS stormsystest" -c "CREATE DATABASE stormsystest"
 pg_sql stormsystest -f 002_StormCMS/db/schema.sql
 maria_start
 maria_sql -e "CREATE DATABASE IF NOT EXISTS stormtest"
+
+# The site on its own copy and database, made anew: http://127.0.0.1:8090/
+pg_sql postgres -c "DROP DATABASE IF EXISTS stormsitetest" -c "CREATE DATABASE stormsitetest"
+pg_sql stormsitetest -f 002_StormCMS/db/schema.sql -f 002_StormCMS/db/seed.sql
+site="$RUN_DIR/site-test"
+rm -rf "$site" && cp -r 002_StormCMS/site "$site"
+sed -i 's/Database=stormcms"/Database=stormsitetest"/' "$site/web.config"
+site_start "$site" 8090
+site_wait 8090
+export STORMCMS_TEST_SITE=http://127.0.0.1:8090
 
 export MONO_IOMAP=all
 set +e

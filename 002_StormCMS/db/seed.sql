@@ -1,0 +1,21 @@
+-- StormCMS starting data: the administrator, the editors' groups and their rights, settings and a
+-- small site (two pages in the main menu, each with its nice URL).
+-- The password is stored as GlobalLib.SecurityCrypt.EncryptText stores it: admin / admin.
+INSERT INTO SD21_User (SD21_id, SD21_UserName, SD21_Password, SD21_FullName, SD21_IsGroup) VALUES
+  (1, 'Administrators', NULL, 'Administrátoři', 1),
+  (2, 'Managers', NULL, 'Správci obsahu', 1),
+  (3, 'admin', 'Y3NrPquM+BY=', 'Administrátor', 0);
+INSERT INTO SD22_Membership (SD22_id, SD22_SD21_id, SD22_SD21_Group) VALUES (4, 3, 1), (5, 3, 2);
+-- Rights: 1 = Allow (RightsType)
+INSERT INTO SD23_Right (SD23_id, SD23_SD21_id, SD23_RightTarget, SD23_Read, SD23_Write, SD23_New, SD23_Delete, SD23_Special) VALUES
+  (6, 1, '*', 1, 1, 1, 1, 1),
+  (7, 2, '*', 1, 1, 1, 1, 0);
+
+INSERT INTO WM10_Settings (WM10_id, WM10_Name, WM10_Value) VALUES (10, 'PageTitle', 'StormCMS');
+
+INSERT INTO WM01_Menu (WM01_id, WM01_ModuleKey, WM01_Title, WM01_ContentTitle, WM01_Content, WM01_Position, WM01_Visible, WM01_URL) VALUES
+  (20, 'main', 'Úvod', 'Vítejte', '<p>Úvodní stránka webu.</p>', 1, 1, 'uvod.html'),
+  (21, 'main', 'O nás', 'O nás', '<p>Kdo jsme a co děláme.</p>', 2, 1, 'o-nas.html');
+INSERT INTO WM24_NiceUrl (WM24_id, WM24_L_id, WM24_Object, WM24_NiceUrl) VALUES
+  (30, 20, 'WM01_Menu', 'uvod'),
+  (31, 21, 'WM01_Menu', 'o-nas');

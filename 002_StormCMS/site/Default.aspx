@@ -1,0 +1,2 @@
+<%@ Page Language="C#" %>
+<% Response.Redirect("~/" + StormCMS.StormCMSSystem.DefaultLanguage + "/index.html"); %>

@@ -1,0 +1,14 @@
+<%@ Page Language="C#" Inherits="StormCMS.Content" %>
+<!DOCTYPE html>
+<html>
+<head runat="server">
+  <meta charset="utf-8" />
+  <title></title>
+</head>
+<body>
+  <form id="form1" runat="server">
+    <nav id="menu"><cms:CMMenuControl ID="mainMenu" ModuleKey="main" runat="server" /></nav>
+    <div id="contentDiv" runat="server"></div>
+  </form>
+</body>
+</html>

@@ -1,0 +1,55 @@
+using System.Net;
+using Xunit;
+
+namespace StormCMS.Tests
+{
+    /// <summary>J15, J16: the site starts on PostgreSQL and serves its pages by nice URL.</summary>
+    public class StartTests
+    {
+        const string menu = "<a href=\"/content/cz/uvod.html\">Úvod</a>";
+
+        [Fact]
+        public void HomePage_ShowsItsContentAndTheMenu()
+        {
+            using (Browser site = new Browser())
+            {
+                string html = site.Get("/cz/uvod.html");
+                Assert.Equal(HttpStatusCode.OK, site.Status);
+                Assert.Contains("<h1>Vítejte</h1>", html);
+                Assert.Contains(menu, html);
+                Assert.Contains("<a href=\"/content/cz/o-nas.html\">O nás</a>", html);
+                Assert.Contains("<title>\n\tVítejte\n</title>", html.Replace("\r", ""));
+
+                site.Get("/");
+                Assert.Equal("/cz/index.html", new System.Uri(site.Location).AbsolutePath);
+                Assert.Contains("<h1>Vítejte</h1>", site.Get("/cz/index.html"));
+            }
+        }
+
+        [Fact]
+        public void SecondPage_ByNiceUrlAndById()
+        {
+            using (Browser site = new Browser())
+            {
+                foreach (string url in new[] { "/cz/o-nas.html", "/content/cz/o-nas.html", "/content/cz/content.aspx?id=21" })
+                {
+                    string html = site.Get(url);
+                    Assert.Equal(HttpStatusCode.OK, site.Status);
+                    Assert.Contains("<p>Kdo jsme a co děláme.</p>", html);
+                    Assert.Contains(menu, html);
+                }
+            }
+        }
+
+        [Fact]
+        public void UnknownNiceUrl_GetsTheNotFoundPage()
+        {
+            using (Browser site = new Browser())
+            {
+                string html = site.Get("/cz/neni-tu.html");
+                Assert.Equal(HttpStatusCode.NotFound, site.Status);
+                Assert.Contains("Požadovaná stránka nebyla nalezena", html);
+            }
+        }
+    }
+}
