@@ -2,9 +2,12 @@
 # Local database servers on loopback, each in its own data folder (sourced by test.sh and start.sh).
 #   pg_start / pg_stop         PostgreSQL 15 on 127.0.0.1:$PG_PORT, user postgres, no password
 #   maria_start / maria_stop   MariaDB on 127.0.0.1:$MARIA_PORT, user root, no password
+#   site_start / site_stop     the site behind nginx (test.sh: $SITE_PORT, start.sh: 8080)
+# STORMCMS_RUN (the data folder), PG_PORT, MARIA_PORT and SITE_PORT may be set to run a second copy.
 RUN_DIR=${STORMCMS_RUN:-/tmp/stormcms-run}
 PG_PORT=${PG_PORT:-5544}
 MARIA_PORT=${MARIA_PORT:-3344}
+SITE_PORT=${SITE_PORT:-8090}
 PG_BIN=$(ls -d /usr/lib/postgresql/*/bin 2>/dev/null | sort -V | tail -n 1 || true)
 
 # install_missing: installs from Debian's packages what the tests and the site need and this machine lacks

@@ -12,7 +12,7 @@ dotnet build StormCMS.sln -nologo -v q
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 
-trap 'site_stop 8090; pg_stop; maria_stop' EXIT
+trap 'site_stop $SITE_PORT; pg_stop; maria_stop' EXIT
 pg_start
 pg_createdb stormtest
 pg_sql postgres -c "DROP DATABASE IF EXISTS stormsystest" -c "CREATE DATABASE stormsystest"
@@ -20,22 +20,24 @@ pg_sql stormsystest -f 002_StormCMS/db/schema.sql
 maria_start
 maria_sql -e "CREATE DATABASE IF NOT EXISTS stormtest"
 
-# The site on its own copy and database, made anew: http://127.0.0.1:8090/
+# The site on its own copy and database, made anew: http://127.0.0.1:$SITE_PORT/
 pg_sql postgres -c "DROP DATABASE IF EXISTS stormsitetest" -c "CREATE DATABASE stormsitetest"
 pg_sql stormsitetest -f 002_StormCMS/db/schema.sql -f 002_StormCMS/db/seed.sql
 site="$RUN_DIR/site-test"
 rm -rf "$site" && cp -r 002_StormCMS/site "$site"
-sed -i 's/Database=stormcms"/Database=stormsitetest"/' "$site/web.config"
-site_start "$site" 8090
-site_wait 8090
-export STORMCMS_TEST_SITE=http://127.0.0.1:8090
+sed -i "s/Port=5544;Username=postgres;Database=stormcms\"/Port=$PG_PORT;Username=postgres;Database=stormsitetest\"/" "$site/web.config"
+site_start "$site" "$SITE_PORT"
+site_wait "$SITE_PORT"
+export STORMCMS_TEST_SITE=http://127.0.0.1:$SITE_PORT
+export STORMCMS_TEST_PG="Host=127.0.0.1;Port=$PG_PORT;Username=postgres;Database=stormtest"
+export STORMCMS_TEST_MARIA="Server=127.0.0.1;Port=$MARIA_PORT;Uid=root;Database=stormtest"
 
 export MONO_IOMAP=all
 set +e
-mono "$runner" tests/StormCMS.Tests/bin/Debug/net48/StormCMS.Tests.dll -noshadow -nologo | tee /tmp/stormcms-xunit.log
+mono "$runner" tests/StormCMS.Tests/bin/Debug/net48/StormCMS.Tests.dll -noshadow -nologo | tee "$RUN_DIR/xunit.log"
 rc=${PIPESTATUS[0]}
 set -e
-summary=$(grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' /tmp/stormcms-xunit.log | tail -n 1)
+summary=$(grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$RUN_DIR/xunit.log" | tail -n 1)
 read -r total errors failed skipped <<<"$(echo "$summary" | grep -oE '[0-9]+' | tr '\n' ' ')"
 echo "$((total - errors - failed - skipped)) passed, $((failed + errors)) failed, ${skipped} skipped"
 exit "$rc"
