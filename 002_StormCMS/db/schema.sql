@@ -33,21 +33,23 @@ INSERT INTO S001_generator (S001_id, S001_server) VALUES (1000, 'StormCMS');
 CREATE TABLE S002_EventLog (S002_id integer PRIMARY KEY, S002_activity integer DEFAULT 1, S002_Date timestamp,
   S002_Type integer, S002_Message varchar(2000), S002_Detail text);
 
--- CMS objects (their definitions are in StormCMS.System.StormCMSDesign.xml)
+-- BEGIN CMS objects (their definitions are in StormCMS.System.StormCMSDesign.xml)
 CREATE TABLE WM01_Menu (WM01_id integer PRIMARY KEY, WM01_activity integer DEFAULT 1, WM01_WM01_id integer,
-  WM01_ModuleKey varchar(100), WM01_Title varchar(255), WM01_ContentTitle varchar(255), WM01_Content text,
-  WM01_Position integer, WM01_Visible integer DEFAULT 1, WM01_URL varchar(500));
+  WM01_ModuleKey varchar(255), WM01_Title varchar(255), WM01_ContentTitle varchar(255), WM01_Content text,
+  WM01_Position integer, WM01_Visible integer DEFAULT 1, WM01_URL varchar(255));
 CREATE TABLE WM09_Localization (WM09_id integer PRIMARY KEY, WM09_activity integer DEFAULT 1, WM09_L_id integer,
-  WM09_Localization varchar(10), WM09_Object varchar(50), WM09_Property varchar(100), WM09_Text text);
-CREATE TABLE WM10_Settings (WM10_id integer PRIMARY KEY, WM10_activity integer DEFAULT 1, WM10_Name varchar(100),
-  WM10_Value varchar(2000), WM10_SD21_id integer);
-CREATE TABLE WM13_Property (WM13_id integer PRIMARY KEY, WM13_activity integer DEFAULT 1, WM13_ObjectName varchar(50),
-  WM13_Name varchar(50), WM13_Required integer, WM13_Type integer, WM13_DefaultValue varchar(255), WM13_Editor integer,
-  WM13_Title varchar(255), WM13_ComboValues varchar(2000), WM13_Params varchar(2000), WM13_LinkObject varchar(50),
-  WM13_LinkKey varchar(50), WM13_LinkIndex integer, WM13_LinkTitle varchar(255), WM13_LinkTextFormat varchar(255));
-CREATE TABLE WM16_Contact (WM16_id integer PRIMARY KEY, WM16_activity integer DEFAULT 1, WM16_Name varchar(255),
-  WM16_Email varchar(255), WM16_Phone varchar(50), WM16_Enabled integer DEFAULT 1, WM16_ModuleKey varchar(100),
-  WM16_SD21_id integer, WM16_Language varchar(10), WM16_RegDate timestamp, WM16_Basket text);
-CREATE TABLE WM24_NiceUrl (WM24_id integer PRIMARY KEY, WM24_activity integer DEFAULT 1, WM24_L_id integer,
-  WM24_Object varchar(50), WM24_NiceUrl varchar(255), WM24_PageTitle varchar(255), WM24_PageDescription varchar(2000),
-  WM24_PageKeywords varchar(2000));
+  WM09_Localization varchar(255), WM09_Object varchar(255), WM09_Property varchar(255), WM09_Text text);
+CREATE TABLE WM10_Settings (WM10_id integer PRIMARY KEY, WM10_activity integer DEFAULT 1, WM10_Name varchar(255), WM10_Value varchar(4000),
+  WM10_SD21_id integer);
+CREATE TABLE WM13_Property (WM13_id integer PRIMARY KEY, WM13_activity integer DEFAULT 1, WM13_ObjectName varchar(255),
+  WM13_Name varchar(255), WM13_Required integer, WM13_Type integer, WM13_DefaultValue varchar(255),
+  WM13_Editor integer, WM13_Title varchar(255), WM13_ComboValues varchar(4000), WM13_Params varchar(4000),
+  WM13_LinkObject varchar(255), WM13_LinkKey varchar(255), WM13_LinkIndex integer, WM13_LinkTitle varchar(255),
+  WM13_LinkTextFormat varchar(255));
+CREATE TABLE WM16_Contact (WM16_id integer PRIMARY KEY, WM16_activity integer DEFAULT 1, WM16_Name varchar(255), WM16_Email varchar(255),
+  WM16_Phone varchar(255), WM16_Enabled integer DEFAULT 1, WM16_ModuleKey varchar(255), WM16_SD21_id integer,
+  WM16_Language varchar(255), WM16_RegDate timestamp, WM16_Basket text);
+CREATE TABLE WM24_NiceUrl (WM24_id integer PRIMARY KEY, WM24_activity integer DEFAULT 1, WM24_L_id integer, WM24_Object varchar(255),
+  WM24_NiceUrl varchar(255), WM24_PageTitle varchar(255), WM24_PageDescription varchar(4000),
+  WM24_PageKeywords varchar(4000));
+-- END CMS objects
