@@ -3,6 +3,7 @@
 #   pg_start / pg_stop         PostgreSQL 15 on 127.0.0.1:$PG_PORT, user postgres, no password
 #   maria_start / maria_stop   MariaDB on 127.0.0.1:$MARIA_PORT, user root, no password
 #   site_start / site_stop     the site behind nginx (test.sh: $SITE_PORT, start.sh: 8080)
+#   servers_start / servers_stop  the stand-ins of the outside servers (stubs/servers) for a site port
 # STORMCMS_RUN (the data folder), PG_PORT, MARIA_PORT and SITE_PORT may be set to run a second copy.
 RUN_DIR=${STORMCMS_RUN:-/tmp/stormcms-run}
 PG_PORT=${PG_PORT:-5544}
@@ -22,6 +23,7 @@ install_missing() {
   ls /usr/lib/libgdiplus.so* /usr/lib/*-linux-gnu/libgdiplus.so* >/dev/null 2>&1 || need+=(libgdiplus)
   [ -d /usr/share/fonts/truetype/dejavu ] || need+=(fonts-dejavu-core)
   command -v curl >/dev/null || need+=(curl)
+  command -v openssl >/dev/null || need+=(openssl)
   if [ ${#need[@]} -gt 0 ]; then
     export DEBIAN_FRONTEND=noninteractive
     apt-get update -qq
@@ -122,4 +124,39 @@ site_wait() {
     sleep 1
   done
   echo "The site on port $1 did not answer; see $RUN_DIR/nginx-$1/fastcgi.log" >&2; return 1
+}
+
+# The stand-in servers for the site on port P (stubs/servers), each on its own port of 127.0.0.1 from
+# servers_port P = 20000 + 20 * (P - 8000) on (8080: 21600): SMTP, Elrotec, sms-sluzba, hosting90,
+# weather, GP webpay, PayU, Heureka, AWStats, campaign page, WebProjects, scheduler. What they receive
+# is kept in $RUN_DIR/servers-P (mail/*.eml, sms/, webpay/ ...), the GP webpay test keys in
+# $RUN_DIR/servers-P/keys (scripts/stub-keys.sh).
+# servers_start P / servers_stop P
+servers_port() {
+  echo $(( 20000 + 20 * ($1 - 8000) ))
+}
+servers_start() {
+  local dir="$RUN_DIR/servers-$1" first=$(servers_port "$1")
+  mkdir -p "$dir"
+  bash scripts/stub-keys.sh "$dir/keys"
+  (exec mono stubs/servers/bin/Debug/net48/StubServers.exe "$dir" "$first" > "$dir/servers.log" 2>&1) &
+  echo $! > "$dir/servers.pid"
+  for _ in $(seq 60); do
+    curl -s -o /dev/null "http://127.0.0.1:$(( first + 11 ))/" && return 0
+    sleep 0.5
+  done
+  echo "The stand-in servers did not start; see $dir/servers.log" >&2; return 1
+}
+servers_stop() {
+  local pid="$RUN_DIR/servers-$1/servers.pid"
+  [ -f "$pid" ] && kill "$(cat "$pid")" 2>/dev/null
+  rm -f "$pid"
+  return 0
+}
+# servers_for P < FILE: web.config or db/seed.sql (written for the site on 8080 and the default
+# $RUN_DIR) with the stand-ins' ports and key paths of the site on port P
+servers_for() {
+  local first=$(servers_port "$1") k args=()
+  for k in $(seq 0 19); do args+=(-e "s#\([:\"]\)$(( 21600 + k ))\([/\"]\)#\1$(( first + k ))\2#g"); done
+  sed "${args[@]}" -e "s#/tmp/stormcms-run/servers-8080/#$RUN_DIR/servers-$1/#g"
 }

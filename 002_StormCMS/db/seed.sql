@@ -19,3 +19,16 @@ INSERT INTO WM01_Menu (WM01_id, WM01_ModuleKey, WM01_Title, WM01_ContentTitle, W
 INSERT INTO WM24_NiceUrl (WM24_id, WM24_L_id, WM24_Object, WM24_NiceUrl) VALUES
   (30, 20, 'WM01_Menu', 'uvod'),
   (31, 21, 'WM01_Menu', 'o-nas');
+
+-- The outside servers are played by the stand-ins (stubs/servers), for the site on 8080: SMTP (port in
+-- web.config) with the test account of StubServers.xml, and the GP webpay gateway with the keys that
+-- scripts/stub-keys.sh makes. scripts/services.sh (servers_for) rewrites the ports and paths for other runs.
+INSERT INTO WM10_Settings (WM10_id, WM10_Name, WM10_Value) VALUES
+  (950, 'SMTPHost', '127.0.0.1'),
+  (951, 'SMTPUser', 'cms@stormcms.test'),
+  (952, 'SMTPPassword', 'smtp-test'),
+  (953, 'MUZOUrl', 'http://127.0.0.1:21605/rb/order.do'),
+  (954, 'MUZOMerchantId', '9999999999'),
+  (955, 'MUZOClientCert', '/tmp/stormcms-run/servers-8080/keys/client.pfx'),
+  (956, 'MUZOCertPassword', 'webpay-test'),
+  (957, 'MUZOPublicCert', '/tmp/stormcms-run/servers-8080/keys/muzo.signing_test.cer');

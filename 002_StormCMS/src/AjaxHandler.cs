@@ -332,7 +332,7 @@ namespace StormCMS
 
 		private static void getCampaign(HttpContext context)
 		{
-			System.Net.HttpWebRequest webrequest = (System.Net.HttpWebRequest)WebRequest.Create("http://localhost/webprojects/campaign.aspx");
+			System.Net.HttpWebRequest webrequest = (System.Net.HttpWebRequest)WebRequest.Create(System.Web.Configuration.WebConfigurationManager.AppSettings["CampaignUrl"] ?? "http://localhost/webprojects/campaign.aspx");
 
 			using (System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)webrequest.GetResponse())
 			{

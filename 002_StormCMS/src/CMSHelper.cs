@@ -715,7 +715,7 @@ namespace StormCMS
 		/// <returns></returns>
 		public void HeurekaOvereno(DObject order, string key)
 		{
-			string url = "http://www.heureka.cz/direct/dotaznik/objednavka.php?id=" + key + "&email={Email}&orderid={Number}";
+			string url = (System.Web.Configuration.WebConfigurationManager.AppSettings["HeurekaUrl"] ?? "http://www.heureka.cz/direct/dotaznik/objednavka.php") + "?id=" + key + "&email={Email}&orderid={Number}";
 			url = order.ToString(url);
 
 			foreach (DObject product in order.Slaves["WM08_OrderProduct", ""])

@@ -735,7 +735,7 @@ namespace StormCMS
         {
             get
             {
-                return DefaultTCPPort;
+                return int.Parse(System.Web.Configuration.WebConfigurationManager.AppSettings["CMSServiceTCPPort"] ?? DefaultTCPPort.ToString());
             }
         }
 

@@ -31,8 +31,8 @@ namespace StormCMS
         }
 
         //https://www.payu.cz/platebni-testovaci-api
-        public const String NewPaymentUrl = "https://www.payu.cz/paygw/UTF/NewPayment";
-        public const String GetPaymentUrl = "https://www.payu.cz/paygw/UTF/Payment/get";
+        public static readonly String NewPaymentUrl = System.Web.Configuration.WebConfigurationManager.AppSettings["PayU.NewPaymentUrl"] ?? "https://www.payu.cz/paygw/UTF/NewPayment";
+        public static readonly String GetPaymentUrl = System.Web.Configuration.WebConfigurationManager.AppSettings["PayU.GetPaymentUrl"] ?? "https://www.payu.cz/paygw/UTF/Payment/get";
 
         /// <summary>
         /// Builds a hidden form plus a script that submits it on load, so the browser POSTs to the

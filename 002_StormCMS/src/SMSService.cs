@@ -49,7 +49,7 @@ namespace StormCMS
         private SMSServiceType serviceType;
         private bool initialized;
 
-        public static string SMS_SLUZBA_URL = "https://smsgateapi.sms-sluzba.cz/apixml20/receiver?login={0}&password={1}";
+        public static string SMS_SLUZBA_URL = WebConfigurationManager.AppSettings["SMS.SluzbaUrl"] ?? "https://smsgateapi.sms-sluzba.cz/apixml20/receiver?login={0}&password={1}";
 
         public SMSService(SMSServiceType t)
         {
@@ -163,7 +163,7 @@ namespace StormCMS
             switch (serviceType)
             {
                 case SMSServiceType.SMSKA_CZ:
-                    string url = "http://sms.hosting90.cz?uid={0}&password={1}&number={2}&text={3}";
+                    string url = (WebConfigurationManager.AppSettings["SMS.SmskaUrl"] ?? "http://sms.hosting90.cz") + "?uid={0}&password={1}&number={2}&text={3}";
                     phone = preparePhone(phone, "+420", true);
                     WebRequest requestSmska = WebRequest.Create(string.Format(url, parameters["SMS.uid"], parameters["SMS.password"], HttpUtility.UrlEncode(phone), HttpUtility.UrlEncode(msg)));
                     requestSmska.ContentType = "text/html; charset=utf-8";

@@ -79,7 +79,7 @@ namespace StormCMS
             // collect parameters
             NameValueCollection parameters = new NameValueCollection();
             AddToCollection(new URL(Request.Url.ToString()).Query, parameters);
-            string awserver = "http://stats.webhost.example/cgi-bin/awstats.pl";
+            string awserver = System.Web.Configuration.WebConfigurationManager.AppSettings["AWStatsUrl"] ?? "http://stats.webhost.example/cgi-bin/awstats.pl";
             AddToCollection(Request.Form, parameters);
 
             // parameters

@@ -19,7 +19,7 @@ namespace StormCMS {
         
         /// <remarks/>
         public WebProjectsService() {
-            this.Url = "https://webprojects.vendor.example:12443/service/webprojectsservice.asmx";
+            this.Url = System.Web.Configuration.WebConfigurationManager.AppSettings["WebProjectsUrl"] ?? "https://webprojects.vendor.example:12443/service/webprojectsservice.asmx";
         }
         
         /// <remarks/>

@@ -14,7 +14,7 @@ namespace StormCMS.Controls
     {
         #region --- Atribuces
 
-        private string url = "http://www.meteoonline.cz/webservice/default.asmx";
+        private string url = WebConfigurationManager.AppSettings["MeteoOnlineUrl"] ?? "http://www.meteoonline.cz/webservice/default.asmx";
         public string Url
         {
             get { return url; }

@@ -14,7 +14,7 @@ namespace StormCMS.sms.elrotec.cz {
     public class SMSService : System.Web.Services.Protocols.SoapHttpClientProtocol {
         
         public SMSService() {
-            this.Url = "https://sms.example:16443/SMSService.asmx";
+            this.Url = System.Web.Configuration.WebConfigurationManager.AppSettings["SMS.ElrotecUrl"] ?? "https://sms.example:16443/SMSService.asmx";
         }
         
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("Elrotec.SMS/SedndSMS", RequestNamespace="Elrotec.SMS", ResponseNamespace="Elrotec.SMS", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
