@@ -120,7 +120,7 @@ site_stop() {
 # site_wait PORT: waits until the site answers (the first request compiles and starts it)
 site_wait() {
   for _ in $(seq 120); do
-    curl -s -o /dev/null -m 60 "http://127.0.0.1:$1/" && return 0
+    case $(curl -s -o /dev/null -w '%{http_code}' -m 120 "http://127.0.0.1:$1/") in 000|502|503|504) ;; *) return 0 ;; esac
     sleep 1
   done
   echo "The site on port $1 did not answer; see $RUN_DIR/nginx-$1/fastcgi.log" >&2; return 1
