@@ -6,6 +6,8 @@
 CREATE OR REPLACE FUNCTION getdate() RETURNS timestamp LANGUAGE sql AS 'SELECT localtimestamp';
 CREATE OR REPLACE FUNCTION newid() RETURNS uuid LANGUAGE sql AS 'SELECT gen_random_uuid()';
 CREATE OR REPLACE FUNCTION isnull(anyelement, anyelement) RETURNS anyelement LANGUAGE sql AS 'SELECT coalesce($1, $2)';
+-- Case- and accent-insensitive LIKE (SQL Server's COLLATE Latin1_General_CI_AI) is ILIKE over unaccent().
+CREATE EXTENSION IF NOT EXISTS unaccent;
 
 -- System objects (their definitions are in DynamicObjects.EvnoTia.xml)
 CREATE TABLE SD01_Object (SD01_id integer PRIMARY KEY, SD01_activity integer DEFAULT 1, SD01_Prefix varchar(10),

@@ -19,3 +19,22 @@ INSERT INTO WM01_Menu (WM01_id, WM01_ModuleKey, WM01_Title, WM01_ContentTitle, W
 INSERT INTO WM24_NiceUrl (WM24_id, WM24_L_id, WM24_Object, WM24_NiceUrl) VALUES
   (30, 20, 'WM01_Menu', 'uvod'),
   (31, 21, 'WM01_Menu', 'o-nas');
+
+-- J26, J27, J28 (issue 13): search, images, files and uploads. A page (outside the main menu), an
+-- article, a category with a product, a gallery of two pictures (site/images/galerie) and two files
+-- (site/soubory) for the pages hledani.aspx and galerie.aspx to search and list.
+INSERT INTO WM01_Menu (WM01_id, WM01_ModuleKey, WM01_Title, WM01_ContentTitle, WM01_Content, WM01_Position, WM01_Visible, WM01_URL) VALUES
+  (4050, 'info', 'Péče o deštníky', 'Péče o deštníky', '<p>Mokrý deštník nikdy neskládejte.</p>', 1, 1, 'pece-o-destniky.html');
+INSERT INTO WM24_NiceUrl (WM24_id, WM24_L_id, WM24_Object, WM24_NiceUrl) VALUES (4051, 4050, 'WM01_Menu', 'pece-o-destniky');
+INSERT INTO WM02_Article (WM02_id, WM02_ModuleKey, WM02_Date, WM02_Visible, WM02_Title, WM02_Perex, WM02_Text) VALUES
+  (4000, 'news', '2024-03-01', 1, 'Nová kolekce deštníků', 'Představujeme deštníky na jaro.', '<p>Každý deštník z kolekce je ručně šitý.</p>');
+INSERT INTO WM04_Tree (WM04_id, WM04_ModuleKey, WM04_Title, WM04_Text, WM04_Position, WM04_Visibility, WM04_Left, WM04_Right) VALUES
+  (4010, 'eshop', 'Doplňky do deště', '<p>Deštníky a pláštěnky.</p>', 1, 1, 1, 2);
+INSERT INTO WM05_Catalog (WM05_id, WM05_ModuleKey, WM05_WM04_id, WM05_Name, WM05_Code, WM05_Description, WM05_Text, WM05_Visibility, WM05_Price) VALUES
+  (4020, 'eshop', 4010, 'Skládací deštník Mini', 'DST-01', 'Malý deštník do kabelky.', '<p>Váží jen 200 g.</p>', 1, 390);
+INSERT INTO WM03_Gallery (WM03_id, WM03_ModuleKey, WM03_Index, WM03_Image, WM03_Title, WM03_Text) VALUES
+  (4030, 'galerie', 10, '/images/galerie/mesto.jpg', 'Město v dešti', 'Modrý deštník nad náměstím.'),
+  (4031, 'galerie', 20, '/images/galerie/les.jpg', 'Les po dešti', 'Zelený les.');
+INSERT INTO WM12_Files (WM12_id, WM12_ModuleKey, WM12_Title, WM12_FileUrl, WM12_SearchText) VALUES
+  (4040, 'soubory', 'Ceník deštníků', '/soubory/cenik.txt#Ceník deštníků.txt', 'Ceník deštníků: skládací deštník Mini 390 Kč.'),
+  (4041, 'soubory', 'Návod k údržbě', '/soubory/navod.txt#Návod.txt', 'Mokrý deštník nechte uschnout rozevřený.');

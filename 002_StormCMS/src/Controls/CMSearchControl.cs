@@ -202,11 +202,8 @@ namespace StormCMS.Controls
             this.TemplateFile = "";            
         }
         
-        /// <summary>
-        /// Does not chain to the parameterless constructor, so Title, Content, Url and TemplateFile
-        /// stay null until set.
-        /// </summary>
         public CMSearchResult(int index, string objectName, int objectId, CMSearchContent searchContent)
+            : this()
         {
             this.Index = index;            
             this.ObjectName = objectName;

@@ -477,7 +477,7 @@ on ft{3}.[key] = {4}
                         if (useDiacritics)
                             fs += (fs == "" ? "" : " AND ") + f.Key + " LIKE @searchstring" + i;
                         else
-                            fs += (fs == "" ? "" : " AND ") + f.Key + " COLLATE Latin1_General_CI_AI LIKE @searchstring" + i + " COLLATE Latin1_General_CI_AI";
+                            fs += (fs == "" ? "" : " AND ") + "unaccent(" + f.Key + ") ILIKE unaccent(@searchstring" + i + ")";
 
                         i++;
                     }
