@@ -154,8 +154,9 @@ namespace StormCMS.Controls
                 }
                 else
                 {
-                    Response.TransmitFile(baseurl + Request["getImage"]);
+                    Response.TransmitFile(Path.Combine(actual.FullName, Request["getImage"]));
                 }
+                Response.End();
                 return;
 
             }

@@ -1,0 +1,66 @@
+using System.Drawing;
+using System.IO;
+using System.Net.Http;
+using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace StormCMS.Tests
+{
+    /// <summary>J27: the gallery, the image and file lists, and the resized images they show.</summary>
+    public class GalleryTests
+    {
+        /// <summary>The site's answer to path as bytes.</summary>
+        internal static byte[] Download(string path)
+        {
+            using (HttpClient client = new HttpClient())
+                return client.GetByteArrayAsync(Browser.Root + path).Result;
+        }
+
+        internal static Size ImageSize(string path)
+        {
+            using (Image image = Image.FromStream(new MemoryStream(Download(path))))
+                return image.Size;
+        }
+
+        [Fact]
+        public void Gallery_ListsItsImages_AResizedImageHasTheAskedSize()
+        {
+            using (Browser site = new Browser())
+            {
+                string html = site.Get("/content/cz/galerie.aspx");
+                Match city = Regex.Match(html, "<a href=\"([^\"]+)\" rel=\"lightbox\\[galerie\\]\" title=\"Město v dešti\"><img src=\"([^\"]+)\"");
+                Assert.True(city.Success, html);
+                Assert.Contains("title=\"Les po dešti\"", html);
+                Assert.Equal(new Size(200, 150), ImageSize(city.Groups[2].Value)); // the preview, 640x480 made smaller
+                Assert.Equal(new Size(640, 480), ImageSize(city.Groups[1].Value)); // the detail: never made bigger
+
+                Assert.Equal(new Size(90, 120), ImageSize("/CMSSystem.aspx?cm_action=getimage&imageUrl=/images/galerie/les.jpg&imageWidth=120&imageHeight=120"));
+                Assert.Equal(new Size(100, 75), ImageSize("/CMSSystem.aspx?cm_action=getimage&imageUrl=/images/neni.jpg&imageWidth=120&imageHeight=120")); // blank.jpg
+            }
+        }
+
+        [Fact]
+        public void FileList_LinksItsFiles()
+        {
+            using (Browser site = new Browser())
+            {
+                string html = site.Get("/content/cz/galerie.aspx");
+                Assert.Contains("<a href=\"/soubory/navod.txt\">Návod k údržbě</a> <span class=\"file-name\">Návod.txt</span>", html);
+                string price = Regex.Match(html, "<a href=\"([^\"]+)\">Ceník deštníků</a>").Groups[1].Value;
+                Assert.Contains("Skládací deštník Mini (DST-01): 390 Kč", Encoding.UTF8.GetString(Download(price)));
+            }
+        }
+
+        [Fact]
+        public void FolderGallery_FullSizeLinkSendsTheImageAlone()
+        {
+            using (Browser site = new Browser())
+            {
+                string html = site.Get("/content/cz/galerie.aspx");
+                Assert.Contains("<img class=\"cmsGalleryIMG\" src=\"/cache/img/_images_galerie_mesto.jpg_200_150.jpg\" alt=\"mesto\"", html);
+                Assert.Equal(Download("/images/galerie/mesto.jpg"), Download("/content/cz/galerie.aspx?getImage=mesto.jpg"));
+            }
+        }
+    }
+}
