@@ -67,7 +67,7 @@ namespace StormCMS.Controls
 
         public CMMultiUploadControl() : base()
         {
-            defaultItemTemplate = "<div class=\"multi-upload-item {class}\"><img src=\"{fileUrl}\" alt==\"{fileName}\" /></div>";
+            defaultItemTemplate = "<div class=\"multi-upload-item {class}\"><img src=\"{fileUrl}\" alt=\"{fileName}\" /></div>";
         }
 
         protected override string getDefaultTemplate(DObject obj)
@@ -268,7 +268,7 @@ namespace StormCMS.Controls
                         {
                             var path = (string)ViewState[String.Format("fileName[{0}]", i)];
 
-                            var fileinfo = new FileInfo(Server.MapPath(path));
+                            var fileinfo = new FileInfo(Server.MapPath(path.Split('#')[0]));
                     
                             files.Add(path, new FilesStatus(false, path, uploadKey, fileinfo.Length, -1));
                         }

@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace StormCMS.Tests
+{
+    /// <summary>J28: uploads into UploadDir, each file a row of the target object.</summary>
+    public class UploadTests
+    {
+        static string post(string path, HttpContent content, out HttpStatusCode status)
+        {
+            using (HttpClient client = new HttpClient())
+            {
+                HttpResponseMessage response = client.PostAsync(Browser.Root + path, content).Result;
+                status = response.StatusCode;
+                return response.Content.ReadAsStringAsync().Result;
+            }
+        }
+
+        static MultipartFormDataContent form(IDictionary<string, string> fields, string fileField, string fileName, byte[] file)
+        {
+            MultipartFormDataContent content = new MultipartFormDataContent();
+            foreach (KeyValuePair<string, string> f in fields)
+                content.Add(new StringContent(f.Value), f.Key);
+            content.Add(new ByteArrayContent(file), fileField, fileName);
+            return content;
+        }
+
+        [Fact]
+        public void MultiFileUpload_CreatesARowAndTheFile()
+        {
+            using (Browser site = new Browser())
+            {
+                // what the gallery's "Přidat více fotek" opens: the upload control posting to CMSSystem.aspx?cm_action=uploadImage
+                string query = "cm_action=uploadImage&ObjectName=WM03_Gallery&ObjectPropertyUrl=Image&ObjectPropertyOrig=Title"
+                    + "&ObjectNewValues=ModuleKey=galerie&ImageMaxWidth=400&ImageMaxHeight=300";
+                string html = WebUtility.HtmlDecode(site.Get("/DSystem.aspx?cm_action=multiFileUpload&UploadPage=CMSSystem.aspx&FileTypes=*.jpg&QueryParameters="
+                    + Uri.EscapeDataString(Uri.EscapeDataString(query))));
+                Match upload = Regex.Match(html, "d.append\\(\"([^\"]+)\",f.files\\[i\\]\\);var x=new XMLHttpRequest\\(\\);x.open\\('POST',\"([^\"]+)\"\\)");
+                Assert.True(upload.Success, html);
+
+                HttpStatusCode status;
+                post("/" + upload.Groups[2].Value, form(new Dictionary<string, string>(), upload.Groups[1].Value, "nahrana-fotka.jpg",
+                    GalleryTests.Download("/images/galerie/mesto.jpg")), out status);
+                Assert.Equal(HttpStatusCode.OK, status);
+
+                // the new row in the gallery; its picture, made 400x300 on upload, as the gallery shows it large
+                Match row = Regex.Match(site.Get("/content/cz/galerie.aspx"), "<a href=\"([^\"]+)\" rel=\"lightbox\\[galerie\\]\" title=\"nahrana-fotka\">");
+                Assert.True(row.Success);
+                Assert.Equal(new Size(400, 300), GalleryTests.ImageSize(row.Groups[1].Value));
+            }
+        }
+
+        [Fact]
+        public void BlueImpUpload_OfAChunkWithoutItsFile_IsRefused()
+        {
+            MultipartFormDataContent chunk = new MultipartFormDataContent();
+            chunk.Add(new StringContent("1"), "part");
+            chunk.Headers.Add("X-File-Name", "fotka.jpg");
+            HttpStatusCode status;
+            string html = post("/CMSSystem.html?cm_action=blueimpupload&key=upload", chunk, out status);
+            Assert.Equal(HttpStatusCode.InternalServerError, status);
+            Assert.Contains("Attempt to upload chunked file containing more than one fragment per request", html);
+        }
+
+        [Fact]
+        public void MultiUploadControl_SavesEachUploadedFileAsARow()
+        {
+            using (Browser site = new Browser())
+            {
+                string html = site.Get("/content/cz/fotky.aspx");
+                Dictionary<string, string> fields = new Dictionary<string, string>();
+                foreach (Match hidden in Regex.Matches(html, "<input (?:type=\"hidden\" )?name=\"([^\"]+)\" (?:id=\"[^\"]+\" )?(?:type=\"hidden\" )?value=\"([^\"]*)\""))
+                    fields[hidden.Groups[1].Value] = hidden.Groups[2].Value;
+
+                // choosing the files runs the hidden button's callback, which uploads them
+                Match upload = Regex.Match(html, "name=\"([^\"]+)\" multiple=\"multiple\" onchange=\"Anthem_FireCallBackEvent\\(&#39;([^&]+)&#39;");
+                fields["Anthem_CallBack"] = "true";
+                fields["__EVENTTARGET"] = upload.Groups[2].Value;
+                HttpStatusCode status;
+                string reply = post("/content/cz/fotky.aspx", form(fields, upload.Groups[1].Value, "navod.txt", new byte[] { 65 }), out status);
+                fields["__VIEWSTATE"] = Regex.Match(reply, "\"__VIEWSTATE\":\"([^\"]+)\"").Groups[1].Value;
+
+                // the form's button saves the new object and the files
+                fields.Remove("Anthem_CallBack");
+                fields["__EVENTTARGET"] = "photo";
+                fields["__EVENTARGUMENT"] = "SendClick";
+                fields["photo$Edit_WM03_Title"] = "Návod";
+                Assert.Contains("Děkujeme, fotky jsou uložené.", site.Post("/content/cz/fotky.aspx", fields));
+                Assert.Matches("<img src=\"/files/\\d+\\.txt#navod\\.txt\" alt=\"\\d+\\.txt#navod\\.txt\" />", site.Get("/content/cz/fotky.aspx"));
+            }
+        }
+    }
+}
