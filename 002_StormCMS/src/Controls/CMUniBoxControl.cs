@@ -285,14 +285,14 @@ namespace StormCMS.Controls
 
             if (eventArgument.ToLower().StartsWith("deletebox_"))
             {
-                DObject o = StormCMSSystem.Binder.GetObject("WM40_Unibox", eventArgument.Substring(10));
+                DObject o = StormCMSSystem.Binder.GetObject("WM40_UniBox", eventArgument.Substring(10));
                 o.Delete();
                 UrlHelper.ReloadPage();
             }
 
             if (eventArgument.ToLower().StartsWith("moveupbox_"))
             {
-                DObject o = StormCMSSystem.Binder.GetObject("WM40_Unibox", eventArgument.Substring(10));
+                DObject o = StormCMSSystem.Binder.GetObject("WM40_UniBox", eventArgument.Substring(10));
                 if (o["Position"].IsNullOrDBNull)
                 {
                     o["Position"].Value = 0;
@@ -301,7 +301,7 @@ namespace StormCMS.Controls
                 else
                 {
                     int originalPos = o["Position"].AsInt32N;
-                    ISelect query = Binder["WM40_Unibox"].Where("WM40_Position > {0}", originalPos).Order("WM40_Position ASC");
+                    ISelect query = Binder["WM40_UniBox"].Where("WM40_Position > {0}", originalPos).Order("WM40_Position ASC");
                     if (query.Objects.Count > 0)
                     {
                         int newPos = query.Objects[0]["Position"].AsInt32N;
@@ -316,7 +316,7 @@ namespace StormCMS.Controls
 
             if (eventArgument.ToLower().StartsWith("movedownbox_"))
             {
-                DObject o = StormCMSSystem.Binder.GetObject("WM40_Unibox", eventArgument.Substring(12));
+                DObject o = StormCMSSystem.Binder.GetObject("WM40_UniBox", eventArgument.Substring(12));
                 if (o["Position"].IsNullOrDBNull)
                 {
                     o["Position"].Value = 0;
@@ -325,7 +325,7 @@ namespace StormCMS.Controls
                 else
                 {
                     int originalPos = o["Position"].AsInt32N;
-                    ISelect query = Binder["WM40_Unibox"].Where("WM40_Position < {0}", originalPos).Order("WM40_Position DESC");
+                    ISelect query = Binder["WM40_UniBox"].Where("WM40_Position < {0}", originalPos).Order("WM40_Position DESC");
                     if (query.Objects.Count > 0)
                     {
                         int newPos = query.Objects[0]["Position"].AsInt32N;
