@@ -237,7 +237,7 @@ namespace StormCMS.Controls {
 							defUrl = URL.ChangeQuery(defUrl, "", (treeParamName + ";" + clearRequests).Split(';'));
 						}
 						Control parentItem = createTemplateControl(getTemplateContent(itemTemplate, defaultItemTemplate, itemTemplateFile), upperTree, ref script, 
-							new string[] { "Title", "ItemUrl", "selected", "level", "count" },
+							new string[] { "Title", "itemUrl", "selected", "level", "count" },
 							new object[] { parentTitle, defUrl, " tree-item-parent ", 0, 0} );
 						targetRootElement.Controls.Add(parentItem);
 					}
