@@ -163,13 +163,17 @@ namespace StormCMS.Controls
                     if (url == "")
                         url = contentUrl + "?contentId=" + r.PrimaryKey;
 
-                    Control tp = createMainTemplateControl(r, ref controlName, new string[] { "SitemapUrl", "SitemapTitle" }, 
+                    string itemsName = controlName;
+                    Control tp = createMainTemplateControl(r, ref itemsName, new string[] { "SitemapUrl", "SitemapTitle" }, 
                             new object[] { StormCMSSystem.GetFullUrl(url, Page), r["Title"].AsStringN});
                     this.Controls.Add(tp);
                     // This compares the raw URL, not the full URL, so a page matches only if its
                     // URL is written the same as CatalogUrl, ignoring case.
                     if (url.ToLower() == catalogUrl.ToLower())
+                    {
                         catalogItem = tp;
+                        controlName = itemsName;
+                    }
 
                 }
             }
