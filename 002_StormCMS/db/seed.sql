@@ -19,3 +19,68 @@ INSERT INTO WM01_Menu (WM01_id, WM01_ModuleKey, WM01_Title, WM01_ContentTitle, W
 INSERT INTO WM24_NiceUrl (WM24_id, WM24_L_id, WM24_Object, WM24_NiceUrl) VALUES
   (30, 20, 'WM01_Menu', 'uvod'),
   (31, 21, 'WM01_Menu', 'o-nas');
+
+-- J17, J18, J19 (issue 10): templates, content blocks and navigation. Pages of the main menu that
+-- hold the controls in their content, a sub-page, articles, a category tree, a text in the
+-- dictionary, panels, and English texts of the first pages (ids 1000-1999).
+INSERT INTO WM01_Menu (WM01_id, WM01_WM01_id, WM01_ModuleKey, WM01_Title, WM01_ContentTitle, WM01_Content, WM01_Position, WM01_Visible, WM01_URL) VALUES
+  (1001, NULL, 'main', 'Aktuality', 'Aktuality',
+   '<cms:CMArticleControl ID="news" ModuleKey="news" PageSize="2" runat="server" />', 3, 1, 'aktuality.html'),
+  (1002, 21, 'main', 'Kontakt', 'Kontakt', '<p>Napište nám na redakce@example.cz.</p>', 1, 1, 'kontakt.html'),
+  (1003, NULL, 'main', 'Kategorie', 'Kategorie',
+   '<cms:CMTreeControl ID="categories" ModuleKey="kategorie" TreePathType="Tree" runat="server" />
+<cms:CMTreeControl ID="subcategories" ModuleKey="kategorie" TreePathType="List" runat="server" />
+<cms:AnthemTreeLevels ID="levels" ModuleKey="kategorie" NullText="-- vyberte --" runat="server" />
+<cms:CMObjectListControl ID="topCategories" ObjectName="WM04_Tree" ModuleKey="kategorie" DataFilter="WM04_WM04_id IS NULL" DataSort="WM04_Position" TemplateFile="kategorie.html" runat="server" />', 4, 1, 'kategorie.html'),
+  (1004, NULL, 'main', 'Mapa webu', 'Mapa webu',
+   '<ul class="sitemap"><cms:CMSiteMapControl ID="sitemap" CatalogUrl="kategorie.html" runat="server">
+  <cms:CMSearchContent SearchType="Content" ModuleKey="main" />
+  <cms:CMSearchContent SearchType="Category" TargetUrlFormat="/cz/kategorie.html?treeParent={id}" />
+</cms:CMSiteMapControl></ul>', 5, 1, 'mapa-webu.html'),
+  (1005, NULL, 'main', 'Šablony', 'Šablony',
+   '<cms:CMTemplateControl ID="templates" TemplateFile="sablony.html" runat="server" />
+<p class="format"><cms:EvalControl ID="evalFormat" EvalType="FormatTemplate" Source="{#dict#Welcome#} ({#lang#})" runat="server" /></p>
+<cms:CMObjectControl ID="aboutPreview" ObjectName="WM01_Menu" ObjectId="21" TemplateFile="nahled.html" runat="server" />', 6, 1, 'sablony.html'),
+  (1006, NULL, 'main', 'NVelocity', 'NVelocity',
+   '<cms:NVDataListControl ID="pages" ObjectName="WM01_Menu" DataFilter="WM01_ModuleKey=''main'' AND WM01_WM01_id IS NULL" DataSort="WM01_Position" TemplateFile="/content/cz/templates/stranky.nv.html" runat="server" />
+<cms:CMObjectControl ID="aboutNV" ObjectName="WM01_Menu" ObjectId="21" TemplateFile="stranka.nv.html" runat="server" />
+<cms:NVArticle ID="nvNews" ModuleKey="news" TemplateFile="/content/cz/templates/clanky.nv.html" runat="server" />', 7, 1, 'nvelocity.html'),
+  (1007, NULL, 'main', 'Panely', 'Panely',
+   '<cms:CMUniBoxControl ID="panels" ModuleKey="panely" ReferenceId="1007" AllowedTemplates="text=Textový panel" runat="server" />', 8, 1, 'panely.html'),
+  (1010, NULL, 'panel', 'Otevírací doba', NULL, '<p>Po–Pá 9–17 h</p>', 1, 1, NULL),
+  (1011, NULL, 'panel', 'Kde nás najdete', NULL, '<p>Náměstí 1, Praha</p>', 2, 1, NULL);
+INSERT INTO WM24_NiceUrl (WM24_id, WM24_L_id, WM24_Object, WM24_NiceUrl) VALUES
+  (1021, 1001, 'WM01_Menu', 'aktuality'),
+  (1022, 1002, 'WM01_Menu', 'kontakt'),
+  (1023, 1003, 'WM01_Menu', 'kategorie'),
+  (1024, 1004, 'WM01_Menu', 'mapa-webu'),
+  (1025, 1005, 'WM01_Menu', 'sablony'),
+  (1026, 1006, 'WM01_Menu', 'nvelocity'),
+  (1027, 1007, 'WM01_Menu', 'panely');
+INSERT INTO WM40_UniBox (WM40_id, WM40_L_id, WM40_ModuleKey, WM40_Position, WM40_Visible, WM40_Template, WM40_ObjectName, WM40_Slave_id, WM40_Name) VALUES
+  (1031, 1007, 'panely', 10, 1, 'text', 'WM01_Menu', 1010, 'Unibox (text) index 10'),
+  (1032, 1007, 'panely', 20, 1, 'text', 'WM01_Menu', 1011, 'Unibox (text) index 20');
+INSERT INTO WM02_Article (WM02_id, WM02_ModuleKey, WM02_Date, WM02_Visible, WM02_Title, WM02_Perex, WM02_Text, WM02_ImageURL) VALUES
+  (1101, 'news', '2024-01-10 10:00', 1, 'Nový web', '<p>Spustili jsme nový web.</p>', '<p>Celý text o novém webu.</p>', ''),
+  (1102, 'news', '2024-02-12 10:00', 1, 'Otevírací doba', '<p>Mění se otevírací doba.</p>', '<p>Od března otevíráme v 9 hodin.</p>', ''),
+  (1103, 'news', '2024-03-14 10:00', 1, 'Nové kategorie', '<p>Přibyly kategorie.</p>', '<p>V katalogu najdete knihy a hudbu.</p>', ''),
+  (1104, 'news', '2024-04-16 10:00', 0, 'Připravovaný článek', '<p>Zatím skrytý.</p>', '<p>Text se ještě píše.</p>', ''),
+  (1105, 'news', '2024-05-18 10:00', 1, 'Letní provoz', '<p>V létě zavíráme dříve.</p>', '<p>V červenci a srpnu do 15 hodin.</p>', '');
+INSERT INTO WM04_Tree (WM04_id, WM04_WM04_id, WM04_ModuleKey, WM04_Title, WM04_Text, WM04_Position, WM04_Visibility) VALUES
+  (1201, NULL, 'kategorie', 'Knihy', '<p>Knihy všech žánrů.</p>', 1, 1),
+  (1202, NULL, 'kategorie', 'Hudba', '<p>Hudba na CD a deskách.</p>', 2, 1),
+  (1203, 1201, 'kategorie', 'Romány', NULL, 1, 1),
+  (1204, 1201, 'kategorie', 'Poezie', NULL, 2, 1),
+  (1205, 1203, 'kategorie', 'Historické romány', NULL, 1, 1);
+INSERT INTO WM11_Dictionary (WM11_id, WM11_ModuleKey, WM11_Localization, WM11_Text) VALUES
+  (1301, 'footer', 'cz', '© StormCMS, všechna práva vyhrazena'),
+  (1302, 'footer', 'en', '© StormCMS, all rights reserved');
+-- English texts (WM09_Object and WM09_Property in lower case, as the CMS stores them)
+INSERT INTO WM09_Localization (WM09_id, WM09_L_id, WM09_Localization, WM09_Object, WM09_Property, WM09_Text) VALUES
+  (1401, 20, 'en', 'wm01_menu', 'wm01_title', 'Home'),
+  (1402, 20, 'en', 'wm01_menu', 'wm01_contenttitle', 'Welcome'),
+  (1403, 20, 'en', 'wm01_menu', 'wm01_content', '<p>The home page of the site.</p>'),
+  (1404, 21, 'en', 'wm01_menu', 'wm01_title', 'About us'),
+  (1405, 21, 'en', 'wm01_menu', 'wm01_contenttitle', 'About us'),
+  (1406, 21, 'en', 'wm01_menu', 'wm01_content', '<p>Who we are and what we do.</p>'),
+  (1407, 1001, 'en', 'wm01_menu', 'wm01_title', 'News');
