@@ -11,7 +11,7 @@
     <cms:CMSearchControl ID="search" runat="server" />
     <cms:CMSearchResultControl ID="searchResults" runat="server">
       <cms:CMSearchContent SearchType="Content" />
-      <cms:CMSearchContent SearchType="Article" ModuleKey="news" TargetUrlFormat="/content/cz/clanky.aspx?article={id}" />
+      <cms:CMSearchContent SearchType="Article" ModuleKey="tipy" TargetUrlFormat="/content/cz/clanky.aspx?article={id}" />
       <cms:CMSearchContent SearchType="Category" ModuleKey="eshop" TargetUrl="/content/cz/katalog.aspx" TargetKey="catalog" />
       <cms:CMSearchContent SearchType="Catalog" ModuleKey="eshop" TargetUrl="/content/cz/katalog.aspx" TargetKey="product" />
       <cms:CMSearchContent SearchType="Gallery" ModuleKey="galerie" TargetUrl="/content/cz/galerie.aspx" TargetKey="galleryId" />
