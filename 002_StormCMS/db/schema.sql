@@ -6,6 +6,9 @@
 CREATE OR REPLACE FUNCTION getdate() RETURNS timestamp LANGUAGE sql AS 'SELECT localtimestamp';
 CREATE OR REPLACE FUNCTION newid() RETURNS uuid LANGUAGE sql AS 'SELECT gen_random_uuid()';
 CREATE OR REPLACE FUNCTION isnull(anyelement, anyelement) RETURNS anyelement LANGUAGE sql AS 'SELECT coalesce($1, $2)';
+-- SQL Server casts a difference of two datetimes to float as a number of days (CAST(getdate() - x as float)).
+CREATE OR REPLACE FUNCTION interval_days(interval) RETURNS double precision LANGUAGE sql IMMUTABLE AS 'SELECT extract(epoch FROM $1) / 86400';
+CREATE CAST (interval AS double precision) WITH FUNCTION interval_days(interval);
 
 -- System objects (their definitions are in DynamicObjects.EvnoTia.xml)
 CREATE TABLE SD01_Object (SD01_id integer PRIMARY KEY, SD01_activity integer DEFAULT 1, SD01_Prefix varchar(10),

@@ -64,12 +64,12 @@ namespace StormCMS.Controls {
 
 
 		/// <summary>
-		/// Any failure, including no rows or a non-int result, yields 0, so a broken query shows as
+		/// Any failure, including no rows, yields 0, so a broken query shows as
 		/// zero rather than an error.
 		/// </summary>
 		private int getSqlCount(string sql, List<SelectParam> pars) {
 			try {
-				return (int)Binder.GetRawSql(sql, pars).Rows[0][0];
+				return Convert.ToInt32(Binder.GetRawSql(sql, pars).Rows[0][0]);
 			} catch {
 				return 0;
 			}

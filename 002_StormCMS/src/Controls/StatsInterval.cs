@@ -73,7 +73,7 @@ namespace StormCMS.Controls
 
             try
             {
-                int c = (int)b.GetRawSql(sql, p).Rows[0][0];
+                int c = Convert.ToInt32(b.GetRawSql(sql, p).Rows[0][0]);
                 // The count is divided and rounded, then AddVisits is added. For example, 125 with
                 // Divide 2 gives 62, because Math.Round rounds 62.5 to even, and AddVisits is
                 // added to that. A Divide of 0 skips the division.
