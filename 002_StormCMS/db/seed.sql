@@ -32,3 +32,16 @@ INSERT INTO WM10_Settings (WM10_id, WM10_Name, WM10_Value) VALUES
   (955, 'MUZOClientCert', '/tmp/stormcms-run/servers-8080/keys/client.pfx'),
   (956, 'MUZOCertPassword', 'webpay-test'),
   (957, 'MUZOPublicCert', '/tmp/stormcms-run/servers-8080/keys/muzo.signing_test.cer');
+
+-- Issue 14 (J29, J30, J31): banners and tag cloud (content/cz/reklama.aspx), poll, discussion, newsletter, visits
+-- (content/cz/moduly.aspx); the weather (content/cz/pocasi.aspx) comes from the stand-in's station 1.
+INSERT INTO WM21_Campaign (WM21_id, WM21_Name, WM21_Start, WM21_End, WM21_PPC, WM21_Credit) VALUES
+  (5001, 'Jarní kampaň', '2020-01-01', NULL, 1, 100),
+  (5002, 'Loňská kampaň', '2020-01-01', '2021-01-01', 0, NULL);
+INSERT INTO WM22_Banner (WM22_id, WM22_WM21_id, WM22_Type, WM22_Priority, WM22_Banner, WM22_Url) VALUES
+  (5010, 5001, 'top', 1, '/files/banner-jaro.png', 'http://www.example.com/jaro'),
+  (5011, 5002, 'top', 5, '/files/banner-loni.png', 'http://www.example.com/loni');
+INSERT INTO WM20_Cloud (WM20_id, WM20_Title, WM20_Clicks, WM20_Url, WM20_ModuleKey) VALUES
+  (5020, 'Zahrada', 4, '/cz/o-nas.html', 'tagy'),
+  (5021, 'Květiny', 0, '/cz/uvod.html', 'tagy'),
+  (5022, 'Stromy', 2, '/cz/uvod.html', 'tagy');
