@@ -45,3 +45,5 @@ INSERT INTO WM20_Cloud (WM20_id, WM20_Title, WM20_Clicks, WM20_Url, WM20_ModuleK
   (5020, 'Zahrada', 4, '/cz/o-nas.html', 'tagy'),
   (5021, 'Květiny', 0, '/cz/uvod.html', 'tagy'),
   (5022, 'Stromy', 2, '/cz/uvod.html', 'tagy');
+INSERT INTO WM15_Inquiry (WM15_id, WM15_ModuleKey, WM15_Name, WM15_Active, WM15_Variants) VALUES
+  (5030, 'anketa', 'Líbí se vám náš web?', 1, E'0=Ano\n0=Ne\n0=Nevím\n');
