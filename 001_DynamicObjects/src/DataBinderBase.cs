@@ -634,7 +634,11 @@ namespace DynamicObjects
             // allFields is true only when a restriction list exists and does not contain "*".
             // Despite its name, it means "restricted".
             allFields = restFields != null && restFields.IndexOf("*") == -1;
-            foreach (DFieldDefinition field in obj.Definition.Fields.Values)
+            // A copy taken under the definition's lock: another request may be adding a calculated
+            // field to the shared definition (DObject.AddCalcProperty) while this one reads it.
+            List<DFieldDefinition> fields;
+            lock (obj.Definition) fields = new List<DFieldDefinition>(obj.Definition.Fields.Values);
+            foreach (DFieldDefinition field in fields)
             {
                 // Unselected fields keep the state set by obj.initObject and are not reset.
                 if (!allFields || restFields.IndexOf(field.name) > -1) //if allfields then do this only when field was selected

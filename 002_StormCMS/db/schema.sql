@@ -8,6 +8,9 @@ CREATE OR REPLACE FUNCTION newid() RETURNS uuid LANGUAGE sql AS 'SELECT gen_rand
 CREATE OR REPLACE FUNCTION isnull(anyelement, anyelement) RETURNS anyelement LANGUAGE sql AS 'SELECT coalesce($1, $2)';
 -- Case- and accent-insensitive LIKE (SQL Server's COLLATE Latin1_General_CI_AI) is ILIKE over unaccent().
 CREATE EXTENSION IF NOT EXISTS unaccent;
+-- SQL Server casts a difference of two datetimes to float as a number of days (CAST(getdate() - x as float)).
+CREATE OR REPLACE FUNCTION interval_days(interval) RETURNS double precision LANGUAGE sql IMMUTABLE AS 'SELECT extract(epoch FROM $1) / 86400';
+CREATE CAST (interval AS double precision) WITH FUNCTION interval_days(interval);
 
 -- System objects (their definitions are in DynamicObjects.EvnoTia.xml)
 CREATE TABLE SD01_Object (SD01_id integer PRIMARY KEY, SD01_activity integer DEFAULT 1, SD01_Prefix varchar(10),
@@ -70,7 +73,7 @@ CREATE TABLE WM05_Catalog (WM05_id integer PRIMARY KEY, WM05_activity integer DE
   WM05_Text text, WM05_Visibility integer DEFAULT 1, WM05_Clicks integer, WM05_Price double precision,
   WM05_PriceWithTax double precision, WM05_Amount double precision, WM05_Action varchar(255),
   WM05_Image varchar(255), WM05_Position integer, WM05_Variants varchar(4000), WM05_WM28_id integer,
-  WM05_WM17_id integer);
+  WM05_WM17_id integer, WM05_OpenHours text);
 CREATE TABLE WM06_RelatedProducts (WM06_id integer PRIMARY KEY, WM06_activity integer DEFAULT 1, WM06_WM05_parent integer,
   WM06_WM05_related integer);
 CREATE TABLE WM07_Order (WM07_id integer PRIMARY KEY, WM07_activity integer DEFAULT 1, WM07_Number varchar(255),

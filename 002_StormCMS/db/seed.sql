@@ -116,3 +116,17 @@ INSERT INTO WM09_Localization (WM09_id, WM09_L_id, WM09_Localization, WM09_Objec
   (1405, 21, 'en', 'wm01_menu', 'wm01_contenttitle', 'About us'),
   (1406, 21, 'en', 'wm01_menu', 'wm01_content', '<p>Who we are and what we do.</p>'),
   (1407, 1001, 'en', 'wm01_menu', 'wm01_title', 'News');
+-- Issue 14 (J29, J30, J31): banners and tag cloud (content/cz/reklama.aspx), poll, discussion, newsletter, visits
+-- (content/cz/moduly.aspx); the weather (content/cz/pocasi.aspx) comes from the stand-in's station 1.
+INSERT INTO WM21_Campaign (WM21_id, WM21_Name, WM21_Start, WM21_End, WM21_PPC, WM21_Credit) VALUES
+  (5001, 'Jarní kampaň', '2020-01-01', NULL, 1, 100),
+  (5002, 'Loňská kampaň', '2020-01-01', '2021-01-01', 0, NULL);
+INSERT INTO WM22_Banner (WM22_id, WM22_WM21_id, WM22_Type, WM22_Priority, WM22_Banner, WM22_Url) VALUES
+  (5010, 5001, 'top', 1, '/files/banner-jaro.png', 'http://www.example.com/jaro'),
+  (5011, 5002, 'top', 5, '/files/banner-loni.png', 'http://www.example.com/loni');
+INSERT INTO WM20_Cloud (WM20_id, WM20_Title, WM20_Clicks, WM20_Url, WM20_ModuleKey) VALUES
+  (5020, 'Zahrada', 4, '/cz/o-nas.html', 'tagy'),
+  (5021, 'Květiny', 0, '/cz/uvod.html', 'tagy'),
+  (5022, 'Stromy', 2, '/cz/uvod.html', 'tagy');
+INSERT INTO WM15_Inquiry (WM15_id, WM15_ModuleKey, WM15_Name, WM15_Active, WM15_Variants) VALUES
+  (5030, 'anketa', 'Líbí se vám náš web?', 1, E'0=Ano\n0=Ne\n0=Nevím\n');
