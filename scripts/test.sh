@@ -27,6 +27,8 @@ pg_sql stormsitetest -f 002_StormCMS/db/schema.sql
 servers_for "$SITE_PORT" < 002_StormCMS/db/seed.sql | pg_sql stormsitetest -f -
 site="$RUN_DIR/site-test"
 rm -rf "$site" && cp -r 002_StormCMS/site "$site"
+# the shared admin and js files beside it, served by the site's virtual path provider (profile/)
+rm -rf "$RUN_DIR/profile" && cp -r 002_StormCMS/profile "$RUN_DIR/profile"
 servers_for "$SITE_PORT" < 002_StormCMS/site/web.config > "$site/web.config"
 sed -i "s/Port=5544;Username=postgres;Database=stormcms\"/Port=$PG_PORT;Username=postgres;Database=stormsitetest\"/" "$site/web.config"
 # The stand-ins of the outside servers, with nothing kept from an earlier run

@@ -28,6 +28,9 @@ namespace StormCMS
 		protected virtual void Application_Start(Object sender, EventArgs e)
 		{
 			createSystem();
+			// Mono's cache reads its settings through the virtual path provider on its first insert, which the provider's own map makes: insert first
+			Context.Cache.Insert(typeof(xStormCMSVirtualPathProvider).FullName, DateTime.Now);
+			System.Web.Hosting.HostingEnvironment.RegisterVirtualPathProvider(new xStormCMSVirtualPathProvider());
 
 			if (WebConfigurationManager.AppSettings["SqlCaching"] != null && WebConfigurationManager.AppSettings["SqlCaching"].ToLower() == "true")
 			{

@@ -30,11 +30,11 @@ namespace StormCMS
         private Dictionary<string,string> files
         {
             get{
-                Dictionary<string,string> dict = (Dictionary<string,string>)HttpContext.Current.Cache[VIRTUAL_PATH_DICTIONARY];
+                Dictionary<string,string> dict = (Dictionary<string,string>)HttpRuntime.Cache[VIRTUAL_PATH_DICTIONARY];
                 if (dict == null)
                 {
                     dict = new Dictionary<string, string>();
-                    HttpContext.Current.Cache.Insert(VIRTUAL_PATH_DICTIONARY, dict);
+                    HttpRuntime.Cache.Insert(VIRTUAL_PATH_DICTIONARY, dict);
                 }                
                 return dict;
             }
@@ -119,8 +119,7 @@ namespace StormCMS
         }
 
         /// <summary>
-        /// Mapped-but-missing and unmapped paths both return false. The previous provider is not
-        /// consulted here.
+        /// Mapped-but-missing and unmapped paths are asked of the previous provider, as GetFile does.
         /// </summary>
         public override bool FileExists(string virtualPath)
         {
@@ -139,10 +138,9 @@ namespace StormCMS
                         files.Add(virtualPath, path);
                         return true;
                     }
-                    else return false;
                 }
             }
-            return false;
+            return base.FileExists(virtualPath);
         }
 
         /// <summary>

@@ -27,9 +27,26 @@ namespace StormCMS.Tests
             return read(client.GetAsync(Root + path).Result);
         }
 
+        public byte[] GetBytes(string path)
+        {
+            HttpResponseMessage response = client.GetAsync(Root + path).Result;
+            Status = response.StatusCode;
+            return response.Content.ReadAsByteArrayAsync().Result;
+        }
+
         public string Post(string path, IDictionary<string, string> form)
         {
             return read(client.PostAsync(Root + path, new FormUrlEncodedContent(form)).Result);
+        }
+
+        /// <summary>Posts the form with a file, as a form with enctype multipart/form-data does.</summary>
+        public string PostFile(string path, IDictionary<string, string> form, string field, string fileName, byte[] file)
+        {
+            MultipartFormDataContent content = new MultipartFormDataContent();
+            foreach (KeyValuePair<string, string> f in form)
+                content.Add(new StringContent(f.Value), f.Key);
+            content.Add(new ByteArrayContent(file), field, fileName);
+            return read(client.PostAsync(Root + path, content).Result);
         }
 
         string read(HttpResponseMessage response)
