@@ -930,8 +930,8 @@ namespace StormCMS
                 }
             }
 
-            int i = worksheet.Dimension.Start.Row;
-            while (i < worksheet.Dimension.End.Row)
+            int i = worksheet.Dimension.Start.Row + 1;
+            while (i <= worksheet.Dimension.End.Row)
             {
                 DObject obj = null;
                 if (!String.IsNullOrEmpty(prim))

@@ -234,6 +234,19 @@ namespace Anthem
             return null;
         }
 
+        /// <summary>The method's result as JSON takes it: a dictionary keyed by other values than text
+        /// (e.g. ids) with its keys written as text.</summary>
+        static object jsonValue(object value)
+        {
+            System.Collections.IDictionary dictionary = value as System.Collections.IDictionary;
+            if (dictionary == null)
+                return value;
+            Dictionary<string, object> result = new Dictionary<string, object>();
+            foreach (System.Collections.DictionaryEntry e in dictionary)
+                result[Convert.ToString(e.Key, System.Globalization.CultureInfo.InvariantCulture)] = e.Value;
+            return result;
+        }
+
         /// <summary>Renders the page as usual, to collect the updated controls and the new hidden
         /// state fields, and writes the JSON reply in place of the page.</summary>
         static void renderReply(State s, HtmlTextWriter writer, Control container)
@@ -250,7 +263,7 @@ namespace Anthem
                     state[m.Groups[1].Value] = HttpUtility.HtmlDecode(m.Groups[2].Value);
             }
             Dictionary<string, object> reply = new Dictionary<string, object>();
-            reply["value"] = s.Value;
+            reply["value"] = jsonValue(s.Value);
             reply["error"] = s.Error;
             reply["controls"] = s.Updated;
             reply["state"] = state;
