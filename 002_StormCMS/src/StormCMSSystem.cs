@@ -625,6 +625,8 @@ namespace StormCMS
         /// </summary>
         public static void ClearOutputCache()
         {
+            // Mono's cache cannot replace a NotRemovable item (the second login failed): it goes first
+            HttpContext.Current.Cache.Remove("StormCMSPage_Cache");
             HttpContext.Current.Cache.Insert("StormCMSPage_Cache", DateTime.Now, null, DateTime.MaxValue, TimeSpan.Zero, CacheItemPriority.NotRemovable, null);
             lock (cachedCoolUrls)
             {

@@ -429,7 +429,7 @@ namespace StormCMS.Controls {
                     sm.Services.Add(new ServiceReference("/CMSService.asmx"));
                     Page.Items[typeof(ScriptManager)] = sm;
                 } // potrebuje partial update i kdyz manager existuje, jinak se to nikdy nenastavi a partial update ze zakazanym partial updatem nefunguje
-                sm.EnablePartialRendering = true;
+                if (!sm.EnablePartialRendering) sm.EnablePartialRendering = true; // Mono refuses any set once the page's manager is initialised
             }
 
             if (allowClientCallBack) {
@@ -1320,12 +1320,11 @@ namespace StormCMS.Controls {
             UpdatePanel up = new UpdatePanel();
             up.UpdateMode = UpdatePanelUpdateMode.Conditional;
             up.ChildrenAsTriggers = true;
-            // Adding a control to the panel removes it from this collection, so enumerating
-            // Controls while moving may fail or skip items.
-            foreach (Control c in Controls) {
+            // Adding a control to the panel removes it from this collection, so a copy is enumerated
+            // (and no Clear: it would restart the automatic ids that the moved controls already hold).
+            foreach (Control c in Controls.Cast<Control>().ToList()) {
                 up.ContentTemplateContainer.Controls.Add(c);
             }
-            Controls.Clear();
             Controls.Add(up);
             updatePanelAdded = true;
         }
