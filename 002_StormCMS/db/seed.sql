@@ -32,3 +32,9 @@ INSERT INTO WM10_Settings (WM10_id, WM10_Name, WM10_Value) VALUES
   (955, 'MUZOClientCert', '/tmp/stormcms-run/servers-8080/keys/client.pfx'),
   (956, 'MUZOCertPassword', 'webpay-test'),
   (957, 'MUZOPublicCert', '/tmp/stormcms-run/servers-8080/keys/muzo.signing_test.cer');
+
+-- J20, J21 (log in, accounts): a visitor with her contact (jana / jana), ids 2000-2999.
+INSERT INTO SD21_User (SD21_id, SD21_UserName, SD21_Password, SD21_FullName, SD21_IsGroup) VALUES
+  (2000, 'jana', '0RQeJhwodY0=', 'Jana Nováková', 0);
+INSERT INTO WM16_Contact (WM16_id, WM16_Name, WM16_Email, WM16_Phone, WM16_Enabled, WM16_ModuleKey, WM16_SD21_id) VALUES
+  (2001, 'Jana Nováková', 'jana@stormcms.test', '+420 601 000 001', 1, 'users', 2000);
