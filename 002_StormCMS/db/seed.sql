@@ -158,3 +158,8 @@ INSERT INTO WM08_OrderProduct (WM08_id, WM08_WM07_id, WM08_WM05_id, WM08_Amount,
   WM08_TotalPrice, WM08_Code, WM08_Name) VALUES
   (7031, 7030, 7010, 1, 10000, 12100, 12100, 'KOLO-01', 'Horské kolo Bystřina'),
   (7032, 7030, 7011, 1, 1000, 1210, 1210, 'PRILBA-01', 'Horská přilba Skála');
+-- J20, J21 (log in, accounts): a visitor with her contact (jana / jana), ids 2000-2999.
+INSERT INTO SD21_User (SD21_id, SD21_UserName, SD21_Password, SD21_FullName, SD21_IsGroup) VALUES
+  (2000, 'jana', '0RQeJhwodY0=', 'Jana Nováková', 0);
+INSERT INTO WM16_Contact (WM16_id, WM16_Name, WM16_Email, WM16_Phone, WM16_Enabled, WM16_ModuleKey, WM16_SD21_id) VALUES
+  (2001, 'Jana Nováková', 'jana@stormcms.test', '+420 601 000 001', 1, 'users', 2000);
