@@ -32,3 +32,18 @@ INSERT INTO WM10_Settings (WM10_id, WM10_Name, WM10_Value) VALUES
   (955, 'MUZOClientCert', '/tmp/stormcms-run/servers-8080/keys/client.pfx'),
   (956, 'MUZOCertPassword', 'webpay-test'),
   (957, 'MUZOPublicCert', '/tmp/stormcms-run/servers-8080/keys/muzo.signing_test.cer');
+
+-- J38, J39, J40 (issue 17): a contact whose phone number the SMS log links to (content/cz/sms.aspx),
+-- products for the product sheet (content/cz/tisk.aspx) and the code completion of WebService.asmx
+-- (content/cz/naseptavac.aspx), and an order with its lines for the Heureka review (content/cz/dekujeme.aspx).
+INSERT INTO WM16_Contact (WM16_id, WM16_Name, WM16_Email, WM16_Phone, WM16_ModuleKey) VALUES
+  (8000, 'Jana Nováková', 'jana@stormcms.test', '777111222', 'eshop');
+INSERT INTO WM05_Catalog (WM05_id, WM05_ModuleKey, WM05_Name, WM05_Code, WM05_Price, WM05_PriceWithTax) VALUES
+  (8010, 'eshop', 'Konvice Ledňáček', 'LED-100', 1074, 1299.5),
+  (8011, 'eshop', 'Kávovar Ledovec', 'LED-200', 4124, 4990);
+INSERT INTO WM34_Variant (WM34_id, WM34_WM05_id, WM34_Title, WM34_Position) VALUES (8012, 8011, 'Stříbrný', 1);
+INSERT INTO WM07_Order (WM07_id, WM07_Number, WM07_ModuleKey, WM07_Date, WM07_Name, WM07_Email, WM07_WM16_id, WM07_PriceTotal) VALUES
+  (8020, '2024-0815', 'eshop', '2024-05-02 10:00', 'Jana Nováková', 'jana@stormcms.test', 8000, 6289.5);
+INSERT INTO WM08_OrderProduct (WM08_id, WM08_WM07_id, WM08_WM05_id, WM08_WM34_id, WM08_Amount, WM08_Code, WM08_Name, WM08_PriceWithTax) VALUES
+  (8021, 8020, 8010, NULL, 1, 'LED-100', 'Konvice Ledňáček', 1299.5),
+  (8022, 8020, 8011, 8012, 1, 'LED-200', 'Kávovar Ledovec', 4990);

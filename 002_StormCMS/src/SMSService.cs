@@ -167,7 +167,7 @@ namespace StormCMS
                     phone = preparePhone(phone, "+420", true);
                     WebRequest requestSmska = WebRequest.Create(string.Format(url, parameters["SMS.uid"], parameters["SMS.password"], HttpUtility.UrlEncode(phone), HttpUtility.UrlEncode(msg)));
                     requestSmska.ContentType = "text/html; charset=utf-8";
-                    requestSmska.GetResponse();
+                    requestSmska.GetResponse().Close();
                     e.Sended = true;
                     break;
 
