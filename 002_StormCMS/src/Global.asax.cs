@@ -27,6 +27,7 @@ namespace StormCMS
 
 		protected virtual void Application_Start(Object sender, EventArgs e)
 		{
+			PdfSharp.Fonts.GlobalFontSettings.FontResolver = new DejaVuFontResolver();
 			createSystem();
 
 			if (WebConfigurationManager.AppSettings["SqlCaching"] != null && WebConfigurationManager.AppSettings["SqlCaching"].ToLower() == "true")
