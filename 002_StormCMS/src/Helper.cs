@@ -825,7 +825,7 @@ namespace StormCMS
             int lastid = serv.IndexOf(".asmx");
             if (lastid > -1)
             {
-                serv = serv.Substring(0, lastid);
+                serv = url.Substring(0, lastid);
                 lastid = serv.LastIndexOf("/");
                 if (lastid > -1)
                 {

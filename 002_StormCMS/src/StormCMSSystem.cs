@@ -2668,7 +2668,7 @@ namespace StormCMS
                 }
             }
             else
-                return response.StatusCode.ToString();
+                using (response) return response.StatusCode.ToString();
         }
 
         public static Control FindControlRecursive(Control Root, string Id)

@@ -21,7 +21,7 @@ namespace StormCMS
         [ScriptMethod]
         public string[] GetCodeCompletion(string prefixText, int count)
         {
-            ISelect r = StormSystem.Binder["WM05_Catalog"].Where("WM05_Code LIKE {0} OR WM05_Name LIKE {0}", "'" + (prefixText ?? string.Empty).Replace("'", "''") + "'").Order("WM05_Code, WM05_Name");
+            ISelect r = StormSystem.Binder["WM05_Catalog"].Where("WM05_Code LIKE {0} OR WM05_Name LIKE {0}", (prefixText ?? string.Empty) + "%").Order("WM05_Code, WM05_Name");
             string[] results = new string[Math.Max(0, Math.Min(r.Objects.Count, count))];
             for (int i = 0; i < r.Objects.Count && i < count; i++)
             {
