@@ -27,6 +27,7 @@ namespace StormCMS
 
 		protected virtual void Application_Start(Object sender, EventArgs e)
 		{
+			PdfSharp.Fonts.GlobalFontSettings.FontResolver = new DejaVuFontResolver();
 			createSystem();
 			// Mono's cache reads its settings through the virtual path provider on its first insert, which the provider's own map makes: insert first
 			Context.Cache.Insert(typeof(xStormCMSVirtualPathProvider).FullName, DateTime.Now);
