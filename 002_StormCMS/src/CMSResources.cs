@@ -1,3 +1,6 @@
+// The administration's script, served through WebResource.axd (StormCMSSystem.AddJavaScriptResource)
+[assembly: System.Web.UI.WebResource("StormCMS.JavaScript.StormCMS.js", "text/javascript")]
+
 namespace StormCMS
 {
     /// <summary>

@@ -1,0 +1,1 @@
+<div id="administrationDiv" runat="server" class="administration"></div>

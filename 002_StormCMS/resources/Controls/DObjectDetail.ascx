@@ -1,0 +1,1 @@
+<div id="dObjectDetailHolder" runat="server" class="dObjectDetail"></div>

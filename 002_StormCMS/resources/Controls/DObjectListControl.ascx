@@ -1,0 +1,1 @@
+<div id="DObjectListDiv" runat="server" class="dObjectList"></div>

@@ -1,0 +1,1 @@
+<div id="slavesControlDiv" runat="server" class="slavesControl"></div>

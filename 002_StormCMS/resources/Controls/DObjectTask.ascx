@@ -1,0 +1,1 @@
+<div id="dObjectTaskDiv" runat="server" class="dObjectTask"></div>

@@ -1,0 +1,1 @@
+<div id="systemMenuControlDiv" runat="server" class="systemMenuControl"></div>

@@ -1,0 +1,1 @@
+<div id="taskMenuControlDiv" runat="server" class="taskMenuControl"></div>
