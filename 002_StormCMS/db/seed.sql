@@ -177,3 +177,32 @@ INSERT INTO WM07_Order (WM07_id, WM07_Number, WM07_ModuleKey, WM07_Date, WM07_Na
 INSERT INTO WM08_OrderProduct (WM08_id, WM08_WM07_id, WM08_WM05_id, WM08_WM34_id, WM08_Amount, WM08_Code, WM08_Name, WM08_PriceWithTax) VALUES
   (8021, 8020, 8010, NULL, 1, 'LED-100', 'Konvice Ledňáček', 1299.5),
   (8022, 8020, 8011, 8012, 1, 'LED-200', 'Kávovar Ledovec', 4990);
+-- J32, J33 (issue 15): administration. Orders of one customer for the admin lists (DSystem.aspx task and list,
+-- Admin.aspx?action=orders), two of them with their lines; a hidden article with its nice URL for the copy
+-- (cm_action=objectcopy); and two field settings of the site (WM13_Property rows that give an existing field
+-- its editor's parameters): the product of an order line is chosen by auto-complete, a gallery picture is
+-- uploaded by AjaxUpload. Ids 6000-6999.
+INSERT INTO WM07_Order (WM07_id, WM07_Number, WM07_ModuleKey, WM07_Date, WM07_Name, WM07_Email, WM07_Phone, WM07_OrderState,
+  WM07_Price, WM07_PriceWithTax, WM07_PriceTotal) VALUES
+  (6001, '2025-6001', 'eshop', '2025-01-01 09:00', 'Petr Svoboda', 'petr.svoboda@stormcms.test', '602000001', 1, 1000, 1210, 1210),
+  (6002, '2025-6002', 'eshop', '2025-01-02 09:00', 'Petr Svoboda', 'petr.svoboda@stormcms.test', '602000001', 1, 2000, 2420, 2420),
+  (6003, '2025-6003', 'eshop', '2025-01-03 09:00', 'Petr Svoboda', 'petr.svoboda@stormcms.test', '602000001', 1, 1000, 1210, 1210),
+  (6004, '2025-6004', 'eshop', '2025-01-04 09:00', 'Petr Svoboda', 'petr.svoboda@stormcms.test', '602000001', 1, 1000, 1210, 1210),
+  (6005, '2025-6005', 'eshop', '2025-01-05 09:00', 'Petr Svoboda', 'petr.svoboda@stormcms.test', '602000001', 1, 1000, 1210, 1210),
+  (6006, '2025-6006', 'eshop', '2025-01-06 09:00', 'Petr Svoboda', 'petr.svoboda@stormcms.test', '602000001', 1, 1000, 1210, 1210),
+  (6007, '2025-6007', 'eshop', '2025-01-07 09:00', 'Petr Svoboda', 'petr.svoboda@stormcms.test', '602000001', 1, 1000, 1210, 1210),
+  (6008, '2025-6008', 'eshop', '2025-01-08 09:00', 'Petr Svoboda', 'petr.svoboda@stormcms.test', '602000001', 1, 1000, 1210, 1210),
+  (6009, '2025-6009', 'eshop', '2025-01-09 09:00', 'Petr Svoboda', 'petr.svoboda@stormcms.test', '602000001', 1, 1000, 1210, 1210),
+  (6010, '2025-6010', 'eshop', '2025-01-10 09:00', 'Petr Svoboda', 'petr.svoboda@stormcms.test', '602000001', 1, 1000, 1210, 1210),
+  (6011, '2025-6011', 'eshop', '2025-01-11 09:00', 'Petr Svoboda', 'petr.svoboda@stormcms.test', '602000001', 1, 1000, 1210, 1210),
+  (6012, '2025-6012', 'eshop', '2025-01-12 09:00', 'Petr Svoboda', 'petr.svoboda@stormcms.test', '602000001', 1, 3000, 3630, 3630);
+INSERT INTO WM08_OrderProduct (WM08_id, WM08_WM07_id, WM08_WM05_id, WM08_Amount, WM08_Price, WM08_PriceWithTax,
+  WM08_TotalPrice, WM08_Code, WM08_Name) VALUES
+  (6101, 6002, 7011, 2, 1000, 1210, 2420, 'PRILBA-01', 'Horská přilba Skála'),
+  (6102, 6012, 7011, 3, 1000, 1210, 3630, 'PRILBA-01', 'Horská přilba Skála');
+INSERT INTO WM13_Property (WM13_id, WM13_ObjectName, WM13_Name, WM13_Params, WM13_LinkObject, WM13_LinkIndex, WM13_LinkTextFormat) VALUES
+  (6901, 'WM08_OrderProduct', 'WM05_id', E'LookupType=ajaxautocomplete\nLookupAutoCompleteField=WM05_Name', 'WM05_Catalog', 1, '{Name}'),
+  (6902, 'WM03_Gallery', 'Image', 'AjaxUpload=1', NULL, NULL, NULL);
+INSERT INTO WM02_Article (WM02_id, WM02_ModuleKey, WM02_Date, WM02_Visible, WM02_Title, WM02_Perex, WM02_Text) VALUES
+  (6201, 'archiv', '2023-06-01 10:00', 0, 'Archivní článek', '<p>Starší zpráva.</p>', '<p>Text starší zprávy.</p>');
+INSERT INTO WM24_NiceUrl (WM24_id, WM24_L_id, WM24_Object, WM24_NiceUrl) VALUES (6202, 6201, 'WM02_Article', 'archivni-clanek');

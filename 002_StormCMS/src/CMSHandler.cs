@@ -211,7 +211,7 @@ namespace StormCMS
                     }
 
                     DObject newobj = EvnoTia.StormSystem.Binder.NewObject(context.Request["objectname"]);
-                    newobj.CopyFrom(obj, "id");
+                    newobj.CopyFrom(obj, "id", "NiceUrl");
 
                     if (!string.IsNullOrEmpty(context.Request["slaves"]))
                     {

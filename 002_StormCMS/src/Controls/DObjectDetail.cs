@@ -1500,8 +1500,8 @@ namespace StormCMS.Controls
                             {
                                 if (field.EditorType == FieldEditorType.Integer)
                                     val = val.ToString().Replace(" ", "");
-                                if (field.EditorType == FieldEditorType.Double)
-                                    val = val.ToString().Replace(" ", "").Replace(".", NumberFormatInfo.CurrentInfo.NumberDecimalSeparator).Replace(",", NumberFormatInfo.CurrentInfo.NumberDecimalSeparator);
+                                if (field.EditorType == FieldEditorType.Double || field.EditorType == FieldEditorType.Currency)
+                                    val = val.ToString().Replace(" Kč", "").Replace(" ", "").Replace(".", NumberFormatInfo.CurrentInfo.NumberDecimalSeparator).Replace(",", NumberFormatInfo.CurrentInfo.NumberDecimalSeparator);
                             }
                             break;
                     }

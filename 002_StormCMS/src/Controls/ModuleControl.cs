@@ -876,11 +876,8 @@ namespace StormCMS.Controls {
                     a.ServerClick += (EventHandler)urls[i];
                 }
                 else {
-                    if (urlAmpRegex.IsMatch(urls[i].ToString())) {
-                        a.HRef = urlAmpRegex.Replace(urls[i].ToString(), "&amp;");
-                    } else {
-                        a.HRef = urls[i].ToString();
-                    }
+                    // the anchor encodes its href itself
+                    a.HRef = urls[i].ToString();
                 }
             }
 

@@ -32,12 +32,15 @@ namespace StormCMS.Controls {
             this.rightsMenuDiv = (HtmlGenericControl)this.FindControl("rightsMenuDiv");
 
             this.selectObjects = new ListBox();
+            // Mono writes the name of a list box (and so posts its choice) only when it has an ID
+            this.selectObjects.ID = "selectObjects";
             this.selectObjects.CssClass = "rightsObjects";
             rightsSelectsDiv.Controls.Add(this.selectObjects);
             this.selectObjects.AutoPostBack = true;
             this.selectObjects.SelectedIndexChanged += new EventHandler(this.selectObjects_SelectedIndexChanged);
 
             this.selectUsers = new ListBox();
+            this.selectUsers.ID = "selectUsers";
             this.selectUsers.CssClass = "rightsUsers";
             rightsSelectsDiv.Controls.Add(this.selectUsers);
             this.selectUsers.AutoPostBack = true;

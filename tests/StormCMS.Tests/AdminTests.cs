@@ -1,0 +1,170 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace StormCMS.Tests
+{
+    /// <summary>
+    /// J32, J33: the administration as the editor admin uses it: DSystem.aspx (menu, lists, details, rights),
+    /// the edit menus of the site's pages, Admin.aspx and AgmoTest.aspx. The seed holds the orders 2025-6001
+    /// to 2025-6012 of Petr Svoboda.
+    /// </summary>
+    public class AdminTests
+    {
+        static Browser Editor()
+        {
+            Browser site = new Browser();
+            site.LogIn("admin", "admin");
+            return site;
+        }
+
+        /// <summary>The address of a link of the page, found by its text.</summary>
+        static string Link(string html, string text)
+        {
+            Match m = Regex.Match(html, "href=\"([^\"]+)\"[^>]*>" + Regex.Escape(text) + "<");
+            Assert.True(m.Success, "no link " + text);
+            string url = WebUtility.HtmlDecode(m.Groups[1].Value);
+            return url.StartsWith("http") ? new Uri(url).PathAndQuery : "/" + url.TrimStart('/');
+        }
+
+        static string Attr(string tag, string name)
+        {
+            Match m = Regex.Match(tag, " " + name + "=\"([^\"]*)\"");
+            return m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value) : null;
+        }
+
+        /// <summary>What a browser posts from the page's form (inputs, text areas, chosen options), with the given fields set.</summary>
+        static Dictionary<string, string> Fields(string html, params string[] fields)
+        {
+            Dictionary<string, string> form = new Dictionary<string, string>();
+            foreach (Match m in Regex.Matches(html, "<input [^>]*>"))
+            {
+                string name = Attr(m.Value, "name"), type = Attr(m.Value, "type"), value = Attr(m.Value, "value") ?? "";
+                bool check = type == "checkbox" || type == "radio";
+                if (name != null && type != "submit" && type != "file" && (!check || m.Value.Contains("checked")))
+                    form[name] = check && value == "" ? "on" : value;
+            }
+            foreach (Match m in Regex.Matches(html, "(<textarea [^>]*>)\r?\n?([^<]*)</textarea>"))
+                form[Attr(m.Groups[1].Value, "name")] = WebUtility.HtmlDecode(m.Groups[2].Value);
+            foreach (Match m in Regex.Matches(html, "(<select [^>]*>)(.*?)</select>", RegexOptions.Singleline))
+            {
+                Match option = Regex.Match(m.Groups[2].Value, "<option selected=\"selected\" value=\"([^\"]*)\"");
+                if (!option.Success) option = Regex.Match(m.Groups[2].Value, "<option value=\"([^\"]*)\"");
+                if (Attr(m.Groups[1].Value, "name") != null && option.Success)
+                    form[Attr(m.Groups[1].Value, "name")] = WebUtility.HtmlDecode(option.Groups[1].Value);
+            }
+            for (int i = 0; i + 1 < fields.Length; i += 2)
+                form[fields[i]] = fields[i + 1];
+            return form;
+        }
+
+        /// <summary>The name of the form field whose name ends so.</summary>
+        static string Name(string html, string end)
+        {
+            return Regex.Match(html, "name=\"([^\"]*" + Regex.Escape(end) + ")\"").Groups[1].Value;
+        }
+
+        static string Button(string html, string text)
+        {
+            return Regex.Match(html, "name=\"([^\"]+)\" value=\"" + text + "\"").Groups[1].Value;
+        }
+
+        static string Menu(Browser site, string item)
+        {
+            return Link(site.Get("/DSystem.aspx?cm_action=system&systemMenu=100001"), item);
+        }
+
+        [Fact]
+        public void OrderList_IsFilteredAndPaged()
+        {
+            using (Browser site = Editor())
+            {
+                string list = Menu(site, "Objednávky"), html = site.Get(list);
+                string target = Regex.Match(html, "__doPostBack\\(&#39;([^&]+)&#39;,&#39;Filter\\$WM07_Email&#39;\\)").Groups[1].Value;
+                html = site.Post(list, Fields(html, "__EVENTTARGET", target, "__EVENTARGUMENT", "Filter$WM07_Email", Name(html, "filter$WM07_Email"), "petr.svoboda"));
+                Assert.Equal(Enumerable.Range(3, 10).Reverse().Select(n => "2025-60" + n.ToString("00")), Regex.Matches(html, "<td>(2025-60\\d\\d)</td>").Cast<Match>().Select(m => m.Groups[1].Value));
+                Assert.Contains("Strana 1 z 2", html);
+                html = site.Post(list, Fields(html, "__EVENTTARGET", target, "__EVENTARGUMENT", "Page$1"));
+                Assert.Equal(new[] { "2025-6002", "2025-6001" }, Regex.Matches(html, "<td>(2025-60\\d\\d)</td>").Cast<Match>().Select(m => m.Groups[1].Value));
+                Assert.Contains("Strana 2 z 2", html);
+            }
+        }
+
+        [Fact]
+        public void Record_ChangedInItsDetail_ShowsSoInTheList()
+        {
+            using (Browser site = Editor())
+            {
+                string list = Menu(site, "Objednávky");
+                string detail = "/" + WebUtility.HtmlDecode(Regex.Match(site.Get(list), "href=\"(DSystem.aspx\\?cm_action=detail&objectname=WM07_Order&id=6005&[^\"]+)\"").Groups[1].Value);
+                string html = site.Get(detail);
+                Assert.Contains("value=\" 1 210,00 Kč\"", html); // the price as the currency editor shows it
+                site.Post(detail, Fields(html, Name(html, "WM07_Phone"), "777 888 999", Name(html, "WM07_PriceTotal"), "1 500,50 Kč", Name(html, "_Button_save"), "Uložit"));
+                Assert.Equal(HttpStatusCode.Found, site.Status);
+                Assert.Contains("<td>2025-6005</td><td>Petr Svoboda</td><td>petr.svoboda@stormcms.test</td><td>777 888 999</td><td> 1 500,50 Kč</td>", site.Get(list));
+            }
+        }
+
+        [Fact]
+        public void Article_IsCreatedWithItsRequiredTitleOnly_AndDeleted()
+        {
+            using (Browser site = Editor())
+            {
+                string list = Menu(site, "Články"), html = site.Get(list);
+                string create = Link(html, "<div class=\"newObject\">&nbsp;</div>");
+                html = site.Get(create);
+                html = site.Post(create, Fields(html, Name(html, "WM02_ModuleKey"), "archiv", Name(html, "_Button_save"), "Uložit"));
+                Assert.Contains("Není zadaná hodnota pro 'Titulek'", html);
+                site.Post(create, Fields(html, Name(html, "WM02_Title"), "Článek ze správy", Name(html, "_Button_save"), "Uložit"));
+                Assert.Equal(HttpStatusCode.Found, site.Status);
+
+                Match row = Regex.Match(site.Get(list), "href=\"([^\"]+)\"><div class=\"rowEdit\">&nbsp;</div></a></td><td>[^<]*</td><td>Článek ze správy</td><td>archiv</td>");
+                Assert.True(row.Success);
+                string detail = "/" + WebUtility.HtmlDecode(row.Groups[1].Value);
+                html = site.Get(detail);
+                site.Post(detail, Fields(html, Name(html, "_Button_delete"), "Smazat"));
+                Assert.Equal(HttpStatusCode.Found, site.Status);
+                Assert.DoesNotContain("Článek ze správy", site.Get(list));
+            }
+        }
+
+        [Fact]
+        public void RightGranted_ShowsTheVisitorHerMenuItem()
+        {
+            using (Browser jana = new Browser())
+            using (Browser site = Editor())
+            {
+                jana.LogIn("jana", "jana");
+                Assert.DoesNotContain(">Články<", jana.Get("/DSystem.aspx?cm_action=system&systemMenu=100001"));
+
+                string rights = "/DSystem.aspx?cm_action=rights", html = site.Get(rights);
+                Match tree = Regex.Match(html, "id=\"([^\"]+)\" type=\"radio\" name=\"([^\"]+)\" value=\"Strom úloh\"");
+                html = site.Post(rights, Fields(html, "__EVENTTARGET", tree.Groups[1].Value, tree.Groups[2].Value, "Strom úloh"));
+                string target = WebUtility.HtmlDecode(Regex.Match(html, "<option value=\"(SD11_Tree:\\d+)\">Čl&#225;nky</option>").Groups[1].Value);
+                html = site.Post(rights, Fields(html, "__EVENTTARGET", Name(html, "selectUsers"), Name(html, "selectObjects"), target, Name(html, "selectUsers"), "2000"));
+                site.Post(rights, Fields(html, Name(html, "checkObjReadAllow"), "on", Button(html, "Uložit změny"), "Uložit změny"));
+
+                Assert.Contains(">Články</a>", jana.Get("/DSystem.aspx?cm_action=system&systemMenu=100001"));
+            }
+        }
+
+        [Fact]
+        public void EditMenuOfAPage_OpensTheRecord_AndACopyGetsItsOwnNiceUrl()
+        {
+            using (Browser site = Editor())
+            {
+                string edit = Regex.Match(site.Get("/cz/aktuality.html"), "class=\"editChange\" href=\"([^\"]+)\">Upravit<").Groups[1].Value;
+                Assert.Contains("value=\"Úvod\"", site.Get(new Uri(WebUtility.HtmlDecode(edit)).PathAndQuery));
+
+                site.Get("/CMSSystem.aspx?cm_action=objectcopy&objectname=WM02_Article&objectid=6201");
+                Assert.Equal(HttpStatusCode.Found, site.Status);
+                string html = site.Get(new Uri(site.Location).PathAndQuery);
+                Assert.Contains("value=\"Archivní článek\"", html);
+                Assert.Contains("value=\"archivni-clanek-1\"", html);
+            }
+        }
+    }
+}
