@@ -1,2 +1,2 @@
 <%@ Page Language="C#" %>
-<% Response.Redirect("~/" + StormCMS.StormCMSSystem.DefaultLanguage + "/index.html"); %>
+<% Response.Redirect("~/" + StormCMS.StormCMSSystem.DefaultLanguage + "/index.html" + Request.Url.Query); %>

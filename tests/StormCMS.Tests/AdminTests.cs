@@ -166,5 +166,35 @@ namespace StormCMS.Tests
                 Assert.Contains("value=\"archivni-clanek-1\"", html);
             }
         }
+
+        [Fact]
+        public void AdminOrders_AskTheVisitorToLogIn_AndShowTheEditorTheOrders()
+        {
+            using (Browser site = new Browser())
+            {
+                site.Get("/Admin.aspx?action=orders");
+                Assert.Equal("/Default.aspx?cm_action=login", site.Location);
+                site.Get(site.Location);
+                Assert.Equal("/cz/index.html?cm_action=login", site.Location);
+                Assert.Contains("<input type=\"password\" id=\"Login_Password\" name=\"Login_Password\" />", site.Get(site.Location));
+
+                site.LogIn("admin", "admin");
+                Assert.Contains("<td>2025-6012</td><td>Petr Svoboda</td>", site.Get("/Admin.aspx?action=orders"));
+            }
+        }
+
+        [Fact]
+        public void AgmoTestPage_SendsTheSmsToTheAgmoPage()
+        {
+            using (Browser site = Editor())
+            {
+                string html = site.Get("/AgmoTest.aspx");
+                Assert.Contains("value=\"/Agmo.aspx\"", html);
+                string[] inputs = Regex.Matches(html, "<(?:input|textarea) name=\"([^\"]+)\"").Cast<Match>().Select(m => m.Groups[1].Value).ToArray(); // page, phone, SMS
+                site.Post("/AgmoTest.aspx", Fields(html, inputs[1], "+420777111222", inputs[2], "STAV 2025-6001", Button(html, "Test"), "Test"));
+                Assert.Equal("/Agmo.aspx?methName=NewSMS&id=0&phone=%2b420777111222&data=STAV+2025-6001", site.Location);
+                Assert.StartsWith("OK\nphone=%2b420777111222&data=D%c4%9bkujeme", site.Get(site.Location));
+            }
+        }
     }
 }
