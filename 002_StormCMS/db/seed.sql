@@ -177,3 +177,53 @@ INSERT INTO WM07_Order (WM07_id, WM07_Number, WM07_ModuleKey, WM07_Date, WM07_Na
 INSERT INTO WM08_OrderProduct (WM08_id, WM08_WM07_id, WM08_WM05_id, WM08_WM34_id, WM08_Amount, WM08_Code, WM08_Name, WM08_PriceWithTax) VALUES
   (8021, 8020, 8010, NULL, 1, 'LED-100', 'Konvice Ledňáček', 1299.5),
   (8022, 8020, 8011, 8012, 1, 'LED-200', 'Kávovar Ledovec', 4990);
+-- J22-J25 (issue 12): catalog, basket, orders, payments and reservations (content/cz/katalog.aspx, kosik.aspx,
+-- objednavka.aspx, rezervace.aspx), ids 3000-3999. Categories with nice URLs (niceurl.xml: /cz/katalog/<nice url>.html),
+-- products of the module "catalog" with prices, VAT, stock, variants, a related product, an action, a product
+-- parameter with its filter, price categories, a hall of seats for a concert; the order's contact fields that must
+-- be filled (WM13: e-mail and name of WM07_Order).
+INSERT INTO WM28_Vat (WM28_id, WM28_Name, WM28_Rate) VALUES (3090, '12 %', 12);
+INSERT INTO WM29_FieldsGroup (WM29_id, WM29_Name) VALUES (3040, 'Lahve');
+INSERT INTO WM04_Tree (WM04_id, WM04_WM04_id, WM04_ModuleKey, WM04_Title, WM04_Text, WM04_Position, WM04_Visibility,
+  WM04_Left, WM04_Right, WM04_WM29_id, WM04_InheritFields) VALUES
+  (3000, NULL, 'catalog', 'Cyklistické doplňky', '<p>Vše, co se vejde na kolo.</p>', 2, 1, 101, 104, NULL, 0),
+  (3001, 3000, 'catalog', 'Lahve', '<p>Lahve na pití.</p>', 1, 1, 102, 103, 3040, 1),
+  (3002, NULL, 'catalog', 'Vstupenky', '<p>Koncerty a divadlo.</p>', 3, 1, 105, 106, NULL, 0);
+INSERT INTO WM05_Catalog (WM05_id, WM05_ModuleKey, WM05_WM04_id, WM05_Name, WM05_Code, WM05_Description, WM05_Text,
+  WM05_Visibility, WM05_Clicks, WM05_Price, WM05_PriceWithTax, WM05_Amount, WM05_Action, WM05_Position, WM05_WM28_id, WM05_WM17_id) VALUES
+  (3010, 'catalog', 3001, 'Cyklolahev Proud', 'LAH-01', 'Lahev 0,5 l s ventilem.', '<p>Nezávadný plast bez BPA.</p>',
+   1, 0, 200, 242, 20, 'novinka', 1, 7000, NULL),
+  (3011, 'catalog', 3001, 'Cyklolahev Tok', 'LAH-02', 'Lahev 0,75 l.', '<p>Vejde se do každého košíku.</p>',
+   1, 0, 250, 302.5, 10, NULL, 2, 7000, NULL),
+  (3012, 'catalog', 3000, 'Košík na lahev', 'KOS-01', 'Hliníkový košík.', '<p>Dvě barvy.</p>',
+   1, 0, 100, 121, 5, 'novinka', 3, 7000, NULL),
+  (3013, 'catalog', 3001, 'Cyklolahev Vodopád', 'LAH-03', 'Připravujeme.', NULL, 0, 0, 300, 363, 0, NULL, 4, 7000, NULL),
+  (3020, 'catalog', 3002, 'Koncert Jaro', 'VST-01', 'Jarní koncert v malém sále.', '<p>Místa k sezení.</p>',
+   1, 0, 300, 336, NULL, NULL, 1, 3090, 3050);
+INSERT INTO WM34_Variant (WM34_id, WM34_WM05_id, WM34_Title, WM34_Position, WM34_Visibility, WM34_Price, WM34_PriceWithTax, WM34_Amount) VALUES
+  (3014, 3012, 'Černý', 1, 1, 100, 121, 3),
+  (3015, 3012, 'Stříbrný', 2, 1, 100, 121, 2);
+INSERT INTO WM06_RelatedProducts (WM06_id, WM06_WM05_parent, WM06_WM05_related) VALUES (3016, 3010, 3011);
+INSERT INTO WM24_NiceUrl (WM24_id, WM24_L_id, WM24_Object, WM24_NiceUrl) VALUES
+  (3030, 3000, 'WM04_Tree', 'cyklisticke-doplnky'),
+  (3031, 3001, 'WM04_Tree', 'lahve'),
+  (3032, 3010, 'WM05_Catalog', 'cyklolahev-proud'),
+  (3033, 3011, 'WM05_Catalog', 'cyklolahev-tok'),
+  (3034, 3012, 'WM05_Catalog', 'kosik-na-lahev');
+INSERT INTO WM30_UserField (WM30_id, WM30_Name, WM30_Title, WM30_Type, WM30_Values, WM30_WM29_id, WM30_Filter) VALUES
+  (3041, 'Objem', 'Objem', 3, E'500 ml\n750 ml', 3040, 1);
+INSERT INTO WM31_FieldData (WM31_id, WM31_WM30_id, WM31_WM05_id, WM31_ValueText, WM31_Visibility) VALUES
+  (3042, 3041, 3010, '500 ml', 1),
+  (3043, 3041, 3011, '750 ml', 1);
+INSERT INTO WM38_FieldsGroupTree (WM38_id, WM38_WM04_id, WM38_WM29_id) VALUES (3044, 3001, 3040);
+INSERT INTO WM18_PriceCategory (WM18_id, WM18_Name, WM18_Discount, WM18_UseAllways) VALUES
+  (3060, 'Plné vstupné', 0, 1),
+  (3061, 'Student', 20, 1);
+INSERT INTO WM17_Rezervation (WM17_id, WM17_WM17_id, WM17_Title, WM17_Left, WM17_Top, WM17_Width, WM17_Height) VALUES
+  (3050, NULL, 'Malý sál', 0, 0, 200, 80),
+  (3051, 3050, 'A1', 10, 20, 40, 40),
+  (3052, 3050, 'A2', 60, 20, 40, 40),
+  (3053, 3050, 'A3', 110, 20, 40, 40);
+INSERT INTO WM13_Property (WM13_id, WM13_ObjectName, WM13_Name, WM13_Required) VALUES
+  (3070, 'WM07_Order', 'Name', 1),
+  (3071, 'WM07_Order', 'Email', 1);

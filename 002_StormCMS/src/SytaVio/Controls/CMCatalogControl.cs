@@ -808,10 +808,10 @@ namespace StormCMS.Controls
 								// Type 4 values are treated as bit flags, and a value matches when
 								// all its bits are set. For example, a filter of 6 matches a
 								// stored 7 (7 & 6 = 6) but not a stored 5.
-								query += " ( wm05_id in ( select wm31_wm05_id from wm31_FieldData where wm31_wm30_id={0} and (cast(cast(wm31_ValueText as nvarchar(max)) as int) & {" + plist.Count + "} ) = {" + plist.Count + "}) ) ";
+								query += " ( wm05_id in ( select wm31_wm05_id from wm31_FieldData where wm31_wm30_id={0} and (cast(cast(wm31_ValueText as varchar) as int) & {" + plist.Count + "} ) = {" + plist.Count + "}) ) ";
 								plist.Add(Convert.ToInt64(value));
 							} else {
-								query += " ( wm05_id in ( select wm31_wm05_id from wm31_FieldData where wm31_wm30_id={0} and cast(wm31_ValueText as nvarchar(max))={" + plist.Count + "}) ) ";
+								query += " ( wm05_id in ( select wm31_wm05_id from wm31_FieldData where wm31_wm30_id={0} and cast(wm31_ValueText as varchar)={" + plist.Count + "}) ) ";
 								plist.Add(value);
 							}
 						}
