@@ -22,9 +22,10 @@ namespace StormCMS.Tests
             client.Timeout = TimeSpan.FromMinutes(3);
         }
 
+        /// <summary>A path of the site, or an absolute address (another server the site sends the browser to).</summary>
         public string Get(string path)
         {
-            return read(client.GetAsync(Root + path).Result);
+            return read(client.GetAsync(url(path)).Result);
         }
 
         public byte[] GetBytes(string path)
@@ -36,7 +37,7 @@ namespace StormCMS.Tests
 
         public string Post(string path, IDictionary<string, string> form)
         {
-            return read(client.PostAsync(Root + path, new FormUrlEncodedContent(form)).Result);
+            return read(client.PostAsync(url(path), new FormUrlEncodedContent(form)).Result);
         }
 
         /// <summary>Posts the form with a file, as a form with enctype multipart/form-data does.</summary>
@@ -47,6 +48,11 @@ namespace StormCMS.Tests
                 content.Add(new StringContent(f.Value), f.Key);
             content.Add(new ByteArrayContent(file), field, fileName);
             return read(client.PostAsync(Root + path, content).Result);
+        }
+
+        static string url(string path)
+        {
+            return path.StartsWith("http://") ? path : Root + path;
         }
 
         string read(HttpResponseMessage response)

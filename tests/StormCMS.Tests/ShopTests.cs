@@ -7,8 +7,9 @@ using Xunit;
 namespace StormCMS.Tests
 {
     /// <summary>
-    /// J22, J23: the catalog (content/cz/katalog.aspx) and the basket (kosik.aspx, kosik-nv.aspx), on the seed's
-    /// products of the module "catalog" (ids 3000-3999).
+    /// J22-J25: the catalog (content/cz/katalog.aspx), the basket (kosik.aspx), the order (objednavka.aspx) with its
+    /// mails and card payments (MuzoResponse.aspx, platba-payu*.aspx), the editor's orders (objednavky.aspx) and the
+    /// seats of a concert (rezervace.aspx), on the seed's products of the module "catalog" (ids 3000-3999).
     /// </summary>
     public class ShopTests
     {
@@ -29,6 +30,25 @@ namespace StormCMS.Tests
         static string addToBasket(Browser site, string query)
         {
             return site.Get("/CMSSystem.aspx?cm_action=ajax_addtobasket&ModuleKey=catalog&" + query);
+        }
+
+        /// <summary>Checks the basket out: delivery by post and the payment, then the contact; the reply to the last post.</summary>
+        static string checkOut(Browser site, string payment, string email)
+        {
+            string page = "/content/cz/objednavka.aspx", html = site.Get(page);
+            site.Post(page, PostBack(html, "order", "nextPage", "order$catalog_delivery", "delivery_1", "order$catalog_payments", payment));
+            page = new Uri(site.Location).PathAndQuery;
+            return site.Post(page, PostBack(site.Get(page), "order", "saveOrder", "order$Order_Name", "Eva Malá", "order$Order_Email", email));
+        }
+
+        static int stock(Browser site, int product)
+        {
+            return int.Parse(Regex.Match(site.Get("/content/cz/katalog.aspx?catalog=3001&productId=" + product), "Skladem: (\\d+) ks").Groups[1].Value);
+        }
+
+        static string newEmail()
+        {
+            return "eva" + DateTime.Now.Ticks % 100000000 + "@stormcms.test";
         }
 
         [Fact]
@@ -103,6 +123,126 @@ namespace StormCMS.Tests
                     third.LogIn("jana", "jana");
                     Assert.Contains("Košík je prázdný.", third.Get("/content/cz/kosik.aspx"));
                 }
+            }
+        }
+
+        [Fact]
+        public void Order_GetsItsNumber_TakesTheStock_IsMailed_AndTheEditorSetsItsState()
+        {
+            string email = newEmail();
+            using (Browser site = new Browser())
+            {
+                int before = stock(site, 3011);
+                addToBasket(site, "Count=2&Id=3011");
+                string html = checkOut(site, "payment_1", email);
+                Assert.Contains("alert(\"Vaše objednávka byla odeslána.\")", html);
+                Assert.Equal(before - 2, stock(site, 3011));
+
+                Mail mail = Servers.WaitForMail(m => m.EnvelopeTo == email);
+                string number = Regex.Match(mail.Subject, "^Objednávka (OBJ-\\d{6})$").Groups[1].Value;
+                Assert.Contains("LAH-02 Cyklolahev Tok : 2 ks, 605,00 Kč", mail.Body);
+                Assert.Contains("Celkem k úhradě: 725,00 Kč", mail.Body); // with the post's 120 Kč
+                Assert.Contains(email, Servers.WaitForMail(m => m.EnvelopeTo == "obchod@stormcms.test" && m.Subject == "Nová objednávka " + number).Body);
+                Assert.Contains("Košík je prázdný.", site.Get("/content/cz/kosik.aspx"));
+            }
+            using (Browser editor = new Browser())
+            {
+                editor.LogIn("admin", "admin");
+                string html = editor.Get("/content/cz/objednavky.aspx");
+                string page = "/content/cz/objednavky.aspx?id=" + Regex.Match(html, "<a href=\"\\?id=(\\d+)\">[^<]*</a> [^<]* Eva Malá " + email).Groups[1].Value;
+                html = editor.Post(page, PostBack(editor.Get(page), "order", "SendClick", "order$Edit_OrderState", "20"));
+                Assert.Contains("je uložena.\")", html);
+                Assert.NotNull(Servers.WaitForMail(m => m.EnvelopeTo == email && m.Subject.EndsWith(" byla odeslána")));
+            }
+        }
+
+        [Fact]
+        public void Order_WithoutEmail_IsRefused()
+        {
+            using (Browser site = new Browser())
+            {
+                addToBasket(site, "Count=1&Id=3011");
+                string html = checkOut(site, "payment_1", "");
+                Assert.Contains("alert(\"Není zadaná hodnota pro 'E-mail'", html);
+                Assert.Contains("id=\"order_Order_Email\" type=\"text\" value=\"\" class=\" error\"", html);
+                Assert.Contains("Cyklolahev Tok", site.Get("/content/cz/kosik.aspx")); // still in the basket
+            }
+        }
+
+        [Fact]
+        public void CardPayment_GatewaysSignedAnswerMarksTheOrderPaid_ARefusedOrForgedOneDoesNot()
+        {
+            using (Browser site = new Browser())
+            {
+                foreach (string decision in new[] { "accept", "refuse" })
+                {
+                    addToBasket(site, "Count=1&Id=3010");
+                    checkOut(site, "payment_2", newEmail());
+                    string gateway = site.Location;
+                    Assert.StartsWith(Servers.Url("webpay") + "/rb/order.do?", gateway);
+                    Assert.Contains("&AMOUNT=33200&", gateway); // 242 Kč and the post's 90 Kč for a card
+                    string order = Regex.Match(gateway, "MERORDERNUM=(\\d+)").Groups[1].Value;
+
+                    site.Get(gateway + "&decision=" + decision); // the button of the gateway's page
+                    string answer = new Uri(site.Location).PathAndQuery;
+                    string html = site.Get(answer);
+                    string paid = "'WM07_PayState' : '1'", state = site.Get("/CMSSystem.aspx?cm_action=ajax_getobject&ObjectName=WM07_Order&ObjectId=" + order);
+                    if (decision == "accept")
+                    {
+                        Assert.Contains("Platba byla přijata", html);
+                        Assert.Contains(paid, state);
+                    }
+                    else
+                    {
+                        Assert.Contains("Platba nebyla přijata.", html);
+                        Assert.DoesNotContain(paid, state);
+                        Assert.Contains("Platba nebyla přijata.", site.Get(answer.Replace("PRCODE=30", "PRCODE=0"))); // its signature no longer fits
+                        Assert.DoesNotContain(paid, site.Get("/CMSSystem.aspx?cm_action=ajax_getobject&ObjectName=WM07_Order&ObjectId=" + order));
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void PayU_PaysAnOrderAndTellsItsState()
+        {
+            using (Browser site = new Browser())
+            {
+                string email = newEmail();
+                addToBasket(site, "Count=1&Id=3010");
+                string order = Regex.Match(checkOut(site, "payment_1", email), "objednavka=(\\d+)").Groups[1].Value;
+                string number = Regex.Match(Servers.WaitForMail(m => m.EnvelopeTo == email).Subject, "OBJ-\\d+").Value;
+                string query = "?objednavka=" + order + "&cislo=" + number;
+
+                string html = site.Get("/content/cz/platba-payu.aspx" + query); // the form the page's script posts to PayU
+                Dictionary<string, string> form = new Dictionary<string, string> { { "decision", "accept" } };
+                foreach (Match input in Regex.Matches(html, "<input type=\"hidden\" name=\"([^\"]*)\" value=\"([^\"]*)\">"))
+                    form[input.Groups[1].Value] = WebUtility.HtmlDecode(input.Groups[2].Value);
+                Assert.Equal("36200", form["amount"]);
+                Assert.Contains("Platba přijata", site.Post(Servers.Url("payu") + "/paygw/UTF/NewPayment", form));
+
+                Assert.Contains("Platba přijata – skončena", site.Get("/content/cz/platba-payu-stav.aspx" + query));
+                Assert.Contains("'WM07_PayState' : '1'", site.Get("/CMSSystem.aspx?cm_action=ajax_getobject&ObjectName=WM07_Order&ObjectId=" + order));
+            }
+        }
+
+        [Fact]
+        public void Reservation_SeatIsBookedOnce()
+        {
+            using (Browser site = new Browser())
+            using (Browser other = new Browser())
+            {
+                const string seat = "Count=1&Id=3020&PriceId=3061&Reservation=reservation_reservation_3052";
+                Assert.Contains("<span>A2</span></a>", site.Get("/content/cz/rezervace.aspx"));
+                Assert.Contains("\"Count\" : 1,\"Price\" : \"   240,0\"", addToBasket(site, seat)); // a student's ticket: 300 Kč less 20 %
+                Assert.Contains("\"Count\" : 0,", addToBasket(site, seat)); // chosen again: given back
+                addToBasket(site, seat);
+                Assert.Contains("id=\"reservation_reservation_3052\" class=\"rezervace-objekt rezervace-level-1 selected\"", site.Get("/content/cz/rezervace.aspx"));
+                Assert.Contains("alert(\"Vaše objednávka byla odeslána.\")", checkOut(site, "payment_1", newEmail()));
+
+                string html = other.Get("/content/cz/rezervace.aspx");
+                Assert.Contains("class=\"rezervace-objekt rezervace-level-1 reserved\" style=\"position:absolute;left:60px;top:20px;width:40px;height:40px;\"><span>A2</span></DIV>", html);
+                Assert.Contains("<span>A3</span></a>", html);
             }
         }
     }

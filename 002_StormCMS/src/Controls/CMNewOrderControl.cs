@@ -365,7 +365,7 @@ namespace StormCMS.Controls
                             }
                             break;
                         case PrevLoadedFilds.Order:
-                            contactSel = Binder["WM17_Order"].Where("WM07_SD16_id={0}", contact.PrimaryKey).Top(1).Order("WM07_Date DESC");
+                            contactSel = Binder["WM07_Order"].Where("WM07_WM16_id={0}", contact.PrimaryKey).Top(1).Order("WM07_Date DESC");
                             if (contactSel.Objects.Count > 0)
                             {
                                 DObject o = contactSel.Objects[0];
@@ -586,6 +586,9 @@ namespace StormCMS.Controls
                         break;
                     }
                 }
+
+                // no payment chosen yet: the delivery's default
+                if (selectedPayment == null) selectedPayment = payments[selectedDelivery.DefaultPayment];
 
                 foreach (PaymentDefinition p in payments.Values)
                 {

@@ -10,7 +10,7 @@
     <nav id="menu"><cms:CMMenuControl ID="mainMenu" ModuleKey="main" runat="server" /></nav>
     <h1>Košík</h1>
     <cms:CMBasketControl ID="basket" ModuleKey="catalog" runat="server" />
-    <p><a href="/content/cz/katalog.aspx?catalog=3000">Pokračovat v nákupu</a></p>
+    <p><a href="/content/cz/katalog.aspx?catalog=3000">Pokračovat v nákupu</a> | <a href="/content/cz/objednavka.aspx">Objednat</a></p>
   </form>
 </body>
 </html>
