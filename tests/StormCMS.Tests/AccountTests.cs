@@ -23,7 +23,7 @@ namespace StormCMS.Tests
                 Assert.Equal(HttpStatusCode.Found, site.Status);
                 Assert.Contains("<span class=\"loggedUser\">Administrátor</span>", site.Get("/content/cz/profil.aspx"));
 
-                site.Post("/content/cz/profil.aspx", Form("", "__EVENTTARGET", "loginInfo", "__EVENTARGUMENT", "Logout"));
+                site.Post("/content/cz/profil.aspx", Browser.Form("", "__EVENTTARGET", "loginInfo", "__EVENTARGUMENT", "Logout"));
                 Assert.Equal("/", site.Location);
                 Assert.Contains("<span class=\"unlogged\">Nejste přihlášen.</span>", site.Get("/content/cz/profil.aspx"));
             }
@@ -36,9 +36,9 @@ namespace StormCMS.Tests
             {
                 string html = site.Get("/Users.aspx?userId=2000"); // an AdminPage: the login form stands in for it
                 Assert.DoesNotContain("user-detail", html);
-                html = site.Post("/admin/Login.aspx", Form(html, "login$loginUserName", "admin", "login$loginPassword", "spatne", "login$loginButton", "Přihlásit"));
+                html = site.Post("/admin/Login.aspx", Browser.Form(html, "login$loginUserName", "admin", "login$loginPassword", "spatne", "login$loginButton", "Přihlásit"));
                 Assert.Contains(">Neplatné uživatelské jméno nebo heslo</div>", html);
-                site.Post("/admin/Login.aspx", Form(html, "login$loginUserName", "admin", "login$loginPassword", "admin", "login$loginButton", "Přihlásit"));
+                site.Post("/admin/Login.aspx", Browser.Form(html, "login$loginUserName", "admin", "login$loginPassword", "admin", "login$loginButton", "Přihlásit"));
                 Assert.Equal("/Users.aspx?userId=2000", site.Location);
                 Assert.Contains("value=\"jana\" name=\"user$dobjectPropertyEdit_SD21_UserName\"", site.Get(site.Location));
 
@@ -46,7 +46,7 @@ namespace StormCMS.Tests
                 Assert.Contains("loginUserName", site.Get("/Users.aspx?userId=2000"));
                 html = site.Get("/DSystem.aspx?cm_action=login&backUrl=/Users.aspx");
                 string target = Regex.Match(html, @"__doPostBack\('([^']+)','login'\)").Groups[1].Value;
-                site.Post("/DSystem.aspx?cm_action=login&backUrl=/Users.aspx", Form(html, "__EVENTTARGET", target, "__EVENTARGUMENT", "login", "Login_UserName", "admin", "Login_Password", "admin"));
+                site.Post("/DSystem.aspx?cm_action=login&backUrl=/Users.aspx", Browser.Form(html, "__EVENTTARGET", target, "__EVENTARGUMENT", "login", "Login_UserName", "admin", "Login_Password", "admin"));
                 Assert.Equal("/Users.aspx", site.Location);
                 Assert.Contains("user-detail", site.Get("/Users.aspx?userId=2000"));
             }
@@ -59,11 +59,11 @@ namespace StormCMS.Tests
             using (Browser site = new Browser())
             {
                 string page = "/content/cz/registrace.aspx", html = site.Get(page);
-                Dictionary<string, string> form = Form(html, "__EVENTTARGET", "registration", "__EVENTARGUMENT", "OnSaveClick", "registration$Edit_UserName", name,
+                Dictionary<string, string> form = Browser.Form(html, "__EVENTTARGET", "registration", "__EVENTARGUMENT", "OnSaveClick", "registration$Edit_UserName", name,
                     "registration$Edit_Password", "tajne", "registration$Edit_Name", "Petr Novák", "registration$Edit_Email", email);
                 Assert.Contains("alert(\"Nebylo možno zpracovat data.", site.Post(page, form)); // posted sooner than a person could
-                Assert.Contains("\"value\":false", site.Post(page, Form("", "Anthem_CallBack", "true", "Anthem_Control", "registration", "Anthem_Method", "CheckUserName", "Anthem_Args", "[\"jana\"]")));
-                Assert.Contains("\"result\": true", site.Post(page, Form("", "__EVENTTARGET", "", "__CALLBACKID", "registration", "__CALLBACKPARAM", "{\"username\":\"" + name + "\"}")));
+                Assert.Contains("\"value\":false", site.Post(page, Browser.Form("", "Anthem_CallBack", "true", "Anthem_Control", "registration", "Anthem_Method", "CheckUserName", "Anthem_Args", "[\"jana\"]")));
+                Assert.Contains("\"result\": true", site.Post(page, Browser.Form("", "__EVENTTARGET", "", "__CALLBACKID", "registration", "__CALLBACKPARAM", "{\"username\":\"" + name + "\"}")));
                 Assert.Contains("JFIF", site.Get("/CMSSystem.aspx?cm_action=res_captcha&key=reg&LineNoiseLevel=Low&BackgroundNoiseLevel=Low&FontWarpFactor=Low"));
                 Thread.Sleep(5500);
                 Assert.Contains("alert(\"Děkujeme za registraci.", site.Post(page, form));
@@ -84,7 +84,7 @@ namespace StormCMS.Tests
             using (Browser site = new Browser())
             {
                 string html = site.Get("/content/cz/registrace.aspx");
-                html = site.Post("/content/cz/registrace.aspx", Form(html, "__EVENTTARGET", "registration", "__EVENTARGUMENT", "OnSaveClick", "registration$Edit_UserName", "",
+                html = site.Post("/content/cz/registrace.aspx", Browser.Form(html, "__EVENTTARGET", "registration", "__EVENTARGUMENT", "OnSaveClick", "registration$Edit_UserName", "",
                     "registration$Edit_Password", "tajne", "registration$Edit_Email", "nikdo@stormcms.test"));
                 Assert.Contains("<div class=\"registration-error\">Uživatelské jméno není platné.</div>", html);
             }
@@ -110,7 +110,7 @@ namespace StormCMS.Tests
             {
                 string html = site.Get("/content/cz/zapomenute-heslo.aspx");
                 Thread.Sleep(3500);
-                html = site.Post("/content/cz/zapomenute-heslo.aspx", Form(html, "__EVENTTARGET", "lostPassword", "__EVENTARGUMENT", "OnSaveClick", "lostPassword$Edit_Email", "jana@stormcms.test"));
+                html = site.Post("/content/cz/zapomenute-heslo.aspx", Browser.Form(html, "__EVENTTARGET", "lostPassword", "__EVENTARGUMENT", "OnSaveClick", "lostPassword$Edit_Email", "jana@stormcms.test"));
                 Assert.Contains("alert(\"Přihlašovací údaje jsme poslali na váš e-mail.\");", html);
                 Mail mail = Servers.WaitForMail(m => m.EnvelopeTo == "jana@stormcms.test" && m.Subject == "Zaslání hesla");
                 Assert.Contains("uživatelské jméno: jana\nheslo: jana", mail.Body.Replace("\r", ""));
@@ -124,24 +124,13 @@ namespace StormCMS.Tests
             {
                 site.LogIn("jana", "jana");
                 string html = site.Get("/content/cz/profil.aspx");
-                html = site.Post("/content/cz/profil.aspx", Form(html, "__EVENTTARGET", "profileForm$userProfile", "__EVENTARGUMENT", "OnSaveClick",
+                html = site.Post("/content/cz/profil.aspx", Browser.Form(html, "__EVENTTARGET", "profileForm$userProfile", "__EVENTARGUMENT", "OnSaveClick",
                     "profileForm$userProfile$Edit_FullName", "Jana Svobodová", "profileForm$userProfile$Edit_Email", "jana@stormcms.test", "profileForm$userProfile$Edit_Phone", "+420 777 123 456"));
                 Assert.Contains("alert(\"Profil byl uložen.\");", html);
                 html = site.Get("/content/cz/profil.aspx");
                 Assert.Contains("type=\"text\" value=\"Jana Svobodová\"", html);
                 Assert.Contains("type=\"text\" value=\"+420 777 123 456\"", html);
             }
-        }
-
-        /// <summary>The hidden fields of the page's form (view state, the anti-spam stamp) with the given fields set.</summary>
-        static Dictionary<string, string> Form(string html, params string[] fields)
-        {
-            Dictionary<string, string> form = new Dictionary<string, string>();
-            foreach (Match m in Regex.Matches(html, "<input [^>]*type=\"hidden\"[^>]*>"))
-                form[Regex.Match(m.Value, "name=\"([^\"]*)\"").Groups[1].Value] = WebUtility.HtmlDecode(Regex.Match(m.Value, "value=\"([^\"]*)\"").Groups[1].Value);
-            for (int i = 0; i + 1 < fields.Length; i += 2)
-                form[fields[i]] = fields[i + 1];
-            return form;
         }
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 
 namespace StormCMS.Tests
 {
@@ -60,6 +61,27 @@ namespace StormCMS.Tests
             Status = response.StatusCode;
             Location = response.Headers.Location == null ? null : response.Headers.Location.ToString();
             return response.Content.ReadAsStringAsync().Result;
+        }
+
+        /// <summary>What the browser posts from a page: its form's hidden fields (view state, the anti-spam
+        /// stamp) with the given name/value pairs set.</summary>
+        public static Dictionary<string, string> Form(string html, params string[] fields)
+        {
+            Dictionary<string, string> form = new Dictionary<string, string>();
+            foreach (Match m in Regex.Matches(html, "<input [^>]*type=\"hidden\"[^>]*>"))
+                form[Regex.Match(m.Value, "name=\"([^\"]*)\"").Groups[1].Value] = WebUtility.HtmlDecode(Regex.Match(m.Value, "value=\"([^\"]*)\"").Groups[1].Value);
+            for (int i = 0; i + 1 < fields.Length; i += 2)
+                form[fields[i]] = fields[i + 1];
+            return form;
+        }
+
+        /// <summary>What the browser posts when a control of the page calls __doPostBack(target, argument).</summary>
+        public static Dictionary<string, string> PostBack(string html, string target, string argument, params string[] fields)
+        {
+            Dictionary<string, string> form = Form(html, fields);
+            form["__EVENTTARGET"] = target;
+            form["__EVENTARGUMENT"] = argument;
+            return form;
         }
 
         public void Dispose()

@@ -11,19 +11,6 @@ namespace StormCMS.Tests
     {
         const string page = "/content/cz/moduly.aspx";
 
-        /// <summary>What the browser posts when a control of the page calls __doPostBack(target, argument): the page's hidden fields and the given ones.</summary>
-        static Dictionary<string, string> PostBack(string html, string target, string argument, params string[] fields)
-        {
-            Dictionary<string, string> form = new Dictionary<string, string>();
-            foreach (Match input in Regex.Matches(html, "<input[^>]*type=\"hidden\"[^>]*>"))
-                form[Regex.Match(input.Value, "name=\"([^\"]*)\"").Groups[1].Value] = WebUtility.HtmlDecode(Regex.Match(input.Value, "value=\"([^\"]*)\"").Groups[1].Value);
-            form["__EVENTTARGET"] = target;
-            form["__EVENTARGUMENT"] = argument;
-            for (int i = 0; i < fields.Length; i += 2)
-                form[fields[i]] = fields[i + 1];
-            return form;
-        }
-
         static int Votes(string html, string answer)
         {
             return int.Parse(Regex.Match(html, ">" + answer + "</a> <span class=\"inquiry-count\">(\\d+)</span>").Groups[1].Value);
@@ -37,12 +24,12 @@ namespace StormCMS.Tests
                 string html = visitor.Get(page);
                 int yes = Votes(html, "Ano");
                 Assert.Contains("onclick=\"__doPostBack('inquiry','DoClick_5030_0');return false;\">Ano</a>", html);
-                visitor.Post(page, PostBack(html, "inquiry", "DoClick_5030_0"));
+                visitor.Post(page, Browser.PostBack(html, "inquiry", "DoClick_5030_0"));
                 Assert.Equal(HttpStatusCode.Found, visitor.Status);
                 html = visitor.Get(page);
                 Assert.Equal(yes + 1, Votes(html, "Ano"));
 
-                html = visitor.Post(page, PostBack(html, "inquiry", "DoClick_5030_0")); // the same visitor again
+                html = visitor.Post(page, Browser.PostBack(html, "inquiry", "DoClick_5030_0")); // the same visitor again
                 Assert.Equal(yes + 1, Votes(html, "Ano"));
                 Assert.Equal(yes + 1, Votes(visitor.Get(page), "Ano"));
             }
@@ -55,7 +42,7 @@ namespace StormCMS.Tests
             {
                 string html = visitor.Get(page);
                 Thread.Sleep(3200); // the form's anti-spam time
-                visitor.Post(page, PostBack(html, "discussion", "save", "discussion$Edit_Name", "Petr", "discussion$Edit_Email", "petr@example.com",
+                visitor.Post(page, Browser.PostBack(html, "discussion", "save", "discussion$Edit_Name", "Petr", "discussion$Edit_Email", "petr@example.com",
                     "discussion$Edit_Title", "Otevírací doba", "discussion$Edit_Text", "Máte otevřeno i v sobotu?"));
                 Assert.Equal(HttpStatusCode.Found, visitor.Status);
                 Match comment = Regex.Match(visitor.Get(page), "<h4>Otevírací doba</h4>\\s*<p>Petr, [^<]+</p>\\s*<div class=\"discussion-text\">Máte otevřeno i v sobotu\\?</div>\\s*"
@@ -65,7 +52,7 @@ namespace StormCMS.Tests
                 Assert.Equal("redakce@stormcms.test", mail.EnvelopeTo);
                 Assert.Equal("Petr napsal(a): Máte otevřeno i v sobotu?", mail.Body);
 
-                visitor.Post(page, PostBack(html, "discussion", "save", "discussion$Edit_WM26_parent", comment.Groups[1].Value, "discussion$Edit_Name", "Redakce",
+                visitor.Post(page, Browser.PostBack(html, "discussion", "save", "discussion$Edit_WM26_parent", comment.Groups[1].Value, "discussion$Edit_Name", "Redakce",
                     "discussion$Edit_Title", "Re: Otevírací doba", "discussion$Edit_Text", "Ano, do poledne."));
                 Assert.Equal(HttpStatusCode.Found, visitor.Status);
                 Assert.Matches("<div class=\"discussion-text\">Máte otevřeno i v sobotu\\?</div>[^/]*</a>\\s*<div[^>]*class=\"discussion-item\">\\s*<h4>Re: Otevírací doba</h4>", visitor.Get(page));
@@ -82,11 +69,11 @@ namespace StormCMS.Tests
             {
                 string html = visitor.Get(page);
                 Thread.Sleep(3200); // the form's anti-spam time
-                visitor.Post(page, PostBack(html, "newsletter", "save", "newsletter$Edit_Email", ""));
+                visitor.Post(page, Browser.PostBack(html, "newsletter", "save", "newsletter$Edit_Email", ""));
                 Assert.Equal(HttpStatusCode.OK, visitor.Status);
                 Assert.Equal(0, BannerTests.SiteCount("SELECT COUNT(*) FROM WM16_Contact WHERE WM16_ModuleKey = 'novinky'"));
 
-                visitor.Post(page, PostBack(html, "newsletter", "save", "newsletter$Edit_Email", "jana@example.com"));
+                visitor.Post(page, Browser.PostBack(html, "newsletter", "save", "newsletter$Edit_Email", "jana@example.com"));
                 Assert.Equal(HttpStatusCode.Found, visitor.Status);
                 Assert.Equal(1, BannerTests.SiteCount("SELECT COUNT(*) FROM WM16_Contact WHERE WM16_Email = 'jana@example.com' AND WM16_Enabled = 1 AND WM16_ModuleKey = 'novinky'"));
             }

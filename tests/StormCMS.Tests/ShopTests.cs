@@ -13,19 +13,6 @@ namespace StormCMS.Tests
     /// </summary>
     public class ShopTests
     {
-        /// <summary>What the browser posts when a control of the page calls __doPostBack(target, argument): the page's hidden fields and the given ones.</summary>
-        static Dictionary<string, string> PostBack(string html, string target, string argument, params string[] fields)
-        {
-            Dictionary<string, string> form = new Dictionary<string, string>();
-            foreach (Match input in Regex.Matches(html, "<input[^>]*type=\"hidden\"[^>]*>"))
-                form[Regex.Match(input.Value, "name=\"([^\"]*)\"").Groups[1].Value] = WebUtility.HtmlDecode(Regex.Match(input.Value, "value=\"([^\"]*)\"").Groups[1].Value);
-            form["__EVENTTARGET"] = target;
-            form["__EVENTARGUMENT"] = argument;
-            for (int i = 0; i < fields.Length; i += 2)
-                form[fields[i]] = fields[i + 1];
-            return form;
-        }
-
         /// <summary>What the product page's script does: adds to the basket by AJAX; its JSON reply.</summary>
         static string addToBasket(Browser site, string query)
         {
@@ -36,9 +23,9 @@ namespace StormCMS.Tests
         static string checkOut(Browser site, string payment, string email)
         {
             string page = "/content/cz/objednavka.aspx", html = site.Get(page);
-            site.Post(page, PostBack(html, "order", "nextPage", "order$catalog_delivery", "delivery_1", "order$catalog_payments", payment));
+            site.Post(page, Browser.PostBack(html, "order", "nextPage", "order$catalog_delivery", "delivery_1", "order$catalog_payments", payment));
             page = new Uri(site.Location).PathAndQuery;
-            return site.Post(page, PostBack(site.Get(page), "order", "saveOrder", "order$Order_Name", "Eva Malá", "order$Order_Email", email));
+            return site.Post(page, Browser.PostBack(site.Get(page), "order", "saveOrder", "order$Order_Name", "Eva Malá", "order$Order_Email", email));
         }
 
         static int stock(Browser site, int product)
@@ -64,7 +51,7 @@ namespace StormCMS.Tests
                 Assert.DoesNotContain("Cyklolahev Vodopád", html); // hidden
 
                 html = site.Get("/content/cz/katalog.aspx?catalog=3001");
-                site.Post("/content/cz/katalog.aspx?catalog=3001", PostBack(html, "filter", "setFilter", "filter$Edit_3041_WM31_ValueText", "750 ml"));
+                site.Post("/content/cz/katalog.aspx?catalog=3001", Browser.PostBack(html, "filter", "setFilter", "filter$Edit_3041_WM31_ValueText", "750 ml"));
                 html = site.Get(new Uri(site.Location).PathAndQuery);
                 Assert.Contains("Produktů: 1 ", html);
                 Assert.Contains(">Cyklolahev Tok</a>", html);
@@ -87,19 +74,19 @@ namespace StormCMS.Tests
             using (Browser site = new Browser())
             {
                 string html = site.Get("/content/cz/katalog.aspx?catalog=3001");
-                html = site.Post("/content/cz/katalog.aspx?catalog=3001", PostBack(html, "", "", "catalog$basketCount_3010", "2", "catalog$basketAdd_3010", "Do košíku"));
+                html = site.Post("/content/cz/katalog.aspx?catalog=3001", Browser.PostBack(html, "", "", "catalog$basketCount_3010", "2", "catalog$basketAdd_3010", "Do košíku"));
                 Assert.Contains("alert(\"Zboží bylo přidáno do košíku.\")", html);
                 Assert.Contains("\"Count\" : 3,", addToBasket(site, "Count=1&Id=3012&VariantId=3015"));
 
                 html = site.Get("/content/cz/kosik.aspx");
                 Assert.Contains("<td>Košík na lahev Stříbrný</td>", html);
-                site.Post("/content/cz/kosik.aspx", PostBack(html, "basket", "countBasket", Regex.Match(html, "name=\"(basket\\$countEdit_3010_\\d+)\"").Groups[1].Value, "3",
+                site.Post("/content/cz/kosik.aspx", Browser.PostBack(html, "basket", "countBasket", Regex.Match(html, "name=\"(basket\\$countEdit_3010_\\d+)\"").Groups[1].Value, "3",
                     Regex.Match(html, "name=\"(basket\\$countEdit_3012_\\d+)\"").Groups[1].Value, "1"));
                 html = site.Get("/content/cz/kosik.aspx");
                 Assert.Contains("Celkem: 4 ks, 700,00 Kč bez DPH, 847,00 Kč s DPH", html);
 
                 html = site.Get("/content/cz/kosik-nv.aspx"); // the basket's controller (NVBasketControl)
-                site.Post("/content/cz/kosik-nv.aspx", PostBack(html, "__Page", Regex.Match(html, "'(OnItemRemove_3012_\\d+)'").Groups[1].Value));
+                site.Post("/content/cz/kosik-nv.aspx", Browser.PostBack(html, "__Page", Regex.Match(html, "'(OnItemRemove_3012_\\d+)'").Groups[1].Value));
                 html = site.Get("/content/cz/kosik.aspx");
                 Assert.DoesNotContain("Košík na lahev", html);
                 Assert.Contains("Celkem: 3 ks, 600,00 Kč bez DPH, 726,00 Kč s DPH", html);
@@ -117,7 +104,7 @@ namespace StormCMS.Tests
                 later.LogIn("jana", "jana");
                 string html = later.Get("/content/cz/kosik.aspx");
                 Assert.Contains("<td>Cyklolahev Tok </td>", html);
-                later.Post("/content/cz/kosik.aspx", PostBack(html, "basket", Regex.Match(html, "'(itemRemove_3011_\\d+)'").Groups[1].Value));
+                later.Post("/content/cz/kosik.aspx", Browser.PostBack(html, "basket", Regex.Match(html, "'(itemRemove_3011_\\d+)'").Groups[1].Value));
                 using (Browser third = new Browser())
                 {
                     third.LogIn("jana", "jana");
@@ -150,7 +137,7 @@ namespace StormCMS.Tests
                 editor.LogIn("admin", "admin");
                 string html = editor.Get("/content/cz/objednavky.aspx");
                 string page = "/content/cz/objednavky.aspx?id=" + Regex.Match(html, "<a href=\"\\?id=(\\d+)\">[^<]*</a> [^<]* Eva Malá " + email).Groups[1].Value;
-                html = editor.Post(page, PostBack(editor.Get(page), "order", "SendClick", "order$Edit_OrderState", "20"));
+                html = editor.Post(page, Browser.PostBack(editor.Get(page), "order", "SendClick", "order$Edit_OrderState", "20"));
                 Assert.Contains("je uložena.\")", html);
                 Assert.NotNull(Servers.WaitForMail(m => m.EnvelopeTo == email && m.Subject.EndsWith(" byla odeslána")));
             }
