@@ -178,7 +178,7 @@ namespace StormCMS
                                         "<outgoing_message>\n" +
                                         "<text>{1}</text>\n" +
                                         "<recipient>{0}</recipient>\n" +
-                                        "</outgoing_message>\n", phone, msg);
+                                        "</outgoing_message>\n", System.Security.SecurityElement.Escape(phone), System.Security.SecurityElement.Escape(msg));
                     e.Debug = url + "<br />XML: " + msg;
                     WebRequest request = WebRequest.Create(url);
 

@@ -157,6 +157,17 @@ namespace StormCMS.Tests
         }
 
         [Fact]
+        public void Order_OfAnEditorLoggedInAtTheAdministrationsGate_IsSaved()
+        {
+            using (Browser site = new Browser())
+            {
+                site.Post("/admin/Login.aspx", Browser.Form(site.Get("/admin/Login.aspx"), "login$loginUserName", "admin", "login$loginPassword", "admin", "login$loginButton", "Přihlásit"));
+                addToBasket(site, "Count=1&Id=3010");
+                Assert.Contains("alert(\"Vaše objednávka byla odeslána.\")", checkOut(site, "payment_1", newEmail()));
+            }
+        }
+
+        [Fact]
         public void CardPayment_GatewaysSignedAnswerMarksTheOrderPaid_ARefusedOrForgedOneDoesNot()
         {
             using (Browser site = new Browser())

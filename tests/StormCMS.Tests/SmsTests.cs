@@ -68,6 +68,17 @@ namespace StormCMS.Tests
         }
 
         [Fact]
+        public void Sms_WithAnAmpersandAndABracket_ReachesTheXmlGatewayAsTyped()
+        {
+            using (Browser site = new Browser())
+            {
+                Send(site, "SMS_SLUZBA_CZ", "736000001", "Sleva 10 % & doprava zdarma <dnes>");
+                Assert.Equal("SMS odeslána.", Log("Sleva 10 % & doprava zdarma <dnes>").Single()[0]);
+                Assert.Contains(Servers.Records("sms"), m => m.Body == "Sleva 10 % & doprava zdarma <dnes>" && m["Gateway"] == "sms-sluzba");
+            }
+        }
+
+        [Fact]
         public void IncomingSms_IsAnsweredWithAReplyToTheSender()
         {
             using (Browser site = new Browser())

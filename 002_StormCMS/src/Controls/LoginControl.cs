@@ -78,7 +78,7 @@ namespace StormCMS.Controls
                 string pwd = SecurityCrypt.EncryptText(loginPassword.Value);
                 if (s.Objects[0][passwordProperty].AsStringN == pwd)
                 {
-                    Page.Session[sessionObjectKey] = new StormUserInfo(s.Objects[0]);
+                    Page.Session[sessionObjectKey] = new CMSUserInfo(s.Objects[0]);
                     StormSystem.InvokeAfterLogin(this);
 
                     StormSystem.LogMessage(LogType.Security, "Přihlášen uživatel '" + StormSystem.LoggedUser.UserName + "'", "Page: '" + Request.Url.ToString() + "'");
