@@ -606,9 +606,9 @@ namespace DynamicObjects
 
                 foreach (SelectCalcField f in select.CalcFields)
                 {
-                    // Calculated columns are read from the row under the definition prefix plus
-                    // the field name.
-                    obj.AddCalcProperty(f.Name, f.Type, r[def.Prefix + f.Name], f.Title);
+                    // Calculated columns are read from the row under the field name, prefixed with
+                    // the definition prefix unless it already starts with it (as the select names them).
+                    obj.AddCalcProperty(f.Name, f.Type, r[f.Name.StartsWith(def.Prefix) ? f.Name : def.Prefix + f.Name], f.Title);
                 }
                 res.Add(obj);
                 i++;

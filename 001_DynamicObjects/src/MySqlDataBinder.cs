@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
+using System.Linq;
 using MySql.Data.MySqlClient;
 using System.Data;
 
@@ -23,23 +24,22 @@ namespace DynamicObjects
         {
             string tmp = cmd.CommandText;
             // MySQL "?" placeholders are positional, so parameters are sorted by where they appear
-            // in the text. Each occurrence is added again, so a name used twice is bound twice.
+            // in the text. Each occurrence is added again, unnamed, so a name used twice is bound twice.
             SortedList<int, SelectParam> order = new SortedList<int, SelectParam>();
-            foreach (SelectParam p in pars)
+            // Longer names first ("@par10" before "@par1"), each replaced by "?" padded to its
+            // length, so positions stay and a shorter name never matches inside a longer one.
+            foreach (SelectParam p in pars.OrderByDescending(x => x.Name.Length))
             {
                 int i = tmp.IndexOf(p.Name);
                 while (i > -1)
                 { //can be setted multiple times
-                    // Two names starting at the same position make SortedList.Add throw.
                     order.Add(i, p);
                     i = tmp.IndexOf(p.Name, i + 1);
                 }
-                // Names are replaced in list order, so a name that is a prefix of a later one,
-                // such as "@par1" before "@par10", damages the longer name.
-                tmp = tmp.Replace(p.Name, "?");
+                tmp = tmp.Replace(p.Name, "?".PadRight(p.Name.Length));
             }
             for (int i = 0; i < order.Count; i++)
-                cmd.Parameters.Add(new MySqlParameter(order.Values[i].Name, order.Values[i].Value));
+                cmd.Parameters.Add(new MySqlParameter(null, order.Values[i].Value));
             cmd.CommandText = tmp;
         }
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.OleDb;
+using System.Linq;
 using System.Data;
 
 namespace DynamicObjects
@@ -19,7 +20,8 @@ namespace DynamicObjects
         {
             string cmdtext = cmd.CommandText;
             SortedList<int, SelectParam> positions = new SortedList<int, SelectParam>();
-            foreach (SelectParam p in pars)
+            // Longer names first, padded "?" keeps positions: "@par1" never matches inside "@par10".
+            foreach (SelectParam p in pars.OrderByDescending(x => x.Name.Length))
             {
                 int pos = cmdtext.IndexOf(p.Name);
                 while (pos > -1)
@@ -27,7 +29,7 @@ namespace DynamicObjects
                     positions.Add(pos, p);
                     pos = cmdtext.IndexOf(p.Name, pos + 1);
                 }
-                cmdtext = cmdtext.Replace(p.Name, "?");
+                cmdtext = cmdtext.Replace(p.Name, "?".PadRight(p.Name.Length));
             }
             for (int i = 0; i < positions.Count; i++)
                 cmd.Parameters.Add(new OleDbParameter(positions.Values[i].Name, positions.Values[i].Value));
@@ -158,6 +160,7 @@ namespace DynamicObjects
                 case "135":
                     return typeof(DateTime);
                 case "float":
+                case "5":
                 case "6":
                     return typeof(Double);
                 case "uniqueidentifier":

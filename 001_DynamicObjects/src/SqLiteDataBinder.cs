@@ -4,6 +4,7 @@ namespace DynamicObjects
     using System.Data;
     using System.Data.Common;
     using System.Collections.Generic;
+    using System.Linq;
     using System.Data.SQLite;
 
     public class SqLiteDataBinder : SqlBinderBase
@@ -99,6 +100,16 @@ namespace DynamicObjects
                     // Write commands are built from the stored select, which must read from one
                     // table with a key.
                     setAdapterCommands(adapter, new SQLiteCommandBuilder(adapter));                    
+                    // The builder leaves an AUTOINCREMENT key out of INSERT, so SQLite would number
+                    // the row itself; the key setObjectID handed out is written too (in a copy, which
+                    // the builder does not rebuild for each row).
+                    SQLiteCommand insert = adapter.InsertCommand = (SQLiteCommand)adapter.InsertCommand.Clone();
+                    foreach (DataColumn c in sqlData.table.Columns)
+                        if (!insert.Parameters.Cast<DbParameter>().Any(p => p.SourceColumn == c.ColumnName))
+                        {
+                            insert.CommandText = insert.CommandText.Replace(" ([", " ([" + c.ColumnName + "], [").Replace(") VALUES (", ") VALUES (@key, ");
+                            insert.Parameters.Add(new SQLiteParameter("@key") { SourceColumn = c.ColumnName });
+                        }
                     adapter.Update(sqlData.table);
                 }
             }
@@ -201,22 +212,26 @@ namespace DynamicObjects
         }
 
         /// <summary>
-        /// The next id is one more than the value SQLite keeps in sqlite_sequence for the table; a
-        /// table with no row there, as before its first AUTOINCREMENT insert, starts at 1. For
-        /// example seq 41 gives 42.
+        /// The next id is the value SQLite keeps in sqlite_sequence for the table, raised by one
+        /// here so that each id is handed out once; a table with no row there, as before its first
+        /// AUTOINCREMENT insert, gets one starting at 1. For example seq 41 gives 42.
         /// </summary>
         protected override void setObjectID(DObject obj)
         {
+            ExecSql("UPDATE SQLITE_SEQUENCE SET seq = seq + 1 WHERE name={0}", false, obj.Definition.Name ?? "");
             DataTable t = this.GetRawSql("SELECT * FROM SQLITE_SEQUENCE WHERE name={0}", obj.Definition.Name ?? "");
             if (t.Rows.Count > 0)
             {
                 object o = t.Rows[0]["seq"];
                 // The sequence value is converted to Int32, so values above Int32.MaxValue
                 // overflow.
-                obj[obj.primaryKeyName].Value =Convert.ToInt32(o) + 1;
+                obj[obj.primaryKeyName].Value =Convert.ToInt32(o);
             }
             else
+            {
+                ExecSql("INSERT INTO SQLITE_SEQUENCE (name, seq) VALUES ({0}, 1)", false, obj.Definition.Name ?? "");
                 obj[obj.primaryKeyName].Value = 1;            
+            }
         }
     }
 

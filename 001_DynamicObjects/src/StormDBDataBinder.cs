@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace DynamicObjects
 {
@@ -262,9 +263,10 @@ namespace DynamicObjects
       if (sel is SqlSelect)
       {
         key = ((SqlSelect)sel).Sql;
-        for (int i = 0; i < sel.DBParameters.Count; i++)
+        // Longer names first, so "@par1" does not rewrite the start of "@par10".
+        foreach (SelectParam p in sel.DBParameters.OrderByDescending(x => x.Name.Length))
         {
-           key=key.Replace(sel.DBParameters[i].Name, sel.DBParameters[i].Value.ToString());
+           key=key.Replace(p.Name, p.Value.ToString());
         }
       }
       else

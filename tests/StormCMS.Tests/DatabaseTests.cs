@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
@@ -40,6 +41,9 @@ namespace StormCMS.Tests
             IDataBinder b = Databases.Open(engine);
             Assert.Equal(new[] { "Apple", "Banana", "Single", "Walnut" }, titles(b["AB01_Item"].Order("AB01_Title")));
             Assert.Equal(new[] { "Walnut", "Banana" }, titles(b["AB01_Item"].Where("AB01_Count > {0} AND AB01_Title <> {1}", 4, "Apple").Order("AB01_Count")));
+            // A parameter used twice, and ten or more parameters ("@par1" beside "@par10").
+            Assert.Equal(new[] { "Apple", "Walnut" }, titles(b["AB01_Item"].Where("AB01_Count > {0} AND AB01_Price > {0}", 4).Order("AB01_Title")));
+            Assert.Equal(new[] { "Apple", "Walnut" }, titles(b["AB01_Item"].Where("AB01_id IN ({0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10})", 0, 0, 0, 0, 0, 0, 0, 0, 0, 1, 3).Order("AB01_Title")));
             Assert.Equal(new[] { "Banana", "Walnut" }, titles(b["AB01_Item"].Order("AB01_Count desc").Top(2)));
             Assert.Equal(new[] { "Single", "Walnut" }, titles(b["AB01_Item"].Order("AB01_Title").Paging(2, 1)));
             Assert.Equal(new[] { "Walnut" }, titles(b["AB01_Item"].Join("CD02_Group", "CD02_id = AB01_CD02_id", false).Where("CD02_Name = {0}", "Nuts")));
@@ -47,25 +51,40 @@ namespace StormCMS.Tests
 
             ISelect sum = b["AB01_Item"].Select(new[] { "AB01_CD02_id" }).Where("AB01_CD02_id IS NOT NULL").GroupBy("AB01_CD02_id").Order("AB01_CD02_id");
             sum.AddCalcFieldDefinition("Total", "SUM(AB01_Count)", FieldType.Integer, false, "Total");
-            Assert.Equal(new[] { 17, 7 }, sum.Objects.Select(o => o["Total"].AsInt32).ToArray());
+            sum.AddCalcFieldDefinition("AB01_Most", "MAX(AB01_Count)", FieldType.Integer, false, "Most"); // named with its prefix
+            Assert.Equal(new[] { "17/12", "7/7" }, sum.Objects.Select(o => o["Total"].AsInt32 + "/" + o["Most"].AsInt32).ToArray());
 
             Assert.Equal(2, b.GetRawSql("SELECT * FROM AB01_Item WHERE AB01_CD02_id = {0}", 2).Rows.Count);
             Assert.Equal(26, Convert.ToInt32(b.ExecSql("SELECT SUM(AB01_Count) FROM AB01_Item WHERE AB01_activity = {0}", true, 1)));
+        }
+
+        [Fact]
+        public void SelectCache_KeepsSelectsApartThatDifferInTheTenthParameter()
+        {
+            Databases.Open("sqlite");
+            var b = new StormDBDataBinder(StormBinderType.SqLite, Databases.SqLite, null, 3, 5, false);
+            var cache = new Dictionary<string, object>();
+            b.OnGetCache += (s, e) => { object r; if (cache.TryGetValue(e.CacheKey, out r)) e.Result = r; };
+            b.OnSetCache += (s, e) => cache[e.CacheKey] = e.Result;
+            string ids = "AB01_id IN ({0},{1},{2},{3},{4},{5},{6},{7},{8},{9})";
+            Assert.Equal(new[] { "Apple" }, titles(b["AB01_Item"].Where(ids, 0, 0, 0, 0, 0, 0, 0, 0, 0, 1)));
+            Assert.Equal(new[] { "Banana" }, titles(b["AB01_Item"].Where(ids, 0, 0, 0, 0, 0, 0, 0, 0, 0, 2)));
         }
 
         [Theory, MemberData(nameof(Databases.Engines), MemberType = typeof(Databases))]
         public void Objects_AreCreatedSavedDeletedAndRolledBack(string engine)
         {
             IDataBinder b = Databases.Open(engine);
-            DObject a = b.NewObject("AB01_Item");
+            // Both made before either is saved: each gets its own id and row.
+            DObject a = b.NewObject("AB01_Item"), c = b.NewObject("AB01_Item");
             a["Title"].Value = "Cherry";
             a["Count"].Value = 3;
-            Assert.True(a.Save());
-            DObject c = b.NewObject("AB01_Item");
             c["Title"].Value = "Date";
             Assert.True(c.Save());
+            Assert.True(a.Save());
             Assert.NotEqual(a.PrimaryKey, c.PrimaryKey);
             Assert.Equal("Cherry", b.GetObject("AB01_Item", a.PrimaryKey)["Title"].AsString);
+            Assert.Equal("Date", b.GetObject("AB01_Item", c.PrimaryKey)["Title"].AsString);
 
             DObject apple = b.GetObject("AB01_Item", 1);
             apple["Count"].Value = 50;

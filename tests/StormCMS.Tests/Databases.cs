@@ -16,6 +16,7 @@ namespace StormCMS.Tests
             ?? "Host=127.0.0.1;Port=5544;Username=postgres;Database=stormtest";
         public static readonly string MariaDb = Environment.GetEnvironmentVariable("STORMCMS_TEST_MARIA")
             ?? "Server=127.0.0.1;Port=3344;Uid=root;Database=stormtest";
+        public static readonly string SqLite = "Data Source=" + Path.Combine(Path.GetTempPath(), "stormcms-test.sqlite");
 
         public static IEnumerable<object[]> Engines()
         {
@@ -44,9 +45,9 @@ namespace StormCMS.Tests
             }
             else
             {
-                string file = Path.Combine(Path.GetTempPath(), "stormcms-test.sqlite");
+                string file = SqLite.Substring("Data Source=".Length);
                 if (File.Exists(file)) File.Delete(file);
-                b = new SqLiteDataBinder("Data Source=" + file);
+                b = new SqLiteDataBinder(SqLite);
                 key = "integer PRIMARY KEY AUTOINCREMENT";
             }
             b.ExecSql("CREATE TABLE CD02_Group (CD02_id " + key + ", CD02_activity int DEFAULT 1, CD02_Name varchar(50))", false);
