@@ -129,7 +129,7 @@ site_wait() {
 
 # The stand-in servers for the site on port P (stubs/servers), each on its own port of 127.0.0.1 from
 # servers_port P = 20000 + 20 * (P - 8000) on (8080: 21600): SMTP, Elrotec, sms-sluzba, hosting90,
-# weather, GP webpay, PayU, Heureka, AWStats, campaign page, WebProjects, scheduler. What they receive
+# weather, GP webpay, PayU, Heureka, AWStats, campaign page, WebProjects, scheduler, RSS feed. What they receive
 # is kept in $RUN_DIR/servers-P (mail/*.eml, sms/, webpay/ ...), the GP webpay test keys in
 # $RUN_DIR/servers-P/keys (scripts/stub-keys.sh).
 # servers_start P / servers_stop P

@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts StormCMS on http://127.0.0.1:8080/: installs what is missing, builds, starts PostgreSQL
 # (creating and seeding the database "stormcms" when it is new), the stand-ins of the outside servers
-# (ports 21600 to 21611), then fastcgi-mono-server4 behind nginx. Ctrl-C stops all it started.
+# (ports 21600 to 21612), then fastcgi-mono-server4 behind nginx. Ctrl-C stops all it started.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 source scripts/services.sh

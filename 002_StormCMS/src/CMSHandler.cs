@@ -163,7 +163,7 @@ namespace StormCMS
             if (!string.IsNullOrEmpty(context.Request["filename"])) fn = context.Request["filename"];
             context.Response.ContentType = "application/octet-stream";
             context.Response.AddHeader("Content-Disposition", "attachment; filename=\"" + fn + "\"");
-            context.Response.TransmitFile(f);
+            context.Response.TransmitFile(context.Server.MapPath(f));
         }
         
         static void proxyUrl(HttpContext context)

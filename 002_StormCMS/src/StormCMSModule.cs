@@ -836,7 +836,7 @@ namespace StormCMS
                         DObjectDefinition def = StormCMSSystem.Binder.Definition.DefinitionByName(dc.ColumnName.Substring(0, 5), true, true);
                         if (def != null)
                         {
-                            DFieldDefinition fld = def.FindField(dc.ColumnName);
+                            DFieldDefinition fld = def.Fields.Values.FirstOrDefault(f => f.Name.Equals(dc.ColumnName, StringComparison.OrdinalIgnoreCase));
                             if (fld != null) { column.HeaderText = fld.DisplayName; }
                         }
                     }
@@ -882,7 +882,7 @@ namespace StormCMS
                 DObjectDefinition def = StormCMSSystem.Binder.Definition.DefinitionByName(dc.ColumnName.Substring(0, 5), true, true);
                 if (def != null)
                 {
-                    DFieldDefinition fld = def.FindField(dc.ColumnName);
+                    DFieldDefinition fld = def.Fields.Values.FirstOrDefault(f => f.Name.Equals(dc.ColumnName, StringComparison.OrdinalIgnoreCase));
                     if (fld != null) { name = fld.DisplayName; }
                 }
 

@@ -6,7 +6,8 @@
 //     (site), month and year from the figures of the data file, with links for the other months;
 //     an unknown config gets AWStats' error page;
 //   the campaign page (/webprojects/campaign.aspx, AjaxHandler ajax_campaign): of the campaigns of the
-//     data file running today, the one shown least so far; the showings are kept in campaign/<id>.txt.
+//     data file running today, the one shown least so far; the showings are kept in campaign/<id>.txt;
+//   the RSS feed (/rss.xml, for CMRssReaderControl): RSS 2.0 of the feed of the data file.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -85,6 +86,16 @@ namespace StubServers
             Store.Put("campaign", running.Shown);
             return HttpResponse.Html("<div class=\"campaign\" id=\"campaign_" + running.Shown.Key + "\"><h3>" + HttpServer.Encode((string)running.C.Attribute("title"))
                 + "</h3>" + running.C.Value.Trim() + "</div>");
+        }
+
+        public static HttpResponse Rss(HttpRequest r)
+        {
+            XElement feed = Store.Data.Element("feed");
+            XElement rss = new XElement("rss", new XAttribute("version", "2.0"), new XElement("channel",
+                new XElement("title", (string)feed.Attribute("title")), new XElement("link", (string)feed.Attribute("link")),
+                feed.Elements("item").Select(i => new XElement("item", new XElement("title", (string)i.Attribute("title")), new XElement("link", (string)i.Attribute("link")),
+                    new XElement("description", i.Value.Trim()), new XElement("pubDate", ((DateTime)i.Attribute("date")).ToString("r"))))));
+            return HttpResponse.Text(200, "application/rss+xml; charset=utf-8", "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + rss.ToString(SaveOptions.DisableFormatting));
         }
     }
 }

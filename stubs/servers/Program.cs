@@ -14,7 +14,7 @@ namespace StubServers
     public static class Program
     {
         /// <summary>The servers in the order of their ports (tests/StormCMS.Tests/Servers.cs lists them the same way).</summary>
-        public static readonly string[] Names = { "smtp", "elrotec", "sms-sluzba", "hosting90", "weather", "webpay", "payu", "heureka", "awstats", "campaign", "webprojects", "scheduler" };
+        public static readonly string[] Names = { "smtp", "elrotec", "sms-sluzba", "hosting90", "weather", "webpay", "payu", "heureka", "awstats", "campaign", "webprojects", "scheduler", "rss" };
         static int first;
         static readonly Dictionary<string, HttpServer> http = new Dictionary<string, HttpServer>();
 
@@ -48,6 +48,7 @@ namespace StubServers
             Serve("campaign", "/webprojects/campaign.aspx", Pages.Campaign);
             Serve("webprojects", "/service/webprojectsservice.asmx", WebProjects.Serve);
             Serve("scheduler", "/CMSServiceInterface", Scheduler.Serve);
+            Serve("rss", "/rss.xml", Pages.Rss);
             foreach (HttpServer server in http.Values) server.Start();
             for (int i = 0; i < Names.Length; i++) Console.WriteLine("{0} on 127.0.0.1:{1}", Names[i], first + i);
             Console.WriteLine("data in {0}", Store.Folder);

@@ -72,6 +72,14 @@ namespace StormCMS.Tests
             return Regex.Match(html, "name=\"([^\"]+)\" value=\"" + text + "\"").Groups[1].Value;
         }
 
+        /// <summary>Gives the visitor jana (user 2000) on the rights page the rights of the check boxes to the target.</summary>
+        static void Grant(Browser site, string html, string target, params string[] checks)
+        {
+            string rights = "/DSystem.aspx?cm_action=rights";
+            html = site.Post(rights, Fields(html, "__EVENTTARGET", Name(html, "selectUsers"), Name(html, "selectObjects"), target, Name(html, "selectUsers"), "2000"));
+            site.Post(rights, Fields(html, checks.SelectMany(c => new[] { Name(html, c), "on" }).Concat(new[] { Button(html, "Uložit změny"), "Uložit změny" }).ToArray()));
+        }
+
         static string Menu(Browser site, string item)
         {
             return Link(site.Get("/DSystem.aspx?cm_action=system&systemMenu=100001"), item);
@@ -132,22 +140,38 @@ namespace StormCMS.Tests
         }
 
         [Fact]
-        public void RightGranted_ShowsTheVisitorHerMenuItem()
+        public void RightsGranted_ShowTheVisitorHerMenuItem_AndLetHerEditTheBanners()
         {
             using (Browser jana = new Browser())
             using (Browser site = Editor())
             {
                 jana.LogIn("jana", "jana");
                 Assert.DoesNotContain(">Články<", jana.Get("/DSystem.aspx?cm_action=system&systemMenu=100001"));
+                Assert.DoesNotContain("class=\"editChange\"", jana.Get("/content/cz/reklama.aspx"));
 
                 string rights = "/DSystem.aspx?cm_action=rights", html = site.Get(rights);
+                Assert.Contains("<option value=\"WM22_Banner\">WM22_Banner</option>", html); // the objects of the CMS's design
+                Grant(site, html, "WM22_Banner", "checkObjReadAllow", "checkObjWriteAllow");
+                Assert.Contains("class=\"editChange\"", jana.Get("/content/cz/reklama.aspx"));
+
+                html = site.Get(rights);
                 Match tree = Regex.Match(html, "id=\"([^\"]+)\" type=\"radio\" name=\"([^\"]+)\" value=\"Strom úloh\"");
                 html = site.Post(rights, Fields(html, "__EVENTTARGET", tree.Groups[1].Value, tree.Groups[2].Value, "Strom úloh"));
-                string target = WebUtility.HtmlDecode(Regex.Match(html, "<option value=\"(SD11_Tree:\\d+)\">Čl&#225;nky</option>").Groups[1].Value);
-                html = site.Post(rights, Fields(html, "__EVENTTARGET", Name(html, "selectUsers"), Name(html, "selectObjects"), target, Name(html, "selectUsers"), "2000"));
-                site.Post(rights, Fields(html, Name(html, "checkObjReadAllow"), "on", Button(html, "Uložit změny"), "Uložit změny"));
+                Grant(site, html, WebUtility.HtmlDecode(Regex.Match(html, "<option value=\"(SD11_Tree:\\d+)\">Čl&#225;nky</option>").Groups[1].Value), "checkObjReadAllow");
 
                 Assert.Contains(">Články</a>", jana.Get("/DSystem.aspx?cm_action=system&systemMenu=100001"));
+            }
+        }
+
+        [Fact]
+        public void OrderLine_SuggestsTheProductsWhileTyping()
+        {
+            using (Browser site = Editor())
+            {
+                string detail = "/" + WebUtility.HtmlDecode(Regex.Match(site.Get(Menu(site, "Objednávky")), "href=\"(DSystem.aspx\\?cm_action=detail&objectname=WM07_Order&id=6005&[^\"]+)\"").Groups[1].Value);
+                string create = Link(site.Get(detail), "<div class=\"newObject\">&nbsp;</div>"), html = site.Get(create), box = Name(html, "WM08_WM05_id");
+                string reply = site.Post(create, Fields(html, "Anthem_CallBack", "true", "__EVENTTARGET", box, box, "kolo")); // the box's callback
+                Assert.Contains("data-value=\\\"7010\\\" data-text=\\\"Horské kolo Bystřina\\\"", reply);
             }
         }
 

@@ -67,11 +67,11 @@ namespace StormCMS.Tests
                 Func<int, Dictionary<string, string>> postback = i => new Dictionary<string, string> {
                     { "__EVENTTARGET", postbacks[i].Groups[1].Value }, { "__EVENTARGUMENT", postbacks[i].Groups[2].Value } };
 
-                // Excel opens the export, an HTML table, as a sheet: the columns' names, then a row for each product
+                // Excel opens the export, an HTML table, as a sheet: the columns' titles, then a row for each product
                 string export = site.Post("/cz/uvod.html", postback(0));
                 List<string[]> rows = Regex.Matches(export, "<tr[^>]*>(.*?)</tr>", RegexOptions.Singleline).Cast<Match>()
                     .Select(r => Regex.Matches(r.Groups[1].Value, "<td>(.*?)</td>").Cast<Match>().Select(c => WebUtility.HtmlDecode(c.Groups[1].Value)).ToArray()).ToList();
-                Assert.Equal(new[] { "wm05_code", "wm05_name", "wm05_pricewithtax" }, rows[0]);
+                Assert.Equal(new[] { "Kód", "Název", "Cena s DPH" }, rows[0]);
                 Assert.Contains(new[] { "PRILBA-01", "Horská přilba Skála", "1210" }, rows);
 
                 // the editor saves the sheet as .xlsx with a new price of the helmet and one more product, and imports it

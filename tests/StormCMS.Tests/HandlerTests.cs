@@ -34,6 +34,16 @@ namespace StormCMS.Tests
         }
 
         [Fact]
+        public void GetFile_SendsAFileOfTheSite()
+        {
+            using (Browser site = new Browser())
+            {
+                Assert.Contains("Skládací deštník Mini (DST-01): 390 Kč", site.Get("/CMSSystem.aspx?cm_action=getfile&src=/soubory/cenik.txt%23cenik.txt"));
+                Assert.Equal(HttpStatusCode.OK, site.Status);
+            }
+        }
+
+        [Fact]
         public void PagesScripts_AreServedFromTheSharedFolder()
         {
             using (Browser site = new Browser())

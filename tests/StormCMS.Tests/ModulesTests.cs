@@ -2,11 +2,12 @@ using System.Collections.Generic;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Web.Script.Serialization;
 using Xunit;
 
 namespace StormCMS.Tests
 {
-    /// <summary>J30: the poll, discussion, newsletter and visit counter of content/cz/moduly.aspx.</summary>
+    /// <summary>J30: the poll, discussion, newsletter, visit counter and RSS reader of content/cz/moduly.aspx.</summary>
     public class ModulesTests
     {
         const string page = "/content/cz/moduly.aspx";
@@ -76,6 +77,21 @@ namespace StormCMS.Tests
                 visitor.Post(page, Browser.PostBack(html, "newsletter", "save", "newsletter$Edit_Email", "jana@example.com"));
                 Assert.Equal(HttpStatusCode.Found, visitor.Status);
                 Assert.Equal(1, BannerTests.SiteCount("SELECT COUNT(*) FROM WM16_Contact WHERE WM16_Email = 'jana@example.com' AND WM16_Enabled = 1 AND WM16_ModuleKey = 'novinky'"));
+            }
+        }
+
+        [Fact]
+        public void RssReader_ShowsTheFeedsItemsWithTheirDates()
+        {
+            using (Browser visitor = new Browser())
+            {
+                // the page's script loads the feed (the stand-in's /rss.xml) by the control's callback; the page shows 2 items
+                Dictionary<string, object> reply = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(
+                    visitor.Post(page, Browser.Form("", "Anthem_CallBack", "true", "Anthem_Control", "rss", "Anthem_Method", "RssAjax", "Anthem_Args", "[]")));
+                string html = WebUtility.HtmlDecode((string)((Dictionary<string, object>)reply["controls"])["rss_ctl00"]);
+                Assert.Contains("<div class=\"rss-item\"><a href=\"http://www.stormcms.test/novinky/destniky\">Nová kolekce deštníků</a> <span class=\"rss-date\">3. 5. 2024</span>", html);
+                Assert.Contains(">Otevírací doba o svátcích</a> <span class=\"rss-date\">28. 4. 2024</span>", html);
+                Assert.DoesNotContain("Doprava zdarma", html);
             }
         }
 

@@ -18,7 +18,7 @@ namespace StormCMS.Tests
         public static readonly string Folder = Environment.GetEnvironmentVariable("STORMCMS_TEST_SERVERS") ?? "/tmp/stormcms-run/servers-8090";
         /// <summary>Their ports, from the first one on, in the order of stubs/servers/Program.cs.</summary>
         public static readonly int FirstPort = int.Parse(Environment.GetEnvironmentVariable("STORMCMS_TEST_SERVERS_PORT") ?? "21800");
-        static readonly string[] names = { "smtp", "elrotec", "sms-sluzba", "hosting90", "weather", "webpay", "payu", "heureka", "awstats", "campaign", "webprojects", "scheduler" };
+        static readonly string[] names = { "smtp", "elrotec", "sms-sluzba", "hosting90", "weather", "webpay", "payu", "heureka", "awstats", "campaign", "webprojects", "scheduler", "rss" };
 
         /// <summary>The address of a stand-in, e.g. Url("webpay") + "/rb/order.do", Url("payu") + "/paygw/UTF/NewPayment".</summary>
         public static string Url(string name)

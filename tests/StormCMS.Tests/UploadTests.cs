@@ -35,16 +35,15 @@ namespace StormCMS.Tests
         {
             using (Browser site = new Browser())
             {
-                // what the gallery's "Přidat více fotek" opens: the upload control posting to CMSSystem.aspx?cm_action=uploadImage
-                string query = "cm_action=uploadImage&ObjectName=WM03_Gallery&ObjectPropertyUrl=Image&ObjectPropertyOrig=Title"
-                    + "&ObjectNewValues=ModuleKey=galerie&ImageMaxWidth=400&ImageMaxHeight=300";
-                string html = WebUtility.HtmlDecode(site.Get("/DSystem.aspx?cm_action=multiFileUpload&UploadPage=CMSSystem.aspx&FileTypes=*.jpg&QueryParameters="
-                    + Uri.EscapeDataString(Uri.EscapeDataString(query))));
+                // the gallery's "Přidat více fotek" (its pictures at most 400x300): the upload control posting to CMSSystem.aspx?cm_action=uploadImage
+                site.LogIn("admin", "admin");
+                Uri page = new Uri(WebUtility.HtmlDecode(Regex.Match(site.Get("/content/cz/galerie.aspx"), "href='([^']+)'>Přidat více fotek<").Groups[1].Value));
+                string html = WebUtility.HtmlDecode(site.Get(page.AbsoluteUri));
                 Match upload = Regex.Match(html, "d.append\\(\"([^\"]+)\",f.files\\[i\\]\\);var x=new XMLHttpRequest\\(\\);x.open\\('POST',\"([^\"]+)\"\\)");
                 Assert.True(upload.Success, html);
 
                 HttpStatusCode status;
-                post("/" + upload.Groups[2].Value, form(new Dictionary<string, string>(), upload.Groups[1].Value, "nahrana-fotka.jpg",
+                post(new Uri(page, upload.Groups[2].Value).PathAndQuery, form(new Dictionary<string, string>(), upload.Groups[1].Value, "nahrana-fotka.jpg",
                     GalleryTests.Download("/images/galerie/mesto.jpg")), out status);
                 Assert.Equal(HttpStatusCode.OK, status);
 

@@ -72,9 +72,9 @@ namespace StormCMS.Controls
 
                 AutoSuggestBox _autoCompleteBox = (AutoSuggestBox)source;
 
-                // Substring match: typing "abc" looks for the field LIKE "%abc%" in the edited
-                // object's own table.
-                ISelect sel = editedObject.Binder[editedObject.Definition.Name]
+                // Substring match: typing "abc" looks for the field LIKE "%abc%" in the referenced
+                // object's table.
+                ISelect sel = editedObject.Binder[def.Reference.ReferencedObjectName]
                     .Where(def.Params["LookupAutoCompleteField"] + " LIKE {0}", "%" + e.CurrentText + "%");
 
                 _autoCompleteBox.DataSource = sel.Objects;

@@ -165,7 +165,7 @@ namespace StormCMS.Controls
                     {
                         uploadURL.Query["cm_action"] = "multiFileUpload";
                     }
-                    uploadURL.Query["UploadPage"] = "CMSSystem.aspx";
+                    uploadURL.Query["UploadPage"] = this.Page.ResolveUrl("~/CMSSystem.aspx");
                     uploadURL.Query["FileTypes"] = "*.gif; *.png; *.jpg; *.jpeg";
                     uploadURL.Query["FileTypeDescription"] = this.Page.Server.UrlEncode("Obrazky");
                     newValues = "cm_action=uploadImage%26ObjectName=WM03_Gallery%26ObjectPropertyUrl=Image%26ObjectPropertyOrig=Title%26ObjectNewValues=" + newValues + "%26ImageMaxWidth=" + maxUploadWidth + "%26ImageMaxHeight=" + maxUploadHeight;

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Web;
 using System.Web.UI;
+using System.Xml;
 using DynamicObjects;
 using StormCMS.Core;
 
@@ -84,8 +87,9 @@ namespace StormCMS.Controls
         }
 
         /// <summary>
-        /// Appends to feedDefinitions, so calling it again adds the same URLs a second time. The
-        /// owner argument is not used.
+        /// Appends to feedDefinitions, so calling it again adds the same URLs a second time. Then
+        /// loads each feed and renders its items, at most PageSize in all, through the item
+        /// template into the owner.
         /// </summary>
         private void createFeeds(Control owner)
         {
@@ -94,6 +98,26 @@ namespace StormCMS.Controls
                 foreach (string uri in FeedUrls.Split(';'))
                 {
                     feedDefinitions.Add(new RssFeedDefinition() { Url = uri });
+                }
+            }
+
+            string itemsId = "rssItems";
+            Control control = createMainTemplateControl(null, ref itemsId);
+            owner.Controls.Add(control);
+            Control items = StormCMSSystem.FindControlFullRecursive(control, itemsId);
+            int count = 0;
+            foreach (RssFeedDefinition feed in feedDefinitions)
+            {
+                XmlDocument doc = new XmlDocument();
+                doc.Load(feed.Url);
+                foreach (XmlElement item in doc.SelectNodes("//item"))
+                {
+                    if (count++ >= pageSize) return;
+                    Func<string, string> text = name => item[name] == null ? "" : HttpUtility.HtmlEncode(item[name].InnerText);
+                    object date = useDates && item["pubDate"] != null ? (object)DateTime.Parse(item["pubDate"].InnerText, CultureInfo.InvariantCulture) : "";
+                    string id = "";
+                    items.Controls.Add(createTemplateControl(getItemTemplate(), null, ref id, new string[] { "Title", "Link", "Description", "Date" },
+                        new object[] { text("title"), text("link"), text("description"), date }));
                 }
             }
         }

@@ -8,6 +8,7 @@ namespace StormCMS.Controls {
     using EvnoTia;
     using DynamicObjects;
     using System.Web;
+    using System.Linq;
 
     public class RightsControl : ResourceControl {
         HtmlGenericControl rightsControlDiv;
@@ -142,10 +143,9 @@ namespace StormCMS.Controls {
             int selIndex = this.radioListTargets.SelectedIndex;
             switch (selIndex) {
                 case 0: //objects
-                    ISelect objects = this.DataBinder["SD01_Object"].Order("SD01_Prefix");
                     this.selectObjects.Items.Add("*");
-                    foreach (DynamicObjects.DObject obj in objects.Objects) {
-                        this.selectObjects.Items.Add(obj.ToString("{Prefix}_{Name}"));
+                    foreach (string name in this.DataBinder.Definition.Definitions.Keys.OrderBy(n => n)) {
+                        this.selectObjects.Items.Add(name);
                     }
                     break;
                 case 1: //tree

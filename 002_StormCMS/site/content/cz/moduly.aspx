@@ -22,7 +22,7 @@
     <div id="like"><cms:FBLikeButton ID="like" Url="http://127.0.0.1/content/cz/moduly.aspx" runat="server" /></div>
     <div id="message"><cms:CMMessageControl ID="message" Message="Vítejte na našem webu." runat="server" /></div>
     <div id="popup"><cms:AjaxPopupControl ID="ajaxPopup" runat="server"><Template><a href="#" onclick="{doPopup};return false;">Více</a></Template></cms:AjaxPopupControl></div>
-    <div id="rss"><cms:CMRssReaderControl ID="rss" FeedUrls="http://127.0.0.1/rss.xml" runat="server" /></div>
+    <div id="rss"><cms:CMRssReaderControl ID="rss" FeedUrls="<%$ AppSettings:RssReaderFeedUrls %>" PageSize="2" UseDates="true" runat="server" /></div>
     <div id="nocontent"><cms:NoContentControl ID="noContent" runat="server" /></div>
   </form>
 </body>
