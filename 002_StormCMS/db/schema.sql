@@ -70,10 +70,11 @@ CREATE TABLE WM04_Tree (WM04_id integer PRIMARY KEY, WM04_activity integer DEFAU
   WM04_InheritFields integer);
 CREATE TABLE WM05_Catalog (WM05_id integer PRIMARY KEY, WM05_activity integer DEFAULT 1, WM05_ModuleKey varchar(255),
   WM05_WM04_id integer, WM05_Name varchar(255), WM05_Code varchar(255), WM05_Description varchar(4000),
-  WM05_Text text, WM05_Visibility integer DEFAULT 1, WM05_Clicks integer, WM05_Price double precision,
-  WM05_PriceWithTax double precision, WM05_Amount double precision, WM05_Action varchar(255),
-  WM05_Image varchar(255), WM05_Position integer, WM05_Variants varchar(4000), WM05_WM28_id integer,
-  WM05_WM17_id integer, WM05_OpenHours text, WM05_Rating double precision, WM05_RatingCount double precision);
+  WM05_Text text, WM05_Visibility integer DEFAULT 1, WM05_Clicks integer DEFAULT 0,
+  WM05_Price double precision, WM05_PriceWithTax double precision, WM05_Amount double precision,
+  WM05_Action varchar(255), WM05_Image varchar(255), WM05_Position integer, WM05_Variants varchar(4000),
+  WM05_WM28_id integer, WM05_WM17_id integer, WM05_OpenHours text, WM05_Rating double precision,
+  WM05_RatingCount double precision);
 CREATE TABLE WM06_RelatedProducts (WM06_id integer PRIMARY KEY, WM06_activity integer DEFAULT 1, WM06_WM05_parent integer,
   WM06_WM05_related integer);
 CREATE TABLE WM07_Order (WM07_id integer PRIMARY KEY, WM07_activity integer DEFAULT 1, WM07_Number varchar(255),

@@ -345,7 +345,7 @@ namespace StormCMS
         private string getTreeWhere(int treeId)
         {
             string w = "";
-            List<int> trees = new List<int>();
+            List<int> trees = new List<int> { treeId };
             getTreeIds(treeId, ref trees);
             foreach (int tr in trees)
             {
@@ -368,6 +368,7 @@ namespace StormCMS
             {
                 foreach (polozkaZbozi polozka in polozky.Values)
                 {
+                    polozka.catalog = StormSystem.Binder.GetObject("WM05_Catalog", polozka.catalog.PrimaryKey);
                     if (polozka.catalog["Amount"].AsDoubleN < polozka.pocet)
                         throw new Exception(polozka.catalog.ToString("Aktuelní stav položky '{Code} {Name}' je {Amount:### ##0.0} ks"));
                     polozka.catalog["Amount"].Value = polozka.catalog["Amount"].AsDoubleN - polozka.pocet;
@@ -392,6 +393,7 @@ namespace StormCMS
             {
                 foreach (polozkaZbozi polozka in polozky.Values)
                 {
+                    polozka.catalog = StormSystem.Binder.GetObject("WM05_Catalog", polozka.catalog.PrimaryKey);
                     //теперь вычисляем приход
                     polozka.catalog["Amount"].Value = polozka.catalog["Amount"].AsDoubleN + polozka.pocet;
                     polozka.catalog.Save();

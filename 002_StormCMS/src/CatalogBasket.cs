@@ -621,9 +621,16 @@ namespace StormCMS
                 }
             }
 
+            [JsonProperty]
             public StormCMS.Controls.CMCatalogControl.ProductVariant ProductVariant
             {
                 get { return productVariant; }
+                // ulozeny kosik (JSON): varianta se najde podle nazvu mezi aktualnimi variantami produktu
+                private set
+                {
+                    productVariant = value == null ? null : variants.Find(v => v.Name == value.Name);
+                    catalogVariant = productVariant == null ? null : productVariant.CatalogVariant;
+                }
             }
 
             internal double price = -1;
@@ -722,7 +729,7 @@ namespace StormCMS
                             double ret = 0;
                             foreach (BasketReservation r in reservations.Values)
                             {
-                                ret += r.Price * r.Count;
+                                ret += r.PriceWithTax * r.Count;
                             }
                             return ret;
                         }
@@ -754,10 +761,8 @@ namespace StormCMS
                     {
                         if (reservations.Count > 0)
                         {
-                            // For reservations, the default rate from settings is used, not the
-                            // product's own rate. This divides by Count, so a zero count divides
-                            // by zero.
-                            return (100 + Convert.ToDouble(StormCMSSystem.Settings[CMSSettings.SettingsType.Dph])) / 100 * Price / Count;
+                            // This divides by Count, so a zero count divides by zero.
+                            return PriceWithTax / Count;
                         }
                         else
                         {
@@ -888,6 +893,15 @@ namespace StormCMS
                 set { price = value; }
             }
 
+            private double dph;
+            /// <summary>
+            /// Cena rezervace s DPH
+            /// </summary>
+            public double PriceWithTax
+            {
+                get { return price * (100 + dph) / 100; }
+            }
+
 
             private bool standing;
             /// <summary>
@@ -916,11 +930,15 @@ namespace StormCMS
                 this.definition = definition;
                 this.standing = standing;
 
+                // sazba produktu, jinak sazba z nastaveni (jako BasketItem)
+                dph = Convert.ToDouble(StormCMSSystem.Settings[CMSSettings.SettingsType.Dph]);
+                if (!catalog["WM28_id"].IsNullOrDBNull)
+                {
+                    dph = catalog["WM28_id"].LinkObject["WM28_Rate"].AsDoubleN;
+                }
                 if (catalog["Price"].AsDoubleN == 0)
                 {
-                    // Here the tax-inclusive price is divided by the raw rate setting itself, not
-                    // by (100 + rate) / 100 as in BasketItem.
-                    price = catalog["PriceWithTax"].AsDoubleN / double.Parse(StormCMSSystem.Settings[CMSSettings.SettingsType.Dph]);
+                    price = catalog["PriceWithTax"].AsDoubleN / (100 + dph) * 100;
                 }
                 else
                 {

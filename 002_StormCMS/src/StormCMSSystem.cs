@@ -3230,7 +3230,7 @@ namespace StormCMS
                 message = message.Replace("<br/>", Environment.NewLine);
                 message = message.Replace("<br />", Environment.NewLine);
                 message = StormCMSSystem.RemoveHtml(message);
-                script = "alert(\"" + message + "\");" + Environment.NewLine;
+                script = "alert(\"" + message.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "").Replace("\n", "\\n") + "\");" + Environment.NewLine;
                 if (changeUrl != "")
                     script = script + "document.location=\"" + changeUrl + "\";" + Environment.NewLine;
             }

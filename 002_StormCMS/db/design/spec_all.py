@@ -17,7 +17,7 @@ OBJECTS = [
   {'TaskFields': 'Title;ModuleKey;Position;Visibility', 'TaskSort': 'WM04_ModuleKey, WM04_Position'}),
  ('WM05', 'Catalog', 'Produkty', [f('ModuleKey', title='Modul'), link('WM04_Tree', 'Kategorie'), f('Name', title='Název', Required=1),
     f('Code', title='Kód'), f('Description', LS, 'Popis', Editor='Memo'), f('Text', T, 'Text', Editor='HTML'), vis('Visibility'),
-    f('Clicks', I, 'Zobrazení'), f('Price', D, 'Cena bez DPH', Editor='Currency'), f('PriceWithTax', D, 'Cena s DPH', Editor='Currency'),
+    f('Clicks', I, 'Zobrazení', DefaultValue='0'), f('Price', D, 'Cena bez DPH', Editor='Currency'), f('PriceWithTax', D, 'Cena s DPH', Editor='Currency'),
     f('Amount', D, 'Skladem'), f('Action', title='Akce'), f('Image', title='Obrázek', Editor='ImageURL'), f('Position', I, 'Pořadí'),
     f('Variants', LS, 'Varianty (text)', Editor='Memo'), link('WM28_Vat', 'DPH', fmt='{Name}'), link('WM17_Rezervation', 'Rezervační mapa')],
   {'TaskFields': 'Code;Name;Price;PriceWithTax;Amount;Visibility', 'TaskSort': 'WM05_Name'}),

@@ -678,6 +678,18 @@ namespace StormCMS.Controls
                 }
             }
 
+            foreach (CatalogBasket.BasketItem basketItem in basket.Items.Values)
+            {
+                foreach (CatalogBasket.BasketReservation reservation in basketItem.Reservations.Values)
+                {
+                    if (!reservation.Standing && Binder["WM08_OrderProduct"].Join("WM27_OrderProductRezervation", "WM27_WM08_id=WM08_id AND WM27_activity=1", false).Where("WM08_WM05_id = {0} AND WM27_WM17_id={1}", basketItem.Catalog.PrimaryKey, reservation.Definition.PrimaryKey).Objects.Count > 0)
+                    {
+                        msg = rezervationErrorMessage;
+                        return false;
+                    }
+                }
+            }
+
             return r;
         }
 
@@ -1006,7 +1018,7 @@ namespace StormCMS.Controls
                                 {
                                     DObject rezerv = orderProduct.Slaves.NewObject("WM27_OrderProductRezervation", "", true);
                                     rezerv["WM17_id"].Value = pair.Value.Definition.PrimaryKey;
-                                    rezerv["PriceWithTax"].Value = pair.Value.Price;
+                                    rezerv["PriceWithTax"].Value = pair.Value.PriceWithTax;
                                     rezerv["Count"].Value = 1;
                                 }
                             }
@@ -1018,27 +1030,29 @@ namespace StormCMS.Controls
                             {
                                 if (basketItem.ProductVariant != null && basketItem.ProductVariant.CatalogVariant != null)
                                 {
-                                    if (basketItem.Count > basketItem.ProductVariant.CatalogVariant["Amount"].AsDoubleN)
+                                    DObject variant = Binder.GetObject("WM34_Variant", basketItem.ProductVariant.CatalogVariant.PrimaryKey);
+                                    if (basketItem.Count > variant["Amount"].AsDoubleN)
                                     {
-                                        basketItem.ProductVariant.CatalogVariant["Amount"].Value = 0;
+                                        variant["Amount"].Value = 0;
                                     }
                                     else
                                     {
-                                        basketItem.ProductVariant.CatalogVariant["Amount"].Value = basketItem.ProductVariant.CatalogVariant["Amount"].AsDoubleN - basketItem.Count;
+                                        variant["Amount"].Value = variant["Amount"].AsDoubleN - basketItem.Count;
                                     }
-                                    basketItem.ProductVariant.CatalogVariant.Save();
+                                    variant.Save();
                                 }
                                 else
                                 {
-                                    if (basketItem.Count > basketItem.Catalog["Amount"].AsDoubleN)
+                                    DObject product = Binder.GetObject("WM05_Catalog", basketItem.Catalog.PrimaryKey);
+                                    if (basketItem.Count > product["Amount"].AsDoubleN)
                                     {
-                                        basketItem.Catalog["Amount"].Value = 0;
+                                        product["Amount"].Value = 0;
                                     }
                                     else
                                     {
-                                        basketItem.Catalog["Amount"].Value = basketItem.Catalog["Amount"].AsDoubleN - basketItem.Count;
+                                        product["Amount"].Value = product["Amount"].AsDoubleN - basketItem.Count;
                                     }
-                                    basketItem.Catalog.Save();
+                                    product.Save();
                                 }
                             }
                         }

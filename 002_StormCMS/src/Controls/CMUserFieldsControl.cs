@@ -146,7 +146,7 @@ namespace StormCMS.Controls
         /// </summary>
         public static string GetMultiCheckValues(DObject field)
         {
-            string values = field["Values"].AsStringN.Replace(Environment.NewLine, "#");
+            string values = field["Values"].AsStringN.Replace("\r\n", "#").Replace("\n", "#");
             if(values.Split('#').Length != 0 && !values.Split('#')[0].Contains("="))
             {
                 long current = 1;
@@ -190,7 +190,7 @@ namespace StormCMS.Controls
                     break;
                 case 3:          // Select - List of values
                 case 5:          // Select - Names
-                    string values = field["Values"].AsStringN.Replace(Environment.NewLine, "#");                    
+                    string values = field["Values"].AsStringN.Replace("\r\n", "#").Replace("\n", "#");                    
                     // The blank text goes first so it becomes the first, unselected choice; the
                     // filter later treats that value as "no filter".
                     if(!String.IsNullOrEmpty(blankFieldText)) values = blankFieldText + "#" + values;

@@ -362,6 +362,7 @@ namespace StormCMS.Controls
 				this.name = name;
 			}
 
+			[Newtonsoft.Json.JsonConstructor]
 			public ProductVariant(string name, double definedPrice, double count) {
 				this.name = name;
 				this.definedPrice = definedPrice;
