@@ -37,7 +37,7 @@ namespace StormCMS.Tests
         }
 
         /// <summary>What a browser posts from the page's form (inputs, text areas, chosen options), with the given fields set.</summary>
-        static Dictionary<string, string> Fields(string html, params string[] fields)
+        internal static Dictionary<string, string> Fields(string html, params string[] fields)
         {
             Dictionary<string, string> form = new Dictionary<string, string>();
             foreach (Match m in Regex.Matches(html, "<input [^>]*>"))
@@ -62,7 +62,7 @@ namespace StormCMS.Tests
         }
 
         /// <summary>The name of the form field whose name ends so.</summary>
-        static string Name(string html, string end)
+        internal static string Name(string html, string end)
         {
             return Regex.Match(html, "name=\"([^\"]*" + Regex.Escape(end) + ")\"").Groups[1].Value;
         }
@@ -80,7 +80,7 @@ namespace StormCMS.Tests
             site.Post(rights, Fields(html, checks.SelectMany(c => new[] { Name(html, c), "on" }).Concat(new[] { Button(html, "Uložit změny"), "Uložit změny" }).ToArray()));
         }
 
-        static string Menu(Browser site, string item)
+        internal static string Menu(Browser site, string item)
         {
             return Link(site.Get("/DSystem.aspx?cm_action=system&systemMenu=100001"), item);
         }

@@ -232,7 +232,7 @@ namespace StormCMS.Tests
             {
                 const string seat = "Count=1&Id=3020&PriceId=3061&Reservation=reservation_reservation_3052";
                 Assert.Contains("<span>A2</span></a>", site.Get("/content/cz/rezervace.aspx"));
-                Assert.Contains("\"Count\" : 1,\"Price\" : \"   240,0\"", addToBasket(site, seat)); // a student's ticket: 300 Kč less 20 %
+                Assert.Contains("\"Count\" : 1,\"Price\" : \"   268,8\"", addToBasket(site, seat)); // a student's ticket: 300 Kč less 20 %, with 12 % VAT
                 Assert.Contains("\"Count\" : 0,", addToBasket(site, seat)); // chosen again: given back
                 addToBasket(site, seat);
                 Assert.Contains("id=\"reservation_reservation_3052\" class=\"rezervace-objekt rezervace-level-1 selected\"", site.Get("/content/cz/rezervace.aspx"));
@@ -241,6 +241,92 @@ namespace StormCMS.Tests
                 string html = other.Get("/content/cz/rezervace.aspx");
                 Assert.Contains("class=\"rezervace-objekt rezervace-level-1 reserved\" style=\"position:absolute;left:60px;top:20px;width:40px;height:40px;\"><span>A2</span></DIV>", html);
                 Assert.Contains("<span>A3</span></a>", html);
+            }
+        }
+
+        [Fact]
+        public void Order_TakesTheStockAsItIsAtCheckout()
+        {
+            using (Browser first = new Browser())
+            using (Browser second = new Browser())
+            {
+                int before = stock(first, 3010);
+                addToBasket(first, "Count=2&Id=3010");
+                addToBasket(second, "Count=1&Id=3010"); // both baskets hold the product as it was
+                checkOut(first, "payment_1", newEmail());
+                checkOut(second, "payment_1", newEmail());
+                Assert.Equal(before - 3, stock(first, 3010));
+            }
+        }
+
+        [Fact]
+        public void Reservation_SeatInTwoBaskets_IsSoldOnce()
+        {
+            using (Browser site = new Browser())
+            using (Browser other = new Browser())
+            {
+                const string seat = "Count=1&Id=3020&PriceId=3060&Reservation=reservation_reservation_3051";
+                addToBasket(site, seat);
+                addToBasket(other, seat);
+                Assert.Contains("alert(\"Vaše objednávka byla odeslána.\")", checkOut(site, "payment_1", newEmail()));
+                string page = "/content/cz/objednavka.aspx";
+                Assert.Contains("alert(\"Bohužel Vámi vybraná místa již nelze rezervovat.", other.Post(page, Browser.PostBack(other.Get(page), "order", "nextPage",
+                    "order$catalog_delivery", "delivery_1", "order$catalog_payments", "payment_1")));
+            }
+        }
+
+        [Fact]
+        public void Reservation_TicketsOfTwoPriceCategories_CostTheirPriceWithVat()
+        {
+            using (Browser site = new Browser())
+            {
+                addToBasket(site, "Count=1&Id=3020&PriceId=3061&Reservation=reservation_reservation_3052");
+                addToBasket(site, "Count=1&Id=3020&PriceId=3060&Reservation=reservation_reservation_3053");
+                Assert.Contains("Celkem: 2 ks, 540,00 Kč bez DPH, 604,80 Kč s DPH", site.Get("/content/cz/kosik.aspx")); // 240 + 300 Kč and 12 % VAT
+            }
+        }
+
+        [Fact]
+        public void Basket_WithAVariant_IsBackAtTheNextLogin()
+        {
+            using (Browser site = new Browser())
+            using (Browser later = new Browser())
+            {
+                site.LogIn("jana", "jana");
+                addToBasket(site, "Count=1&Id=3012&VariantId=3015");
+                later.LogIn("jana", "jana");
+                string html = later.Get("/content/cz/kosik.aspx");
+                Assert.Contains("<td>Košík na lahev Stříbrný</td>", html);
+                Assert.Contains("Celkem: 1 ks, 100,00 Kč bez DPH, 121,00 Kč s DPH", html);
+                later.Post("/content/cz/kosik.aspx", Browser.PostBack(html, "basket", Regex.Match(html, "'(itemRemove_3012_\\d+)'").Groups[1].Value));
+            }
+        }
+
+        [Fact]
+        public void ChoiceParameter_TypedOnePerLineInTheAdministration_IsOfferedByTheFilter()
+        {
+            using (Browser editor = new Browser())
+            {
+                editor.LogIn("admin", "admin");
+                string detail = "/" + WebUtility.HtmlDecode(Regex.Match(editor.Get(AdminTests.Menu(editor, "Parametry produktů")),
+                    "href=\"(DSystem.aspx\\?cm_action=detail&objectname=WM30_UserField&id=3041&[^\"]+)\"").Groups[1].Value);
+                string html = editor.Get(detail);
+                editor.Post(detail, AdminTests.Fields(html, AdminTests.Name(html, "WM30_Values"), "500 ml\r\n750 ml", AdminTests.Name(html, "_Button_save"), "Uložit"));
+                html = editor.Get("/content/cz/katalog.aspx?catalog=3001");
+                Assert.Contains("<option value=\"500 ml\">500 ml</option>", html);
+                editor.Post("/content/cz/katalog.aspx?catalog=3001", Browser.PostBack(html, "filter", "setFilter", "filter$Edit_3041_WM31_ValueText", "500 ml"));
+                Assert.Contains(">Cyklolahev Proud</a>", editor.Get(new Uri(editor.Location).PathAndQuery));
+            }
+        }
+
+        [Fact]
+        public void PriceList_OfACategory_HoldsItsOwnProducts()
+        {
+            using (Browser editor = new Browser())
+            {
+                editor.LogIn("admin", "admin");
+                Assert.Contains("<div>LAH-01</div>", editor.Get("/Admin.aspx?action=ceny&tree=3001")); // without subcategories
+                Assert.Contains("<div>KOS-01</div>", editor.Get("/Admin.aspx?action=ceny&tree=3000"));
             }
         }
     }
