@@ -56,10 +56,10 @@ namespace StormCMS
         
         private bool getPath(string regex, string virtualPath, string root, ref string path)
         {
-            // Matching is done on the lower-cased path, so the mapped physical path is lower-case
-            // too. Leading slashes are stripped because Path.Combine would otherwise discard root
+            // The root is matched without case; the mapped physical path keeps the path's case.
+            // Leading slashes are stripped because Path.Combine would otherwise discard root
             // for a rooted second part.
-            Match m = Regex.Match(virtualPath.ToLower(), regex);
+            Match m = Regex.Match(virtualPath, regex, RegexOptions.IgnoreCase);
             if (m.Success)
             {
                 string url = m.Groups["path"].Value;
@@ -73,7 +73,7 @@ namespace StormCMS
         public string GetFilePath(string virtualPath)
         {
             string path = "";
-            // Example: "~/admin/Default.aspx" maps to profile\admin\v3\default.aspx. The pattern
+            // Example: "~/admin/Default.aspx" maps to profile\admin\v3\Default.aspx. The pattern
             // needs no slash after "admin", so "/adminx" also matches, with path "x".
             if (getPath("^(~)?(/)?(admin)(?<path>/?.*)$", virtualPath, Path.Combine(Path.Combine(basePath, "admin"), "v3"), ref path))
             {
@@ -148,7 +148,7 @@ namespace StormCMS
         /// </summary>
         public override System.Web.Hosting.VirtualDirectory GetDirectory(string virtualPath)
         {
-            if (files.ContainsKey(virtualPath)) return new CMSVirtualDir(virtualPath, files[virtualPath]);
+            if (files.ContainsKey(virtualPath) && Directory.Exists(files[virtualPath])) return new CMSVirtualDir(virtualPath, files[virtualPath]);
 
             string path = GetFilePath(virtualPath);
             if (!string.IsNullOrEmpty(path) && Directory.Exists(path)) return new CMSVirtualDir(virtualPath, path);
