@@ -11,8 +11,6 @@ INSERT INTO SD23_Right (SD23_id, SD23_SD21_id, SD23_RightTarget, SD23_Read, SD23
   (6, 1, '*', 1, 1, 1, 1, 1),
   (7, 2, '*', 1, 1, 1, 1, 0);
 
-INSERT INTO WM10_Settings (WM10_id, WM10_Name, WM10_Value) VALUES (10, 'PageTitle', 'StormCMS');
-
 INSERT INTO WM01_Menu (WM01_id, WM01_ModuleKey, WM01_Title, WM01_ContentTitle, WM01_Content, WM01_Position, WM01_Visible, WM01_URL) VALUES
   (20, 'main', 'Úvod', 'Vítejte', '<p>Úvodní stránka webu.</p>', 1, 1, 'uvod.html'),
   (21, 'main', 'O nás', 'O nás', '<p>Kdo jsme a co děláme.</p>', 2, 1, 'o-nas.html');
@@ -78,7 +76,8 @@ INSERT INTO WM01_Menu (WM01_id, WM01_WM01_id, WM01_ModuleKey, WM01_Title, WM01_C
 <cms:CMObjectControl ID="aboutNV" ObjectName="WM01_Menu" ObjectId="21" TemplateFile="stranka.nv.html" runat="server" />
 <cms:NVArticle ID="nvNews" ModuleKey="news" TemplateFile="/content/cz/templates/clanky.nv.html" runat="server" />', 7, 1, 'nvelocity.html'),
   (1007, NULL, 'main', 'Panely', 'Panely',
-   '<cms:CMUniBoxControl ID="panels" ModuleKey="panely" ReferenceId="1007" AllowedTemplates="text=Textový panel" runat="server" />', 8, 1, 'panely.html'),
+   '<cms:CMUniBoxControl ID="panels" ModuleKey="panely" ReferenceId="1007"
+  XmlDefinition=''<UniBoxes><UniBox TemplateName="text" Caption="Textový panel" ObjectName="WM01_Menu" ObjectModuleKey="panel" /></UniBoxes>'' runat="server" />', 8, 1, 'panely.html'),
   (1010, NULL, 'panel', 'Otevírací doba', NULL, '<p>Po–Pá 9–17 h</p>', 1, 1, NULL),
   (1011, NULL, 'panel', 'Kde nás najdete', NULL, '<p>Náměstí 1, Praha</p>', 2, 1, NULL);
 INSERT INTO WM24_NiceUrl (WM24_id, WM24_L_id, WM24_Object, WM24_NiceUrl) VALUES

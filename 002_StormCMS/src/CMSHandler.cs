@@ -550,7 +550,7 @@ namespace StormCMS
                                         root = context.Server.MapPath(root);
                                     if (Directory.Exists(root))
                                     {
-                                        preCacheImages(dir, root, Convert.ToInt32(url.Query["width"]), Convert.ToInt32(url.Query["height"]), context);
+                                        preCacheImages(dir, url.Query["root"], Convert.ToInt32(url.Query["width"]), Convert.ToInt32(url.Query["height"]), context);
                                     }
                                     else context.Response.Write("Adresář '" + root + "' neexituje.");
                                 }

@@ -17,11 +17,13 @@ namespace StormCMS
         protected override void OnInit(EventArgs e)
         {
             base.OnInit(e);
-            if (this.Page.Request["id"] != null)
+            // The page's id comes as "id" (nice URLs), "content_id" (menus, search results) or "contentId" (site map).
+            string id = this.Page.Request["id"] ?? this.Page.Request["content_id"] ?? this.Page.Request["contentId"];
+            if (id != null)
             {
-                contentObject=StormSystem.Binder.GetObject("WM01_Menu", this.Page.Request["id"]);
+                contentObject=StormSystem.Binder.GetObject("WM01_Menu", id);
                 CMContentControl cc = new CMContentControl();
-                cc.ContentID = Convert.ToInt32(this.Page.Request["id"]);
+                cc.ContentID = Convert.ToInt32(id);
                 contentDiv.Controls.Add(cc);
             }
         }

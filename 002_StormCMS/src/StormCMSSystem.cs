@@ -697,10 +697,12 @@ namespace StormCMS
         /// <returns>Virtuální cesta aplikace</returns>
         public static string GetVirtualPath(string physicalPath)
         {
-            string filename = HttpContext.Current.Server.MapPath(physicalPath).ToLower();
-            string root = HttpContext.Current.Server.MapPath("~/").ToLower();
-                
-            filename = filename.Replace(root, "").Replace("\\", "/");
+            // The path keeps its case (file systems other than Windows' tell it); only the root is compared without case.
+            string filename = HttpContext.Current.Server.MapPath(physicalPath);
+            string root = HttpContext.Current.Server.MapPath("~/");
+            if (filename.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                filename = filename.Substring(root.Length);
+            filename = filename.Replace("\\", "/");
             filename = HttpContext.Current.Request.ApplicationPath + "/" + filename;
             filename = filename.Replace("///", "/").Replace("//", "/");
             return filename;

@@ -72,10 +72,10 @@ namespace StormCMS.Controls {
 			}
 			DObject content = Binder.GetObject("WM01_Menu", contentID);
 
-			// Without an ID, the first content of this module is used, or one is created when
+			// Without an ID, the first content of this module (by its key) is used, or one is created when
 			// CreateObject allows it.
 			if (content == null && contentID == -1) {
-				ISelect sql = Binder["WM01_Menu"].Where("WM01_ModuleKey={0}", moduleKey);
+				ISelect sql = Binder["WM01_Menu"].Where("WM01_ModuleKey={0}", moduleKey).Order("WM01_id");
 				if (sql.Objects.Count > 0) {
 					content = sql.Objects[0];
 				} else if (createObject) {

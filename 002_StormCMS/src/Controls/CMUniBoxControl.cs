@@ -301,7 +301,8 @@ namespace StormCMS.Controls
                 else
                 {
                     int originalPos = o["Position"].AsInt32N;
-                    ISelect query = Binder["WM40_UniBox"].Where("WM40_Position > {0}", originalPos).Order("WM40_Position ASC");
+                    // Up is towards the box shown before it (the boxes are shown by WM40_Position), within its own set.
+                    ISelect query = Binder["WM40_UniBox"].Where("WM40_L_id={0} AND WM40_ModuleKey={1} AND WM40_Position < {2}", o["L_id"].Value, o["ModuleKey"].Value, originalPos).Order("WM40_Position DESC");
                     if (query.Objects.Count > 0)
                     {
                         int newPos = query.Objects[0]["Position"].AsInt32N;
@@ -325,7 +326,7 @@ namespace StormCMS.Controls
                 else
                 {
                     int originalPos = o["Position"].AsInt32N;
-                    ISelect query = Binder["WM40_UniBox"].Where("WM40_Position < {0}", originalPos).Order("WM40_Position DESC");
+                    ISelect query = Binder["WM40_UniBox"].Where("WM40_L_id={0} AND WM40_ModuleKey={1} AND WM40_Position > {2}", o["L_id"].Value, o["ModuleKey"].Value, originalPos).Order("WM40_Position ASC");
                     if (query.Objects.Count > 0)
                     {
                         int newPos = query.Objects[0]["Position"].AsInt32N;

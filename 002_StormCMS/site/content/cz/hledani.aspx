@@ -11,9 +11,9 @@
     <cms:CMSearchControl ID="search" runat="server" />
     <cms:CMSearchResultControl ID="searchResults" runat="server">
       <cms:CMSearchContent SearchType="Content" />
-      <cms:CMSearchContent SearchType="Article" ModuleKey="tipy" TargetUrlFormat="/content/cz/clanky.aspx?article={id}" />
-      <cms:CMSearchContent SearchType="Category" ModuleKey="eshop" TargetUrl="/content/cz/katalog.aspx" TargetKey="catalog" />
-      <cms:CMSearchContent SearchType="Catalog" ModuleKey="eshop" TargetUrl="/content/cz/katalog.aspx" TargetKey="product" />
+      <cms:CMSearchContent SearchType="Article" ModuleKey="tipy" TargetUrlFormat="/cz/aktuality.html?articleId={id}" />
+      <cms:CMSearchContent SearchType="Category" ModuleKey="catalog" TargetUrl="/content/cz/katalog.aspx" TargetKey="catalog" />
+      <cms:CMSearchContent SearchType="Catalog" ModuleKey="catalog" TargetUrl="/content/cz/katalog.aspx" TargetKey="productId" />
       <cms:CMSearchContent SearchType="Gallery" ModuleKey="galerie" TargetUrl="/content/cz/galerie.aspx" TargetKey="galleryId" />
       <cms:CMSearchContent SearchType="Files" ModuleKey="soubory" />
     </cms:CMSearchResultControl>
