@@ -220,5 +220,17 @@ namespace StormCMS.Tests
                 Assert.StartsWith("OK\nphone=%2b420777111222&data=D%c4%9bkujeme", site.Get(site.Location));
             }
         }
+
+        [Fact]
+        public void HomePage_StaysTheFirstPageOfTheMenu_AfterItIsEdited()
+        {
+            using (Browser site = Editor())
+            {
+                string edit = new Uri(WebUtility.HtmlDecode(Regex.Match(site.Get("/cz/uvod.html"), "class=\"editChange\" href=\"([^\"]+id=20&[^\"]+)\"").Groups[1].Value)).PathAndQuery;
+                string html = site.Get(edit);
+                site.Post(edit, Fields(html, Name(html, "WM01_Content"), "<p>Úvodní stránka webu, nově upravená.</p>", Name(html, "_Button_save"), "Uložit"));
+                Assert.Contains("<p>Úvodní stránka webu, nově upravená.</p>", new Browser().Get("/cz/index.html"));
+            }
+        }
     }
 }

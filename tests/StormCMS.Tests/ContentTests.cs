@@ -181,5 +181,29 @@ namespace StormCMS.Tests
                 Assert.Contains("<div class=\"page-preview\"><h2>O nás</h2><p>Kdo jsme a co děláme.</p></div>", json["value"].ToString());
             }
         }
+
+        [Fact]
+        public void SearchResult_OpensAPageWithoutItsUrl()
+        {
+            using (Browser site = new Browser())
+            {
+                string link = find(site.Get("/content/cz/hledani.aspx?searchstring=najdete"), "<a href=\"([^\"]+)\">\\d+\\. Kde nás najdete</a>");
+                Assert.Contains("<p>Náměstí 1, Praha</p>", site.Get(new Uri(new Uri(Browser.Root + "/content/cz/hledani.aspx"), link).PathAndQuery));
+            }
+        }
+
+        [Fact]
+        public void Panel_MovesUpAndDownAsShown()
+        {
+            using (Browser site = new Browser())
+            {
+                site.LogIn("admin", "admin");
+                string html = site.Get("/cz/panely.html"), target = find(html, "__doPostBack\\(\"([^\"]+panels)\",\"addbox_0\"\\)");
+                site.Post("/cz/panely.html", Browser.PostBack(html, target, "moveUpbox_1032"));
+                Assert.Matches("Kde nás najdete</h3>.*Otevírací doba</h3>", Regex.Replace(site.Get("/cz/panely.html"), "\\s+", " "));
+                site.Post("/cz/panely.html", Browser.PostBack(site.Get("/cz/panely.html"), target, "moveDownBox_1032"));
+                Assert.Matches("Otevírací doba</h3>.*Kde nás najdete</h3>", Regex.Replace(site.Get("/cz/panely.html"), "\\s+", " "));
+            }
+        }
     }
 }

@@ -62,5 +62,19 @@ namespace StormCMS.Tests
                 Assert.Equal(Download("/images/galerie/mesto.jpg"), Download("/content/cz/galerie.aspx?getImage=mesto.jpg"));
             }
         }
+
+        [Fact]
+        public void UploadedFile_ItsLinkGivesTheFile()
+        {
+            using (Browser site = new Browser())
+            {
+                site.LogIn("admin", "admin");
+                string add = new System.Uri(System.Net.WebUtility.HtmlDecode(Regex.Match(site.Get("/content/cz/galerie.aspx"), "href='([^']+)'>Přidat soubor<").Groups[1].Value)).PathAndQuery;
+                string html = site.Get(add), field = Regex.Match(html, "name=\"([^\"]+)WM12_Title\"").Groups[1].Value;
+                site.PostFile(add, Browser.Form(html, field + "WM12_ModuleKey", "soubory", field + "WM12_Title", "Ceník 2025", Regex.Match(html, "name=\"([^\"]+_Button_save)\"").Groups[1].Value, "Uložit"),
+                    field + "WM12_FileUrl", "Cenik-2025.pdf", Encoding.UTF8.GetBytes("%PDF-1.4 ceník 2025"));
+                Assert.Equal("%PDF-1.4 ceník 2025", Encoding.UTF8.GetString(Download(Regex.Match(site.Get("/content/cz/galerie.aspx"), "<a href=\"([^\"]+)\">Ceník 2025</a>").Groups[1].Value)));
+            }
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace StormCMS.Tests
@@ -7,7 +8,7 @@ namespace StormCMS.Tests
     public class SearchTests
     {
         [Fact]
-        public void Search_FindsAPageAnArticleAndAProductByAWord()
+        public void Search_FindsAPageAndAnArticleByAWord()
         {
             using (Browser site = new Browser())
             {
@@ -16,11 +17,23 @@ namespace StormCMS.Tests
                 Assert.Equal(HttpStatusCode.OK, site.Status);
                 Assert.Contains("<a href=\"pece-o-destniky.html\">", html);
                 Assert.Contains(". Nová kolekce deštníků</a>", html);
-                Assert.Contains("<a href=\"/content/cz/katalog.aspx?catalog=4010&product=4020\">", html);
 
                 html = site.Get("/content/cz/hledani.aspx?searchstring=xyzzy");
                 Assert.Contains("Nalezeno 0 odkazů", html);
                 Assert.DoesNotContain("search-result-content", html);
+            }
+        }
+
+        [Fact]
+        public void SearchResults_OpenTheirArticleCategoryAndProduct()
+        {
+            using (Browser site = new Browser())
+            {
+                string html = site.Get("/content/cz/hledani.aspx?searchstring=DESTNIK");
+                Assert.Contains("<h1>Nová kolekce deštníků</h1>", site.Get(Regex.Match(html, "<a href=\"([^\"]+)\">\\d+\\. Nová kolekce deštníků<").Groups[1].Value));
+                html = site.Get("/content/cz/hledani.aspx?searchstring=cykl");
+                Assert.Contains("Produktů: 3 ", site.Get(Regex.Match(html, "<a href=\"([^\"]+)\">\\d+\\. Cyklistické doplňky<").Groups[1].Value));
+                Assert.Contains("Kód: LAH-01", site.Get(Regex.Match(html, "<a href=\"([^\"]+)\">\\d+\\. Cyklolahev Proud<").Groups[1].Value));
             }
         }
     }
