@@ -72,7 +72,7 @@ namespace StormCMS
 
         public bool IsReusable
         {
-            get { return true; }
+            get { return false; }
         }
 
         private void log(string msg, HttpContext context)

@@ -1904,7 +1904,6 @@ namespace StormCMS
             SystemBinder = systemBinder;
 
             StormDBDataBinder dataBinder = new StormDBDataBinder(StormBinderType.Linq, dataConnection, systemBinder, StormCMSSystem.Current.systemDesignVersion, 5, true);
-            Binder = dataBinder;
 
             dataBinder.OnGetClientConnection += binder_OnGetClientConnection;
             DObjectDefinition userDef = dataBinder.Definition.DefinitionByName("SD21_User", true, false);
@@ -1920,11 +1919,8 @@ namespace StormCMS
                     def.DefaultFilter = "";
                 }
 
-            EvnoTia.StormSystem.AddTree(new StormDBDataBinder(StormBinderType.StormXml, "DynamicObjects.EvnoTia.xml", 3, 5), 1);
-            EvnoTia.StormSystem.AddTree(new StormDBDataBinder(StormBinderType.StormXml, "StormCMS.System.StormCMSDesign.xml", 3, 5), 100001);
-
             //settingu
-            settings = new CMSSettings(EvnoTia.StormSystem.Binder);
+            settings = new CMSSettings(dataBinder);
 
             EvnoTia.StormSystem.FullChangeLog = Settings.AsBool("FullChangeLog");
 
@@ -1937,6 +1933,11 @@ namespace StormCMS
                 dataBinder.OnGetCache += new DynamicObjects.CacheEventDelegate(binder_OnGetCache);
                 dataBinder.OnSetCache += new DynamicObjects.CacheEventDelegate(binder_OnSetCache);
             }
+
+            // binder se zveřejní až po inicializaci modulů, jinak jej souběžné požadavky použijí bez jejich událostí (NiceUrl)
+            Binder = dataBinder;
+            EvnoTia.StormSystem.AddTree(new StormDBDataBinder(StormBinderType.StormXml, "DynamicObjects.EvnoTia.xml", 3, 5), 1);
+            EvnoTia.StormSystem.AddTree(new StormDBDataBinder(StormBinderType.StormXml, "StormCMS.System.StormCMSDesign.xml", 3, 5), 100001);
 
             try
             {

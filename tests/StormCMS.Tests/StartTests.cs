@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Linq;
 using System.Net;
 using Xunit;
 
@@ -50,6 +53,37 @@ namespace StormCMS.Tests
                 Assert.Equal(HttpStatusCode.NotFound, site.Status);
                 Assert.Contains("Požadovaná stránka nebyla nalezena", html);
             }
+        }
+
+        /// <summary>The assemblies Mono's ASP.NET has compiled for the test site: the files of the folder that the
+        /// site's fastcgi process maps them from (scripts/services.sh keeps its pid beside the stand-ins' folder).</summary>
+        static int compiledAssemblies()
+        {
+            string pid = File.ReadAllText(Path.Combine(Path.GetDirectoryName(Servers.Folder), "nginx-" + new Uri(Browser.Root).Port, "fastcgi.pid")).Trim();
+            string folder = File.ReadLines("/proc/" + pid + "/maps").Select(l => l.Split(' ').Last()).First(f => f.Contains("-temp-aspnet-"));
+            return Directory.GetFiles(Path.GetDirectoryName(folder), "*.dll").Length;
+        }
+
+        [Fact]
+        public void RepeatedView_CompilesNoNewTemplates()
+        {
+            using (Browser site = new Browser())
+            {
+                site.Get("/cz/uvod.html");
+                site.Get("/cz/uvod.html");
+                // other tests' pages may compile meanwhile, so one of a few views must add nothing
+                Assert.Contains(0, Enumerable.Range(0, 5).Select(_ => { int before = compiledAssemblies(); site.Get("/cz/uvod.html"); return compiledAssemblies() - before; }).ToList());
+            }
+        }
+
+        [Fact]
+        public void NiceUrl_AnswersFourVisitorsAtOnce()
+        {
+            HttpStatusCode[] codes = Enumerable.Range(0, 4).AsParallel().WithDegreeOfParallelism(4).Select(_ =>
+            {
+                using (Browser site = new Browser()) { site.Get("/cz/o-nas.html"); return site.Status; }
+            }).ToArray();
+            Assert.All(codes, c => Assert.Equal(HttpStatusCode.OK, c));
         }
     }
 }

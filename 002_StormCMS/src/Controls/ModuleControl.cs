@@ -1001,17 +1001,14 @@ namespace StormCMS.Controls {
             return createTemplateControl(getTemplate(null), obj, ref itemsId, keys, values);
         }
 
-        protected static int uniqueItemsId = 1;
-
         /// <summary>
-        /// The counter is static while the lock is taken on the instance, so the lock does not
-        /// serialise instances against each other.
+        /// Počítadlo je v HttpContext.Items: idčka jsou jedinečná v rámci požadavku a stejná stránka
+        /// dává stejné texty šablon, takže ParseControl znovu použije již zkompilovanou šablonu.
         /// </summary>
         protected string getUniqueControlId() {
-            lock (this) {
-                uniqueItemsId++;
-                return "_" + uniqueItemsId;
-            }
+            int uniqueItemsId = (HttpContext.Current.Items["ModuleControl.uniqueItemsId"] as int? ?? 1) + 1;
+            HttpContext.Current.Items["ModuleControl.uniqueItemsId"] = uniqueItemsId;
+            return "_" + uniqueItemsId;
         }
 
         /// <summary>
