@@ -477,18 +477,19 @@ namespace StormCMS
         /// <param name="filename"></param>
         private void importRules(string filename)
         {
-            urlRules = new List<CoolRule>();
+            // nova pravidla se naplni stranou a zverejni az cela, soubezne pozadavky tak nenajdou prazdny seznam
+            List<CoolRule> rules = new List<CoolRule>();
+            DateTime imported = System.IO.File.GetLastWriteTime(filename);
+            var doc = XDocument.Load(filename);
+
+            foreach (XElement rule in doc.Element("niceurl").Elements("rule").OrderBy(rule => (int)rule.Element("index")))
+            {
+                rules.Add(new CoolRule(rule));
+            }
             lock (urlRules)
             {
-
-                urlRules.Clear();
-                lastImport = System.IO.File.GetLastWriteTime(filename);
-                var doc = XDocument.Load(filename);
-
-                foreach (XElement rule in doc.Element("niceurl").Elements("rule").OrderBy(rule => (int)rule.Element("index")))
-                {
-                    urlRules.Add(new CoolRule(rule));
-                }
+                urlRules = rules;
+                lastImport = imported;
             }
         }
         #endregion
