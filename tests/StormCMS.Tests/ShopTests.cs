@@ -101,10 +101,15 @@ namespace StormCMS.Tests
             {
                 site.LogIn("jana", "jana");
                 addToBasket(site, "Count=1&Id=3011");
+                addToBasket(site, "Count=1&Id=3012&VariantId=3015");
                 later.LogIn("jana", "jana");
                 string html = later.Get("/content/cz/kosik.aspx");
                 Assert.Contains("<td>Cyklolahev Tok </td>", html);
+                Assert.Contains("<td>Košík na lahev Stříbrný</td>", html); // a variant's item too
+                Assert.Contains("Celkem: 2 ks, 350,00 Kč bez DPH, 423,50 Kč s DPH", html);
                 later.Post("/content/cz/kosik.aspx", Browser.PostBack(html, "basket", Regex.Match(html, "'(itemRemove_3011_\\d+)'").Groups[1].Value));
+                html = later.Get("/content/cz/kosik.aspx");
+                later.Post("/content/cz/kosik.aspx", Browser.PostBack(html, "basket", Regex.Match(html, "'(itemRemove_3012_\\d+)'").Groups[1].Value));
                 using (Browser third = new Browser())
                 {
                     third.LogIn("jana", "jana");
@@ -283,22 +288,6 @@ namespace StormCMS.Tests
                 addToBasket(site, "Count=1&Id=3020&PriceId=3061&Reservation=reservation_reservation_3052");
                 addToBasket(site, "Count=1&Id=3020&PriceId=3060&Reservation=reservation_reservation_3053");
                 Assert.Contains("Celkem: 2 ks, 540,00 Kč bez DPH, 604,80 Kč s DPH", site.Get("/content/cz/kosik.aspx")); // 240 + 300 Kč and 12 % VAT
-            }
-        }
-
-        [Fact]
-        public void Basket_WithAVariant_IsBackAtTheNextLogin()
-        {
-            using (Browser site = new Browser())
-            using (Browser later = new Browser())
-            {
-                site.LogIn("jana", "jana");
-                addToBasket(site, "Count=1&Id=3012&VariantId=3015");
-                later.LogIn("jana", "jana");
-                string html = later.Get("/content/cz/kosik.aspx");
-                Assert.Contains("<td>Košík na lahev Stříbrný</td>", html);
-                Assert.Contains("Celkem: 1 ks, 100,00 Kč bez DPH, 121,00 Kč s DPH", html);
-                later.Post("/content/cz/kosik.aspx", Browser.PostBack(html, "basket", Regex.Match(html, "'(itemRemove_3012_\\d+)'").Groups[1].Value));
             }
         }
 
