@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 
 namespace DynamicObjects
 {
@@ -284,10 +285,9 @@ namespace DynamicObjects
             if (select is SqlSelect) //normal select query
             {
 
-                // Parameter names are replaced textually. A name that is a prefix of another, such
-                // as "@par1" and "@par10", corrupts the longer one.
+                // Parameter names are replaced textually, longest first, so "@par1" leaves "@par10" whole.
                 string where = ((SqlSelect)select).whereString;
-                foreach (SelectParam param in ((SqlSelect)select).DBParameters)
+                foreach (SelectParam param in ((SqlSelect)select).DBParameters.OrderByDescending(x => x.Name.Length))
                 {
                     if (param.Value.GetType() == typeof(string))
                         where = where.Replace(param.Name, "'" + param.Value.ToString().Replace("'", "''") + "'");

@@ -117,6 +117,15 @@ namespace StormCMS.Tests
         }
 
         [Fact]
+        public void DatasetBinder_SelectsWithElevenParameters()
+        {
+            // "@par1" must not damage "@par10", also over chained Where calls.
+            string ids = "AB01_id IN ({0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10})";
+            Assert.Equal(new[] { "Apple", "Cherry" }, ItemBinder()["AB01_Item"].Where(ids, 1, 30, 31, 32, 33, 34, 35, 36, 37, 38, 3).Order("AB01_id").Objects.Select(o => o["Title"].AsString).ToArray());
+            Assert.Equal(new[] { "banana" }, ItemBinder()["AB01_Item"].Where("AB01_id > {0}", 1).Where(ids, 30, 31, 32, 33, 34, 35, 36, 37, 38, 2, 1).Objects.Select(o => o["Title"].AsString).ToArray());
+        }
+
+        [Fact]
         public void DObject_DescribesItsFieldsForDataBinding()
         {
             DObject o = ItemBinder().GetObject("AB01_Item", 1);
