@@ -893,6 +893,7 @@ namespace StormCMS
                 set { price = value; }
             }
 
+            [JsonProperty("Dph")]
             private double dph;
             /// <summary>
             /// Cena rezervace s DPH
@@ -918,6 +919,13 @@ namespace StormCMS
             {
                 get { return count; }
                 set { count = value; }
+            }
+
+            // ulozeny kosik (JSON): rezervace se obnovi s ulozenou cenou a sazbou DPH
+            [JsonConstructor]
+            private BasketReservation(DObject definition)
+            {
+                this.definition = definition;
             }
 
             /// <summary>

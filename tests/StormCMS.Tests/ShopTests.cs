@@ -102,14 +102,18 @@ namespace StormCMS.Tests
                 site.LogIn("jana", "jana");
                 addToBasket(site, "Count=1&Id=3011");
                 addToBasket(site, "Count=1&Id=3012&VariantId=3015");
+                addToBasket(site, "Count=1&Id=3020&PriceId=3060&Reservation=reservation_reservation_3053");
                 later.LogIn("jana", "jana");
                 string html = later.Get("/content/cz/kosik.aspx");
                 Assert.Contains("<td>Cyklolahev Tok </td>", html);
                 Assert.Contains("<td>Košík na lahev Stříbrný</td>", html); // a variant's item too
-                Assert.Contains("Celkem: 2 ks, 350,00 Kč bez DPH, 423,50 Kč s DPH", html);
-                later.Post("/content/cz/kosik.aspx", Browser.PostBack(html, "basket", Regex.Match(html, "'(itemRemove_3011_\\d+)'").Groups[1].Value));
-                html = later.Get("/content/cz/kosik.aspx");
-                later.Post("/content/cz/kosik.aspx", Browser.PostBack(html, "basket", Regex.Match(html, "'(itemRemove_3012_\\d+)'").Groups[1].Value));
+                Assert.Contains("<td>Koncert Jaro </td>", html); // and a seat, 300 Kč and 12 % VAT
+                Assert.Contains("Celkem: 3 ks, 650,00 Kč bez DPH, 759,50 Kč s DPH", html);
+                foreach (string product in new[] { "3011", "3012", "3020" })
+                {
+                    html = later.Get("/content/cz/kosik.aspx");
+                    later.Post("/content/cz/kosik.aspx", Browser.PostBack(html, "basket", Regex.Match(html, "'(itemRemove_" + product + "_\\d+)'").Groups[1].Value));
+                }
                 using (Browser third = new Browser())
                 {
                     third.LogIn("jana", "jana");
