@@ -313,6 +313,22 @@ namespace StormCMS.Tests
         }
 
         [Fact]
+        public void ParameterValue_SavedOnTheValuesPage_IsTheOneTheParametersPageEdits()
+        {
+            using (Browser editor = new Browser())
+            {
+                editor.LogIn("admin", "admin");
+                string page = "/content/cz/hodnoty.aspx?productId=3013", html = editor.Get(page); // the hidden product, out of the filter's counts
+                editor.Post(page, Browser.PostBack(html, "product", "SendClick", "product$values$itemCheck_new0", "on", "product$values$Edit_new0_WM31_WM30_id", "3041"));
+                html = editor.Get(page); // the new row's value gets its field's editor
+                string id = Regex.Match(html, "name=\"product\\$values\\$itemCheck_(\\d+)\"").Groups[1].Value, edit = "product$values$Edit_" + id + "_WM31_";
+                Assert.Contains("Hodnoty parametrů produktu Cyklolahev Vodopád jsou uloženy.", editor.Post(page, Browser.PostBack(html, "product", "SendClick",
+                    "product$values$itemCheck_" + id, "on", edit + "WM30_id", "3041", edit + "ValueText", "750 ml")));
+                Assert.Contains("<option selected=\"selected\" value=\"750 ml\">750 ml</option>", editor.Get("/content/cz/parametry.aspx?productId=3013"));
+            }
+        }
+
+        [Fact]
         public void PriceList_OfACategory_HoldsItsOwnProducts()
         {
             using (Browser editor = new Browser())

@@ -7,7 +7,7 @@
 </head>
 <body>
   <form id="form1" runat="server">
-    <%-- parametry.aspx?productId=<WM05 id>: the parameters of a product (of its category's groups) and their values --%>
+    <%-- parametry.aspx?productId=<WM05 id>: the parameters of a product (of its category's groups); their values one by one: hodnoty.aspx --%>
     <cms:CMNewObjectControl ID="product" ObjectName="WM05_Catalog" ModuleKey="catalog" RequestIdName="productId" SaveControlsIds="fields"
       AntispamTimeout="0" TemplateFile="parametry.html" AlertMessage="Parametry produktu {Name} jsou uloženy." runat="server">
     </cms:CMNewObjectControl>
