@@ -85,14 +85,21 @@ namespace StormCMS.Tests
             return Link(site.Get("/DSystem.aspx?cm_action=system&systemMenu=100001"), item);
         }
 
+        /// <summary>The order list filtered on Petr Svoboda's e-mail, so that the orders the other tests place don't page his off.</summary>
+        static string PetrsOrders(Browser site, string list)
+        {
+            string html = site.Get(list);
+            string target = Regex.Match(html, "__doPostBack\\(&#39;([^&]+)&#39;,&#39;Filter\\$WM07_Email&#39;\\)").Groups[1].Value;
+            return site.Post(list, Fields(html, "__EVENTTARGET", target, "__EVENTARGUMENT", "Filter$WM07_Email", Name(html, "filter$WM07_Email"), "petr.svoboda"));
+        }
+
         [Fact]
         public void OrderList_IsFilteredAndPaged()
         {
             using (Browser site = Editor())
             {
-                string list = Menu(site, "Objednávky"), html = site.Get(list);
+                string list = Menu(site, "Objednávky"), html = PetrsOrders(site, list);
                 string target = Regex.Match(html, "__doPostBack\\(&#39;([^&]+)&#39;,&#39;Filter\\$WM07_Email&#39;\\)").Groups[1].Value;
-                html = site.Post(list, Fields(html, "__EVENTTARGET", target, "__EVENTARGUMENT", "Filter$WM07_Email", Name(html, "filter$WM07_Email"), "petr.svoboda"));
                 Assert.Equal(Enumerable.Range(3, 10).Reverse().Select(n => "2025-60" + n.ToString("00")), Regex.Matches(html, "<td>(2025-60\\d\\d)</td>").Cast<Match>().Select(m => m.Groups[1].Value));
                 Assert.Contains("Strana 1 z 2", html);
                 html = site.Post(list, Fields(html, "__EVENTTARGET", target, "__EVENTARGUMENT", "Page$1"));
@@ -107,12 +114,12 @@ namespace StormCMS.Tests
             using (Browser site = Editor())
             {
                 string list = Menu(site, "Objednávky");
-                string detail = "/" + WebUtility.HtmlDecode(Regex.Match(site.Get(list), "href=\"(DSystem.aspx\\?cm_action=detail&objectname=WM07_Order&id=6005&[^\"]+)\"").Groups[1].Value);
+                string detail = "/" + WebUtility.HtmlDecode(Regex.Match(PetrsOrders(site, list), "href=\"(DSystem.aspx\\?cm_action=detail&objectname=WM07_Order&id=6005&[^\"]+)\"").Groups[1].Value);
                 string html = site.Get(detail);
                 Assert.Contains("value=\" 1 210,00 Kč\"", html); // the price as the currency editor shows it
                 site.Post(detail, Fields(html, Name(html, "WM07_Phone"), "777 888 999", Name(html, "WM07_PriceTotal"), "1 500,50 Kč", Name(html, "_Button_save"), "Uložit"));
                 Assert.Equal(HttpStatusCode.Found, site.Status);
-                Assert.Contains("<td>2025-6005</td><td>Petr Svoboda</td><td>petr.svoboda@stormcms.test</td><td>777 888 999</td><td> 1 500,50 Kč</td>", site.Get(list));
+                Assert.Contains("<td>2025-6005</td><td>Petr Svoboda</td><td>petr.svoboda@stormcms.test</td><td>777 888 999</td><td> 1 500,50 Kč</td>", PetrsOrders(site, list));
             }
         }
 
@@ -168,7 +175,7 @@ namespace StormCMS.Tests
         {
             using (Browser site = Editor())
             {
-                string detail = "/" + WebUtility.HtmlDecode(Regex.Match(site.Get(Menu(site, "Objednávky")), "href=\"(DSystem.aspx\\?cm_action=detail&objectname=WM07_Order&id=6005&[^\"]+)\"").Groups[1].Value);
+                string detail = "/" + WebUtility.HtmlDecode(Regex.Match(PetrsOrders(site, Menu(site, "Objednávky")), "href=\"(DSystem.aspx\\?cm_action=detail&objectname=WM07_Order&id=6005&[^\"]+)\"").Groups[1].Value);
                 string create = Link(site.Get(detail), "<div class=\"newObject\">&nbsp;</div>"), html = site.Get(create), box = Name(html, "WM08_WM05_id");
                 string reply = site.Post(create, Fields(html, "Anthem_CallBack", "true", "__EVENTTARGET", box, box, "kolo")); // the box's callback
                 Assert.Contains("data-value=\\\"7010\\\" data-text=\\\"Horské kolo Bystřina\\\"", reply);
