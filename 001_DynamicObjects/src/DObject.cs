@@ -805,8 +805,8 @@ namespace DynamicObjects
         {
             if (format == "")
                 return ToString();
-            // '§' turns into '#', a custom numeric format character.
-            format = format.Replace("§", "#");
+            // '§' turns into ':', separating a field from its format.
+            format = format.Replace("§", ":");
             int cnt = 0;
             object[] vals = null;
             string format1 = format.Replace("{PREFIX}", Prefix);
