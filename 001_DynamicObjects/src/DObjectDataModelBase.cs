@@ -67,8 +67,8 @@ namespace DynamicObjects
           case FieldType.Float:
           case FieldType.Double:
           case FieldType.LongInt:
-            // Numeric defaults are the boxed int 0, also for Double and LongInt fields.
-            return 0;
+            // Numeric defaults are the zero value of the property's own type.
+            return p.Type.IsValueType ? Activator.CreateInstance(p.Type) : 0;
           case FieldType.String:
           case FieldType.LongString:
           case FieldType.Text:
