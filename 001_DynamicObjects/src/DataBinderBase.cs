@@ -48,9 +48,8 @@ namespace DynamicObjects
         /// </summary>
         public string DateTimeFormatString
         {
-            // The pattern uses "hh", the 12-hour clock, so it carries no AM/PM marker and hours 13
-            // to 23 come out as 01 to 11.
-            get { return "yyyy-MM-dd hh:mm:ss.fff"; }
+            // The pattern uses "HH", the 24-hour clock, so hours 13 to 23 keep their values.
+            get { return "yyyy-MM-dd HH:mm:ss.fff"; }
         }
 
         /// <summary>
@@ -226,7 +225,8 @@ namespace DynamicObjects
                     obj["activity"].Value = 0;
                     // Saves with doevents false, so a soft delete raises no save events, only the
                     // delete events.
-                    obj.Save(false);
+                    if (!obj.Save(false))
+                        return false;
                 }
                 else
                 {
