@@ -102,7 +102,7 @@ namespace DynamicObjects
             }
             finally
             {
-                if (trans == null)
+                if (trans == null && conn != null)
                     conn.Close();
             }
             return true;
