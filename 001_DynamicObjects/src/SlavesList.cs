@@ -117,9 +117,15 @@ namespace DynamicObjects
             if (this.ContainsKey(rf))
                 return base[rf];
             ISelect s = owner.binder[rf.ObjectDefinition.Name];
-            // String keys go in as a {0} argument; other types are written into the condition
-            // text.
-            if (owner[rf.ReferencedFieldName].Type == typeof(string))
+            // A null owner key matches no slaves. String, Guid and DateTime keys go in as a {0}
+            // argument; other types are written into the condition text.
+            object keyValue = owner[rf.ReferencedFieldName].Value;
+            Type keyType = owner[rf.ReferencedFieldName].Type;
+            if (keyValue == null || keyValue is DBNull)
+                s = s.Where("1=0");
+            else if (keyType == typeof(Guid) || keyType == typeof(DateTime))
+                s = s.Where(rf.KeyFieldName + "={0}", keyValue);
+            else if (keyType == typeof(string))
                 s = s.Where(rf.KeyFieldName + "={0}", owner[rf.ReferencedFieldName].AsStringN); 
             else
                 s = s.Where(rf.KeyFieldName + "=" + owner[rf.ReferencedFieldName].AsStringN);
