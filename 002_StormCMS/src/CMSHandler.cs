@@ -110,13 +110,13 @@ namespace StormCMS
 
         static bool checkZboziProduct(DObject product)
         {
-            string disabledIds = StormCMSSystem.Settings[CMSSettings.SettingsType.ZboziCzDisabledIds];
-            if (disabledIds == "") return true;
-            if (disabledIds.Contains(product.PrimaryKey + ";")) return false;
+            string disabledIds = ";" + StormCMSSystem.Settings[CMSSettings.SettingsType.ZboziCzDisabledIds];
+            if (disabledIds == ";") return true;
+            if (disabledIds.Contains(";" + product.PrimaryKey + ";")) return false;
             product = product["WM04_id"].LinkObject;
             while (product != null)
             {
-                if (disabledIds.Contains(product.PrimaryKey + ";")) return false;
+                if (disabledIds.Contains(";" + product.PrimaryKey + ";")) return false;
                 product = product["WM04_WM04_id"].LinkObject;
             }
             return true;
@@ -767,7 +767,7 @@ namespace StormCMS
                         break;
                     case "xmlfeed":
                         if (string.IsNullOrEmpty(url.Query["template"])) throw new Exception(string.Format("Parametr 'template' musí být definován pro akci: {0}", cmAction.ToLower()));
-                        cmAction = url.Query["template"];
+                        cmAction = Path.GetFileName(url.Query["template"]);
                         xmlFeed(context, cmAction, true);
                         break;
                     case "getfile":
@@ -782,7 +782,8 @@ namespace StormCMS
                         break;
                     case "redirect":
                         {
-                            if (!string.IsNullOrEmpty(context.Request["url"]))
+                            Uri target;
+                            if (!string.IsNullOrEmpty(context.Request["url"]) && Uri.TryCreate(context.Request.Url, context.Request["url"], out target) && string.Equals(target.Host, context.Request.Url.Host, StringComparison.OrdinalIgnoreCase))
                                 context.Response.Redirect(context.Request["url"], true);
                         }
                         break;
@@ -868,7 +869,7 @@ namespace StormCMS
             if (string.IsNullOrEmpty(statusCode))
                 statusCode = "500";
 
-            if (ex != null)
+            if (ex != null && StormCMSSystem.Debug)
             {
                 detail = "Exception: " + ex.Message + Environment.NewLine + "StackTrace: " + ex.StackTrace;
 

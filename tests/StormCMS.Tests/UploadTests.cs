@@ -63,7 +63,9 @@ namespace StormCMS.Tests
             HttpStatusCode status;
             string html = post("/CMSSystem.html?cm_action=blueimpupload&key=upload", chunk, out status);
             Assert.Equal(HttpStatusCode.InternalServerError, status);
-            Assert.Contains("Attempt to upload chunked file containing more than one fragment per request", html);
+            // the error page tells a visitor of the error, not its message (that only in debug mode)
+            Assert.Contains("Chyba stránky", html);
+            Assert.DoesNotContain("Attempt to upload chunked file containing more than one fragment per request", html);
         }
 
         [Fact]
