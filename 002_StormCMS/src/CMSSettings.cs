@@ -285,6 +285,10 @@ namespace StormCMS
                             // of the global row (id 0).
                             objects = objects.Where("(WM10_SD21_id IS NULL OR WM10_SD21_id = {0})", StormCMSSystem.LoggedUser.PrimaryKey).Order("ISNULL(WM10_SD21_id,0) DESC");
                         }
+                        else
+                        {
+                            objects = objects.Where("WM10_SD21_id IS NULL");
+                        }
                         if (objects.Objects.Count > 0) return objects.Objects[0]["Value"].AsStringN;
                     }
                     catch { }
@@ -400,7 +404,7 @@ namespace StormCMS
         #endregion
 
         /// <summary>
-        /// Reads every WM10_Settings row, including per-user rows. The first row seen for each name
+        /// Reads the global WM10_Settings rows; per-user rows are skipped. The first row seen for each name
         /// is kept. Names that are not SettingsType members are skipped. A missing table or any
         /// error leaves the cache empty, so defaults apply.
         /// </summary>
@@ -414,6 +418,9 @@ namespace StormCMS
                 {
                     foreach (var obj in binder["WM10_Settings"].Objects)
                     {
+                        string owner = null;
+                        try { owner = obj["SD21_id"].AsStringN; } catch { }
+                        if (!string.IsNullOrEmpty(owner)) continue;
                         try
                         {
                             SettingsType t = (SettingsType)Enum.Parse(typeof(SettingsType), obj["Name"].AsStringN);
