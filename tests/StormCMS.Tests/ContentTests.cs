@@ -40,6 +40,7 @@ namespace StormCMS.Tests
                 html = site.Get("/cz/aktuality.html" + find(html, "<a href=\"(\\?articleId=\\d+)\">Otevírací doba</a>"));
                 Assert.Contains("<h1>Otevírací doba</h1>", html);
                 Assert.Contains("<p>Od března otevíráme v 9 hodin.</p>", html);
+                Assert.DoesNotContain("Připravovaný článek", site.Get("/cz/aktuality.html?articleId=1104")); // nor the hidden one's detail
             }
         }
 

@@ -82,6 +82,8 @@ namespace StormCMS.Controls {
 			if (Request[requestIdParamname] != null && Request[requestIdParamname] != "") {
 				// An unknown id renders nothing at all, neither detail nor list.
 				DObject obj = Binder.GetObject("WM02_Article",Request[requestIdParamname]);
+				// A hidden article is shown to editors only, as in the list.
+				if (obj != null && obj["Visible"].AsInt32N != 1 && !HasEditorRights("WM02_Article")) obj = null;
 				if (obj != null) {
 					setSEO(obj);
 
@@ -89,7 +91,7 @@ namespace StormCMS.Controls {
 					// ImageURL and Title.
 					Control detailControl = createTemplateControl(getTemplateContent(this.detailTemplate, this.defaultDetailTemplate, this.detailTemplateFile), obj, ref placeHolder,
 						new string[] { "Image" },
-						new object[] { "<img class=\"cmsArticleIMG\" src=\"" + this.Page.ResolveUrl(obj["ImageURL"].AsStringN) + "\" title=\"" + obj["Title"].AsStringN + "\" alt=\"" + obj["Title"].AsStringN + "\" />" });
+						new object[] { "<img class=\"cmsArticleIMG\" src=\"" + HttpUtility.HtmlAttributeEncode(this.Page.ResolveUrl(obj["ImageURL"].AsStringN)) + "\" title=\"" + HttpUtility.HtmlAttributeEncode(obj["Title"].AsStringN) + "\" alt=\"" + HttpUtility.HtmlAttributeEncode(obj["Title"].AsStringN) + "\" />" });
 					// image is obsolete sice WM02 release 2, take image from Gallery instead!
 
 					if (detailControl != null) {
@@ -134,7 +136,7 @@ namespace StormCMS.Controls {
 
 						Control itemControl = createTemplateControl(getTemplateContent(this.ItemTemplate, defaultItemTemplate, itemTemplateFile), obj, ref placeHolder,
 							new string[] { "Image", "prevobj", "index", "count" },
-							new object[] { "<img class=\"cmsArticleIMG\" src=\"" + this.Page.ResolveUrl(obj["ImageURL"].AsStringN) + "\" title=\"" + obj["Title"].AsStringN + "\" alt=\"" + obj["Title"].AsStringN + "\" />", prevObj, index, query.Objects.Count });
+							new object[] { "<img class=\"cmsArticleIMG\" src=\"" + HttpUtility.HtmlAttributeEncode(this.Page.ResolveUrl(obj["ImageURL"].AsStringN)) + "\" title=\"" + HttpUtility.HtmlAttributeEncode(obj["Title"].AsStringN) + "\" alt=\"" + HttpUtility.HtmlAttributeEncode(obj["Title"].AsStringN) + "\" />", prevObj, index, query.Objects.Count });
 						// image is obsolete sice WM02 release 2, take image from Gallery instead!
 
 						if (itemControl != null) {
