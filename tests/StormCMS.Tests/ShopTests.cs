@@ -82,11 +82,14 @@ namespace StormCMS.Tests
                 Assert.Contains("<td>Košík na lahev Stříbrný</td>", html);
                 site.Post("/content/cz/kosik.aspx", Browser.PostBack(html, "basket", "countBasket", Regex.Match(html, "name=\"(basket\\$countEdit_3010_\\d+)\"").Groups[1].Value, "3",
                     Regex.Match(html, "name=\"(basket\\$countEdit_3012_\\d+)\"").Groups[1].Value, "1"));
-                html = site.Get("/content/cz/kosik.aspx");
-                Assert.Contains("Celkem: 4 ks, 700,00 Kč bez DPH, 847,00 Kč s DPH", html);
+                string stale = site.Get("/content/cz/kosik.aspx");
+                Assert.Contains("Celkem: 4 ks, 700,00 Kč bez DPH, 847,00 Kč s DPH", stale);
 
                 html = site.Get("/content/cz/kosik-nv.aspx"); // the basket's controller (NVBasketControl)
                 site.Post("/content/cz/kosik-nv.aspx", Browser.PostBack(html, "__Page", Regex.Match(html, "'(OnItemRemove_3012_\\d+)'").Groups[1].Value));
+                // the same item's removal from the page loaded before (a second tab) finds it gone
+                site.Post("/content/cz/kosik.aspx", Browser.PostBack(stale, "basket", Regex.Match(stale, "'(itemRemove_3012_\\d+)'").Groups[1].Value));
+                Assert.Equal(HttpStatusCode.Found, site.Status);
                 html = site.Get("/content/cz/kosik.aspx");
                 Assert.DoesNotContain("Košík na lahev", html);
                 Assert.Contains("Celkem: 3 ks, 600,00 Kč bez DPH, 726,00 Kč s DPH", html);

@@ -108,8 +108,7 @@ namespace StormCMS.Controls
 
                 string key = eventArgument.Substring(removeCommand.Length);
 
-                // The key must exist in the basket, or the indexer throws.
-                CatalogBasket.BasketItem bi = basket.Items[key];
+                // The key may already be gone, e.g. after a repeated click; Remove then does nothing.
                 basket.Items.Remove(key);
 
                 // pokud je košík prázdný, odstraním ho z logovaného uživatele
