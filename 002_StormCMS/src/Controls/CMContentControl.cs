@@ -103,7 +103,7 @@ namespace StormCMS.Controls {
 					Controls.Add(main);
 				}
 
-				if (HasEditorRights(content, "WM01_Menu")) {
+				if (content != null && HasEditorRights(content, "WM01_Menu")) {
 					createItemEdit(main, "contentItemEdit_" + content.PrimaryKey, getDetailHref("WM01_Menu", content.PrimaryKey.ToString()));
 				}
 			} else {
