@@ -240,7 +240,7 @@ namespace StormCMS.Controls
 
         public void RaisePostBackEvent(string eventArgument)
         {
-            if (eventArgument.ToLower() == "remove_all")
+            if (eventArgument.ToLower() == "remove_all" && HasEditorRights("WM03_Gallery"))
             {
                 foreach (DObject obj in gallery.Objects)
                 {
