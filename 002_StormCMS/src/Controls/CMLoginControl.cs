@@ -92,7 +92,7 @@ namespace StormCMS.Controls
             {
                 this.refererUrl = this.Request["backurl"];
             }
-            if (this.Request.UrlReferrer != null && this.refererUrl == "")
+            if (this.Request.UrlReferrer != null && this.refererUrl == "" && isLocalUrl(this.Request.UrlReferrer.ToString()))
             {
                 this.refererUrl = this.Request.UrlReferrer.ToString();
             }
