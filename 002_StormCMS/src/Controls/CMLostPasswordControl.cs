@@ -110,7 +110,7 @@ namespace StormCMS.Controls
             string value = this.getFormValue("Edit_Email");
 
             string body = "";
-            ISelect select = Binder["WM16_Contact"].Where("WM16_SD21_id IS NOT NULL AND WM16_Email LIKE {0}", value);
+            ISelect select = Binder["WM16_Contact"].Where("WM16_SD21_id IS NOT NULL AND WM16_Email = {0}", value);
             DObject profile = null;
             if (select.Objects.Count > 0)
                 profile = select.Objects[0]["SD21_id"].LinkObject;
