@@ -247,10 +247,8 @@ namespace StormCMS.Controls
 					if (obj["URL"].AsStringN != "")
 					{
 						str = StormCMSSystem.FormatTemplate(this, obj["URL"].AsStringN, obj, null);
-						if (str.ToLower().StartsWith("http:") || str.ToLower().StartsWith("https:"))
-							str = obj["URL"].AsStringN;
-						else
-							str = this.Page.ResolveUrl("~/content/" + StormCMSSystem.Language + "/" + obj["URL"].AsStringN);
+						if (!str.ToLower().StartsWith("http:") && !str.ToLower().StartsWith("https:"))
+							str = this.Page.ResolveUrl("~/content/" + StormCMSSystem.Language + "/" + str);
 					}
 					
 					ctrl = createTemplateControl(getTemplateContent(itemTemplate,
