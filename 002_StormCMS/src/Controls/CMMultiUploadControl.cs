@@ -376,6 +376,11 @@ namespace StormCMS.Controls
                 // returns false and leaves them in place.
                 switch (provider)
                 {
+                    case MultiUploadProvider.StormCMS:
+                        for (int i = 0; i < count; i++)
+                            ViewState.Remove(String.Format("fileName[{0}]", i));
+                        filesCount = 0;
+                        break;
                     case MultiUploadProvider.BlueImp:
                         BlueImpUploader.DeleteFiles(uploadKey, Context);
                         break;
