@@ -483,6 +483,10 @@ namespace StormCMS.Controls
                 }
                 return true;
             }
+            catch (System.Threading.ThreadAbortException)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
                 msg = ex.Message;
