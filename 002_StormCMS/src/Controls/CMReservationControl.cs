@@ -253,9 +253,9 @@ namespace StormCMS.Controls
                     {
                         if (variant == "" || variant == bi.Variant)
                         {
-                            // Add throws when the same seat key comes twice, for example from two
-                            // basket items when no variant filter is set.
-                            reservations.Add(string.Format("{0}_{1}",bi.Catalog.PrimaryKey, br.Definition.PrimaryKey), br.Count);
+                            // The same seat key can come twice, for example from two basket
+                            // items when no variant filter is set; the last count is kept.
+                            reservations[string.Format("{0}_{1}",bi.Catalog.PrimaryKey, br.Definition.PrimaryKey)] = br.Count;
                         }
                     }
                 }                
