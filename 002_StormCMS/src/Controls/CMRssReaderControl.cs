@@ -133,7 +133,7 @@ namespace StormCMS.Controls
                 ajaxPanel = new Anthem.Panel();
                 this.Controls.Add(ajaxPanel);
 
-                this.Page.ClientScript.RegisterStartupScript(this.GetType(), "RssAjax", string.Format(@"<script type=""text/javascript"">$(document).ready(function () {{ setTimeout(function() {{ Anthem_InvokeControlMethod('{0}','RssAjax',[]); }}, 1); }}); </script>", this.ClientID));
+                this.Page.ClientScript.RegisterStartupScript(this.GetType(), "RssAjax" + this.ClientID, string.Format(@"<script type=""text/javascript"">$(document).ready(function () {{ setTimeout(function() {{ Anthem_InvokeControlMethod('{0}','RssAjax',[]); }}, 1); }}); </script>", this.ClientID));
             }
             else
             {                
