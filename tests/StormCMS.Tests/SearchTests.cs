@@ -21,6 +21,11 @@ namespace StormCMS.Tests
                 html = site.Get("/content/cz/hledani.aspx?searchstring=xyzzy");
                 Assert.Contains("Nalezeno 0 odkazů", html);
                 Assert.DoesNotContain("search-result-content", html);
+
+                // a plus sign is searched as typed, not as a space between two words
+                html = site.Get("/content/cz/hledani.aspx?searchstring=" + WebUtility.UrlEncode("xyzzy+destnik"));
+                Assert.Contains("value=\"xyzzy+destnik\"", html);
+                Assert.Contains("Nalezeno 0 odkazů", html);
             }
         }
 

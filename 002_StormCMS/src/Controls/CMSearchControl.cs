@@ -22,7 +22,7 @@ namespace StormCMS.Controls
         /// Read on every access from the request, query string or form, under the name
         /// SearchParamName. Returns "" when absent.
         /// </summary>
-        public string SearchString { get { return (Page.Request[searchParamName] != null) ? Page.Server.UrlDecode(Page.Request[searchParamName]) : ""; } }
+        public string SearchString { get { return (Page.Request[searchParamName] != null) ? Page.Request[searchParamName] : ""; } }
 
         private string buttonText = "Hledat";
         public string ButtonText { get { return buttonText; } set { buttonText = value; } }
