@@ -389,9 +389,9 @@ namespace StormCMS.Controls
                 StringBuilder sb = new StringBuilder();
                 sb.AppendLine("'ISABOUT(");
                 string fulltextSearch = "";
-                // Single quotes are doubled because the search text is spliced into a quoted
-                // CONTAINSTABLE literal.
-                string safeSearchString = SearchString.Replace("'", "''");
+                // Single quotes are doubled and double quotes are dropped because the search text
+                // is spliced into a quoted CONTAINSTABLE literal.
+                string safeSearchString = SearchString.Replace("'", "''").Replace("\"", "");
                 foreach (string r in safeSearchString.Split(' '))
                 {
                     // Words shorter than two characters are dropped from the weighted terms. If
@@ -594,8 +594,8 @@ on ft{3}.[key] = {4}
         }
 
         /// <summary>
-        /// Results are cached per search string and match type only, for cacheTimeout seconds. The
-        /// source set, the page and the user's rights are not part of the key, so anything that
+        /// Results are cached per search string, match type and user name, for cacheTimeout seconds.
+        /// The source set and the page are not part of the key, so anything that
         /// differs by those shares one entry. On a postback without a cache entry, an empty result
         /// is shown.
         /// </summary>
@@ -603,7 +603,7 @@ on ft{3}.[key] = {4}
         {
             if (SearchString != "")
             {
-                string cacheKey = "SearchResults_" + SearchString + "_" + searchMatchType.ToString();
+                string cacheKey = "SearchResults_" + SearchString + "_" + searchMatchType.ToString() + "_" + (Page.User != null && Page.User.Identity != null ? Page.User.Identity.Name : "");
 
                 string it = getItemTemplate();
 
