@@ -31,10 +31,10 @@ namespace StormCMS.Controls {
 			} else if (EvnoTia.StormSystem.LoggedUser != null) {
 				tpl += Page.ResolveUrl("~/Admin.aspx") + " \">";
 			} else {
-				// Anonymous visitors get the current page with cm_action=login; ampersands are
-				// escaped because the URL goes into an HTML attribute.
+				// Anonymous visitors get the current page with cm_action=login; the URL is
+				// HTML-encoded because it goes into an HTML attribute.
 				link.Query["cm_action"] = "login";
-				tpl += link.FullURL.Replace("&", "&amp;") + "\">";
+				tpl += System.Web.HttpUtility.HtmlEncode(link.FullURL) + "\">";
 			}
 			if (imageUrl != "") {
 				tpl += "<img src=\"" + Page.ResolveUrl(imageUrl) + "\" class=\"admin-enter-img\" title=\"Administrace\" alt=\"Administrace\" />";
