@@ -381,6 +381,10 @@ namespace StormCMS.Controls
                     DObjectDetail.UpdateObject(this, fieldData, ref message, new string[] { field.ToString("Edit_{id}_") });
 
                 }
+                else if (createFieldData && fieldData.NewObject && (String.IsNullOrEmpty(fieldData["ValueText"].AsStringN) || fieldData["ValueText"].AsStringN == blankFieldText))
+                {
+                    continue;
+                }
 
                 // A database error stops the loop and its text is returned in message.
                 try
