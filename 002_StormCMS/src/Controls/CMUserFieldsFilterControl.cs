@@ -112,7 +112,10 @@ namespace StormCMS.Controls
                 // Type select
                 if (ed.Editor is DropDownList)
                 {
-                    ((DropDownList)ed.Editor).SelectedValue = getParam(fieldId);
+                    DropDownList ddl = (DropDownList)ed.Editor;
+                    string paramValue = getParam(fieldId);
+                    if (ddl.Items.Count == 0 || ddl.Items.FindByValue(paramValue) != null)
+                        ddl.SelectedValue = paramValue;
                 }
 
             }
