@@ -84,6 +84,8 @@ namespace StormCMS.Controls
         /// </summary>
         public override void RaisePostBackEvent(string eventArgument)
         {
+            if (user == null) return;
+
             // Set password
             string password = getFormValue("Edit_Password");
             // An empty password box leaves the stored password unchanged; a non-empty one is
@@ -97,9 +99,9 @@ namespace StormCMS.Controls
             // User and contact read from the same "Edit_" prefix, so a field name present on both
             // gets the same posted value.
             DObjectDetail.UpdateObject(this, user, ref message, new string[] { "Edit_" });
-            DObjectDetail.UpdateObject(this, contact, ref message, new string[] { "Edit_" });
+            if (contact != null) DObjectDetail.UpdateObject(this, contact, ref message, new string[] { "Edit_" });
             user.Save();
-            contact.Save();            
+            if (contact != null) contact.Save();            
 
             string url = "";
                         
