@@ -110,9 +110,9 @@ namespace StormCMS.Controls
                     date = ms.GetCurrentData(stationId, out fields);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {                
-                Controls.Add(new LiteralControl("<div class=\"weatherBannerDiv\">Chyba získání dat: " + ex.Message + "<br />" + ex.StackTrace + "</div>"));
+                Controls.Add(new LiteralControl("<div class=\"weatherBannerDiv\">Chyba získání dat</div>"));
                 return;
             }
             
@@ -246,7 +246,7 @@ namespace StormCMS.Controls
                 }
 
                 // The banner time is taken from the first field that returned data only.
-                if (result == DateTime.MinValue)
+                if (result == DateTime.MinValue && dtField.Columns.Contains("WT03_Date"))
                 {
                     result = (DateTime)dtField.Rows[0]["WT03_Date"];
                 }
