@@ -564,7 +564,7 @@ namespace StormCMS.Controls
                             foreach (string s in ls)
                             {
                                 object i = Enum.Parse(field.PropertyType, s);
-                                dict.Add(s, (long)i);
+                                dict.Add(s, Convert.ToInt64(i));
                             }
 
                             c = createCombo(dict, true, OriginalValue);
@@ -1036,9 +1036,9 @@ namespace StormCMS.Controls
                 if (File.Exists(path))
                     return path;
                 if (v.Contains("_"))
-                    v = v.Substring(0, v.LastIndexOf("_")) + "%";
+                    v = v.Substring(0, v.LastIndexOf("_"));
                 else if (v.Contains("-"))
-                    v = v.Substring(0, v.LastIndexOf("-")) + "%";
+                    v = v.Substring(0, v.LastIndexOf("-"));
                 else
                     break;
             }
@@ -1226,7 +1226,7 @@ namespace StormCMS.Controls
         void localized_Click(object sender, EventArgs e)
         {
             string fieldName = ((Button)sender).ID;
-            fieldName = fieldName.Substring(fieldName.LastIndexOf("_") + 1);
+            fieldName = fieldName.Substring("dobjectDetail_Button_localized_".Length);
             obj[fieldName].Delocalize();
             obj.Save();
             this.Page.Response.Redirect(urlBack, true);
@@ -1248,7 +1248,12 @@ namespace StormCMS.Controls
             }
             if(!string.IsNullOrEmpty(Request["backurl"]))
             {
-                urlBack = Server.UrlDecode(Request["backurl"]);
+                string requestedBack = Server.UrlDecode(Request["backurl"]);
+                Uri backUri;
+                // A path of this site or an address on its host; "//host" and "/\host" lead elsewhere.
+                if (requestedBack.StartsWith("/") ? !requestedBack.StartsWith("//") && !requestedBack.StartsWith("/\\")
+                    : !Uri.TryCreate(requestedBack, UriKind.Absolute, out backUri) || string.Equals(backUri.Host, Request.Url.Host, StringComparison.OrdinalIgnoreCase))
+                    urlBack = requestedBack;
             }
         }
         bool saveChildren(Control control, ref string message)
