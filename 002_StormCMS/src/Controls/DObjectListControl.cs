@@ -528,29 +528,29 @@ namespace StormCMS.Controls
 									switch (sym)
 									{
 										case "=":
-											tempFilter = AND +string.Format(" ( {0} = {1} ) ", name, dbl);
+											tempFilter = AND +string.Format(System.Globalization.CultureInfo.InvariantCulture, " ( {0} = {1} ) ", name, dbl);
 											continue;
                                         case "==":
-                                            tempFilter = AND + string.Format(" ( {0} = {1} ) ", name, dbl);
+                                            tempFilter = AND + string.Format(System.Globalization.CultureInfo.InvariantCulture, " ( {0} = {1} ) ", name, dbl);
 											continue;
 										case "<>":
 
-                                            tempFilter = AND + string.Format(" ( {0} <> {1} ) ", name, dbl);
+                                            tempFilter = AND + string.Format(System.Globalization.CultureInfo.InvariantCulture, " ( {0} <> {1} ) ", name, dbl);
 											continue;
 										case "!=":
-                                            tempFilter = AND + string.Format(" ( {0} <> {1} ) ", name, dbl);
+                                            tempFilter = AND + string.Format(System.Globalization.CultureInfo.InvariantCulture, " ( {0} <> {1} ) ", name, dbl);
 									        continue;
 									    case "<":
-									        tempFilter = AND + AND + string.Format(" ( {0} < {1} ) ", name, dbl);
+									        tempFilter = AND + AND + string.Format(System.Globalization.CultureInfo.InvariantCulture, " ( {0} < {1} ) ", name, dbl);
 									        continue;
 									    case "<=":
-									        tempFilter = AND + string.Format(" ( {0} <= {1} ) ", name, dbl);
+									        tempFilter = AND + string.Format(System.Globalization.CultureInfo.InvariantCulture, " ( {0} <= {1} ) ", name, dbl);
 									        continue;
 									    case ">":
-									        tempFilter = AND + string.Format(" ( {0} > {1} ) ", name, dbl);
+									        tempFilter = AND + string.Format(System.Globalization.CultureInfo.InvariantCulture, " ( {0} > {1} ) ", name, dbl);
 									        continue;
 									    case ">=":
-									        tempFilter = AND + string.Format(" ( {0} >= {1} ) ", name, dbl);
+									        tempFilter = AND + string.Format(System.Globalization.CultureInfo.InvariantCulture, " ( {0} >= {1} ) ", name, dbl);
 									        continue;
 									}
 									break;
@@ -1108,7 +1108,7 @@ namespace StormCMS.Controls
 				Literal l = (Literal)sender;
 				RepeaterItem item = (RepeaterItem)l.NamingContainer;
 
-				l.Text = ((DObject)item.DataItem)[l.Text].Text;
+				l.Text = ((DObject)item.DataItem)[l.Text].Text.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
 				if (l.Text == "") l.Text = "&nbsp;";
 			}
 			if (sender is CheckBox)
