@@ -51,7 +51,7 @@ namespace StormCMS.Controls {
             int selectedKey = -1;
             if (Page.Request["id"] != null) selectedKey = Convert.ToInt32(Page.Request["id"]);
             if (!Page.IsPostBack && Page.Request.UrlReferrer != null) urlReferrer = Page.Request.UrlReferrer.ToString();
-            if (Page.Request["backURL"] != null) urlReferrer = Page.Request["backURL"];
+            if (Page.Request["backURL"] != null && isSafeBackUrl(Page.Request["backURL"])) urlReferrer = Page.Request["backURL"];
             
             if (Page.Request["cm_action"] != null) {
                 switch (Page.Request["cm_action"].ToLower()) {
@@ -231,6 +231,16 @@ namespace StormCMS.Controls {
             if (Page.Request["MainSelectedKey"] != null) mainListControl.SelectedKey = Convert.ToInt32(Page.Request["MainSelectedKey"]);
             dSystemMainDiv.Controls.Add(mainListControl);
             mainListControl.OnSelectedObjectChanged += new DSelectedObjectChanged(mainSelectedObjectChanged);
+        }
+
+        private static bool isSafeBackUrl(string url) {
+            string s = new string(Array.FindAll(url.ToCharArray(), c => !char.IsWhiteSpace(c) && !char.IsControl(c)));
+            int colon = s.IndexOf(':');
+            if (colon < 0) return true;
+            int stop = s.IndexOfAny(new char[] { '/', '?', '#' });
+            if (stop >= 0 && stop < colon) return true;
+            string scheme = s.Substring(0, colon).ToLowerInvariant();
+            return scheme == "http" || scheme == "https";
         }
 
         private void mainSelectedObjectChanged(object sender, DSelectedObjectChangedEventArgs e){
