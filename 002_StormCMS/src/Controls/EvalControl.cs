@@ -107,7 +107,7 @@ namespace StormCMS.Controls {
 				case EvalType.Condition:
 					try
 					{
-						int pos = source.IndexOfAny(new char[]{'<', '>', '='});
+						int pos = source.IndexOfAny(new char[]{'<', '>', '=', '!'});
 						string sleftCondition = source.Substring (0, pos);
 						string srelation = source.Substring(pos, 1);
 						string srightCondition = source.Substring (pos + 1);
