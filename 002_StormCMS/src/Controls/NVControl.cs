@@ -316,7 +316,7 @@ namespace StormCMS.Controls
                 }
                 if (!formats.ContainsKey("request"))
                 {
-                    formats.Add("request", this);
+                    formats.Add("request", HttpContext.Current.Request);
                 }
                 templateContent = StormCMSSystem.FormatNVTemplate(templateContent, formats);
                 // Setting the path to the application root lets relative paths in the parsed
