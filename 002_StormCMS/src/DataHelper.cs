@@ -81,9 +81,9 @@ namespace StormCMS
 			String T_SQL = @"USE [master]
                             ALTER DATABASE [" + dbIdentifier + @"] SET  SINGLE_USER WITH ROLLBACK IMMEDIATE
                             ALTER DATABASE [" + dbIdentifier + @"] SET  SINGLE_USER
-                            ALTER DATABASE [" + dbIdentifier + @"] SET  MULTI_USER
                             USE [master]
-                            RESTORE DATABASE [" + dbIdentifier + @"] FROM DISK = '" + fileLiteral + @"' WITH  FILE = 1,  MOVE '" + logicalFileName.Replace("'", "''") + @"' TO '" + mdf.Replace("'", "''") + @"',MOVE '" + logicalFileNameLog.Replace("'", "''") + @"' TO '" + ldf.Replace("'", "''") + @"',NOUNLOAD, REPLACE,  STATS = 10";
+                            RESTORE DATABASE [" + dbIdentifier + @"] FROM DISK = '" + fileLiteral + @"' WITH  FILE = 1,  MOVE '" + logicalFileName.Replace("'", "''") + @"' TO '" + mdf.Replace("'", "''") + @"',MOVE '" + logicalFileNameLog.Replace("'", "''") + @"' TO '" + ldf.Replace("'", "''") + @"',NOUNLOAD, REPLACE,  STATS = 10
+                            ALTER DATABASE [" + dbIdentifier + @"] SET  MULTI_USER";
             SqlCommand cmd = new SqlCommand(T_SQL, myConn);
             // Timeout of 600 seconds allows for large backups.
             cmd.CommandTimeout = 600;
