@@ -439,7 +439,7 @@ namespace StormCMS
                 {
                     line = line.Substring(0, space); //trimneme line o nejvzdalenejsi mezeru
 
-                    while (line.LastIndexOf(' ') >= line.Length - 3) //aby se slova nelepila na konec pridame sem kontrolu toho jestli nejsou 2 mezera blizko u sebe(udela se speced kdyz je slovo delsi nez 13
+                    while (line.LastIndexOf(' ') > -1 && line.LastIndexOf(' ') >= line.Length - 3) //aby se slova nelepila na konec pridame sem kontrolu toho jestli nejsou 2 mezera blizko u sebe(udela se speced kdyz je slovo delsi nez 13
                     {
                         space = line.LastIndexOf(' ');  //zjistime delku
                         line = line.Substring(0, space); //ubereme o dve delku
@@ -820,9 +820,9 @@ namespace StormCMS
         {
             this.url = url;
 
-            string serv = url.ToLower();
+            string serv = url;
 
-            int lastid = serv.IndexOf(".asmx");
+            int lastid = serv.ToLower().IndexOf(".asmx");
             if (lastid > -1)
             {
                 serv = url.Substring(0, lastid);
