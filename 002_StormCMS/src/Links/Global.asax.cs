@@ -7,14 +7,12 @@ using System.Reflection;
 
 namespace StormCMS.Links {
    public class Global {
-      static HttpApplication application;
-
       private static Assembly AppDomain_CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args) {
         string path = WebConfigurationManager.AppSettings["CMSLibraries"].ToString();
         string[] parts = args.Name.Split(",".ToCharArray());
         string path2 = Path.Combine(path, parts[0] + ".dll");
         if (!File.Exists(path2)) {
-          throw new Exception("Assembly " + parts[0] + " not found.");
+          return null;
         }
         return Assembly.Load(File.ReadAllBytes(path2));
       }
@@ -26,14 +24,15 @@ namespace StormCMS.Links {
         AppDomain.CurrentDomain.Load("StormCMS");
         AppDomain.CurrentDomain.Load("DynamicObjects");
 
-        application = app;
-
         app.PreRequestHandlerExecute += app_PreRequestHandlerExecute;
         app.BeginRequest += app_BeginRequest;
         app.Error += new EventHandler(app_Error);
       }
 
       static void app_Error(object sender, EventArgs e) {
+        HttpApplication application = (HttpApplication)sender;
+        if (application.Context.Session == null)
+          return;
         Exception ex = application.Server.GetLastError();
         if (ex != null)
           application.Session["CMS_LastException"] = ex;
@@ -50,6 +49,7 @@ namespace StormCMS.Links {
       }
 
       static void app_PreRequestHandlerExecute(object sender, EventArgs e) {
+        HttpApplication application = (HttpApplication)sender;
         if (WebConfigurationManager.AppSettings["ForceHttps"] != null) {
           if (!application.Request.Url.ToString().ToLower().Contains("cmssystem.aspx")) {
             if (!application.Request.IsSecureConnection) {
