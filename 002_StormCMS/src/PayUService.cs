@@ -173,7 +173,7 @@ namespace StormCMS
             data.Add("session_id", order.PrimaryKey.ToString());
             // Amount is sent in hundredths, with fractions dropped: 123.456 becomes 12345. A total
             // of 0 formats as an empty string with "##########".
-            data.Add("amount", Math.Truncate(order["PriceTotal"].AsDoubleN * 100).ToString("##########"));
+            data.Add("amount", Math.Truncate((decimal)order["PriceTotal"].AsDoubleN * 100).ToString("##########"));
             data.Add("desc", desc);
             data.Add("order_id", order.PrimaryKey.ToString());
             data.Add("first_name",order["Name"].AsStringN);
