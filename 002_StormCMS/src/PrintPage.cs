@@ -136,7 +136,7 @@ namespace StormCMS
         public string FormatLongText(string text, int lineLength)
         {
             string result = "";
-            foreach(string line in text.Split(Environment.NewLine.ToCharArray()))
+            foreach(string line in text.Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.None))
             {
                 string myLine = line;
                 while (myLine.Length > lineLength)
@@ -172,7 +172,7 @@ namespace StormCMS
                         Response.Redirect(StormCMSSystem.ChangeUrl("cm_action=login&backUrl=" + Request.Url.ToString(), false, new string[0]));
                         return;
                     }
-
+                    return;
                 }
             }
             Print();
