@@ -156,6 +156,9 @@ namespace StormCMS
             Control control = StormCMSSystem.FindControlRecursive(this, controlId);
             if (control == null)
                 throw new Exception(string.Format("Control of id: {0} not found", controlId));
+            // Only the methods that Anthem may call ([Anthem.Method]) are invoked.
+            if (!control.GetType().GetMethods().Any(m => m.Name == functionname && m.IsDefined(typeof(Anthem.MethodAttribute), true)))
+                throw new Exception(string.Format("Method {0} not allowed", functionname));
             return ObjectHelper.InvokeObject(control, functionname, parameters);
         }
 
