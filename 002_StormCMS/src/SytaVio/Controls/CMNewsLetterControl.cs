@@ -82,7 +82,7 @@ namespace StormCMS.Controls {
 					if (email != "") {
 						// An existing contact with a matching e-mail is reused and re-enabled
 						// rather than duplicated; only the first match is updated.
-						ISelect sel = Binder["WM16_Contact"].Where("WM16_Email LIKE {0}", email);
+						ISelect sel = Binder["WM16_Contact"].Where("WM16_Email = {0}", email);
 						DObject subscriber = null;
 						if (sel.Objects.Count > 0) {
 							subscriber = sel.Objects[0];
