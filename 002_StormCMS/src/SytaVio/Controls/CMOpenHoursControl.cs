@@ -279,7 +279,7 @@ namespace StormCMS.Controls {
 						string title = kvp.Key;
 						// A single digit 1–7 is shown as a weekday name; 3 June 2012 was a Sunday,
 						// so 1 maps to Monday 4 June.
-						if (Regex.IsMatch(title, @"\b[1-7]{1}\b")) {
+						if (Regex.IsMatch(title, @"^[1-7]$")) {
 							DateTime dt = new DateTime(2012, 6, 3 + Convert.ToInt32(title));
 							title = dt.ToString(this.dayFormat, StormCMSSystem.Culture);
 						}
@@ -370,13 +370,13 @@ namespace StormCMS.Controls {
 				for (int i = 0; i < this.intervalsCount; i++) {
 					string key = String.Format("{2}$openHourEdit_from_{0}_{1}", controlId, i, postDataKey);
 					if (postCollection[key] != null) {
-						// TimeSpan.Parse rejects "24:00", so it is mapped by hand; other invalid
-						// text throws.
-						kvp.Value.FromTime[i] = postCollection[key] == "24:00" ? new TimeSpan(24, 0, 0) : TimeSpan.Parse(postCollection[key]);
+						// TimeSpan parsing rejects "24:00", so it is mapped by hand; other invalid
+						// text yields zero.
+						kvp.Value.FromTime[i] = postCollection[key] == "24:00" ? new TimeSpan(24, 0, 0) : parseTimeSpan(postCollection[key]);
 					}
 					key = String.Format("{2}$openHourEdit_to_{0}_{1}", controlId, i, postDataKey);
 					if (postCollection[key] != null) {
-						kvp.Value.ToTime[i] = postCollection[key] == "24:00" ? new TimeSpan(24, 0, 0) : TimeSpan.Parse(postCollection[key]);
+						kvp.Value.ToTime[i] = postCollection[key] == "24:00" ? new TimeSpan(24, 0, 0) : parseTimeSpan(postCollection[key]);
 					}
 				}
 			}
