@@ -294,7 +294,7 @@ namespace GlobalLib
                         flag = true;
                     }
                 }
-                if ((position == 2) && (c == this.DecimalPointChar))
+                if ((position == (this.Position + 1)) && (c == this.DecimalPointChar))
                 {
                     bad = TokenTypes.Bad;
                     this.TokenLen = 0;
