@@ -88,9 +88,7 @@ namespace DynamicObjects
             }
             finally
             {
-                // When createConnection fails, c is null and Close throws, hiding the original
-                // error.
-                if (t == null)
+                if (t == null && c != null)
                     c.Close();
             }
             return d;
@@ -124,7 +122,7 @@ namespace DynamicObjects
             }
             finally
             {
-                if (t == null)
+                if (t == null && c != null)
                     c.Close();
             }
             return true;

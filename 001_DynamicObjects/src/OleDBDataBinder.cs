@@ -68,7 +68,7 @@ namespace DynamicObjects
             }
             finally
             {
-                if (trans == null)
+                if (trans == null && conn != null)
                     conn.Close();
             }
             return dat;
@@ -100,7 +100,7 @@ namespace DynamicObjects
             }
             finally
             {
-                if (trans == null)
+                if (trans == null && conn != null)
                     conn.Close();
             }
             return true;
