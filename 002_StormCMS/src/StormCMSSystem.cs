@@ -2337,7 +2337,7 @@ namespace StormCMS
                 if (def != null && email != null && email.AsStringN != "")
                 {
                     //dohledat existujicho kontaktu
-                    ISelect exist = EvnoTia.StormSystem.Binder["WM16_Contact"].Where("WM16_Email LIKE {0}", email.AsStringN);
+                    ISelect exist = EvnoTia.StormSystem.Binder["WM16_Contact"].Where("WM16_Email = {0}", email.AsStringN);
                     if (exist.Objects.Count > 0)
                         newContact = exist.Objects[0];
                     else
@@ -2377,7 +2377,7 @@ namespace StormCMS
                 if (EvnoTia.StormSystem.Binder.Definition.DefinitionByName("WM16_Contact", true, false) != null)
                 {
                     //dohledat existujicho kontaktu
-                    ISelect exist = EvnoTia.StormSystem.Binder["WM16_Contact"].Where("WM16_Email LIKE {0}", mail);
+                    ISelect exist = EvnoTia.StormSystem.Binder["WM16_Contact"].Where("WM16_Email = {0}", mail);
                     DObject newContact = null;
                     if (exist.Objects.Count > 0)
                         newContact = exist.Objects[0];

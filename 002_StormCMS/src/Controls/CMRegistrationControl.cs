@@ -416,7 +416,7 @@ namespace StormCMS.Controls
 			if (validOnly)
 				return true;
 			
-			foreach (DObject contact in StormCMSSystem.Binder["WM16_Contact"].Where("WM16_Email LIKE {0}", email).Objects)
+			foreach (DObject contact in StormCMSSystem.Binder["WM16_Contact"].Where("WM16_Email = {0}", email).Objects)
 			{
 				if (!contact["SD21_id"].IsNullOrDBNull)
 					return false;
