@@ -87,7 +87,7 @@ namespace StormCMS.Controls
         }
 
         /// <summary>
-        /// Read on every access from the request parameter "searchstring" and URL-decoded. It is
+        /// Read on every access from the request parameter "searchstring", which the request has decoded. It is
         /// empty when the parameter is absent, and then nothing is searched.
         /// </summary>
         public string SearchString
@@ -95,7 +95,7 @@ namespace StormCMS.Controls
             get
             {
                 if (Page.Request[searchParamName] != null)
-                    return Page.Server.UrlDecode(Page.Request[searchParamName]);
+                    return Page.Request[searchParamName];
                 return "";
             }
         }
