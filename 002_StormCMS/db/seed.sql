@@ -31,7 +31,7 @@ INSERT INTO WM10_Settings (WM10_id, WM10_Name, WM10_Value) VALUES
   (956, 'MUZOCertPassword', 'webpay-test'),
   (957, 'MUZOPublicCert', '/tmp/stormcms-run/servers-8080/keys/muzo.signing_test.cer');
 
--- J26, J27, J28 (issue 13): search, images, files and uploads. A page (outside the main menu), an
+-- Search, images, files and uploads. A page (outside the main menu), an
 -- article, a category with a product, a gallery of two pictures (site/images/galerie) and two files
 -- (site/soubory) for the pages hledani.aspx and galerie.aspx to search and list.
 INSERT INTO WM01_Menu (WM01_id, WM01_ModuleKey, WM01_Title, WM01_ContentTitle, WM01_Content, WM01_Position, WM01_Visible, WM01_URL) VALUES
@@ -50,7 +50,7 @@ INSERT INTO WM12_Files (WM12_id, WM12_ModuleKey, WM12_Title, WM12_FileUrl, WM12_
   (4040, 'soubory', 'Ceník deštníků', '/soubory/cenik.txt#Ceník deštníků.txt', 'Ceník deštníků: skládací deštník Mini 390 Kč.'),
   (4041, 'soubory', 'Návod k údržbě', '/soubory/navod.txt#Návod.txt', 'Mokrý deštník nechte uschnout rozevřený.');
 
--- J17, J18, J19 (issue 10): templates, content blocks and navigation. Pages of the main menu that
+-- Templates, content blocks and navigation. Pages of the main menu that
 -- hold the controls in their content, a sub-page, articles, a category tree, a text in the
 -- dictionary, panels, and English texts of the first pages (ids 1000-1999).
 INSERT INTO WM01_Menu (WM01_id, WM01_WM01_id, WM01_ModuleKey, WM01_Title, WM01_ContentTitle, WM01_Content, WM01_Position, WM01_Visible, WM01_URL) VALUES
@@ -115,7 +115,7 @@ INSERT INTO WM09_Localization (WM09_id, WM09_L_id, WM09_Localization, WM09_Objec
   (1405, 21, 'en', 'wm01_menu', 'wm01_contenttitle', 'About us'),
   (1406, 21, 'en', 'wm01_menu', 'wm01_content', '<p>Who we are and what we do.</p>'),
   (1407, 1001, 'en', 'wm01_menu', 'wm01_title', 'News');
--- Issue 14 (J29, J30, J31): banners and tag cloud (content/cz/reklama.aspx), poll, discussion, newsletter, visits
+-- Banners and tag cloud (content/cz/reklama.aspx), poll, discussion, newsletter, visits
 -- (content/cz/moduly.aspx); the weather (content/cz/pocasi.aspx) comes from the stand-in's station 1.
 INSERT INTO WM21_Campaign (WM21_id, WM21_Name, WM21_Start, WM21_End, WM21_PPC, WM21_Credit) VALUES
   (5001, 'Jarní kampaň', '2020-01-01', NULL, 1, 100),
@@ -129,7 +129,7 @@ INSERT INTO WM20_Cloud (WM20_id, WM20_Title, WM20_Clicks, WM20_Url, WM20_ModuleK
   (5022, 'Stromy', 2, '/cz/uvod.html', 'tagy');
 INSERT INTO WM15_Inquiry (WM15_id, WM15_ModuleKey, WM15_Name, WM15_Active, WM15_Variants) VALUES
   (5030, 'anketa', 'Líbí se vám náš web?', 1, E'0=Ano\n0=Ne\n0=Nevím\n');
--- J34-J36 (issue 16: AJAX, handler utilities, web services): a category with three products for the
+-- AJAX, handler utilities, web services: a category with three products for the
 -- product feeds (cm_action=zbozi_cz|heureka_cz|xmlfeed), the ratings and the code completion of
 -- WebService.asmx, one of them hidden from the feeds, one with two variants; an order with two items for the module calls.
 INSERT INTO WM28_Vat (WM28_id, WM28_Name, WM28_Rate) VALUES (7000, '21 %', 21);
@@ -157,12 +157,12 @@ INSERT INTO WM08_OrderProduct (WM08_id, WM08_WM07_id, WM08_WM05_id, WM08_Amount,
   WM08_TotalPrice, WM08_Code, WM08_Name) VALUES
   (7031, 7030, 7010, 1, 10000, 12100, 12100, 'KOLO-01', 'Horské kolo Bystřina'),
   (7032, 7030, 7011, 1, 1000, 1210, 1210, 'PRILBA-01', 'Horská přilba Skála');
--- J20, J21 (log in, accounts): a visitor with her contact (jana / jana), ids 2000-2999.
+-- Log in, accounts: a visitor with her contact (jana / jana), ids 2000-2999.
 INSERT INTO SD21_User (SD21_id, SD21_UserName, SD21_Password, SD21_FullName, SD21_IsGroup) VALUES
   (2000, 'jana', '0RQeJhwodY0=', 'Jana Nováková', 0);
 INSERT INTO WM16_Contact (WM16_id, WM16_Name, WM16_Email, WM16_Phone, WM16_Enabled, WM16_ModuleKey, WM16_SD21_id) VALUES
   (2001, 'Jana Nováková', 'jana@stormcms.test', '+420 601 000 001', 1, 'users', 2000);
--- J38, J39, J40 (issue 17): a contact whose phone number the SMS log links to (content/cz/sms.aspx),
+-- SMS, print, remote helpers: a contact whose phone number the SMS log links to (content/cz/sms.aspx),
 -- products for the product sheet (content/cz/tisk.aspx) and the code completion of WebService.asmx
 -- (content/cz/naseptavac.aspx), and an order with its lines for the Heureka review (content/cz/dekujeme.aspx).
 INSERT INTO WM16_Contact (WM16_id, WM16_Name, WM16_Email, WM16_Phone, WM16_ModuleKey) VALUES
@@ -176,7 +176,7 @@ INSERT INTO WM07_Order (WM07_id, WM07_Number, WM07_ModuleKey, WM07_Date, WM07_Na
 INSERT INTO WM08_OrderProduct (WM08_id, WM08_WM07_id, WM08_WM05_id, WM08_WM34_id, WM08_Amount, WM08_Code, WM08_Name, WM08_PriceWithTax) VALUES
   (8021, 8020, 8010, NULL, 1, 'LED-100', 'Konvice Ledňáček', 1299.5),
   (8022, 8020, 8011, 8012, 1, 'LED-200', 'Kávovar Ledovec', 4990);
--- J32, J33 (issue 15): administration. Orders of one customer for the admin lists (DSystem.aspx task and list,
+-- Administration. Orders of one customer for the admin lists (DSystem.aspx task and list,
 -- Admin.aspx?action=orders), two of them with their lines; a hidden article with its nice URL for the copy
 -- (cm_action=objectcopy); and two field settings of the site (WM13_Property rows that give an existing field
 -- its editor's parameters): the product of an order line is chosen by auto-complete, a gallery picture is
@@ -205,7 +205,7 @@ INSERT INTO WM13_Property (WM13_id, WM13_ObjectName, WM13_Name, WM13_Params, WM1
 INSERT INTO WM02_Article (WM02_id, WM02_ModuleKey, WM02_Date, WM02_Visible, WM02_Title, WM02_Perex, WM02_Text) VALUES
   (6201, 'archiv', '2023-06-01 10:00', 0, 'Archivní článek', '<p>Starší zpráva.</p>', '<p>Text starší zprávy.</p>');
 INSERT INTO WM24_NiceUrl (WM24_id, WM24_L_id, WM24_Object, WM24_NiceUrl) VALUES (6202, 6201, 'WM02_Article', 'archivni-clanek');
--- J22-J25 (issue 12): catalog, basket, orders, payments and reservations (content/cz/katalog.aspx, kosik.aspx,
+-- Catalog, basket, orders, payments and reservations (content/cz/katalog.aspx, kosik.aspx,
 -- objednavka.aspx, rezervace.aspx), ids 3000-3999. Categories with nice URLs (niceurl.xml: /cz/katalog/<nice url>.html),
 -- products of the module "catalog" with prices, VAT, stock, variants, a related product, an action, a product
 -- parameter with its filter, price categories, a hall of seats for a concert; the order's contact fields that must

@@ -8,7 +8,7 @@ using Xunit;
 namespace StormCMS.Tests
 {
     /// <summary>
-    /// J20, J21, J37: log in and out, the administration's gate, registration confirmed by a mailed link,
+    /// Log in and out, the administration's gate, registration confirmed by a mailed link,
     /// lost password, profile. The seed holds the editor admin / admin and the visitor jana / jana.
     /// </summary>
     public class AccountTests

@@ -8,7 +8,7 @@ using Xunit;
 namespace StormCMS.Tests
 {
     /// <summary>
-    /// J32, J33: the administration as the editor admin uses it: DSystem.aspx (menu, lists, details, rights),
+    /// The administration as the editor admin uses it: DSystem.aspx (menu, lists, details, rights),
     /// the edit menus of the site's pages, Admin.aspx and AgmoTest.aspx. The seed holds the orders 2025-6001
     /// to 2025-6012 of Petr Svoboda.
     /// </summary>

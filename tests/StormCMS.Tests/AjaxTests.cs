@@ -9,7 +9,7 @@ using Xunit;
 
 namespace StormCMS.Tests
 {
-    /// <summary>J34: the AJAX actions, the Anthem page methods of StormCMSPage and the CMS module's calls.</summary>
+    /// <summary>The AJAX actions, the Anthem page methods of StormCMSPage and the CMS module's calls.</summary>
     public class AjaxTests
     {
         /// <summary>What the page's script does for an Anthem page method: posts the page with the Anthem fields.</summary>

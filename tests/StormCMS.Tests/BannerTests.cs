@@ -6,7 +6,7 @@ using Xunit;
 
 namespace StormCMS.Tests
 {
-    /// <summary>J29: banners of running campaigns and the tag cloud, with their clicks counted (content/cz/reklama.aspx).</summary>
+    /// <summary>Banners of running campaigns and the tag cloud, with their clicks counted (content/cz/reklama.aspx).</summary>
     public class BannerTests
     {
         /// <summary>The first cell of a query on the test site's database.</summary>

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace StormCMS.Tests
 {
-    /// <summary>J17, J18, J19: templates, content blocks and navigation on the seeded pages.</summary>
+    /// <summary>Templates, content blocks and navigation on the seeded pages.</summary>
     public class ContentTests
     {
         static string find(string html, string pattern)

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace StormCMS.Tests
 {
-    /// <summary>DynamicObjects on PostgreSQL, MariaDB and SQLite, and its XML/DataSet binders (J1–J4, J6).</summary>
+    /// <summary>DynamicObjects on PostgreSQL, MariaDB and SQLite, and its XML/DataSet binders.</summary>
     [Collection("databases")]
     public class DatabaseTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace StormCMS.Tests
 {
-    /// <summary>J32: the reference editor with LookupType=ajaxautocomplete.</summary>
+    /// <summary>The reference editor with LookupType=ajaxautocomplete.</summary>
     public class EditorTests
     {
         [Fact]

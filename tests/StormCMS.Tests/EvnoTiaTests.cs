@@ -9,7 +9,7 @@ using Xunit;
 namespace StormCMS.Tests
 {
     /// <summary>
-    /// EvnoTia as the CMS calls it (J10–J12), on the PostgreSQL database made from
+    /// EvnoTia as the CMS calls it, on the PostgreSQL database made from
     /// 002_StormCMS/db/schema.sql by scripts/test.sh.
     /// </summary>
     [Collection("databases")]

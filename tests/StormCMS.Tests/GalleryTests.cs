@@ -7,7 +7,7 @@ using Xunit;
 
 namespace StormCMS.Tests
 {
-    /// <summary>J27: the gallery, the image and file lists, and the resized images they show.</summary>
+    /// <summary>The gallery, the image and file lists, and the resized images they show.</summary>
     public class GalleryTests
     {
         /// <summary>The site's answer to path as bytes.</summary>

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace StormCMS.Tests
 {
-    /// <summary>J35: the product feeds of CMSHandler and the shared files the virtual path provider serves.</summary>
+    /// <summary>The product feeds of CMSHandler and the shared files the virtual path provider serves.</summary>
     public class HandlerTests
     {
         [Fact]

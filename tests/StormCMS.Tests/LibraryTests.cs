@@ -8,7 +8,7 @@ using Xunit;
 
 namespace StormCMS.Tests
 {
-    /// <summary>Library jobs that need no database server: J5, J8, J9, J13.</summary>
+    /// <summary>Library jobs that need no database server.</summary>
     public class LibraryTests
     {
         /// <summary>An AB01_Item table in a DataSet, read through the library's DatasetBinder.</summary>

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace StormCMS.Tests
 {
-    /// <summary>J30: the poll, discussion, newsletter, visit counter and RSS reader of content/cz/moduly.aspx.</summary>
+    /// <summary>The poll, discussion, newsletter, visit counter and RSS reader of content/cz/moduly.aspx.</summary>
     public class ModulesTests
     {
         const string page = "/content/cz/moduly.aspx";

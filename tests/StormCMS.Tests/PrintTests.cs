@@ -4,7 +4,7 @@ using Xunit;
 
 namespace StormCMS.Tests
 {
-    /// <summary>J39: PrintPage (content/cz/tisk.aspx) prints a product into the PDF form of its config file.</summary>
+    /// <summary>PrintPage (content/cz/tisk.aspx) prints a product into the PDF form of its config file.</summary>
     public class PrintTests
     {
         [Fact]

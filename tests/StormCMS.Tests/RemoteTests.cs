@@ -6,7 +6,7 @@ using Xunit;
 namespace StormCMS.Tests
 {
     /// <summary>
-    /// J40: the remote helpers as the site's pages call them: the scheduler service (CMSServiceProxy),
+    /// The remote helpers as the site's pages call them: the scheduler service (CMSServiceProxy),
     /// the WebProjects lists, a web service called by its WSDL (DynamicWebService) and the Heureka review.
     /// </summary>
     public class RemoteTests

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace StormCMS.Tests
 {
-    /// <summary>J26: the search box's results over pages, articles, categories, products, the gallery and files.</summary>
+    /// <summary>The search box's results over pages, articles, categories, products, the gallery and files.</summary>
     public class SearchTests
     {
         [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 namespace StormCMS.Tests
 {
     /// <summary>
-    /// J22-J25: the catalog (content/cz/katalog.aspx), the basket (kosik.aspx), the order (objednavka.aspx) with its
+    /// The catalog (content/cz/katalog.aspx), the basket (kosik.aspx), the order (objednavka.aspx) with its
     /// mails and card payments (MuzoResponse.aspx, platba-payu*.aspx), the editor's orders (objednavky.aspx) and the
     /// seats of a concert (rezervace.aspx), on the seed's products of the module "catalog" (ids 3000-3999).
     /// </summary>

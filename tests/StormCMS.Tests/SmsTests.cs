@@ -9,7 +9,7 @@ using Xunit;
 namespace StormCMS.Tests
 {
     /// <summary>
-    /// J38: SMSes sent by a template ({#eval#} StormCMSSystem.SendSMS on content/cz/sms.aspx) through
+    /// SMSes sent by a template ({#eval#} StormCMSSystem.SendSMS on content/cz/sms.aspx) through
     /// each gateway's stand-in, logged as WM33_Message and linked to the contact; incoming SMS (Agmo.aspx).
     /// </summary>
     public class SmsTests

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace StormCMS.Tests
 {
-    /// <summary>J15, J16: the site starts on PostgreSQL and serves its pages by nice URL.</summary>
+    /// <summary>The site starts on PostgreSQL and serves its pages by nice URL.</summary>
     public class StartTests
     {
         const string menu = "<a href=\"/content/cz/uvod.html\">Úvod</a>";

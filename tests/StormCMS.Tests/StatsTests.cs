@@ -3,7 +3,7 @@ using Xunit;
 
 namespace StormCMS.Tests
 {
-    /// <summary>J33: Stats.aspx shows the site's AWStats page, fetched from the AWStats stand-in.</summary>
+    /// <summary>Stats.aspx shows the site's AWStats page, fetched from the AWStats stand-in.</summary>
     public class StatsTests
     {
         [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace StormCMS.Tests
 {
-    /// <summary>J28: uploads into UploadDir, each file a row of the target object.</summary>
+    /// <summary>Uploads into UploadDir, each file a row of the target object.</summary>
     public class UploadTests
     {
         static string post(string path, HttpContent content, out HttpStatusCode status)

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace StormCMS.Tests
 {
-    /// <summary>J31: the weather box shows the readings of station 1 from the weather SOAP stand-in (content/cz/pocasi.aspx).</summary>
+    /// <summary>The weather box shows the readings of station 1 from the weather SOAP stand-in (content/cz/pocasi.aspx).</summary>
     public class WeatherTests
     {
         [Fact]

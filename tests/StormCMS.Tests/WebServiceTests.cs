@@ -5,7 +5,7 @@ using Xunit;
 
 namespace StormCMS.Tests
 {
-    /// <summary>J36: the site's web services, called from the page's script (JSON).</summary>
+    /// <summary>The site's web services, called from the page's script (JSON).</summary>
     public class WebServiceTests
     {
         static string call(string url, string json)

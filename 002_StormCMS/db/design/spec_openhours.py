@@ -1,4 +1,4 @@
-# Issue 14 (J30): the opening hours that CMOpenHoursControl edits in DObjectDetail (editor OpenHours) need a field.
+# The opening hours that CMOpenHoursControl edits in DObjectDetail (editor OpenHours) need a field.
 FIRST_ID = 1600
 from spec_start import f
 OBJECTS = []

@@ -1,4 +1,4 @@
-# Issue 16 (AJAX, handler utilities and web services): the rating that cm_action=ajax_rating keeps on a product
+# The rating that cm_action=ajax_rating keeps on a product
 # (RatingProperty, RatingCountProperty; averaged as doubles).
 FIRST_ID = 1800
 from spec_start import f
