@@ -624,16 +624,15 @@ namespace DynamicObjects
         {
             obj.initObject(restrictedFields);
             List<string> restFields = null;
-            bool allFields;
+            bool restricted;
             if (restrictedFields != null)
             {
                 restFields = new List<string>();
                 foreach (string s in restrictedFields)
                     restFields.Add(s);
             }
-            // allFields is true only when a restriction list exists and does not contain "*".
-            // Despite its name, it means "restricted".
-            allFields = restFields != null && restFields.IndexOf("*") == -1;
+            // restricted is true only when a restriction list exists and does not contain "*".
+            restricted = restFields != null && restFields.IndexOf("*") == -1;
             // A copy taken under the definition's lock: another request may be adding a calculated
             // field to the shared definition (DObject.AddCalcProperty) while this one reads it.
             List<DFieldDefinition> fields;
@@ -641,7 +640,7 @@ namespace DynamicObjects
             foreach (DFieldDefinition field in fields)
             {
                 // Unselected fields keep the state set by obj.initObject and are not reset.
-                if (!allFields || restFields.IndexOf(field.name) > -1) //if allfields then do this only when field was selected
+                if (!restricted || restFields.IndexOf(field.name) > -1) //if restricted then do this only when field was selected
                 {
                     try
                     {
