@@ -69,27 +69,27 @@ namespace GlobalLib
         {
             switch (this.TokenError)
             {
-                case 2:
+                case ErrBadRange:
                     this.Error = "Bad range";
                     break;
 
-                case 3:
+                case ErrExpression:
                     this.Error = "Error in expression";
                     break;
 
-                case 4:
+                case ErrOperator:
                     this.Error = "Error in operator";
                     break;
 
-                case 5:
+                case ErrOpenParen:
                     this.Error = "Error openparen";
                     break;
 
-                case 6:
+                case ErrOpCloseParen:
                     this.Error = "Error opcloseparen";
                     break;
 
-                case 7:
+                case ErrInvalidNum:
                     this.Error = "Invalidnum";
                     break;
 
@@ -97,7 +97,7 @@ namespace GlobalLib
                     this.Error = ("Mathematical error: '" + this.Error + "'");
                     break;
 
-                case 1:
+                case ErrParserStack:
                     this.Error = "Error in parse";
                     break;
             }
@@ -256,7 +256,7 @@ namespace GlobalLib
         /// </summary>
         private TokenTypes NextToken()
         {
-            TokenTypes bad = TokenTypes.Bad;
+            TokenTypes tokenType = TokenTypes.Bad;
             while ((this.Position < this.Input.Length) && (this.Input[this.Position] == ' '))
             {
                 this.Position++;
@@ -266,18 +266,18 @@ namespace GlobalLib
             this.TokenLen = this.Position;
             if (this.Position >= this.Input.Length)
             {
-                bad = TokenTypes.EOL;
+                tokenType = TokenTypes.EOL;
                 this.TokenLen = 0;
-                return bad;
+                return tokenType;
             }
             char c = this.Input.ToUpper()[this.Position];
             // '!' becomes an ERR token. In an operand position the parser treats it as a math
             // error and stops.
             if (c == '!')
             {
-                bad = TokenTypes.ERR;
+                tokenType = TokenTypes.ERR;
                 this.TokenLen = 0;
-                return bad;
+                return tokenType;
             }
             if (char.IsDigit(c) || (c == this.DecimalPointChar))
             {
@@ -296,9 +296,9 @@ namespace GlobalLib
                 }
                 if ((position == (this.Position + 1)) && (c == this.DecimalPointChar))
                 {
-                    bad = TokenTypes.Bad;
+                    tokenType = TokenTypes.Bad;
                     this.TokenLen = 0;
-                    return bad;
+                    return tokenType;
                 }
                 // Exponent part: 'E', an optional sign, then up to 4 digits. "2E1234" takes
                 // exactly "1234". Extra digits are left as the next token.
@@ -313,7 +313,7 @@ namespace GlobalLib
                         value = value + this.Input[position];
                         position++;
                     }
-                    for (int i = 1; (position < this.Input.Length) && (char.IsDigit(this.Input[position]) && (i <= 4)); i++)
+                    for (int i = 1; (position < this.Input.Length) && (char.IsDigit(this.Input[position]) && (i <= MaxExpLen)); i++)
                     {
                         value = value + this.Input[position];
                         position++;
@@ -331,13 +331,13 @@ namespace GlobalLib
                 catch
                 {
                     this.MathError = true;
-                    this.TokenError = 7;
-                    return bad;
+                    this.TokenError = ErrInvalidNum;
+                    return tokenType;
                 }
-                bad = TokenTypes.Num;
+                tokenType = TokenTypes.Num;
                 this.Position = position;
                 this.TokenLen = this.Position - this.TokenLen;
-                return bad;
+                return tokenType;
             }
             if (char.IsLetter(c))
             {
@@ -346,59 +346,59 @@ namespace GlobalLib
                 // other's input.
                 if ((((((this.IsFunc("ABS") || this.IsFunc("ATAN")) || this.IsFunc("COS")) || this.IsFunc("EXP")) || this.IsFunc("LN")) || this.IsFunc("ROUND")) || this.IsFunc("ROUNDUP") || (((this.IsFunc("SIN") || this.IsFunc("SQRT")) || this.IsFunc("SQR")) || this.IsFunc("TRUNC")))
                 {
-                    bad = TokenTypes.Func;
+                    tokenType = TokenTypes.Func;
                     this.TokenLen = this.Position - this.TokenLen;
-                    return bad;
+                    return tokenType;
                 }
                 // MOD is an infix operator word, so it gets its own token type rather than Func.
                 if (this.IsFunc("MOD"))
                 {
-                    bad = TokenTypes.Modu;
+                    tokenType = TokenTypes.Modu;
                     this.TokenLen = this.Position - this.TokenLen;
-                    return bad;
+                    return tokenType;
                 }
-                bad = TokenTypes.Bad;
+                tokenType = TokenTypes.Bad;
                 this.TokenLen = 0;
-                return bad;
+                return tokenType;
             }
             switch (c)
             {
                 case '*':
-                    bad = TokenTypes.Times;
+                    tokenType = TokenTypes.Times;
                     break;
 
                 case '+':
-                    bad = TokenTypes.Plus;
+                    tokenType = TokenTypes.Plus;
                     break;
 
                 case '-':
-                    bad = TokenTypes.Minus;
+                    tokenType = TokenTypes.Minus;
                     break;
 
                 case '/':
-                    bad = TokenTypes.Divide;
+                    tokenType = TokenTypes.Divide;
                     break;
 
                 case '^':
-                    bad = TokenTypes.Expo;
+                    tokenType = TokenTypes.Expo;
                     break;
 
                 case '(':
-                    bad = TokenTypes.OParen;
+                    tokenType = TokenTypes.OParen;
                     break;
 
                 case ')':
-                    bad = TokenTypes.CParen;
+                    tokenType = TokenTypes.CParen;
                     break;
 
                 default:
-                    bad = TokenTypes.Bad;
+                    tokenType = TokenTypes.Bad;
                     this.TokenLen = 0;
-                    return bad;
+                    return tokenType;
             }
             this.Position++;
             this.TokenLen = this.Position - this.TokenLen;
-            return bad;
+            return tokenType;
         }
 
         private void Pop(ref TokenRec Token)
@@ -413,9 +413,9 @@ namespace GlobalLib
         /// </summary>
         private void Push(ref TokenRec Token)
         {
-            if (this.StackTop == 15)
+            if (this.StackTop == ParserStackSize)
             {
-                this.TokenError = 1;
+                this.TokenError = ErrParserStack;
             }
             else
             {
@@ -478,7 +478,7 @@ namespace GlobalLib
                     if (rec.Value == 0.0)
                     {
                         this.MathError = true;
-                        this.ErrorNum = 8;
+                        this.ErrorNum = ErrDivByZero;
                         this.Error = "Dividing by zero";
                     }
                     else
@@ -513,7 +513,7 @@ namespace GlobalLib
                     {
                         this.MathError = true;
                     }
-                    else if (((rec.Value * Math.Log(rec3.Value)) < -11356.0) || ((rec.Value * Math.Log(rec3.Value)) > 11356.0))
+                    else if (((rec.Value * Math.Log(rec3.Value)) < -ExpLimit) || ((rec.Value * Math.Log(rec3.Value)) > ExpLimit))
                     {
                         this.MathError = true;
                     }
@@ -562,7 +562,7 @@ namespace GlobalLib
                     }
                     if (rec.FuncName == "EXP")
                     {
-                        if ((this.CurrToken.Value < -11356.0) || (this.CurrToken.Value > 11356.0))
+                        if ((this.CurrToken.Value < -ExpLimit) || (this.CurrToken.Value > ExpLimit))
                         {
                             this.MathError = true;
                         }
@@ -729,7 +729,7 @@ namespace GlobalLib
                             }
                             else
                             {
-                                this.TokenError = 3;
+                                this.TokenError = ErrExpression;
                                 // Rewinds to the start of the offending token, so the reported
                                 // position points at it.
                                 this.Position -= this.TokenLen;
@@ -751,7 +751,7 @@ namespace GlobalLib
                             }
                             else
                             {
-                                this.TokenError = 4;
+                                this.TokenError = ErrOperator;
                                 this.Position -= this.TokenLen;
                             }
                             break;
@@ -810,7 +810,7 @@ namespace GlobalLib
                             }
                             else
                             {
-                                this.TokenError = 3;
+                                this.TokenError = ErrExpression;
                                 this.Position -= this.TokenLen;
                             }
                             break;
@@ -838,7 +838,7 @@ namespace GlobalLib
                             }
                             else
                             {
-                                this.TokenError = 5;
+                                this.TokenError = ErrOpenParen;
                                 this.Position -= this.TokenLen;
                             }
                             break;
@@ -865,7 +865,7 @@ namespace GlobalLib
                             }
                             else
                             {
-                                this.TokenError = 6;
+                                this.TokenError = ErrOpCloseParen;
                                 this.Position -= this.TokenLen;
                             }
                             break;
@@ -935,7 +935,7 @@ namespace GlobalLib
                             }
                             else
                             {
-                                this.TokenError = 6;
+                                this.TokenError = ErrOpCloseParen;
                                 this.Position -= this.TokenLen;
                             }
                             break;
@@ -952,7 +952,7 @@ namespace GlobalLib
                 while (!(flag || (this.TokenError != 0)));
                 if (this.MathError || (this.TokenError != 0))
                 {
-                    if (this.TokenError == 2)
+                    if (this.TokenError == ErrBadRange)
                     {
                         this.Position -= this.TokenLen;
                     }
