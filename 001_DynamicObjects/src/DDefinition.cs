@@ -187,15 +187,15 @@ namespace DynamicObjects
     /// <returns></returns>
     public DObjectDefinition Clone()
     {
-      DObjectDefinition defdef = new DObjectDefinition(binder);
-      defdef.Name = this.Name;
-      defdef.PrefixLength = this.prefixLength;
-      defdef.KeyName = this.KeyName;
-      defdef.displayName = this.displayName;
-      defdef.description = this.description;
+      DObjectDefinition copy = new DObjectDefinition(binder);
+      copy.Name = this.Name;
+      copy.PrefixLength = this.prefixLength;
+      copy.KeyName = this.KeyName;
+      copy.displayName = this.displayName;
+      copy.description = this.description;
       foreach (DFieldDefinition fdef in this.Fields.Values)
       {
-        DFieldDefinition nfdef = defdef.AddField(fdef.Name, fdef.type, fdef.allowNull, fdef.AutoIncrement, fdef.isBrowsable, fdef.displayName, fdef.description);
+        DFieldDefinition nfdef = copy.AddField(fdef.Name, fdef.type, fdef.allowNull, fdef.AutoIncrement, fdef.isBrowsable, fdef.displayName, fdef.description);
         nfdef.dataType = fdef.DataType;
         nfdef.editorType = fdef.editorType;
         nfdef.isReadOnly = fdef.isReadOnly;
@@ -207,14 +207,14 @@ namespace DynamicObjects
       }
       foreach (DReferenceDefinition r in this.References.Values)
       {
-        defdef.AddReference(r.Name,r.KeyFieldName,r.ReferencedObjectName,r.ReferencedFieldName,
+        copy.AddReference(r.Name,r.KeyFieldName,r.ReferencedObjectName,r.ReferencedFieldName,
           r.ReferenceIndex,
           r.ReferenceTitle,
           r.ReferenceTextFormat);
       }
       foreach (string k in Parameters.Keys)
-        defdef.Parameters[k]=Parameters[k];
-      return defdef;
+        copy.Parameters[k]=Parameters[k];
+      return copy;
     }
     /// <summary>
     /// pridani atributu do definice

@@ -248,7 +248,7 @@ namespace DynamicObjects
             // "Values" parameter holds the literals and "Flags" set to "1" or "true" marks a flags
             // enum.
             if (editorType == FieldEditorType.ComboBoxWithValues || editorType == FieldEditorType.ComboBox)
-                displayType = createEnumBuilder("enum_" + name, fieldParams["Values"], fieldParams["Flags"] == "1" || fieldParams["Flags"].ToLower() == "true");
+                displayType = createEnumType("enum_" + name, fieldParams["Values"], fieldParams["Flags"] == "1" || fieldParams["Flags"].ToLower() == "true");
 
             // The later checks read EditorType, so Default resolved to CheckBox or Lookup also
             // gets a display type here.
@@ -268,7 +268,7 @@ namespace DynamicObjects
         /// Builds or reuses an enum type in one shared dynamic module; the name must be unique per
         /// module, so repeated calls for the same name reuse the stored builder.
         /// </summary>
-        internal static Type createEnumBuilder(string name, string values, bool flags)
+        internal static Type createEnumType(string name, string values, bool flags)
         {
             // A name already defined keeps its first literals; values passed on later calls are
             // ignored.

@@ -427,8 +427,7 @@ namespace DynamicObjects
                 // short inputs can match an unintended field.
                 if (partial && testname.Contains(name))
                     return p;
-                // This uses the prefix field, which is never assigned in the shown code, not the
-                // definition Prefix.
+                // This uses the prefix field, which is never assigned, not the definition Prefix.
                 string prfx = prefix;
                 if (ignorecase)
                     prfx = prefix.ToUpper();

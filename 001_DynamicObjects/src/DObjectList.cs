@@ -79,9 +79,9 @@ namespace DynamicObjects {
         }
       }
 
-      DataView tw = new DataView(result);
+      DataView view = new DataView(result);
       foreach (DObject o in this.objects) {
-        DataRowView row = tw.AddNew();
+        DataRowView row = view.AddNew();
         foreach (DataColumn c in result.Columns) {
           if (o.PropertyByName(c.ColumnName, false, false) == null) {
             row[c.ColumnName] = o.ToString(c.ColumnName);

@@ -24,8 +24,7 @@ namespace DynamicObjects
 
             if (instance != null)
             {
-                ICustomTypeDescriptor typeDescriptor = new DObjectCustomTypeDescriptor(baseDescriptor, instance);
-                return typeDescriptor;
+                return new DObjectCustomTypeDescriptor(baseDescriptor, instance);
             }
 
             return baseDescriptor;

@@ -36,9 +36,9 @@ namespace DynamicObjects
         }
       }
 
-      DataView tw = new DataView(result);
+      DataView view = new DataView(result);
       foreach (DObject o in src) {
-        DataRowView row = tw.AddNew();
+        DataRowView row = view.AddNew();
         foreach (DataColumn c in result.Columns) {
           if (o.PropertyByName(c.ColumnName, false, false) == null) {
             row[c.ColumnName] = o.ToString(c.ColumnName);

@@ -97,8 +97,8 @@ namespace DynamicObjects
             // collide there.
             if (obj == this)
                 return 0;
-            DReferenceDefinition id = obj as DReferenceDefinition;
-            return Name.CompareTo(id.Name);
+            DReferenceDefinition other = obj as DReferenceDefinition;
+            return Name.CompareTo(other.Name);
         }
 
         #endregion

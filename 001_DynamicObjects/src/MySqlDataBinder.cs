@@ -22,7 +22,7 @@ namespace DynamicObjects
         }
         protected override void addParams(DbCommand cmd, List<SelectParam> pars)
         {
-            string tmp = cmd.CommandText;
+            string cmdtext = cmd.CommandText;
             // MySQL "?" placeholders are positional, so parameters are sorted by where they appear
             // in the text. Each occurrence is added again, unnamed, so a name used twice is bound twice.
             SortedList<int, SelectParam> order = new SortedList<int, SelectParam>();
@@ -30,17 +30,17 @@ namespace DynamicObjects
             // length, so positions stay and a shorter name never matches inside a longer one.
             foreach (SelectParam p in pars.OrderByDescending(x => x.Name.Length))
             {
-                int i = tmp.IndexOf(p.Name);
+                int i = cmdtext.IndexOf(p.Name);
                 while (i > -1)
                 { //can be setted multiple times
                     order.Add(i, p);
-                    i = tmp.IndexOf(p.Name, i + 1);
+                    i = cmdtext.IndexOf(p.Name, i + 1);
                 }
-                tmp = tmp.Replace(p.Name, "?".PadRight(p.Name.Length));
+                cmdtext = cmdtext.Replace(p.Name, "?".PadRight(p.Name.Length));
             }
             for (int i = 0; i < order.Count; i++)
                 cmd.Parameters.Add(new MySqlParameter(null, order.Values[i].Value));
-            cmd.CommandText = tmp;
+            cmd.CommandText = cmdtext;
         }
         /// <summary>
         /// The id generator is the single S001_generator row; LAST_INSERT_ID(expr) keeps the new

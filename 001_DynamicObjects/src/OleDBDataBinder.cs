@@ -107,7 +107,7 @@ namespace DynamicObjects
         }
         protected override DObjectDefinition getDefinition(string name)
         {
-            DObjectDefinition def = definition[name] as DObjectDefinition;
+            DObjectDefinition def = definition[name];
             if (def == null)
             {
                 using (OleDbConnection conn = (OleDbConnection)createConnection())

@@ -109,7 +109,7 @@ namespace DynamicObjects
         }
         protected override DObjectDefinition getDefinition(string name)
         {
-            DObjectDefinition def = definition[name] as DObjectDefinition;
+            DObjectDefinition def = definition[name];
             if (def == null)
             {
                 List<SelectParam> pars = new List<SelectParam>();

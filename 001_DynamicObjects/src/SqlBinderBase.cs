@@ -172,8 +172,7 @@ namespace DynamicObjects
         }
         public override DataTable GetRawSql(string sql, List<SelectParam> pars)
         {
-            sqlData retVal = this.getSql(sql, pars);
-            return retVal.table;
+            return this.getSql(sql, pars).table;
         }
         protected override DBDataBinder.IobjectData getObjectData(DObject obj)
         {

@@ -51,8 +51,7 @@ namespace GlobalLib
 		/// <returns>true if equal</returns>
 		public static bool CheckPassword(string hashedPassword, string plainPassword)
 		{
-			string pp = EncryptText(plainPassword);
-			return pp.Equals(hashedPassword);
+			return EncryptText(plainPassword).Equals(hashedPassword);
 		}
 		#endregion
 		#region DES
@@ -192,11 +191,11 @@ namespace GlobalLib
 		public static string bin2hex(string bindata)
 		{
 			int i;
-			byte[] byba = System.Text.Encoding.GetEncoding(1252).GetBytes(bindata);
+			byte[] bytes = System.Text.Encoding.GetEncoding(1252).GetBytes(bindata);
 			string result = "";
-			for (i = 0; i < byba.Length; i++)
+			for (i = 0; i < bytes.Length; i++)
 			{
-				result += byba[i].ToString("x2");
+				result += bytes[i].ToString("x2");
 			}
 			return result;
 		}
