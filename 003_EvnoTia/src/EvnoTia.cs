@@ -526,7 +526,7 @@ namespace EvnoTia
 
         public static void LogMessage(LogType type, string msg, string detail = "")
         {
-            // Messages of type Debug are written only in Debug mode and are stored with type 1.
+            // Messages of type Debug are written only in Debug mode and are stored as Info.
             if (type == LogType.Debug && !Debug) return;
             try
             {
@@ -536,7 +536,7 @@ namespace EvnoTia
                 {
                     DObject log = Binder.NewObject("S002_EventLog");
                     log["Date"].Value = DateTime.Now;
-                    if (type == LogType.Debug) log["Type"].Value = 1;
+                    if (type == LogType.Debug) log["Type"].Value = (int)LogType.Info;
                     else log["Type"].Value = (int)type;
                     log["Message"].Value = msg;
                     log["Detail"].Value = detail;
