@@ -164,12 +164,12 @@ namespace StormCMS.Controls
 
 		protected void addToBasket(Object sender, EventArgs e) {
 
-			string orderId = ((Control)sender).ID;
+			string buttonId = ((Control)sender).ID;
 			// The product id is the text after the last underscore of the button id, as in
 			// "basketButton_42".
-			orderId = orderId.Substring(orderId.LastIndexOf("_") + 1);
+			buttonId = buttonId.Substring(buttonId.LastIndexOf("_") + 1);
 
-			int id = Convert.ToInt32(orderId);
+			int id = Convert.ToInt32(buttonId);
 			string countIdStr = basketCountId.Replace("{id}", id.ToString());
 			Control c = StormCMSSystem.FindControlFullRecursive(this, countIdStr);
 			string count = "1";

@@ -432,7 +432,7 @@ namespace StormCMS.Controls
 				// Type 5 fields take their options from the stored value when it has one, and
 				// otherwise from the field definition. Splitting on both CR and LF while dropping
 				// empty entries keeps CRLF text from producing blank options.
-				if (type == 5 && !string.IsNullOrEmpty(value))
+				if (type == (int)FieldType.ListFromText && !string.IsNullOrEmpty(value))
 					this.values = value.Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
 				else
 					this.values = field["Values"].AsStringN.Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
@@ -922,7 +922,6 @@ namespace StormCMS.Controls
 								// Category SEO is applied once, from the first visible product
 								// that has a category.
 								if (!categoryTitleSet && !obj["WM04_id"].IsNullOrDBNull && !string.IsNullOrEmpty(categoryPageTitle)) {
-									string t_name = PageTitle;
 									PageTitle = categoryPageTitle;
 									SeoDescription = this.categoryDescription;
 									SeoKeywords = this.categoryKeywords;

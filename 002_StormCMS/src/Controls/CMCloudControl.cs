@@ -64,7 +64,7 @@ namespace StormCMS.Controls
 			foreach (DObject obj in cloudItems.Objects)
 			{
                 double pct = maxCloudHits > minCloudHits ? (double)(obj["Clicks"].AsInt32N - minCloudHits) / (double)(maxCloudHits - minCloudHits) : 0;
-                int fontSize = minFontSize + (int)Math.Round((maxFontSize - minFontSize) * (double)pct);
+                int fontSize = minFontSize + (int)Math.Round((maxFontSize - minFontSize) * pct);
 
                 Control tvControl = createTemplateControl(getTemplateContent(ItemTemplate, defaultItemTemplate, itemTemplateFile), obj, ref itemCounterName, new string[] {"cloudUrl", "size"}, "CMSSystem.aspx?cm_action=cloud&amp;id=" + obj.PrimaryKey, fontSize);
 				if (tvControl != null)

@@ -189,7 +189,7 @@ namespace StormCMS.Controls
                 if (catId != "" || allowRoot)
                 {
                     itemCounterName = "";
-                    int cin = 0;
+                    int itemPosition = 0;
                     int count = 0;
                     int pageIndex = 0;
                     if (this.Page.Request[PageParamName] != null && this.Page.Request[PageParamName] != "")
@@ -199,11 +199,11 @@ namespace StormCMS.Controls
 
                     foreach (DObject item in gallery.Objects)
                     {
-                        cin++;
+                        itemPosition++;
                         if (pageSize > 0)
                         {
-                            if (cin > (pageIndex + 1) * pageSize) { break; }
-                            if (cin <= pageIndex * pageSize) { continue; }
+                            if (itemPosition > (pageIndex + 1) * pageSize) { break; }
+                            if (itemPosition <= pageIndex * pageSize) { continue; }
                         }
 
                         String lightboxName = "lightbox[0]";

@@ -163,11 +163,11 @@ namespace StormCMS.Controls
                     notVoted = "false";
                 }
 
-                string heading = "inquiryItems";
-                Control mainControl = createMainTemplateControl(obj, ref heading, new string[] { "TotalCount", "MultiPostBack", "Variants", "Voted" }, new object[] { total, multiPostback, variants, this.isVoted(obj.PrimaryKey.ToString()) });
+                string itemsId = "inquiryItems";
+                Control mainControl = createMainTemplateControl(obj, ref itemsId, new string[] { "TotalCount", "MultiPostBack", "Variants", "Voted" }, new object[] { total, multiPostback, variants, this.isVoted(obj.PrimaryKey.ToString()) });
 
                 this.Controls.Add(mainControl);
-                Control itemsControl = StormCMSSystem.FindControlFullRecursive(mainControl, heading);
+                Control itemsControl = StormCMSSystem.FindControlFullRecursive(mainControl, itemsId);
 
                 if (HasEditorRights(obj, "WM15_Inquiry"))
                 {
@@ -185,7 +185,7 @@ namespace StormCMS.Controls
 
                         Control itemControl = this.createTemplateControl(
                             this.getTemplateContent(this.itemTemplate, this.defaultItemTemplate, this.itemTemplateFile),
-                            obj, ref heading, new string[] { "ItemPosition", "ItemText", "ItemCount", "ItemPercent", "TotalCount", "ItemPostBack", "Voted", "NotVoted", "CheckBoxId" },
+                            obj, ref itemsId, new string[] { "ItemPosition", "ItemText", "ItemCount", "ItemPercent", "TotalCount", "ItemPostBack", "Voted", "NotVoted", "CheckBoxId" },
                             new object[] { i, item.name, item.value, (int)System.Math.Round(100.0 * item.value / total), total, postback, voted, notVoted, checkBoxId });
                         itemsControl.Controls.Add(itemControl);
                         i += 1;

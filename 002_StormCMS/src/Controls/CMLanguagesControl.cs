@@ -53,7 +53,7 @@ namespace StormCMS.Controls
 
         protected override void createControl()
         {
-            string heading = "langItems";
+            string itemsId = "langItems";
             List<string> languages = new List<string>();
             if (string.IsNullOrEmpty(this.languages))
             {
@@ -70,18 +70,18 @@ namespace StormCMS.Controls
                 }
             }
 
-            Control mainControl = createMainTemplateControl(null, ref heading, new string[] { "languages" }, new object[] { languages });
+            Control mainControl = createMainTemplateControl(null, ref itemsId, new string[] { "languages" }, new object[] { languages });
             if (mainControl != null)
             {
                 this.Controls.Add(mainControl);
 
-                Control itemsControl = StormCMSSystem.FindControlFullRecursive(mainControl, heading);
+                Control itemsControl = StormCMSSystem.FindControlFullRecursive(mainControl, itemsId);
 
                 int i = 0;
                 // create subobjects
                 if (itemsControl != null)
                 {
-                    heading = "";
+                    itemsId = "";
                     foreach (string language in languages)
                     {
                         string url = UrlHelper.OriginalUrl.ToLower();
@@ -94,7 +94,7 @@ namespace StormCMS.Controls
                             url = string.Format(this.defaultUrlFormat, language);
                         }
 
-                        itemsControl.Controls.Add(createTemplateControl(this.getTemplateContent(itemTemplate, this.defaultItemTemplate, itemTemplateFile), null, ref heading, new string[] { "language", "count", "index", "url", "selected" }, new object[] { language, languages.Count, i, HttpUtility.HtmlEncode(url), language.ToLower() == StormCMSSystem.Language.ToLower() }));
+                        itemsControl.Controls.Add(createTemplateControl(this.getTemplateContent(itemTemplate, this.defaultItemTemplate, itemTemplateFile), null, ref itemsId, new string[] { "language", "count", "index", "url", "selected" }, new object[] { language, languages.Count, i, HttpUtility.HtmlEncode(url), language.ToLower() == StormCMSSystem.Language.ToLower() }));
                         i += 1;
                     }
                 }

@@ -76,8 +76,8 @@ namespace StormCMS.Controls
 
         protected override void createControl()
         {
-            string headings = "";
-            Control mainControl = createMainTemplateControl(null, ref headings, new string[] { "Error", "OnLogin" }, new object[] { error, this.Page.ClientScript.GetPostBackEventReference(this, "login") });
+            string itemsId = "";
+            Control mainControl = createMainTemplateControl(null, ref itemsId, new string[] { "Error", "OnLogin" }, new object[] { error, this.Page.ClientScript.GetPostBackEventReference(this, "login") });
             this.Controls.Add(mainControl);
         }
 

@@ -79,7 +79,7 @@ namespace StormCMS.Controls
         }
         protected override void createControl()
         {
-            string headings = "";
+            string itemsId = "";
             string msg = unLoggedMessage;
             if (StormCMSSystem.LoggedUser != null)
             {
@@ -87,7 +87,7 @@ namespace StormCMS.Controls
                 msg = msg.Replace("{logout}", this.Page.ClientScript.GetPostBackEventReference(this, "Logout"));
                 msg = StormCMSSystem.LoggedUser.ToString(msg);
             }
-            Control mainControl = createMainTemplateControl(null, ref headings, new string[] { "user", "message", "logout" }, new object[] { StormCMSSystem.LoggedUser, msg, this.Page.ClientScript.GetPostBackEventReference(this, "Logout") });
+            Control mainControl = createMainTemplateControl(null, ref itemsId, new string[] { "user", "message", "logout" }, new object[] { StormCMSSystem.LoggedUser, msg, this.Page.ClientScript.GetPostBackEventReference(this, "Logout") });
 
             if (mainControl != null)
             {

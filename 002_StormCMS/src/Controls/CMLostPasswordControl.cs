@@ -85,8 +85,8 @@ namespace StormCMS.Controls
                 }
             }
 
-            string headings = "";
-            Control mainControl = createMainTemplateControl(null, ref headings, new string[] { "Error", "OnSendClick" }, new object[] { this.error, this.Page.ClientScript.GetPostBackEventReference(this, "OnSaveClick") });
+            string itemsId = "";
+            Control mainControl = createMainTemplateControl(null, ref itemsId, new string[] { "Error", "OnSendClick" }, new object[] { this.error, this.Page.ClientScript.GetPostBackEventReference(this, "OnSaveClick") });
 
             this.Controls.Add(mainControl);
 

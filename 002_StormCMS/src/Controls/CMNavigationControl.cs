@@ -135,14 +135,14 @@ namespace StormCMS.Controls
                 // front, so menu items come before tree items.
                 if (!String.IsNullOrEmpty(menuModuleKey) && !String.IsNullOrEmpty(menuParamName))
                 {
-                    int productId = -1;
+                    int menuId = -1;
                     try
                     {
-                        productId = Convert.ToInt32(this.Page.Request[menuParamName]);
+                        menuId = Convert.ToInt32(this.Page.Request[menuParamName]);
                     }
                     catch { }
 
-                    createMenuItem(items, productId, 0);
+                    createMenuItem(items, menuId, 0);
                 }
             }
         }

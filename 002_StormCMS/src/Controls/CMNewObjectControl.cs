@@ -314,8 +314,8 @@ namespace StormCMS.Controls
                 }
             }
 
-            string msg = "";
-            c = createMainTemplateControl(obj, ref msg,
+            string itemsId = "";
+            c = createMainTemplateControl(obj, ref itemsId,
                     new string[] { "OnSendClick", "OnSave" },
                     new object[] { Page.ClientScript.GetPostBackEventReference(this, "SendClick"), Page.ClientScript.GetPostBackEventReference(this, "SendClick") }
                 );

@@ -856,8 +856,8 @@ namespace StormCMS.Controls
 
             string msg = "";
 
-            string nmEv = "nextPage";
-            if (eventArgument.StartsWith(nmEv))
+            string eventName = "nextPage";
+            if (eventArgument.StartsWith(eventName))
             {
                 if (DObjectDetail.UpdateObject(this, order, ref msg, new string[] { "Order_", "dobjectPropertyEdit_" }) && checkOrder(ref msg))
                 {                    
@@ -871,8 +871,8 @@ namespace StormCMS.Controls
                 return;
             }
 
-            nmEv = "prevPage";
-            if (eventArgument.StartsWith(nmEv))
+            eventName = "prevPage";
+            if (eventArgument.StartsWith(eventName))
             {
                 if (CurrentPage == 0)
                 {
@@ -886,8 +886,8 @@ namespace StormCMS.Controls
                 return;
             }
 
-            nmEv = "saveOrder";
-            if (eventArgument.StartsWith(nmEv))
+            eventName = "saveOrder";
+            if (eventArgument.StartsWith(eventName))
             {
                 if (DObjectDetail.UpdateObject(this, order, ref msg, new string[] { "Order_", "dobjectPropertyEdit_" }) && checkOrder(ref msg))
                 {                      
@@ -1144,11 +1144,11 @@ namespace StormCMS.Controls
                 return;
             }
 
-            nmEv = "testClientMail";
+            eventName = "testClientMail";
 
-            if (eventArgument.StartsWith(nmEv))
+            if (eventArgument.StartsWith(eventName))
             {
-                string mail = eventArgument.Substring(nmEv.Length);
+                string mail = eventArgument.Substring(eventName.Length);
 
                 string body = getTemplateContent(null, clientMailTemplate, clientMailTemplateFile);
 
@@ -1162,11 +1162,11 @@ namespace StormCMS.Controls
 
             }
 
-            nmEv = "testAdminMail";
+            eventName = "testAdminMail";
 
-            if (eventArgument.StartsWith(nmEv))
+            if (eventArgument.StartsWith(eventName))
             {
-                string mail = eventArgument.Substring(nmEv.Length);
+                string mail = eventArgument.Substring(eventName.Length);
 
                 string body = getTemplateContent(null, adminMailTemplate, adminMailTemplateFile);
 

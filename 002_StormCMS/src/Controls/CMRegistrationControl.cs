@@ -577,7 +577,7 @@ namespace StormCMS.Controls
 		/// </remarks>
 		/// <param name="argument">JSON retezec</param>
 		protected override JObject ClientCallBack(JObject argument) {
-			return new JObject(new JProperty("result", (bool)CheckUserName((string)argument["username"])));
+			return new JObject(new JProperty("result", CheckUserName((string)argument["username"])));
 		}
 		#endregion
 	}

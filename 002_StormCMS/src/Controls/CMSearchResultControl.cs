@@ -236,7 +236,7 @@ namespace StormCMS.Controls
             sql = "";
             int ix = 0;
 
-            string folder = "";
+            string objectName = "";
             Dictionary<string, int> fields = new Dictionary<string, int>();
             string filter = "";
 
@@ -245,34 +245,34 @@ namespace StormCMS.Controls
             switch (searchContent.SearchType)
             {
                 case CMSearchContentType.Content:
-                    folder = "WM01_Menu";
+                    objectName = "WM01_Menu";
                     fields = new Dictionary<string, int>() {
                             { "WM01_Title", 100 },
                             { "WM01_Content", 10 } };
 
                     // Users without editor rights see only visible rows. Editors also find hidden
                     // ones.
-                    if (!base.HasEditorRights(null, folder, searchContent.ModuleKey))
+                    if (!base.HasEditorRights(null, objectName, searchContent.ModuleKey))
                         filter = "WM01_Visible=1";
                     if (searchContent.ModuleKey != "")
                         filter = addAndFilter(filter, " WM01_ModuleKey='" + searchContent.ModuleKey + "'");
 
                     break;
                 case CMSearchContentType.Article:
-                    folder = "WM02_Article";
+                    objectName = "WM02_Article";
                     fields = new Dictionary<string, int>() {
                             { "WM02_Title", 100 },
                             { "WM02_Perex", 10 },
                             { "WM02_Text", 10 } };
 
-                    if (!base.HasEditorRights(null, folder, searchContent.ModuleKey))
+                    if (!base.HasEditorRights(null, objectName, searchContent.ModuleKey))
                         filter = "WM02_Visible=1";
                     if (searchContent.ModuleKey != "")
                         filter = addAndFilter(filter, " WM02_ModuleKey='" + searchContent.ModuleKey + "'");
 
                     break;
                 case CMSearchContentType.Category:
-                    folder = "WM04_Tree";
+                    objectName = "WM04_Tree";
                     fields = new Dictionary<string, int>() {
                             { "WM04_Title", 100 },
                             { "WM04_Text", 10 } };
@@ -284,14 +284,14 @@ namespace StormCMS.Controls
                     break;
 
                 case CMSearchContentType.Catalog:
-                    folder = "WM05_Catalog";
+                    objectName = "WM05_Catalog";
                     fields = new Dictionary<string, int>() {
                             { "WM05_Name", 100 },
                             { "WM05_Text", 10 },
                             { "WM05_Code", 100 },
                             { "WM05_Description", 10 } };
 
-                    if (!base.HasEditorRights(null, folder, searchContent.ModuleKey))
+                    if (!base.HasEditorRights(null, objectName, searchContent.ModuleKey))
                         filter = " WM05_Visibility=1 ";
                     if (searchContent.ModuleKey != "")
                         filter = addAndFilter(filter, " WM05_ModuleKey='" + searchContent.ModuleKey + "'");
@@ -299,7 +299,7 @@ namespace StormCMS.Controls
                     break;
 
                 case CMSearchContentType.Gallery:
-                    folder = "WM03_Gallery";
+                    objectName = "WM03_Gallery";
                     fields = new Dictionary<string, int>() {
                             { "WM03_Title", 100 },
                             { "WM03_Text", 10 } };
@@ -310,7 +310,7 @@ namespace StormCMS.Controls
                     break;
 
                 case CMSearchContentType.Files:
-                    folder = "WM12_Files";
+                    objectName = "WM12_Files";
                     fields = new Dictionary<string, int>() {
                             { "WM12_Title", 100 },
                             { "WM12_FileUrl", 10 },
@@ -353,10 +353,10 @@ namespace StormCMS.Controls
                 }
             }
 
-            ISelect s = Binder[folder];
+            ISelect s = Binder[objectName];
             // The visibility and module filter is kept here because the full-text branch writes
             // its own SQL and must repeat the filter.
-            string filter2 = filter;
+            string baseFilter = filter;
             
             if (filter != "")
                 s = s.Where(filter);
@@ -369,11 +369,11 @@ namespace StormCMS.Controls
             if (StormCMSSystem.Localized) {
                 p.Add(new SelectParam("@searchstring", "%" + SearchString + "%"));
 
-                // The first five characters of the folder plus "id" form the key column, for
-                // example WM01_id. This works because every folder name here starts with a
+                // The first five characters of the objectName plus "id" form the key column, for
+                // example WM01_id. This works because every objectName here starts with a
                 // five-character prefix.
-                filter = folder.Substring(0, 5) + "id in (SELECT WM09_L_id FROM WM09_Localization WHERE WM09_Localization='" + StormCMSSystem.Language +
-                    "' AND WM09_Object='" + folder.ToLower() + "' ";
+                filter = objectName.Substring(0, 5) + "id in (SELECT WM09_L_id FROM WM09_Localization WHERE WM09_Localization='" + StormCMSSystem.Language +
+                    "' AND WM09_Object='" + objectName.ToLower() + "' ";
                 if (!string.IsNullOrEmpty(searchContent.ForceFields))
                     filter += " AND charindex( WM09_Property, '" + searchContent.ForceFields.ToLower() + "') > 0 ";
                 // This filter is built but is never given to s, so localized text does not
@@ -399,24 +399,24 @@ namespace StormCMS.Controls
                     // with weight 0.2.
                     if (r.Length < 2)
                         continue;
-                    string ar = StringHelper.HtmlEncode(r);
+                    string encodedWord = StringHelper.HtmlEncode(r);
                     if (searchMatchType == SearchType.BroadMatch)
                     {
                         sb.AppendLine(string.Format("\"{0}\" weight(0.5),", r));
                         sb.AppendLine(string.Format("\"{0}*\" weight(0.2),", r));
-                        if (r != ar)
+                        if (r != encodedWord)
                         {
-                            sb.AppendLine(string.Format("\"{0}\" weight(0.5),", ar));
-                            sb.AppendLine(string.Format("\"{0}*\" weight(0.2),", ar));
+                            sb.AppendLine(string.Format("\"{0}\" weight(0.5),", encodedWord));
+                            sb.AppendLine(string.Format("\"{0}*\" weight(0.2),", encodedWord));
 
                         }
                     }
                     // All words are also chained with NEAR into one phrase with weight 0.7. For
                     // example, "red car" becomes "red" NEAR "car".
                     fulltextSearch += (string.IsNullOrEmpty(fulltextSearch) ? r : "\" NEAR \"" + r ?? "");
-                    if (r != ar)
+                    if (r != encodedWord)
                     {
-                        fulltextSearch += "\" NEAR \"" + ar;
+                        fulltextSearch += "\" NEAR \"" + encodedWord;
                     }
                 }
                 if (string.IsNullOrEmpty(fulltextSearch))
@@ -456,8 +456,8 @@ on ft{3}.[key] = {4}
                 sb.AppendLine(string.Format("where {0} > 0 and {1}activity=1", rank, s.Definition.Prefix));
                 if (!string.IsNullOrEmpty(searchContent.DataFilter))
                     sb.AppendLine(string.Format(" AND ( {0} )", searchContent.DataFilter));
-                if (!string.IsNullOrEmpty(filter2))
-                    sb.AppendLine(string.Format(" AND ( {0} )", filter2));
+                if (!string.IsNullOrEmpty(baseFilter))
+                    sb.AppendLine(string.Format(" AND ( {0} )", baseFilter));
 
                 sb.AppendLine(string.Format("order by {0} desc", rank));
                 sql = sb.ToString();
@@ -665,8 +665,8 @@ on ft{3}.[key] = {4}
 
                     if (!string.IsNullOrEmpty(resultCountText))
                     {
-                        string resuktText = formatTemplate(resultCountText, null, new string[] { "Count" }, new object[] { cachedResults.Count });
-                        items.Controls.Add(new LiteralControl(resuktText));
+                        string resultCountHtml = formatTemplate(resultCountText, null, new string[] { "Count" }, new object[] { cachedResults.Count });
+                        items.Controls.Add(new LiteralControl(resultCountHtml));
 
                         var wrapper = new System.Web.UI.HtmlControls.HtmlGenericControl("div");
                         items.Controls.Add(wrapper);
@@ -706,7 +706,7 @@ on ft{3}.[key] = {4}
                                 if (HasEditorRights(res.Object, res.Object.Name))
                                 {
                                     createItemEdit(tp, "searchItemEdit_" + res.Object.PrimaryKey,
-                                        getDetailHref(res.Object.Name, ((object)res.Object.PrimaryKey).ToString(), ""));
+                                        getDetailHref(res.Object.Name, res.Object.PrimaryKey.ToString(), ""));
                                 }
 
                             }

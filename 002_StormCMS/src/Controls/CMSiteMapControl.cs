@@ -102,7 +102,7 @@ namespace StormCMS.Controls
                     string url = StormCMSSystem.FormatTemplate(this, searchCatalog.TargetUrlFormat, r, new Dictionary<string, object>());
                     
                     if (url == "")
-                        url = catalogUrl + "?catalog=" + (category != null ? (object)category.PrimaryKey : "") + "&productId=" + r.PrimaryKey;
+                        url = catalogUrl + "?catalog=" + (category != null ? category.PrimaryKey : "") + "&productId=" + r.PrimaryKey;
                     Control tp = createMainTemplateControl(null, ref controlName, new string[] { "SitemapUrl", "SitemapTitle" }, 
                             new object[] { StormCMSSystem.GetFullUrl(url, Page).Replace("&", "&amp;"),r["Name"].AsStringN});
                     owner.Controls.Add(tp);
@@ -184,11 +184,11 @@ namespace StormCMS.Controls
 
                 if (catalogItem == null)
                 {
-                    string ctu = "";
+                    string catalogFullUrl = "";
                     if (catalogUrl != "")
-                        ctu = StormCMSSystem.GetFullUrl(catalogUrl, Page);
+                        catalogFullUrl = StormCMSSystem.GetFullUrl(catalogUrl, Page);
                     catalogItem = createMainTemplateControl(null, ref controlName, new string[] { "SitemapUrl", "SitemapTitle" }, 
-                        new object[] { ctu, catalogTitle});
+                        new object[] { catalogFullUrl, catalogTitle});
                     this.Controls.Add(catalogItem);
                 }
 

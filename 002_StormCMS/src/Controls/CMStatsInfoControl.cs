@@ -144,7 +144,7 @@ namespace StormCMS.Controls {
 
 			}
 
-			string script = "";
+			string itemsId = "";
 			int visits = 0;
 			int uniqueVisits = 0;
 			int activeVisits = 0;
@@ -178,7 +178,7 @@ namespace StormCMS.Controls {
 				keys.Add(si.Name);
 				values.Add(si.GetCount(Binder, moduleKey));
 			}
-			Control main = createMainTemplateControl(statsObject, ref script, keys.ToArray(), values.ToArray());
+			Control main = createMainTemplateControl(statsObject, ref itemsId, keys.ToArray(), values.ToArray());
 			Controls.Add(main);
 		}
 	}

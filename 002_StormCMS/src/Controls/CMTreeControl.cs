@@ -189,12 +189,12 @@ namespace StormCMS.Controls {
 
 
 		protected override void createControl() {
-			string script = "treeItems";
-			// script names the placeholder that receives the top level items.
-			Control main = createMainTemplateControl(null, ref script, new string[] { "Level" }, new object[] { 0 });
+			string itemsId = "treeItems";
+			// itemsId names the placeholder that receives the top level items.
+			Control main = createMainTemplateControl(null, ref itemsId, new string[] { "Level" }, new object[] { 0 });
 			Controls.Add(main);
 
-			Control targetRootElement = StormCMSSystem.FindControlFullRecursive(main, script);
+			Control targetRootElement = StormCMSSystem.FindControlFullRecursive(main, itemsId);
 
 			if (HasEditorRights("WM04_Tree")) {
 				string values = NewValues;
@@ -225,7 +225,7 @@ namespace StormCMS.Controls {
 			// link back to its parent placed first.
 			if (treePathType == TreePathType.List && selectedTree != null) {
 				if (parentTitle != "") {
-					script = "treeItems_" + selectedTree.PrimaryKey;
+					itemsId = "treeItems_" + selectedTree.PrimaryKey;
 					DObject upperTree = selectedTree["WM04_WM04_id"].LinkObject;
 					string defUrl = "";
 					if (upperTree != null) {
@@ -236,7 +236,7 @@ namespace StormCMS.Controls {
 							// Unreachable because upperTree is already checked non-null.
 							defUrl = URL.ChangeQuery(defUrl, "", (treeParamName + ";" + clearRequests).Split(';'));
 						}
-						Control parentItem = createTemplateControl(getTemplateContent(itemTemplate, defaultItemTemplate, itemTemplateFile), upperTree, ref script, 
+						Control parentItem = createTemplateControl(getTemplateContent(itemTemplate, defaultItemTemplate, itemTemplateFile), upperTree, ref itemsId, 
 							new string[] { "Title", "itemUrl", "selected", "level", "count" },
 							new object[] { parentTitle, defUrl, " tree-item-parent ", 0, 0} );
 						targetRootElement.Controls.Add(parentItem);

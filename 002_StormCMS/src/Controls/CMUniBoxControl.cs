@@ -118,18 +118,18 @@ namespace StormCMS.Controls
                     }
                 }
             }
-            ISelect users = getSelect(Binder["WM40_UniBox"].Where("WM40_L_id='" + referenceId + "' AND WM40_ModuleKey={0}", moduleKey), "WM40_Position");
+            ISelect boxes = getSelect(Binder["WM40_UniBox"].Where("WM40_L_id='" + referenceId + "' AND WM40_ModuleKey={0}", moduleKey), "WM40_Position");
             if (!HasEditorRights("WM40_UniBox"))
             {
-                users = users.Where("WM40_Visible = 1");
+                boxes = boxes.Where("WM40_Visible = 1");
             }
             string itemsControlName = "uniboxItems";
-            Control control = createMainTemplateControl(null, ref itemsControlName, new string[] { "count" }, new object[] { users.Objects.Count });
+            Control control = createMainTemplateControl(null, ref itemsControlName, new string[] { "count" }, new object[] { boxes.Objects.Count });
             Controls.Add(control);
             Dictionary<string, object> menuItems = new Dictionary<string, object>();
             if (HasEditorRights("WM40_UniBox"))
             {
-                if (maxBoxCount == -1 || maxBoxCount > users.Objects.Count)
+                if (maxBoxCount == -1 || maxBoxCount > boxes.Objects.Count)
                 {
                     for(int i=0;i<uniDefinitions.Count;i++)
                     {
@@ -148,7 +148,7 @@ namespace StormCMS.Controls
                 }
             }
             Control itemsControl = StormCMSSystem.FindControlRecursive(control, itemsControlName);
-            if (users.Objects.Count == 0 && !HasEditorRights("WM40_UniBox"))
+            if (boxes.Objects.Count == 0 && !HasEditorRights("WM40_UniBox"))
             {
                 HideParent();
             }
@@ -156,7 +156,7 @@ namespace StormCMS.Controls
             {
                 itemsControlName = "uniboxItem";
                 int index = 0;
-                foreach (DObject obj in users.Objects)
+                foreach (DObject obj in boxes.Objects)
                 {
                     index++;
                     UniboxDefinition definition = null;

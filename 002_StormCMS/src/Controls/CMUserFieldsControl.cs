@@ -76,7 +76,7 @@ namespace StormCMS.Controls
         #endregion
 
         /// <summary>The user fields (WM30) shown, read in createControl and saved by Save.</summary>
-        private ISelect az;
+        private ISelect userFields;
 
         public CMUserFieldsControl()
             : base()
@@ -189,7 +189,7 @@ namespace StormCMS.Controls
                     addTag = "EditorType=CheckBox;";
                     break;
                 case 3:          // Select - List of values
-                case 5:          // Select - Names
+                case (int)FieldType.ListFromText:          // Select - Names
                     string values = field["Values"].AsStringN.Replace("\r\n", "#").Replace("\n", "#");                    
                     // The blank text goes first so it becomes the first, unselected choice; the
                     // filter later treats that value as "no filter".
@@ -212,8 +212,8 @@ namespace StormCMS.Controls
             // custom template that names its own editor is left as written.
             if (itemTemplate.Contains("{Edit_Value}")) itemTemplate = itemTemplate.Replace("{Edit_Value}", "{Edit_ValueText:" + addTag + "}");
 
-            string productStr = "";
-            return createTemplateControl(itemTemplate, fieldData, ref productStr,
+            string itemsId = "";
+            return createTemplateControl(itemTemplate, fieldData, ref itemsId,
                 new string[] { "field" },
                 new object[] { field });
         }
@@ -224,8 +224,8 @@ namespace StormCMS.Controls
         /// </summary>
         protected override void createControl()
         {
-            az = Binder["WM30_UserField"];
-            az = getSelect(az, "WM30_Name");
+            userFields = Binder["WM30_UserField"];
+            userFields = getSelect(userFields, "WM30_Name");
 
             int locTreeId = treeId;
             // An explicit TreeId wins; the request parameter is used only when TreeId is -1. A
@@ -240,7 +240,7 @@ namespace StormCMS.Controls
             int count = 0;
             // Counting uses the same two filters as createField, so "count" handed to the template
             // matches the number of editors that get created.
-            foreach (DObject field in az.Objects)
+            foreach (DObject field in userFields.Objects)
             {
                 if (getFieldData(field) == null) continue;
                 if (!allTrees && !groups.ContainsKey(field["WM29_id"].AsInt32N)) continue;
@@ -248,27 +248,27 @@ namespace StormCMS.Controls
                 count++;
             }
 
-            string addEditStr = "userFieldsItems";
+            string itemsId = "userFieldsItems";
 
             // Create product template control
-            Control mainControl = createMainTemplateControl(null, ref addEditStr,
+            Control mainControl = createMainTemplateControl(null, ref itemsId,
                 new string[] { "count", "onSave" },
                 new object[] { count, Page.ClientScript.GetPostBackEventReference(this, "onSave") });
 
             Controls.Add(mainControl);
 
             // Get product items control
-            Control itemsControl = StormCMSSystem.FindControlFullRecursive(mainControl, addEditStr);
+            Control itemsControl = StormCMSSystem.FindControlFullRecursive(mainControl, itemsId);
 
             // If there are no fields - hide this container.
-            if (az.Objects.Count == 0)
+            if (userFields.Objects.Count == 0)
             {
                 HideParent();
             }
 
             if (itemsControl != null)
             {
-                foreach (DObject field in az.Objects)
+                foreach (DObject field in userFields.Objects)
                 {
                     Control c = createField(field, groups);
                     if (c != null) itemsControl.Controls.Add(c);
@@ -357,7 +357,7 @@ namespace StormCMS.Controls
         /// </summary>
         public override bool Save(ref string message)
         {                       
-            foreach (DObject field in az.Objects)
+            foreach (DObject field in userFields.Objects)
             {
                 DObject fieldData = getFieldData(field);
                 

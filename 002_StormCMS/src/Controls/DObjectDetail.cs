@@ -236,17 +236,17 @@ namespace StormCMS.Controls
                 return true;
 
             string[] arrFields = fields.Split(';', ',');
-            int arr = Array.IndexOf(arrFields, df.Name);
-            if (arr == -1 && Binder.PrefixLength > 0)
-                arr = Array.IndexOf(arrFields, df.Name.Substring(Binder.PrefixLength));
+            int fieldIndex = Array.IndexOf(arrFields, df.Name);
+            if (fieldIndex == -1 && Binder.PrefixLength > 0)
+                fieldIndex = Array.IndexOf(arrFields, df.Name.Substring(Binder.PrefixLength));
 
-            if (arr > -1)
+            if (fieldIndex > -1)
             {
                 if (captions != "")
                 {
                     string[] arrCaptions = captions.Split(';', ',');
-                    if (arrCaptions.Length > arr)
-                        caption = arrCaptions[arr];
+                    if (arrCaptions.Length > fieldIndex)
+                        caption = arrCaptions[fieldIndex];
                 }
                 return true;
             }
@@ -793,7 +793,7 @@ namespace StormCMS.Controls
        
         void createSlaves(DReferenceDefinition rf, DObject obj, Control holder)
         {
-            string templateFile="";
+            string templateContent="";
             try
             {
                 string templatePath = this.Page.MapPath("~/AdminTemplates/" + objectName + "." + rf.KeyFieldName + ".html");
@@ -801,22 +801,22 @@ namespace StormCMS.Controls
                     templatePath = this.Page.MapPath("~/AdminTemplates/" + objectName + "." + rf.KeyFieldName + "_" + detailVariant + ".html");
 
                 if (File.Exists(templatePath))
-                    templateFile=File.ReadAllText(templatePath);
+                    templateContent=File.ReadAllText(templatePath);
                 else
-                    templateFile = StormCMSSystem.GetResource(typeof(CMSResources), "StormCMS.AdminTemplates." + objectName + "." + rf.KeyFieldName + ".html");
+                    templateContent = StormCMSSystem.GetResource(typeof(CMSResources), "StormCMS.AdminTemplates." + objectName + "." + rf.KeyFieldName + ".html");
             }
             catch { }
 
-            if (templateFile != "")
+            if (templateContent != "")
             {
                 foreach (DObject o in obj.Slaves[rf])
                 {
                     Dictionary<string, object> arguments = new Dictionary<string, object>();
                     arguments.Add("ItemEdit", StormCMSSystem.GetDetailHref(o, holder.Page));
 
-                    string tfile = StormCMSSystem.FormatTemplate(this, templateFile, o, arguments).TrimEnd();
+                    string slaveMarkup = StormCMSSystem.FormatTemplate(this, templateContent, o, arguments).TrimEnd();
 
-                    Control c = this.ParseControl(tfile, true);
+                    Control c = this.ParseControl(slaveMarkup, true);
                     if (c != null)
                         holder.Controls.Add(c);
                 }

@@ -503,7 +503,7 @@ namespace StormCMS.Controls
                                 case FieldEditorType.Currency:
                                 case FieldEditorType.Double:
                                     string sym="";
-                                    string val= item.Value.ToString();
+                                    string val= item.Value;
 
                                     System.Text.RegularExpressions.Regex r = new System.Text.RegularExpressions.Regex(@"(=|==|!=|<>|<=|<|>=|>|\*|%)?(.*)");
 
@@ -621,13 +621,13 @@ namespace StormCMS.Controls
                             case FieldEditorType.ListBox:
                             case FieldEditorType.RadioButtons:
                                 processList = true;
-                                objects.AddLikeFilter(item.Key,item.Value.ToString(), false,false);
+                                objects.AddLikeFilter(item.Key,item.Value, false,false);
                                 continue;
 
                             case FieldEditorType.Text:
                             case FieldEditorType.Memo:
                                 processList = true;
-                                objects.AddLikeFilter(item.Key + ".Text", item.Value.ToString(), false, false);
+                                objects.AddLikeFilter(item.Key + ".Text", item.Value, false, false);
                                 continue;
 
                             case FieldEditorType.Integer:
@@ -637,7 +637,7 @@ namespace StormCMS.Controls
                                 {
                                     processList = true;
                                     string sym = "";
-                                    string val = item.Value.ToString();
+                                    string val = item.Value;
 
                                     System.Text.RegularExpressions.Regex r = new System.Text.RegularExpressions.Regex(@"(=|==|!=|<>|<=|<|>=|>|\*|%)?(.*)");
 
@@ -698,7 +698,7 @@ namespace StormCMS.Controls
                         if (fieldDef.IsCalculated)
                         {
                             processList = true;
-                            objects.AddLikeFilter(item.Key + ".Text", item.Value.ToString(), false, false);
+                            objects.AddLikeFilter(item.Key + ".Text", item.Value, false, false);
                         }
                     }
                 }

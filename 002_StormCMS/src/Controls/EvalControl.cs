@@ -86,9 +86,9 @@ namespace StormCMS.Controls {
 			
 			if (source == "" && sourceTemplate != null)
 			{
-				TextTemplateContainer can = new TextTemplateContainer();
-				sourceTemplate.InstantiateIn (can);
-				source = can.Content;
+				TextTemplateContainer container = new TextTemplateContainer();
+				sourceTemplate.InstantiateIn (container);
+				source = container.Content;
 			}
 
 			switch (evalType)

@@ -149,8 +149,8 @@ namespace StormCMS.Controls
                 Response.ContentType = "image/jpg";
                 if (!String.IsNullOrEmpty(Request["width"]))
                 {
-                    string url3 = StormCMSSystem.GetCachedImageURL(baseurl + Request["getImage"], Convert.ToInt32(Request["width"]), Convert.ToInt32(Request["height"]));
-                    Response.TransmitFile(Server.MapPath(url3));
+                    string cachedImageUrl = StormCMSSystem.GetCachedImageURL(baseurl + Request["getImage"], Convert.ToInt32(Request["width"]), Convert.ToInt32(Request["height"]));
+                    Response.TransmitFile(Server.MapPath(cachedImageUrl));
                 }
                 else
                 {
@@ -247,17 +247,17 @@ namespace StormCMS.Controls
                 files.Add(file.Name, file);
             }
             int i = 0;
-            int ii = 0;
+            int pageIndex = 0;
             if (Page.Request["page"] != null && Page.Request["page"] != "")
             {
-                ii = Convert.ToInt32( Page.Request["page"]);
+                pageIndex = Convert.ToInt32( Page.Request["page"]);
             }
             foreach (FileInfo file in files.Values)
             {
                 i++;
-                if (pageSize > 0 && i > ((ii + 1) * pageSize)) break;
+                if (pageSize > 0 && i > ((pageIndex + 1) * pageSize)) break;
 
-                if (pageSize <= 0 || i > (ii * pageSize))
+                if (pageSize <= 0 || i > (pageIndex * pageSize))
                 {
                     HtmlGenericControl div = new HtmlGenericControl("div");
                     div.Attributes.Add("class", "cmsGalleryPhoto");
@@ -289,18 +289,18 @@ namespace StormCMS.Controls
                 HtmlGenericControl pageG = new HtmlGenericControl("div");
                 pageG.Attributes["class"] = "fileGalleryPages";
                 pageG.Controls.Add(new LiteralControl ("<div class=\"fileGalleryPagesControls\">"));
-                if (ii == 0)
+                if (pageIndex == 0)
                 {
                     pageG.Controls.Add(new LiteralControl("<span >&lt;&lt;</span>"));
                 }
                 else
                 {
-                    pageG.Controls.Add(new LiteralControl("<a href=\"" + URL.ChangeQuery(Page.Request.Url.ToString(), "page=" + (ii - 1).ToString()) + "\">&lt;&lt;</a>")); 
+                    pageG.Controls.Add(new LiteralControl("<a href=\"" + URL.ChangeQuery(Page.Request.Url.ToString(), "page=" + (pageIndex - 1).ToString()) + "\">&lt;&lt;</a>")); 
                 }
 
                 for (int p = 0; p <= pages; p++)
                 {
-                    if (ii == p)
+                    if (pageIndex == p)
                     {
                         pageG.Controls.Add(new LiteralControl("<span >" + (p+1).ToString() + "</span>"));
                     }
@@ -310,13 +310,13 @@ namespace StormCMS.Controls
                     }
                 }
 
-                if (ii == pages)
+                if (pageIndex == pages)
                 {
                     pageG.Controls.Add(new LiteralControl("<span >&gt;&gt;</span>"));
                 }
                 else
                 {
-                    pageG.Controls.Add(new LiteralControl("<a href=\"" + URL.ChangeQuery(Page.Request.Url.ToString(), "page=" + (ii + 1).ToString()) + "\">&gt;&gt;</a>")); 
+                    pageG.Controls.Add(new LiteralControl("<a href=\"" + URL.ChangeQuery(Page.Request.Url.ToString(), "page=" + (pageIndex + 1).ToString()) + "\">&gt;&gt;</a>")); 
                 }
 
                 pageG.Controls.Add(new LiteralControl("</div>"));

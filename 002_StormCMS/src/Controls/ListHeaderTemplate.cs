@@ -48,7 +48,7 @@ namespace StormCMS.Controls
                 div.ID = "filterField$" + fld.Name;
                 cell.Controls.Add(div);
 
-                string cc = div.ClientID; //kvůli tomu prvku budu potřebovat volat tu metodu
+                string filterDivClientId = div.ClientID; //kvůli tomu prvku budu potřebovat volat tu metodu
             
                 HtmlInputText filterTextBox = new HtmlInputText();
                 filterTextBox.ID = "filter$" + fld.Name;
@@ -73,7 +73,7 @@ namespace StormCMS.Controls
                 div.Attributes["class"] = "filterButton";
                 cell.Controls.Add(div);
 
-                div.Attributes["OnClick"] = "obj=document.getElementById('" + cc + "'); if (obj.style.visibility=='visible') { obj.style.visibility='hidden'; } else { obj.style.visibility='visible'; }";
+                div.Attributes["OnClick"] = "obj=document.getElementById('" + filterDivClientId + "'); if (obj.style.visibility=='visible') { obj.style.visibility='hidden'; } else { obj.style.visibility='visible'; }";
                 
                 
                 cell.Controls.Add(new LiteralControl("<div class=\"cleaner\">&nbsp;</div>"));

@@ -780,8 +780,8 @@ namespace StormCMS.Controls {
             if (parent.ID != null && parent.ID.StartsWith("parsedControl")) {
                 // Substring(13) removes the "parsedControl" prefix, leaving the unique key shared
                 // with the "controlEdit" placeholder made by createTemplateControl.
-                Control cepar = StormCMSSystem.FindControlFullRecursive(parent, "controlEdit" + parent.ID.Substring(13));
-                if (cepar != null) parent = cepar;
+                Control controlEditHolder = StormCMSSystem.FindControlFullRecursive(parent, "controlEdit" + parent.ID.Substring(13));
+                if (controlEditHolder != null) parent = controlEditHolder;
             }
 
             // Literal controls cannot hold children, so the search goes up to the first
@@ -844,14 +844,14 @@ namespace StormCMS.Controls {
         protected void createItemEdit(Control parent, string id, string[] captions, object[] urls) {
             if (!allowEditItem) return;
 
-            Control met = parent;
+            Control editHolder = parent;
 
             //pokud je na vstupu generovany kontrol, je treba podle sablony najit puvodni
             if (parent.ID != null && parent.ID.StartsWith("parsedControl")) {
                 // Same key recovery as for the edit menu, here locating the "itemEdit" placeholder
                 // created from {ItemEdit}.
-                Control ceml = StormCMSSystem.FindControlFullRecursive(parent, "itemEdit" + parent.ID.Substring(13));
-                if (ceml != null) met = ceml;
+                Control itemEditHolder = StormCMSSystem.FindControlFullRecursive(parent, "itemEdit" + parent.ID.Substring(13));
+                if (itemEditHolder != null) editHolder = itemEditHolder;
             }
 
 
@@ -882,7 +882,7 @@ namespace StormCMS.Controls {
             }
 
             // The edit block is inserted as the first child so it comes before the item content.
-            met.Controls.AddAt(0, div);
+            editHolder.Controls.AddAt(0, div);
             if (parent.ID == null || parent.ID == "") {
                 parent.ID = id + "_parent";
             }

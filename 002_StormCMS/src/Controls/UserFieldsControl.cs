@@ -50,7 +50,7 @@ namespace StormCMS.Controls
                     {
                         case 1:
                             return new TextBox() { Text = o[def.Name].AsStringN };
-                        case 5:
+                        case (int)FieldType.ListFromText:
                             return new HtmlTextArea() { Value = o[def.Name].AsStringN };
                         case 2:
                             // Only the stored string "1" counts as checked.
