@@ -91,14 +91,14 @@ namespace StormCMS
                 files.Add(fi.Name, fi);
             
 
-            string root2 = fileRoot;
-            if (root2 != "" && !root2.EndsWith("/")) root2 += "/";
-            root2 += dir;
-            if (root2 != "" && !root2.EndsWith("/")) root2 += "/";
+            string virtualDir = fileRoot;
+            if (virtualDir != "" && !virtualDir.EndsWith("/")) virtualDir += "/";
+            virtualDir += dir;
+            if (virtualDir != "" && !virtualDir.EndsWith("/")) virtualDir += "/";
 
             foreach (FileInfo fi in files.Values)
             {
-                StormCMSSystem.GetCachedImageURL(root2 + fi.Name, width, height);
+                StormCMSSystem.GetCachedImageURL(virtualDir + fi.Name, width, height);
             }
 
             if (dir != "") dir += "/";
@@ -437,13 +437,13 @@ namespace StormCMS
                 stream = zipFile;
             }
 
-            string obj = "";
+            string text = "";
             using (StreamWriter sw = new StreamWriter(stream))
             {
                 if (fullTemplate)
                 {
-                    obj = StormCMSSystem.FormatTemplate(null, feedtemplate, new Dictionary<string, object>());
-                    sw.Write(obj);
+                    text = StormCMSSystem.FormatTemplate(null, feedtemplate, new Dictionary<string, object>());
+                    sw.Write(text);
                 }
                 else
                 {
@@ -454,33 +454,33 @@ namespace StormCMS
                     sw.Write("<?xml version=\"1.0\" encoding=\"utf-8\"?>" + Environment.NewLine);
                     sw.Write("<shop>" + Environment.NewLine);
                     bool nvelocity = feedtemplate.ToUpper().Contains("#!NVELOCITY");
-                    foreach (DObject obj2 in sel.Objects)
+                    foreach (DObject product in sel.Objects)
                     {
                         try
                         {
-                            if (checkZboziProduct(obj2))
+                            if (checkZboziProduct(product))
                             {
-                                obj2["Name"].Value = StormCMSSystem.HtmlW3C(StormCMSSystem.RemoveHtml(obj2["Name"].AsStringN));
-                                obj = context.Server.HtmlDecode(StormCMSSystem.RemoveHtml(obj2["Description"].AsStringN)).Trim();
-                                if (obj.Length > 255)
-                                    obj = obj.Substring(0, 255);
-                                obj = StormCMSSystem.HtmlW3C(obj);
-                                obj2["Description"].Value = obj;
+                                product["Name"].Value = StormCMSSystem.HtmlW3C(StormCMSSystem.RemoveHtml(product["Name"].AsStringN));
+                                text = context.Server.HtmlDecode(StormCMSSystem.RemoveHtml(product["Description"].AsStringN)).Trim();
+                                if (text.Length > 255)
+                                    text = text.Substring(0, 255);
+                                text = StormCMSSystem.HtmlW3C(text);
+                                product["Description"].Value = text;
 
-                                obj = context.Server.HtmlDecode(StormCMSSystem.RemoveHtml(obj2["Text"].AsStringN)).Trim();
-                                if (obj.Length > 255)
-                                    obj = obj.Substring(0, 255);
-                                obj = StormCMSSystem.HtmlW3C(obj);
-                                obj2["Text"].Value = obj;
+                                text = context.Server.HtmlDecode(StormCMSSystem.RemoveHtml(product["Text"].AsStringN)).Trim();
+                                if (text.Length > 255)
+                                    text = text.Substring(0, 255);
+                                text = StormCMSSystem.HtmlW3C(text);
+                                product["Text"].Value = text;
 
                                 if (nvelocity)
-                                    sw.Write(StormCMSSystem.FormatNVTemplate(feedtemplate, new Dictionary<string, object>() { { "obj", obj2 } }));
+                                    sw.Write(StormCMSSystem.FormatNVTemplate(feedtemplate, new Dictionary<string, object>() { { "obj", product } }));
                                 else
-                                    sw.Write(obj2.ToString(feedtemplate) + Environment.NewLine);
-                                obj2.Cancel();
+                                    sw.Write(product.ToString(feedtemplate) + Environment.NewLine);
+                                product.Cancel();
                             }
                         }
-                        catch (Exception ex) { StormCMSSystem.LogException(new Exception("Chyba XML feedu pro: " + obj2["Name"].AsStringN, ex)); }
+                        catch (Exception ex) { StormCMSSystem.LogException(new Exception("Chyba XML feedu pro: " + product["Name"].AsStringN, ex)); }
                     }
                     sw.Write("</shop>" + Environment.NewLine);
                 }
@@ -491,10 +491,10 @@ namespace StormCMS
 
             if (StormCMSSystem.Settings[CMSSettings.SettingsType.Debug].ToUpper() == "TRUE")
             {
-                string logUrl2 = "";
+                string referrerInfo = "";
                 if (context.Request.UrlReferrer != null)
-                    logUrl2 = "Referer Url: " + context.Request.UrlReferrer.ToString();
-                StormSystem.LogMessage(LogType.Info, "Generováno XML pro " + action, logUrl2);
+                    referrerInfo = "Referer Url: " + context.Request.UrlReferrer.ToString();
+                StormSystem.LogMessage(LogType.Info, "Generováno XML pro " + action, referrerInfo);
             }
        }
         public static bool ProcessRequestStatic(HttpContext context)
@@ -860,7 +860,7 @@ namespace StormCMS
         public static void ShowError(HttpContext context, Exception ex, string statusCode)
         {
             string title = "";
-            string html = "";
+            string errorPagePath = "";
             string detail = "";
             string errorPage = "";
             string errorHtml = "";
@@ -893,19 +893,19 @@ namespace StormCMS
                 detail = string.Format("Vámi požadovaná stránka '{0}' nebyla nalezena", detail);
             }
 
-            html = String.Format("/AdminTemplates/ErrorPage_{0}.aspx", statusCode);
-            filePath = context.Server.MapPath(html);
+            errorPagePath = String.Format("/AdminTemplates/ErrorPage_{0}.aspx", statusCode);
+            filePath = context.Server.MapPath(errorPagePath);
             if (File.Exists(filePath))
             {
-                context.Server.Transfer(html, true);
+                context.Server.Transfer(errorPagePath, true);
                 return;
             }
 
-            html = "/AdminTemplates/ErrorPage.aspx";
-            filePath = context.Server.MapPath(html);
+            errorPagePath = "/AdminTemplates/ErrorPage.aspx";
+            filePath = context.Server.MapPath(errorPagePath);
             if (File.Exists(filePath))
             {
-                context.Server.Transfer(html, true);
+                context.Server.Transfer(errorPagePath, true);
                 return;
             }
 

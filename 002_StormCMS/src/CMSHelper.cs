@@ -58,14 +58,14 @@ namespace StormCMS
 
 						// Lowercasing here must match the lowercasing in GetDictionary, or lookups
 						// miss.
-						string kk = key + "_" + langCode.ToLower();
-						if (d.ContainsKey(kk))
+						string entryKey = key + "_" + langCode.ToLower();
+						if (d.ContainsKey(entryKey))
 						{
-							d[kk] = HttpUtility.HtmlDecode(msg.Value);
+							d[entryKey] = HttpUtility.HtmlDecode(msg.Value);
 						}
 						else
 						{
-							d.Add(kk, HttpUtility.HtmlDecode(msg.Value));
+							d.Add(entryKey, HttpUtility.HtmlDecode(msg.Value));
 						}
 					}
 				}
@@ -171,13 +171,13 @@ namespace StormCMS
         {
 			// Returns an empty array rather than null when nothing is registered.
 			ModuleControl[] controls = new ModuleControl[0];
-			Dictionary<string, List<ModuleControl>> dictionary = moduleControls;
-			if (dictionary != null)
+			Dictionary<string, List<ModuleControl>> controlsByKey = moduleControls;
+			if (controlsByKey != null)
 			{
 				List<ModuleControl> coll = null;
 				// name must be the control's type name exactly as used in AddControl, for example
 				// "R" with module key "WM01" looks up "R_WM01".
-				dictionary.TryGetValue(name + "_" + modulekey, out coll);
+				controlsByKey.TryGetValue(name + "_" + modulekey, out coll);
 				if (coll != null)
 				{
 					controls = coll.ToArray();
@@ -380,17 +380,17 @@ namespace StormCMS
 		{
 			Dictionary<String, String> d = dictionary;
 			string ret = "#" + key;
-			string kk = key + "_" + langCode.ToLower();
-			if (d.ContainsKey(kk))
+			string entryKey = key + "_" + langCode.ToLower();
+			if (d.ContainsKey(entryKey))
 			{
-				ret = d[kk];
+				ret = d[entryKey];
 			}
 			else
 			{
-				kk = key + "_" + StormCMSSystem.DefaultLanguage.ToLower();
-				if (d.ContainsKey(kk))
+				entryKey = key + "_" + StormCMSSystem.DefaultLanguage.ToLower();
+				if (d.ContainsKey(entryKey))
 				{
-					ret = d[kk];
+					ret = d[entryKey];
 				}
 			}
 			// For administrators and managers, prefixes a clickable "#Key" span that opens the
@@ -451,11 +451,11 @@ namespace StormCMS
 
 					if (key == moduleKey)
 					{
-						return (Control)c;
+						return c;
 					}
 					else if (key.EndsWith("*") && moduleKey.StartsWith(key.Replace("*", "")) )
 					{
-						return (Control)c;
+						return c;
 					}
 				}
 			}
@@ -648,9 +648,9 @@ namespace StormCMS
 			}
 			else
 			{
-				byte[] oldEnc = encoding.GetBytes(text);
-				byte[] newEnc = Encoding.Convert(encoding, Encoding.UTF8, oldEnc);
-				return Encoding.UTF8.GetString(newEnc);
+				byte[] sourceBytes = encoding.GetBytes(text);
+				byte[] utf8Bytes = Encoding.Convert(encoding, Encoding.UTF8, sourceBytes);
+				return Encoding.UTF8.GetString(utf8Bytes);
 			}
 		}
 

@@ -240,7 +240,7 @@ namespace StormCMS
                 }
                 else
                 {
-                    DObject catalogDef = StormSystem.Binder.GetObject("WM05_Catalog", id);
+                    DObject product = StormSystem.Binder.GetObject("WM05_Catalog", id);
                     DObject priceCat = null;
                     if (priceCategory > 0)
                     {
@@ -251,9 +251,9 @@ namespace StormCMS
                             priceCat = StormSystem.Binder.GetObject("WM18_PriceCategory", priceCategory);
                     }
 
-                    if (catalogDef != null)
+                    if (product != null)
                     {
-                        item = new BasketItem(catalogDef, count, priceCat, variant, variantstring, this);
+                        item = new BasketItem(product, count, priceCat, variant, variantstring, this);
 
                         string key = BasketItem.GetItemKey(id);
                         // Keys are random, so the loop retries until the key is not already in the
@@ -310,33 +310,33 @@ namespace StormCMS
         /// <param name="priceId">ID cenové kategorie</param>
         /// <param name="variant">Název verze ubytování</param>
         /// <param name="count">Pocet opakování rezervace (velikost pokoje)</param>
-        /// <param name="ress">Pole ID objektů pokoje</param>
-        public BasketItem AddReservation(int id, int priceId, string variant, int count, int[] ress, bool standing, bool inplace)
+        /// <param name="reservationIds">Pole ID objektů pokoje</param>
+        public BasketItem AddReservation(int id, int priceId, string variant, int count, int[] reservationIds, bool standing, bool inplace)
         {
             // The reservation item is created with count 0. Its count is later derived from the
             // reservations it holds.
             BasketItem item = AddProduct(id, 0, priceId, variant);
             // For standing reservations each id is added or has its count raised. For non-standing
             // ones each id toggles: an existing id is removed and a new one is added.
-            foreach (int ri in ress)
+            foreach (int reservationId in reservationIds)
             {
                 if (standing)
                 {
-                    if (!item.Reservations.ContainsKey(ri))
+                    if (!item.Reservations.ContainsKey(reservationId))
                     {
-                        item.Reservations.Add(ri, new BasketReservation(StormSystem.Binder.GetObject("WM17_Rezervation", ri), item.Catalog, priceId, standing, inplace));
+                        item.Reservations.Add(reservationId, new BasketReservation(StormSystem.Binder.GetObject("WM17_Rezervation", reservationId), item.Catalog, priceId, standing, inplace));
                         // A newly added reservation already counts as 1, so one is subtracted
                         // before the remaining count is added. For example, count 3 gives 1 + 2 =
                         // 3.
                         count--;
                     }
-                    item.Reservations[ri].Count += count;
+                    item.Reservations[reservationId].Count += count;
                 }
                 else
                 {
-                    if (item.Reservations.ContainsKey(ri))
+                    if (item.Reservations.ContainsKey(reservationId))
                     {
-                        item.Reservations.Remove(ri);
+                        item.Reservations.Remove(reservationId);
                         // Removing the last room of a non-standing item removes the whole product
                         // from the basket.
                         if (item.Reservations.Count == 0)
@@ -344,7 +344,7 @@ namespace StormCMS
                     }
                     else
                     {
-                        item.Reservations.Add(ri, new BasketReservation(StormSystem.Binder.GetObject("WM17_Rezervation", ri), item.Catalog, priceId, standing, inplace));
+                        item.Reservations.Add(reservationId, new BasketReservation(StormSystem.Binder.GetObject("WM17_Rezervation", reservationId), item.Catalog, priceId, standing, inplace));
                     }
                 }
             }

@@ -130,7 +130,7 @@ namespace StormCMS
 
             string p = context.Request.AppRelativeCurrentExecutionFilePath; // Expects formatted path - IE ~/Default.aspx?Param=5
 
-            String x = "", strQueryString = "";
+            String physicalPath = "", strQueryString = "";
             //Pokud fyzicky exituje soubor, nedelam nic, necham to jit normalne
             if (System.IO.File.Exists(context.Server.MapPath(p)))
             {
@@ -158,52 +158,52 @@ namespace StormCMS
             context.Items[ORIGINAL_URL] = context.Request.Url;
 
             //mapování URL
-            mapNiceUrl(context, out p, out x, out strQueryString);
+            mapNiceUrl(context, out p, out physicalPath, out strQueryString);
 
-            if (String.IsNullOrEmpty(x))
+            if (String.IsNullOrEmpty(physicalPath))
             {
-                x = p;
+                physicalPath = p;
             }
 
-            if (x.Length > 0)
+            if (physicalPath.Length > 0)
             {
                 //upravim querystring
-                if (x.Contains("?"))
+                if (physicalPath.Contains("?"))
                 {
-                    x = x.Substring(0, x.IndexOf("?"));
+                    physicalPath = physicalPath.Substring(0, physicalPath.IndexOf("?"));
                 }
 
-                if (x.StartsWith("%"))
+                if (physicalPath.StartsWith("%"))
                 {
                     //poslat redirect
-                    context.Response.Redirect(x.Substring(1), true);
+                    context.Response.Redirect(physicalPath.Substring(1), true);
                     return;
                 }
-                else if (x.StartsWith("#"))
+                else if (physicalPath.StartsWith("#"))
                 {
-                    context.Server.Transfer(x.Substring(1));
+                    context.Server.Transfer(physicalPath.Substring(1));
                     return;
                 }
                 else
                 {
-                    if (x.StartsWith("$"))
+                    if (physicalPath.StartsWith("$"))
                     {
                         //cms handler
                         p = p.Substring(1);
-                        x = x.Substring(1);
+                        physicalPath = physicalPath.Substring(1);
                         handler = new CMSHandler();
                     }
 
                     //!!!! rewrite musi proběhnout před použitem Page (protože jinak ziskam chybu ze stranka obsahuje relativní cestu v url) !!!!
                     context.Items[REWRITED_PATHINFO] = p + "?" + strQueryString;
-                    context.Items[REWRITED_PHYSICAL_PATH] = x + "?" + strQueryString;
+                    context.Items[REWRITED_PHYSICAL_PATH] = physicalPath + "?" + strQueryString;
 
                     //pridani puvodnich querystringu
-                    foreach (string printValue in context.Request.QueryString.Keys)
+                    foreach (string key in context.Request.QueryString.Keys)
                     {
-                        if (strQueryString != null && printValue != null && strQueryString.ToLower().IndexOf(printValue.ToLower() + "=") < 0)
+                        if (strQueryString != null && key != null && strQueryString.ToLower().IndexOf(key.ToLower() + "=") < 0)
                         {
-                            strQueryString += string.Format("{0}{1}={2}", strQueryString.Length > 0 ? "&" : "", printValue, context.Request.QueryString[printValue]);
+                            strQueryString += string.Format("{0}{1}={2}", strQueryString.Length > 0 ? "&" : "", key, context.Request.QueryString[key]);
                         }
                     }
 
@@ -212,7 +212,7 @@ namespace StormCMS
                         context.Response.Write("<b>Rewrite test:</b> <br /><br />");
                         context.Response.Write("PathInfo: " + HttpUtility.HtmlEncode(context.Request.PathInfo) + "<br />");
                         context.Response.Write("Url: " + HttpUtility.HtmlEncode(context.Request.Url.ToString()) + "<br />");
-                        context.Response.Write("Rewrite to: " + HttpUtility.HtmlEncode(p) + ", phyzicaly:" + HttpUtility.HtmlEncode(x) + "<br />");
+                        context.Response.Write("Rewrite to: " + HttpUtility.HtmlEncode(p) + ", phyzicaly:" + HttpUtility.HtmlEncode(physicalPath) + "<br />");
                     }
 
                     context.RewritePath(context.Request.Path, string.Empty, strQueryString);
@@ -230,7 +230,7 @@ namespace StormCMS
                     }
                     if (handler == null)
                     {
-                        string physPath = context.Server.MapPath(x);
+                        string physPath = context.Server.MapPath(physicalPath);
 
                         var page = (Page)System.Web.UI.PageParser.GetCompiledPageInstance(p, physPath, context);
                         handler = page;

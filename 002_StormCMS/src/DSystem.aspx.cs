@@ -45,8 +45,7 @@ namespace StormCMS
                     }
                 }
             }
-            ScriptManager smanager = new ScriptManager();
-            this.Form.Controls.Add(smanager);
+            this.Form.Controls.Add(new ScriptManager());
 
 
             dSystemMainDiv.Controls.Add(new StormCMS.Controls.DSystemControl());

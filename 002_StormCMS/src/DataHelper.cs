@@ -63,19 +63,19 @@ namespace StormCMS
 			string logicalFileNameLog = dbname + "_log";
 
 			//server neumi nacist jmena v zalohe, kterou se chystame nacitat, proto ziskame predem pruchodem pres soubor
-			SqlDataReader Sdr2 = new SqlCommand("RESTORE FILELISTONLY FROM  DISK = '" + fileLiteral + "'", myConn).ExecuteReader();
-			while (Sdr2.Read())
+			SqlDataReader fileList = new SqlCommand("RESTORE FILELISTONLY FROM  DISK = '" + fileLiteral + "'", myConn).ExecuteReader();
+			while (fileList.Read())
 			{
-				if (Sdr2["Type"].ToString() == "D")
+				if (fileList["Type"].ToString() == "D")
 				{
-					logicalFileName = Sdr2["LogicalName"].ToString();
+					logicalFileName = fileList["LogicalName"].ToString();
 				}
-				if (Sdr2["Type"].ToString() == "L")
+				if (fileList["Type"].ToString() == "L")
 				{
-					logicalFileNameLog = Sdr2["LogicalName"].ToString();
+					logicalFileNameLog = fileList["LogicalName"].ToString();
 				}
 			}
-			Sdr2.Close();
+			fileList.Close();
 			// Single-user mode with immediate rollback disconnects other sessions before the
 			// restore replaces the database.
 			String T_SQL = @"USE [master]

@@ -45,11 +45,11 @@ namespace StormCMS
         private System.Reflection.Assembly currentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
         {
             var path = Path.Combine(System.Web.Hosting.HostingEnvironment.MapPath("/"), "..\\Libraries\\GAC");
-            var aname = new System.Reflection.AssemblyName(args.Name);
-            var afn = Path.Combine(path, aname.Name + ".dll");
+            var assemblyName = new System.Reflection.AssemblyName(args.Name);
+            var assemblyFile = Path.Combine(path, assemblyName.Name + ".dll");
 
-            if (System.IO.File.Exists(afn))
-                return System.Reflection.Assembly.LoadFrom(afn);
+            if (System.IO.File.Exists(assemblyFile))
+                return System.Reflection.Assembly.LoadFrom(assemblyFile);
             else
                 throw new Exception(string.Format("Knihovna {0} nenalezena.", args.Name));
         }

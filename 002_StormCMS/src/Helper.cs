@@ -41,27 +41,27 @@ namespace StormCMS
         /// <returns>Bayesian average value</returns>
         public static double BayesianAvarege(DynamicObjects.DObject ratingObject, string ratingProperty, string ratingCountProperty)
         {
-            double objvalue = ratingObject[ratingCountProperty].AsDoubleN;
+            double objCount = ratingObject[ratingCountProperty].AsDoubleN;
             double objrating = ratingObject[ratingProperty].AsDoubleN;
 
             string query = string.Format("SELECT AVG({1}), AVG({2}) FROM {0}", ratingObject.Name, ratingObject[ratingProperty].Name, ratingObject[ratingCountProperty].Name);
             System.Data.DataTable dt = ratingObject.Binder.GetRawSql(query);
-            double totalvalue = 0;
-            double totalrating = 0;
+            double avgCount = 0;
+            double avgRating = 0;
             if (dt.Rows.Count > 0)
             {
                 if (Convert.IsDBNull(dt.Rows[0][0]) == false)
                 {
-                    totalrating = (double)Convert.ToDouble(dt.Rows[0][0]);
+                    avgRating = Convert.ToDouble(dt.Rows[0][0]);
                 }
                 if (Convert.IsDBNull(dt.Rows[0][1]) == false)
                 {
-                    totalvalue = (double)Convert.ToDouble(dt.Rows[0][1]);
+                    avgCount = Convert.ToDouble(dt.Rows[0][1]);
                 }
             }
 
-            if ((objvalue + totalvalue) == 0) return 0;
-            return ((objvalue * objrating) + (totalrating * totalvalue)) / (objvalue + totalvalue);
+            if ((objCount + avgCount) == 0) return 0;
+            return ((objCount * objrating) + (avgRating * avgCount)) / (objCount + avgCount);
         }
 
         /// <summary>
@@ -165,8 +165,7 @@ namespace StormCMS
                 if (method.IsStatic == false)
                     throw new MissingMethodException(string.Format("Method '{1}' of  Class '{0}' is not static", className, methodName));
 
-                object res = method.Invoke(null, parameters);
-                return res;
+                return method.Invoke(null, parameters);
             }
             return null;
         }
@@ -217,8 +216,7 @@ namespace StormCMS
         /// </summary>
         public static object ChangeType(object val, string targetType)
         {
-            Type tt = Type.GetType(targetType, true, true);
-            return Convert.ChangeType(val, tt);
+            return Convert.ChangeType(val, Type.GetType(targetType, true, true));
         }
 
         /// <summary>
@@ -285,40 +283,40 @@ namespace StormCMS
         /// <returns></returns>
         private static object[] convertParameters(System.Reflection.MethodInfo methodInfo, params object[] pars)
         {
-            object[] val = new object[methodInfo.GetParameters().Length];
+            object[] converted = new object[methodInfo.GetParameters().Length];
 
             int i = 0;
             foreach (System.Reflection.ParameterInfo pinfo in methodInfo.GetParameters())
             {
-                object obj2 = null;
-                object val2 = pars[i];
+                object value = null;
+                object arg = pars[i];
 
-                if (val2 != null)
+                if (arg != null)
                 {
                     if (pinfo.ParameterType.IsArray)
                     {
                         Type elemType = pinfo.ParameterType.GetElementType();
-                        object[] arr = (object[])val2;
+                        object[] arr = (object[])arg;
                         Array param = Array.CreateInstance(elemType, arr.Length);
                         for (int idx = 0; idx < arr.Length; ++idx)
                         {
                             param.SetValue(Convert.ChangeType(arr[idx], elemType), idx);
                         }
-                        obj2 = param;
+                        value = param;
                     }
-                    else if (pinfo.ParameterType.IsAssignableFrom(val2.GetType()))
+                    else if (pinfo.ParameterType.IsAssignableFrom(arg.GetType()))
                     {
-                        obj2 = val2;
+                        value = arg;
                     }
                     else
                     {
-                        obj2 = Convert.ChangeType(val2, pinfo.ParameterType);
+                        value = Convert.ChangeType(arg, pinfo.ParameterType);
                     }
                 }
-                val[i] = obj2;
+                converted[i] = value;
                 ++i;
             }
-            return val;
+            return converted;
         }
 
         /// <summary>
@@ -486,9 +484,9 @@ namespace StormCMS
         /// </summary>
         public static string HtmlPrepSentence(string input)
         {
-            string[] once = { "a", "i", "o", "u", "v", "s", "z", "k" };
+            string[] singleLetterWords = { "a", "i", "o", "u", "v", "s", "z", "k" };
 
-            foreach (string i in once)
+            foreach (string i in singleLetterWords)
             {
                 input = input.Replace(string.Format(" {0} ", i), string.Format(" {0}&nbsp;", i));
                 input = input.Replace(string.Format(" {0} ", i.ToUpper()), string.Format(" {0}&nbsp;", i.ToUpper()));
@@ -524,14 +522,14 @@ namespace StormCMS
                 randChars += "2346789";
 
             StringBuilder sb = new StringBuilder(length);
-            int sbLimit = randChars.Length;
+            int charCount = randChars.Length;
             using (System.Security.Cryptography.RandomNumberGenerator rand = System.Security.Cryptography.RandomNumberGenerator.Create())
             {
                 byte[] buffer = new byte[4];
                 for (int i = 0; i <= length - 1; i++)
                 {
                     rand.GetBytes(buffer);
-                    sb.Append(randChars.Substring((int)(BitConverter.ToUInt32(buffer, 0) % (uint)sbLimit), 1));
+                    sb.Append(randChars.Substring((int)(BitConverter.ToUInt32(buffer, 0) % (uint)charCount), 1));
                 }
             }
             return sb.ToString();

@@ -48,13 +48,13 @@ namespace StormCMS
                         var keys = new List<string>();
 
                         //vyvola se RemoveOld pro vsechny exception objekty
-                        foreach (var ex2 in exceptions)
+                        foreach (var entry in exceptions)
                         {
-                            ex2.Value.RemoveOld();
+                            entry.Value.RemoveOld();
                             //pokud je hash list prazdny, prida se do seznamu na smazani
-                            if (ex2.Value.Count == 0)
+                            if (entry.Value.Count == 0)
                             {
-                                keys.Add(ex2.Key);
+                                keys.Add(entry.Key);
                             }
                         }
 

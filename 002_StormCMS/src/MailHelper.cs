@@ -115,18 +115,18 @@ namespace StormCMS
                     // seznam veech prijemcu
                     foreach (MailAddress to in msg.To)
                     {
-                        DObject ctr = StormCMSSystem.AddContact(to.Address, moduleKey, false);
-                        if (ctr != null)
+                        DObject contact = StormCMSSystem.AddContact(to.Address, moduleKey, false);
+                        if (contact != null)
                         {
-                            contacts.Add(ctr);
+                            contacts.Add(contact);
                         }
                     }
                     foreach (MailAddress to in msg.Bcc)
                     {
-                        DObject ctr = StormCMSSystem.AddContact(to.Address, moduleKey, false);
-                        if (ctr != null)
+                        DObject contact = StormCMSSystem.AddContact(to.Address, moduleKey, false);
+                        if (contact != null)
                         {
-                            contacts.Add(ctr);
+                            contacts.Add(contact);
                         }
                     }
 

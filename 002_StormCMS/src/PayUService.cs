@@ -73,8 +73,7 @@ namespace StormCMS
         /// </summary>
         public static void RedirectAndPOST(Page page, string destinationUrl, NameValueCollection data)
         {
-            string strForm = PreparePOSTForm(destinationUrl, data);
-            page.Controls.Add(new LiteralControl(strForm));
+            page.Controls.Add(new LiteralControl(PreparePOSTForm(destinationUrl, data)));
         }
 
         /// <summary>
@@ -86,14 +85,14 @@ namespace StormCMS
         {
             string sessionId = order.PrimaryKey.ToString();
             // The timestamp is seconds since midnight, so it resets daily.
-            string session_id = System.DateTime.Now.TimeOfDay.TotalSeconds.ToString();
+            string timestamp = System.DateTime.Now.TimeOfDay.TotalSeconds.ToString();
             // Signature order is pos_id, session id, timestamp, key; changing the order
             // invalidates sig.
-            string sig = SecurityCrypt.MD5(posid.ToString() + sessionId + session_id + MDkey);
+            string sig = SecurityCrypt.MD5(posid.ToString() + sessionId + timestamp + MDkey);
 
             WebRequest req = WebRequest.Create(PayUService.GetPaymentUrl
                  + string.Format("?pos_id={0}&session_id={1}&ts={2}&sig={3}",
-                 posid.ToString(), sessionId, session_id, sig));
+                 posid.ToString(), sessionId, timestamp, sig));
 
             req.Method = "POST";
             req.ContentType = "text/xml; charset=utf-8";
@@ -108,9 +107,9 @@ namespace StormCMS
             if (resp.Element("status").Value.ToLower() == "ok")
             {
                 resp = resp.Element("trans");
-                string session = resp.Element("order_id").Value;
+                string returnedSessionId = resp.Element("order_id").Value;
                 // The returned order id must match the order the check was made for.
-                if (session != sessionId)
+                if (returnedSessionId != sessionId)
                 {
                     msg = "Chyba: nesouhlasí číslo objednávky";
                     return State.Error;

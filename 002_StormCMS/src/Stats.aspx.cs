@@ -68,13 +68,13 @@ namespace StormCMS
             templatePlaceHolder = (PlaceHolder)StormCMSSystem.FindControlRecursive(this, "templatePlaceHolder");
 
             //remove testing domain part for local testing
-            string url = Request.Url.Host.ToLower();
-            if (url.Contains(":"))
-                url = url.Substring(0, url.IndexOf(":"));
-            if (url.StartsWith("www."))
-                url = url.Substring(4);
-            if (url.Contains(".devhost."))
-                url = url.Replace(".devhost.", ".");
+            string config = Request.Url.Host.ToLower();
+            if (config.Contains(":"))
+                config = config.Substring(0, config.IndexOf(":"));
+            if (config.StartsWith("www."))
+                config = config.Substring(4);
+            if (config.Contains(".devhost."))
+                config = config.Replace(".devhost.", ".");
 
             // collect parameters
             NameValueCollection parameters = new NameValueCollection();
@@ -83,7 +83,7 @@ namespace StormCMS
             AddToCollection(Request.Form, parameters);
 
             // parameters
-            parameters["config"] = url;
+            parameters["config"] = config;
             parameters["framename"] = "mainright";
 
             // create post query

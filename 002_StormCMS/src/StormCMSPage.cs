@@ -557,14 +557,14 @@ namespace StormCMS
 
             }
 
-			string pea = Request.Form[postEventArgumentID];
+			string eventArgument = Request.Form[postEventArgumentID];
 
             //pokud probiha postback a je data Postback_ a je to postback na modul...
             if (IsPostBack &&
-                !string.IsNullOrEmpty(pea) && 
-                pea.StartsWith(ModulePostbackPrefix))
+                !string.IsNullOrEmpty(eventArgument) && 
+                eventArgument.StartsWith(ModulePostbackPrefix))
             {
-                string functionName = pea.Substring(ModulePostbackPrefix.Length);
+                string functionName = eventArgument.Substring(ModulePostbackPrefix.Length);
                 bool cmsModule = false;
                 if (functionName.StartsWith("CMS_"))
                 {
@@ -592,11 +592,11 @@ namespace StormCMS
 
                 object[] pars = new object[] { c, param };
 
-                if (Session[pea] != null)
+                if (Session[eventArgument] != null)
                 {                    
                     List<object> source = new List<object>();
                     source.Add(c);
-                    source.AddRange((object[])Session[pea]);
+                    source.AddRange((object[])Session[eventArgument]);
                     pars = source.ToArray();
                 }
                 ObjectHelper.InvokeObject(sourceModule, functionName, pars);

@@ -1042,9 +1042,9 @@ namespace StormCMS
                             float hi = img.Height;
                             if (imgWidth > w)
                             {
-                                float hwi = ((float)w / (float)imgWidth);
-                                wi = wi * hwi;
-                                hi = hi * hwi;
+                                float scale = ((float)w / (float)imgWidth);
+                                wi = wi * scale;
+                                hi = hi * scale;
                             }
                             switch (Settings["Watermark.Position"].ToLower())
                             {
@@ -1091,8 +1091,8 @@ namespace StormCMS
                         }
 
                         int y = h / 2;
-                        float scaleY = h - y - strSize.Height /2; 
-                        float scaleX = w / 2;
+                        float textY = h - y - strSize.Height /2; 
+                        float textX = w / 2;
                         float backScale = 1.10F;
                         RectangleF backrect = new RectangleF(0, 0, strSize.Width * backScale, strSize.Height * backScale);
                         if (!string.IsNullOrEmpty(Settings["Watermark.Position"]))
@@ -1100,31 +1100,31 @@ namespace StormCMS
                             switch (Settings["Watermark.Position"].ToLower())
                             {
                                 case "top":
-                                    scaleY = 0;
-                                    backrect.Location = new PointF((scaleX - strSize.Width / 2 * backScale), 0);
+                                    textY = 0;
+                                    backrect.Location = new PointF((textX - strSize.Width / 2 * backScale), 0);
                                     break;
                                 case "topleft":
-                                    scaleY = 0;
+                                    textY = 0;
                                     drawFormat.Alignment = StringAlignment.Near;
-                                    scaleX = 0;
+                                    textX = 0;
                                     break;
                                 case "bottom":
-                                    scaleY = (h - strSize.Height * backScale);
+                                    textY = (h - strSize.Height * backScale);
                                     break;
                                 case "bottomleft":
-                                    scaleY = (h - strSize.Height * backScale);
+                                    textY = (h - strSize.Height * backScale);
                                     drawFormat.Alignment = StringAlignment.Near;
-                                    scaleX = 0;
-                                    backrect.Location = new PointF(0, scaleY);
+                                    textX = 0;
+                                    backrect.Location = new PointF(0, textY);
                                     break;
                                 case "bottomright":
-                                    scaleY = (h - strSize.Height * backScale);
+                                    textY = (h - strSize.Height * backScale);
                                     drawFormat.Alignment = StringAlignment.Far;
-                                    scaleX = w;
-                                    backrect.Location = new PointF(scaleX - strSize.Width * backScale, scaleY);
+                                    textX = w;
+                                    backrect.Location = new PointF(textX - strSize.Width * backScale, textY);
                                     break;
                                 default:
-                                    backrect.Location = new PointF((scaleX - strSize.Width / 2 * backScale), scaleY);
+                                    backrect.Location = new PointF((textX - strSize.Width / 2 * backScale), textY);
                                     break;
                             }
                         }
@@ -1136,8 +1136,8 @@ namespace StormCMS
                         {
                             gr.FillRectangle(blackBrush, backrect);
                         }
-                        gr.DrawString(watermark, font, blackBrush, new PointF(scaleX + 1, scaleY + 1), drawFormat);
-                        gr.DrawString(watermark, font, whiteBrush, new PointF(scaleX , scaleY), drawFormat);
+                        gr.DrawString(watermark, font, blackBrush, new PointF(textX + 1, textY + 1), drawFormat);
+                        gr.DrawString(watermark, font, whiteBrush, new PointF(textX , textY), drawFormat);
                     }
                 }
 
@@ -1587,10 +1587,10 @@ namespace StormCMS
                 int id = 0;
                 if(LoggedUser != null)
                     id = (int)LoggedUser.PrimaryKey;
-                UserRightsArgs url = new UserRightsArgs(obj, objectName, moduleKey, id);
-                OnGetUserRights(null, url);
+                UserRightsArgs rightsArgs = new UserRightsArgs(obj, objectName, moduleKey, id);
+                OnGetUserRights(null, rightsArgs);
 
-                switch (url.Rights.Write)
+                switch (rightsArgs.Rights.Write)
                 {
                     case RightsType.Allow:
                         ret = true;
@@ -2534,13 +2534,13 @@ namespace StormCMS
         /// <returns>Podpis query části požadavku</returns>
         public static string GetSecureMac(string request)
         {
-            string mac = "";
+            string query = "";
             if (request.Contains("?"))
-                mac = request.Split(new char[] { '?' })[1];
+                query = request.Split(new char[] { '?' })[1];
             else
-                mac = request;
+                query = request;
 
-            return computeMac(mac);
+            return computeMac(query);
         }
 
         private static string computeMac(string data)
@@ -2562,8 +2562,7 @@ namespace StormCMS
         /// <returns>Secured request string</returns>
         public static string GetSecureReqest(string request)
         {
-            string res = request + "&mac=" + GetSecureMac(request);
-            return res;
+            return request + "&mac=" + GetSecureMac(request);
         }
 
         /// <summary>
@@ -3043,8 +3042,8 @@ namespace StormCMS
                 if (!Debug)
                 {
                     //find the bad string format piece
-                    Regex bDesc = new Regex("\\{\\D");
-                    Match result = bDesc.Match(t);
+                    Regex badPlaceholder = new Regex("\\{\\D");
+                    Match result = badPlaceholder.Match(t);
                     if (result.Success)
                     {
                         t = t.Substring(result.Index);

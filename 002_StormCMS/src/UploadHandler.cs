@@ -330,8 +330,7 @@ namespace StormCMS
             {
                 context.Response.ContentType = "text/plain";
             }
-            string jsonObj = js.Serialize(statuses);
-			context.Response.Write(jsonObj);
+			context.Response.Write(js.Serialize(statuses));
 		}
 
 		private void UploadFile(HttpContext context)
@@ -344,20 +343,20 @@ namespace StormCMS
 				UploadWholeFile(context, statuses);
 			else
 				UploadPartialFile(headers["X-File-Name"], context, statuses);
-			Dictionary<string, FilesStatus> statuses2 = getSessionStatuses(context);
+			Dictionary<string, FilesStatus> sessionStatuses = getSessionStatuses(context);
 			if (context.Request["oneonly"] == "1")
 			{
 				DeleteFiles(getUploadKey(context), context);
 			}
 			foreach (FilesStatus s in statuses)
 			{
-				if (statuses2.ContainsKey(s.VirtualPath))
+				if (sessionStatuses.ContainsKey(s.VirtualPath))
 				{
-					statuses2[s.VirtualPath] = s;
+					sessionStatuses[s.VirtualPath] = s;
 				}
 				else
 				{
-					statuses2.Add(s.VirtualPath, s);
+					sessionStatuses.Add(s.VirtualPath, s);
 				}
 			}
 

@@ -93,14 +93,14 @@ namespace StormCMS
                 if (status)
                 {
                     // MERORDERNUM carries the order primary key sent in PayOrder.
-                    DObject oorder = StormSystem.Binder.GetObject("WM07_Order", merOrderNum);
-                    if(oorder==null)
+                    DObject order = StormSystem.Binder.GetObject("WM07_Order", merOrderNum);
+                    if(order==null)
                         throw new Exception("Chyba kontroly online platby - nenalezena objednávka id: " + merOrderNum + " č. platby: " + payNumber);
                     // Only PRCODE is checked here; SRCODE is only reported in the error text.
                     if (prCode == "0")
                     {
-                        oorder["PayState"].Value = 1;
-                        oorder.Save();
+                        order["PayState"].Value = 1;
+                        order.Save();
                         return true;
                     }
                     else

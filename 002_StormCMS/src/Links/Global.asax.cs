@@ -8,13 +8,13 @@ using System.Reflection;
 namespace StormCMS.Links {
    public class Global {
       private static Assembly AppDomain_CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args) {
-        string path = WebConfigurationManager.AppSettings["CMSLibraries"].ToString();
+        string path = WebConfigurationManager.AppSettings["CMSLibraries"];
         string[] parts = args.Name.Split(",".ToCharArray());
-        string path2 = Path.Combine(path, parts[0] + ".dll");
-        if (!File.Exists(path2)) {
+        string assemblyFile = Path.Combine(path, parts[0] + ".dll");
+        if (!File.Exists(assemblyFile)) {
           return null;
         }
-        return Assembly.Load(File.ReadAllBytes(path2));
+        return Assembly.Load(File.ReadAllBytes(assemblyFile));
       }
 
       public static void InitApplication(HttpApplication app) {
