@@ -486,7 +486,7 @@ namespace StormCMS
 				{
 					FieldType t = d.DataType;
 
-					context.Response.Write("    '" + d.Name + "' : '" + escapeJs(ob[d.Name].AsStringN) + "'," + Environment.NewLine);
+					context.Response.Write("    '" + d.Name + "' : '" + HttpUtility.JavaScriptStringEncode(ob[d.Name].AsStringN) + "'," + Environment.NewLine);
 				}
 
 				if (format == "")
@@ -504,12 +504,6 @@ namespace StormCMS
 
 		private static void ajaxUpload(HttpContext context)
 		{
-		}
-
-		private static string escapeJs(string s)
-		{
-			if (s == null) return null;
-			return s.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\r", "\\r").Replace("\n", "\\n");
 		}
 	}
 }
