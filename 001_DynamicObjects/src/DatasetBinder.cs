@@ -221,8 +221,10 @@ namespace DynamicObjects
             DObjectDefinition def = definition[name];
             if (def == null)
             {
-                // The table is built by getTable, which calls GetDefinition again, so it must
-                // already exist in the DataSet or the two calls recurse.
+                // getTable builds a missing table from GetDefinition, so only a table that is
+                // already in the DataSet can be read here.
+                if (!dataSet.Tables.Contains(name))
+                    return null;
                 DataTable dt = getTable(name);
                 def = new DObjectDefinition(this);
                 def.Name = name;

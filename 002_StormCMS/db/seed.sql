@@ -33,7 +33,7 @@ INSERT INTO WM10_Settings (WM10_id, WM10_Name, WM10_Value) VALUES
 
 -- Search, images, files and uploads. A page (outside the main menu), an
 -- article, a category with a product, a gallery of two pictures (site/images/galerie) and two files
--- (site/soubory) for the pages hledani.aspx and galerie.aspx to search and list.
+-- (site/files/soubory) for the pages hledani.aspx and galerie.aspx to search and list.
 INSERT INTO WM01_Menu (WM01_id, WM01_ModuleKey, WM01_Title, WM01_ContentTitle, WM01_Content, WM01_Position, WM01_Visible, WM01_URL) VALUES
   (4050, 'info', 'Péče o deštníky', 'Péče o deštníky', '<p>Mokrý deštník nikdy neskládejte.</p>', 1, 1, 'pece-o-destniky.html');
 INSERT INTO WM24_NiceUrl (WM24_id, WM24_L_id, WM24_Object, WM24_NiceUrl) VALUES (4051, 4050, 'WM01_Menu', 'pece-o-destniky');
@@ -47,8 +47,8 @@ INSERT INTO WM03_Gallery (WM03_id, WM03_ModuleKey, WM03_Index, WM03_Image, WM03_
   (4030, 'galerie', 10, '/images/galerie/mesto.jpg', 'Město v dešti', 'Modrý deštník nad náměstím.'),
   (4031, 'galerie', 20, '/images/galerie/les.jpg', 'Les po dešti', 'Zelený les.');
 INSERT INTO WM12_Files (WM12_id, WM12_ModuleKey, WM12_Title, WM12_FileUrl, WM12_SearchText) VALUES
-  (4040, 'soubory', 'Ceník deštníků', '/soubory/cenik.txt#Ceník deštníků.txt', 'Ceník deštníků: skládací deštník Mini 390 Kč.'),
-  (4041, 'soubory', 'Návod k údržbě', '/soubory/navod.txt#Návod.txt', 'Mokrý deštník nechte uschnout rozevřený.');
+  (4040, 'soubory', 'Ceník deštníků', '/files/soubory/cenik.txt#Ceník deštníků.txt', 'Ceník deštníků: skládací deštník Mini 390 Kč.'),
+  (4041, 'soubory', 'Návod k údržbě', '/files/soubory/navod.txt#Návod.txt', 'Mokrý deštník nechte uschnout rozevřený.');
 
 -- Templates, content blocks and navigation. Pages of the main menu that
 -- hold the controls in their content, a sub-page, articles, a category tree, a text in the

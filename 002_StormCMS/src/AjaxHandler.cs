@@ -293,7 +293,7 @@ namespace StormCMS
 							string name = fd.Name.Substring(5);
 							if (name.ToLower() == "id" || name.ToLower() == "activity")
 								continue;
-							if (!string.IsNullOrEmpty(context.Request[name]))
+							if (!string.IsNullOrEmpty(context.Request[name]) && ob[name].IsNullOrDBNull)
 							{
 								ob[name].Value = context.Request[name];
 							}
@@ -425,6 +425,11 @@ namespace StormCMS
 
 		private static void getObject(HttpContext context)
 		{
+			if (!StormCMSSystem.HasEditorRights(null, context.Request["ObjectName"], ""))
+			{
+				context.Response.Write("Nedostatečná oprávnění");
+				return;
+			}
 			ISelect sel = StormSystem.Binder[context.Request["ObjectName"]];
 
 			string filter = "";

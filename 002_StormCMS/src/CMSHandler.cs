@@ -161,9 +161,13 @@ namespace StormCMS
                 fn = context.Request.Url.ToString().Split("#".ToCharArray())[1];
             }
             if (!string.IsNullOrEmpty(context.Request["filename"])) fn = context.Request["filename"];
+            string folder = Path.GetFullPath(context.Server.MapPath(StormCMSSystem.UploadDir));
+            string path = Path.GetFullPath(context.Server.MapPath(f));
+            if (!path.StartsWith(folder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
+                throw new Exception(string.Format("Soubor '{0}' není ve složce '{1}'", f, StormCMSSystem.UploadDir));
             context.Response.ContentType = "application/octet-stream";
             context.Response.AddHeader("Content-Disposition", "attachment; filename=\"" + fn + "\"");
-            context.Response.TransmitFile(context.Server.MapPath(f));
+            context.Response.TransmitFile(path);
         }
         
         static void proxyUrl(HttpContext context)
@@ -345,6 +349,11 @@ namespace StormCMS
         }
         static void debugInfo(HttpContext context)
         {
+            if (!StormCMSSystem.HasEditorRights(null, "", ""))
+            {
+                context.Response.Write("Nedostatečná oprávnění");
+                return;
+            }
             context.Response.Clear();
             context.Response.ContentType = "text/html; charset=utf-8;";
             context.Response.StatusCode = 200;
@@ -365,8 +374,8 @@ namespace StormCMS
                     if(key != "DebugLog")
                     {
                         if (context.Session[key] == null)
-                            context.Response.Write(key + "=NULL<br>" + Environment.NewLine);
-                        else context.Response.Write(key + "=" + context.Session[key] + "<br>" + Environment.NewLine);
+                            context.Response.Write(HttpUtility.HtmlEncode(key) + "=NULL<br>" + Environment.NewLine);
+                        else context.Response.Write(HttpUtility.HtmlEncode(key) + "=" + HttpUtility.HtmlEncode(context.Session[key].ToString()) + "<br>" + Environment.NewLine);
                     }
                 }
 

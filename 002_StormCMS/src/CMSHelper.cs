@@ -99,15 +99,15 @@ namespace StormCMS
 						// expires after one day.
 						CacheDependency c1 = new CacheDependency(new string[] { file1 });
 
-						// The empty dictionary is cached before it is filled, so a concurrent
-						// request can read it while it is still partly loaded.
-						HttpContext.Current.Cache.Add(CONTEXT_LANGUAGE_DICTIONARY, dict, c1, DateTime.Now.AddDays(1), Cache.NoSlidingExpiration, CacheItemPriority.High, null);
-
 						// Load order sets precedence: admin, then admin_site, then content, each
 						// later file overriding matching keys.
 						loadDictionary(dict, "/admin/dictionary.xml");
 						loadDictionary(dict, "/admin_site/dictionary.xml");
 						loadDictionary(dict, "/content/dictionary.xml");
+
+						// The dictionary is cached only once it is filled, so a concurrent
+						// request never reads it partly loaded.
+						HttpContext.Current.Cache.Add(CONTEXT_LANGUAGE_DICTIONARY, dict, c1, DateTime.Now.AddDays(1), Cache.NoSlidingExpiration, CacheItemPriority.High, null);
 
 						return dict;
 					}

@@ -322,15 +322,16 @@ namespace StormCMS
             {
                 if (standing)
                 {
+                    int added = count;
                     if (!item.Reservations.ContainsKey(reservationId))
                     {
                         item.Reservations.Add(reservationId, new BasketReservation(StormSystem.Binder.GetObject("WM17_Rezervation", reservationId), item.Catalog, priceId, standing, inplace));
                         // A newly added reservation already counts as 1, so one is subtracted
                         // before the remaining count is added. For example, count 3 gives 1 + 2 =
                         // 3.
-                        count--;
+                        added--;
                     }
-                    item.Reservations[reservationId].Count += count;
+                    item.Reservations[reservationId].Count += added;
                 }
                 else
                 {
@@ -863,12 +864,12 @@ namespace StormCMS
             }
 
             /// <summary>
-            /// The generator is seeded with the current second (0 to 59), so calls within the same
-            /// second return the same key. AddProduct retries until the key is unused.
+            /// Each generator gets a seed of its own, so the keys of one product differ. AddProduct
+            /// retries until the key is unused.
             /// </summary>
             internal static string GetItemKey(int id)
             {
-                Random r = new Random(DateTime.Now.TimeOfDay.Seconds);
+                Random r = new Random(Guid.NewGuid().GetHashCode());
                 return id.ToString() + "_" + r.Next(999999);
             }
         }

@@ -276,11 +276,13 @@ namespace StormCMS
         {
             if (pars.Length == 0)
             {
+                Session[string.Format("{0}{1}", prefix, functionName)] = new object[] { "" };
                 return ClientScript.GetPostBackEventReference(c, string.Format("{0}{1}", prefix, functionName));
             }
             else
                 if (pars.Length == 1 && pars[0] is string)
                 {
+                    Session[string.Format("{0}{1}_{2}", prefix, functionName, pars[0])] = pars;
                     return ClientScript.GetPostBackEventReference(c, string.Format("{0}{1}_{2}", prefix, functionName, pars[0]));
                 }
             else
@@ -559,10 +561,10 @@ namespace StormCMS
 
 			string eventArgument = Request.Form[postEventArgumentID];
 
-            //pokud probiha postback a je data Postback_ a je to postback na modul...
+            //pokud probiha postback a je data Postback_ a je to postback na modul, který stránka vydala...
             if (IsPostBack &&
                 !string.IsNullOrEmpty(eventArgument) && 
-                eventArgument.StartsWith(ModulePostbackPrefix))
+                eventArgument.StartsWith(ModulePostbackPrefix) && Session[eventArgument] != null)
             {
                 string functionName = eventArgument.Substring(ModulePostbackPrefix.Length);
                 bool cmsModule = false;

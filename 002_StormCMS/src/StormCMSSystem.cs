@@ -1389,7 +1389,7 @@ namespace StormCMS
                 while (sb.Length > maxSize)
                     sb.Remove(maxSize, sb.Length - maxSize);
 
-                sb.Insert(0, string.Format("{0} <br />\n", msg));
+                sb.Insert(0, string.Format("{0} <br />\n", HttpUtility.HtmlEncode(msg)));
             }
             catch
             {

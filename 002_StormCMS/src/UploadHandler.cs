@@ -339,15 +339,15 @@ namespace StormCMS
 
 			var headers = context.Request.Headers;
 
+			if (context.Request["oneonly"] == "1")
+			{
+				DeleteFiles(getUploadKey(context), context);
+			}
 			if (string.IsNullOrEmpty(headers["X-File-Name"]))
 				UploadWholeFile(context, statuses);
 			else
 				UploadPartialFile(headers["X-File-Name"], context, statuses);
 			Dictionary<string, FilesStatus> sessionStatuses = getSessionStatuses(context);
-			if (context.Request["oneonly"] == "1")
-			{
-				DeleteFiles(getUploadKey(context), context);
-			}
 			foreach (FilesStatus s in statuses)
 			{
 				if (sessionStatuses.ContainsKey(s.VirtualPath))

@@ -19,9 +19,14 @@ namespace StormCMS.Tests
             return (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(json);
         }
 
-        static string getObject(Browser site, string query)
+        /// <summary>An editor's ajax_getobject: the objects as the script reads them.</summary>
+        internal static string getObject(string query)
         {
-            return site.Get("/CMSSystem.aspx?cm_action=ajax_getobject&" + query);
+            using (Browser editor = new Browser())
+            {
+                editor.LogIn("admin", "admin");
+                return editor.Get("/CMSSystem.aspx?cm_action=ajax_getobject&" + query);
+            }
         }
 
         [Fact]
@@ -33,11 +38,24 @@ namespace StormCMS.Tests
                 string reply = site.Get("/CMSSystem.aspx?cm_action=ajax_rating&ObjectName=WM05_Catalog&ObjectId=7010&RatingProperty=Rating&RatingCountProperty=RatingCount&Rating=1");
                 Assert.Contains("\"Count\" : 3,\"RawRating\" : 3}", reply);
 
-                string product = getObject(site, "ObjectName=WM05_Catalog&ObjectId=7010&DataFormat=" + Uri.EscapeDataString("{Code}: {Name}"));
+                string product = getObject("ObjectName=WM05_Catalog&ObjectId=7010&DataFormat=" + Uri.EscapeDataString("{Code}: {Name}"));
                 Assert.Contains("'count' : 1,", product);
                 Assert.Contains("'WM05_Rating' : '3',", product);
                 Assert.Contains("'WM05_RatingCount' : '3',", product);
                 Assert.Contains("'ToString' : 'KOLO-01: Horské kolo Bystřina' }", product);
+                Assert.DoesNotContain("'items'", site.Get("/CMSSystem.aspx?cm_action=ajax_getobject&ObjectName=WM05_Catalog&ObjectId=7010")); // not to a visitor
+            }
+        }
+
+        [Fact]
+        public void AddContact_SignsAnAddressUp_AndOverwritesNoFieldOfAContact()
+        {
+            using (Browser site = new Browser())
+            {
+                string email = "odber" + DateTime.Now.Ticks % 1000000 + "@stormcms.test", add = "/CMSSystem.aspx?cm_action=ajax_addcontact&ModuleKey=newsletter&email=" + email + "&Name=";
+                Assert.Contains("'Status' : 'OK'", site.Get(add + "Eva"));
+                Assert.Contains("'Status' : 'OK'", site.Get(add + "Petr"));
+                Assert.Contains("'WM16_Name' : 'Eva',", getObject("ObjectName=WM16_Contact&DataFilter=" + Uri.EscapeDataString("WM16_Email='" + email + "'")));
             }
         }
 
@@ -89,7 +107,7 @@ namespace StormCMS.Tests
                 site.PostFile("/cz/uvod.html", postback(1), "productsFile", "export.xlsx", xlsx);
                 Assert.Equal(HttpStatusCode.OK, site.Status);
 
-                string products = getObject(site, "ObjectName=WM05_Catalog&DataSort=WM05_Code&DataFilter=" + Uri.EscapeDataString("WM05_Code in ('PRILBA-01','ZVONEK-01')")
+                string products = getObject("ObjectName=WM05_Catalog&DataSort=WM05_Code&DataFilter=" + Uri.EscapeDataString("WM05_Code in ('PRILBA-01','ZVONEK-01')")
                     + "&DataFormat=" + Uri.EscapeDataString("{Code}|{Name}|{PriceWithTax}|{ModuleKey}"));
                 Assert.Contains("'count' : 2,", products);
                 Assert.Contains("'ToString' : 'PRILBA-01|Horská přilba Skála|1300|catalog' }", products);
@@ -105,12 +123,12 @@ namespace StormCMS.Tests
                 string call = "/CMSSystem.aspx?cm_action=callmodule&func=RemoveOrderItem&params=7032";
                 site.Get(call);
                 Assert.Equal(HttpStatusCode.InternalServerError, site.Status);
-                Assert.Contains("'count' : 2,", getObject(site, "ObjectName=WM08_OrderProduct&DataFilter=WM08_WM07_id=7030"));
+                Assert.Contains("'count' : 2,", getObject("ObjectName=WM08_OrderProduct&DataFilter=WM08_WM07_id=7030"));
 
                 site.Get(StormCMSSystem.GetSecureReqest(call));
                 Assert.Equal(HttpStatusCode.OK, site.Status);
-                Assert.Contains("'count' : 1,", getObject(site, "ObjectName=WM08_OrderProduct&DataFilter=WM08_WM07_id=7030"));
-                Assert.Contains("'WM07_PriceWithTax' : '12100',", getObject(site, "ObjectName=WM07_Order&ObjectId=7030"));
+                Assert.Contains("'count' : 1,", getObject("ObjectName=WM08_OrderProduct&DataFilter=WM08_WM07_id=7030"));
+                Assert.Contains("'WM07_PriceWithTax' : '12100',", getObject("ObjectName=WM07_Order&ObjectId=7030"));
             }
         }
     }

@@ -46,7 +46,7 @@ namespace StormCMS.Tests
             using (Browser site = new Browser())
             {
                 string html = site.Get("/content/cz/galerie.aspx");
-                Assert.Contains("<a href=\"/soubory/navod.txt\">Návod k údržbě</a> <span class=\"file-name\">Návod.txt</span>", html);
+                Assert.Contains("<a href=\"/files/soubory/navod.txt\">Návod k údržbě</a> <span class=\"file-name\">Návod.txt</span>", html);
                 string price = Regex.Match(html, "<a href=\"([^\"]+)\">Ceník deštníků</a>").Groups[1].Value;
                 Assert.Contains("Skládací deštník Mini (DST-01): 390 Kč", Encoding.UTF8.GetString(Download(price)));
             }

@@ -38,8 +38,20 @@ namespace StormCMS.Tests
         {
             using (Browser site = new Browser())
             {
-                Assert.Contains("Skládací deštník Mini (DST-01): 390 Kč", site.Get("/CMSSystem.aspx?cm_action=getfile&src=/soubory/cenik.txt%23cenik.txt"));
+                Assert.Contains("Skládací deštník Mini (DST-01): 390 Kč", site.Get("/CMSSystem.aspx?cm_action=getfile&src=/files/soubory/cenik.txt%23cenik.txt"));
                 Assert.Equal(HttpStatusCode.OK, site.Status);
+                Assert.DoesNotContain("ConnectionString", site.Get("/CMSSystem.aspx?cm_action=getfile&src=/web.config")); // only the files of UploadDir
+            }
+        }
+
+        [Fact]
+        public void DebugInfo_ShowsTheSessionToAnEditorOnly()
+        {
+            using (Browser site = new Browser())
+            {
+                Assert.DoesNotContain("<h3>Session</h3>", site.Get("/CMSSystem.aspx?cm_action=debug"));
+                site.LogIn("admin", "admin");
+                Assert.Contains("<h3>Session</h3>", site.Get("/CMSSystem.aspx?cm_action=debug"));
             }
         }
 

@@ -123,6 +123,7 @@ namespace StormCMS.Tests
             string ids = "AB01_id IN ({0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10})";
             Assert.Equal(new[] { "Apple", "Cherry" }, ItemBinder()["AB01_Item"].Where(ids, 1, 30, 31, 32, 33, 34, 35, 36, 37, 38, 3).Order("AB01_id").Objects.Select(o => o["Title"].AsString).ToArray());
             Assert.Equal(new[] { "banana" }, ItemBinder()["AB01_Item"].Where("AB01_id > {0}", 1).Where(ids, 30, 31, 32, 33, 34, 35, 36, 37, 38, 2, 1).Objects.Select(o => o["Title"].AsString).ToArray());
+            Assert.Null(ItemBinder().GetDefinition("AB02_Missing")); // an object that the DataSet does not hold
         }
 
         [Fact]

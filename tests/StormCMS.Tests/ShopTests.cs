@@ -56,13 +56,13 @@ namespace StormCMS.Tests
                 Assert.Contains("Produktů: 1 ", html);
                 Assert.Contains(">Cyklolahev Tok</a>", html);
 
-                string clicks = "/CMSSystem.aspx?cm_action=ajax_getobject&ObjectName=WM05_Catalog&ObjectId=3010";
-                int before = int.Parse(Regex.Match(site.Get(clicks), "'WM05_Clicks' : '(\\d+)'").Groups[1].Value);
+                string clicks = "ObjectName=WM05_Catalog&ObjectId=3010";
+                int before = int.Parse(Regex.Match(AjaxTests.getObject(clicks), "'WM05_Clicks' : '(\\d+)'").Groups[1].Value);
                 html = site.Get("/content/cz/katalog.aspx?catalog=3001&productId=3010");
                 Assert.Contains("<h1>Cyklolahev Proud</h1>", html);
                 Assert.Contains("Objem: 500 ml", html);
                 Assert.Contains("productId=3011\">Cyklolahev Tok</a>", html); // related
-                Assert.Contains("'WM05_Clicks' : '" + (before + 1) + "'", site.Get(clicks));
+                Assert.Contains("'WM05_Clicks' : '" + (before + 1) + "'", AjaxTests.getObject(clicks));
                 html = site.Get("/cz/katalog/kosik-na-lahev.html");
                 Assert.Contains("<option value=\"3015\">Stříbrný (2 ks)</option>", html);
             }
@@ -196,7 +196,7 @@ namespace StormCMS.Tests
                     site.Get(gateway + "&decision=" + decision); // the button of the gateway's page
                     string answer = new Uri(site.Location).PathAndQuery;
                     string html = site.Get(answer);
-                    string paid = "'WM07_PayState' : '1'", state = site.Get("/CMSSystem.aspx?cm_action=ajax_getobject&ObjectName=WM07_Order&ObjectId=" + order);
+                    string paid = "'WM07_PayState' : '1'", state = AjaxTests.getObject("ObjectName=WM07_Order&ObjectId=" + order);
                     if (decision == "accept")
                     {
                         Assert.Contains("Platba byla přijata", html);
@@ -207,7 +207,7 @@ namespace StormCMS.Tests
                         Assert.Contains("Platba nebyla přijata.", html);
                         Assert.DoesNotContain(paid, state);
                         Assert.Contains("Platba nebyla přijata.", site.Get(answer.Replace("PRCODE=30", "PRCODE=0"))); // its signature no longer fits
-                        Assert.DoesNotContain(paid, site.Get("/CMSSystem.aspx?cm_action=ajax_getobject&ObjectName=WM07_Order&ObjectId=" + order));
+                        Assert.DoesNotContain(paid, AjaxTests.getObject("ObjectName=WM07_Order&ObjectId=" + order));
                     }
                 }
             }
@@ -232,7 +232,7 @@ namespace StormCMS.Tests
                 Assert.Contains("Platba přijata", site.Post(Servers.Url("payu") + "/paygw/UTF/NewPayment", form));
 
                 Assert.Contains("Platba přijata – skončena", site.Get("/content/cz/platba-payu-stav.aspx" + query));
-                Assert.Contains("'WM07_PayState' : '1'", site.Get("/CMSSystem.aspx?cm_action=ajax_getobject&ObjectName=WM07_Order&ObjectId=" + order));
+                Assert.Contains("'WM07_PayState' : '1'", AjaxTests.getObject("ObjectName=WM07_Order&ObjectId=" + order));
             }
         }
 
@@ -296,6 +296,8 @@ namespace StormCMS.Tests
                 addToBasket(site, "Count=1&Id=3020&PriceId=3060&Reservation=reservation_reservation_3053");
                 Assert.Contains("Celkem: 2 ks, 540,00 Kč bez DPH, 604,80 Kč s DPH", site.Get("/content/cz/kosik.aspx")); // 240 + 300 Kč and 12 % VAT
             }
+            using (Browser site = new Browser()) // standing places: three persons at each of two
+                Assert.Contains("\"Count\" : 6,", addToBasket(site, "Count=3&Id=3020&PriceId=3060&Standing=1&Reservation=reservation_reservation_3051;reservation_reservation_3053"));
         }
 
         [Fact]

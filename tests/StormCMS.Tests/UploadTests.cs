@@ -69,6 +69,18 @@ namespace StormCMS.Tests
         }
 
         [Fact]
+        public void BlueImpUpload_OfOneFileOnly_KeepsTheSameNameUploadedAgain()
+        {
+            using (Browser site = new Browser())
+            {
+                string upload = "/CMSSystem.html?cm_action=blueimpupload&key=jedna&oneonly=1";
+                site.PostFile(upload, new Dictionary<string, string>(), "files[]", "jedna.txt", new byte[] { 65 });
+                site.PostFile(upload, new Dictionary<string, string>(), "files[]", "jedna.txt", new byte[] { 66 });
+                Assert.Equal("B", site.Get("/CMSSystem.html?cm_action=blueimpupload&key=jedna&f=jedna.txt"));
+            }
+        }
+
+        [Fact]
         public void MultiUploadControl_SavesEachUploadedFileAsARow()
         {
             using (Browser site = new Browser())

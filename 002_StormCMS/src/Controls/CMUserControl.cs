@@ -165,6 +165,12 @@ namespace StormCMS.Controls
             else
             {
                 obj = Binder.GetObject("SD21_User", userId);
+                if (obj != null && userId != Convert.ToInt32(StormCMSSystem.LoggedUser.PrimaryKey) && !StormCMSSystem.HasEditorRights(obj, obj.Name, moduleKey))
+                {
+                    obj = null;
+                    Controls.Add(new LiteralControl("<div class=\"user-not-allowed\">Nemáte právo upravovat tohoto uživatele</div>"));
+                    return;
+                }
             }
             if (obj == null)
             {

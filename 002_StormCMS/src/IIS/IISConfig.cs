@@ -55,8 +55,8 @@ namespace StormCMS.IIS {
                   pool = manager.ApplicationPools.Add(poolName);
                   if (!String.IsNullOrEmpty(netVesion))
                      pool.ManagedRuntimeVersion = netVesion;
-                  site.Applications[0].ApplicationPoolName = poolName;
                }
+               site.Applications[0].ApplicationPoolName = poolName;
             }
          }
          manager.CommitChanges();
