@@ -276,14 +276,16 @@ namespace StormCMS
         {
             if (pars.Length == 0)
             {
-                Session[string.Format("{0}{1}", prefix, functionName)] = new object[] { "" };
-                return ClientScript.GetPostBackEventReference(c, string.Format("{0}{1}", prefix, functionName));
+                string argument = string.Format("{0}{1}", prefix, functionName);
+                Session[argument] = new object[] { "" };
+                return ClientScript.GetPostBackEventReference(c, argument);
             }
             else
                 if (pars.Length == 1 && pars[0] is string)
                 {
-                    Session[string.Format("{0}{1}_{2}", prefix, functionName, pars[0])] = pars;
-                    return ClientScript.GetPostBackEventReference(c, string.Format("{0}{1}_{2}", prefix, functionName, pars[0]));
+                    string argument = string.Format("{0}{1}_{2}", prefix, functionName, pars[0]);
+                    Session[argument] = pars;
+                    return ClientScript.GetPostBackEventReference(c, argument);
                 }
             else
             {               
