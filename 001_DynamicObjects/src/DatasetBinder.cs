@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -143,7 +144,10 @@ namespace DynamicObjects
                 return null;
             dsData res = new dsData();
             res.dv = new DataView(getTable(name));
-            // The key is joined in unquoted, so non-numeric string keys break the filter.
+            // String and GUID keys are quoted.
+            Type keyType = def.Fields[def.KeyName].type;
+            if (keyType == typeof(string) || keyType == typeof(Guid))
+                key = "'" + key.ToString().Replace("'", "''") + "'";
             res.dv.RowFilter = def.KeyName + "=" + key.ToString();
             return res;
         }
@@ -185,12 +189,13 @@ namespace DynamicObjects
                 // The filter "key=MAX(key)" selects the row holding the largest key. The result is
                 // one more than the largest integer key across all tables, or 1 when every table
                 // is empty.
+                if (def.Fields[def.KeyName].type != typeof(int))
+                    continue;
                 DataRow[] res = this.getTable(def.Name).Select(def.KeyName + "=MAX(" + def.KeyName + ")");
                 if (res.Length != 0)
                 {
-                    // The cast assumes the key is in the first column and holds an int.
-                    if (newid < (int)res[0][0])
-                        newid = (int)res[0][0];
+                    if (newid < (int)res[0][def.KeyName])
+                        newid = (int)res[0][def.KeyName];
                 }
             }
             newid = newid + 1;
@@ -209,7 +214,7 @@ namespace DynamicObjects
                 if (r.Length == 0)
                     res = 1;
                 else
-                    res = (int)r[0][0] + 1;
+                    res = (int)r[0][def.KeyName] + 1;
             }
             if (res != null)
                 obj[def.KeyName].Value = res;
@@ -291,10 +296,14 @@ namespace DynamicObjects
                 string where = ((SqlSelect)select).whereString;
                 foreach (SelectParam param in ((SqlSelect)select).DBParameters.OrderByDescending(x => x.Name.Length))
                 {
-                    if (param.Value.GetType() == typeof(string))
+                    if (param.Value == null || Convert.IsDBNull(param.Value))
+                        where = where.Replace(param.Name, "NULL");
+                    else if (param.Value is string || param.Value is Guid)
                         where = where.Replace(param.Name, "'" + param.Value.ToString().Replace("'", "''") + "'");
+                    else if (param.Value is DateTime)
+                        where = where.Replace(param.Name, "#" + Convert.ToString(param.Value, CultureInfo.InvariantCulture) + "#");
                     else
-                        where = where.Replace(param.Name, param.Value.ToString());
+                        where = where.Replace(param.Name, Convert.ToString(param.Value, CultureInfo.InvariantCulture));
                 }
                 dv.RowFilter = where;
                 dv.Sort = ((SqlSelect)select).sortString;

@@ -455,7 +455,7 @@ namespace StormCMS
                 }
             }
             // Reads every posted field whose name ends with "CountEdit_" plus an item key and
-            // applies it as the new count. A non-numeric value makes int.Parse throw.
+            // applies it as the new count. An empty or non-numeric value leaves the count as it is.
             if (e.EventName.ToLower() == "oncountbasket")
             {
                 foreach (string key in items.Keys)
@@ -464,8 +464,8 @@ namespace StormCMS
                     {
                         if (formKey.EndsWith("CountEdit_" + key))
                         {
-                            int newCount = int.Parse(e.Page.Request.Form[formKey]);
-                            if (newCount != items[key].Count)
+                            int newCount;
+                            if (int.TryParse(e.Page.Request.Form[formKey], out newCount) && newCount != items[key].Count)
                             {
                                 items[key].Count = newCount;
                             }
@@ -767,6 +767,12 @@ namespace StormCMS
                         }
                         else
                         {
+                            // The product's own tax rate replaces the default rate, as in Price.
+                            double dph = Convert.ToDouble(StormCMSSystem.Settings[CMSSettings.SettingsType.Dph]);
+                            if (Catalog != null && !Catalog["WM28_id"].IsNullOrDBNull)
+                            {
+                                dph = Catalog["WM28_id"].LinkObject["WM28_Rate"].AsDoubleN;
+                            }
                             if (catalogVariant != null)
                             {
 
@@ -776,7 +782,7 @@ namespace StormCMS
                                     {
                                         // Only a net variant price is known, so tax is added. For
                                         // example, 100 at 21 percent gives 121.
-                                        return countDiscount(catalogVariant["Price"].AsDoubleN * (100 + Convert.ToDouble(StormCMSSystem.Settings[CMSSettings.SettingsType.Dph])) / 100);
+                                        return countDiscount(catalogVariant["Price"].AsDoubleN * (100 + dph) / 100);
                                     }
                                     else
                                     {
@@ -792,7 +798,7 @@ namespace StormCMS
                                     // product itself carries only a net price.
                                     if (Catalog["PriceWithTax"].AsDoubleN == 0 && Catalog["Price"].AsDoubleN != 0)
                                     {
-                                        return countDiscount(productVariant.FinalPrice * (100 + Convert.ToDouble(StormCMSSystem.Settings[CMSSettings.SettingsType.Dph])) / 100);
+                                        return countDiscount(productVariant.FinalPrice * (100 + dph) / 100);
                                     }
                                     else
                                     {
@@ -803,7 +809,7 @@ namespace StormCMS
 
                             if (Catalog["PriceWithTax"].AsDoubleN == 0 && Catalog["Price"].AsDoubleN != 0)
                             {
-                                return countDiscount(Catalog["Price"].AsDoubleN * (100 + Convert.ToDouble(StormCMSSystem.Settings[CMSSettings.SettingsType.Dph])) / 100);
+                                return countDiscount(Catalog["Price"].AsDoubleN * (100 + dph) / 100);
                             }
                             else
                             {

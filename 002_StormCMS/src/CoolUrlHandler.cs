@@ -176,12 +176,12 @@ namespace StormCMS
                 if (physicalPath.StartsWith("%"))
                 {
                     //poslat redirect
-                    context.Response.Redirect(physicalPath.Substring(1), true);
+                    context.Response.Redirect(physicalPath.Substring(1) + (String.IsNullOrEmpty(strQueryString) ? "" : "?" + strQueryString), true);
                     return;
                 }
                 else if (physicalPath.StartsWith("#"))
                 {
-                    context.Server.Transfer(physicalPath.Substring(1));
+                    context.Server.Transfer(physicalPath.Substring(1) + (String.IsNullOrEmpty(strQueryString) ? "" : "?" + strQueryString));
                     return;
                 }
                 else
@@ -201,9 +201,9 @@ namespace StormCMS
                     //pridani puvodnich querystringu
                     foreach (string key in context.Request.QueryString.Keys)
                     {
-                        if (strQueryString != null && key != null && strQueryString.ToLower().IndexOf(key.ToLower() + "=") < 0)
+                        if (strQueryString != null && key != null && ("&" + strQueryString.ToLower()).IndexOf("&" + key.ToLower() + "=") < 0)
                         {
-                            strQueryString += string.Format("{0}{1}={2}", strQueryString.Length > 0 ? "&" : "", key, context.Request.QueryString[key]);
+                            strQueryString += string.Format("{0}{1}={2}", strQueryString.Length > 0 ? "&" : "", HttpUtility.UrlEncode(key), HttpUtility.UrlEncode(context.Request.QueryString[key]));
                         }
                     }
 
@@ -775,7 +775,7 @@ namespace StormCMS
                     group = Convert.ToInt32(e.Element("group").Value);
                     itemname = e.Element("itemname").Value;
 
-                    addnumber = 0;
+                    addnumber = -1;
                     if (e.Element("addnumber") != null && e.Element("addnumber").Value != "")
                     {
                         addnumber = Convert.ToInt32(e.Element("addnumber").Value);

@@ -895,7 +895,11 @@ namespace StormCMS
             {
                 for (int i = 0; i < dt.Columns.Count; i++)
                 {
-                    Response.Write(dr[i].ToString());
+                    // A value with the separator, a quote or a line break is quoted, its quotes doubled.
+                    String value = dr[i].ToString();
+                    if (value.IndexOfAny(new char[] { ';', '"', '\r', '\n' }) > -1)
+                        value = "\"" + value.Replace("\"", "\"\"") + "\"";
+                    Response.Write(value);
                     Response.Write(";");
                 }
                 Response.Write(System.Environment.NewLine);

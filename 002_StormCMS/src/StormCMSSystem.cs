@@ -947,7 +947,7 @@ namespace StormCMS
 
         public static string GetCachedImageURL(string imgUrl, int imgWidth, int imgHeight, string watermark, bool oversize)
         {
-            return GetCachedImageURL(imgUrl, imgWidth, imgHeight, "", oversize, null);
+            return GetCachedImageURL(imgUrl, imgWidth, imgHeight, watermark, oversize, null);
         }
 
         /// <summary>
@@ -1028,7 +1028,7 @@ namespace StormCMS
                         watermark = " ";
                 }
                 //zajisteni watermarku
-                if (!string.IsNullOrEmpty(watermark))
+                if (!string.IsNullOrEmpty(watermark) && watermark != "none")
                 {
                     Graphics gr = System.Drawing.Graphics.FromImage(im);
                     int w = im.Width;
@@ -1632,7 +1632,6 @@ namespace StormCMS
         {
             while (text.Contains("&amp;"))
                 text = text.Replace("&amp;", "&");
-            text = text.Replace("&", "&amp;");
             return HttpContext.Current.Server.HtmlEncode(text);
         }
 
@@ -1890,7 +1889,7 @@ namespace StormCMS
                 Directory.CreateDirectory(HttpContext.Current.Server.MapPath(ImageCachePath));
 
             IDataBinder systemBinder = null;
-            if (SystemConnectionString != null)
+            if (systemConnection != null)
             {
                 systemBinder = new SqlDBDataBinder(systemConnection);
                 systemBinder.DefaultFilter = "#PREFIX#activity=1";

@@ -118,9 +118,7 @@ namespace EvnoTia
                 if (rr != null) result.CombineWith(rr, true);
             }
 
-            // The tree-node rights are read for LoggedUser, not for the user passed in, so the two
-            // must be the same user for a consistent result.
-            rr = StormSystem.LoggedUser.GetRights("SD11_Tree:" + TreeID, true);
+            rr = user.GetRights("SD11_Tree:" + TreeID, true);
             if (rr != null) result.CombineWith(rr, true);
 
             // When ObjectDef is null, rr still holds the tree-node rights, so the check below
@@ -581,11 +579,11 @@ namespace EvnoTia
                     bool zm = false;
                     foreach (DProperty prop in obj.Properties)
                     {
-                        if (prop.Changed && prop.ValueBeforeChange != null && !prop.Calculated && !prop.Localized)
+                        if (prop.Changed && !prop.Calculated && !prop.Localized)
                         {
                             zm = true;
                             if (prop.Field.DataType != FieldType.BinaryData || FullChangeLog)
-                                value += prop.Name + "=" + prop.ValueBeforeChange.ToString().Replace(";", "\\x3B") + ";";
+                                value += prop.Name + "=" + Convert.ToString(prop.ValueBeforeChange).Replace(";", "\\x3B") + ";";
                         }
                     }
                     // No row is written when nothing logged actually changed.

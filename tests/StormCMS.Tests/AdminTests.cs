@@ -22,7 +22,7 @@ namespace StormCMS.Tests
         }
 
         /// <summary>The address of a link of the page, found by its text.</summary>
-        static string Link(string html, string text)
+        internal static string Link(string html, string text)
         {
             Match m = Regex.Match(html, "href=\"([^\"]+)\"[^>]*>" + Regex.Escape(text) + "<");
             Assert.True(m.Success, "no link " + text);

@@ -127,13 +127,8 @@ namespace StormCMS.Tests
             Assert.Equal(new[] { "A", "B" }, web.SubItems.Select(i => i.Title).ToArray());
             Assert.Equal("SD21_IsGroup=1", web.SubItems[0].Params["Filter"]);   // as SystemMenu asks for it
 
-            StormSystem.LoggedUser = jana;
-            try
-            {
-                Assert.Equal(RightsType.Allow, admin.SubItems[1].GetUserRights(jana).Write); // SD11_Tree:3 for the Editors
-                Assert.Equal(RightsType.Deny, admin.SubItems[0].GetUserRights(jana).Write);  // her own SD21_User record
-            }
-            finally { StormSystem.LoggedUser = null; }
+            Assert.Equal(RightsType.Allow, admin.SubItems[1].GetUserRights(jana).Write); // SD11_Tree:3 for the Editors, with nobody logged in
+            Assert.Equal(RightsType.Deny, admin.SubItems[0].GetUserRights(jana).Write);  // her own SD21_User record
         }
 
         [Fact]
@@ -164,6 +159,12 @@ namespace StormCMS.Tests
             StormSystem.LogChanges(u, binder);
             DObject log = binder["S000_ChangeLog"].Where("S000_RecId={0} AND S000_ChangeType=2", u.PrimaryKey).Objects.Single();
             Assert.Equal("SD21_FullName=Old name;", log["Data"].AsString);
+            DObject filled = binder.GetObject("SD21_User", save("SD21_User", "UserName=filler;FullName=Filler").PrimaryKey);
+            filled["FullName"].Value = null; // emptied and saved, then filled again
+            filled.Save();
+            filled["FullName"].Value = "Filler";
+            StormSystem.LogChanges(filled, binder);
+            Assert.Equal("SD21_FullName=;", binder["S000_ChangeLog"].Where("S000_RecId={0} AND S000_ChangeType=2", filled.PrimaryKey).Objects.Single()["Data"].AsString);
 
             StormSystem.OnBeforeDetail += (s, e) => { if (e.Definition.Name == "SD21_User") e.Actions.Add(new StormUserAction("Reset", null)); };
             var actions = new List<StormUserAction>();

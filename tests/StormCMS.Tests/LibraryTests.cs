@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using DynamicObjects;
 using GlobalLib;
@@ -124,6 +125,36 @@ namespace StormCMS.Tests
             Assert.Equal(new[] { "Apple", "Cherry" }, ItemBinder()["AB01_Item"].Where(ids, 1, 30, 31, 32, 33, 34, 35, 36, 37, 38, 3).Order("AB01_id").Objects.Select(o => o["Title"].AsString).ToArray());
             Assert.Equal(new[] { "banana" }, ItemBinder()["AB01_Item"].Where("AB01_id > {0}", 1).Where(ids, 30, 31, 32, 33, 34, 35, 36, 37, 38, 2, 1).Objects.Select(o => o["Title"].AsString).ToArray());
             Assert.Null(ItemBinder().GetDefinition("AB02_Missing")); // an object that the DataSet does not hold
+        }
+
+        [Fact]
+        public void DatasetBinder_ReadsAStringKey_AKeyNotInTheFirstColumn_AndFiltersByDateNumberAndNull()
+        {
+            DatasetBinder binder = ItemBinder();
+            DataTable codes = binder.DataSet.Tables.Add("AB02_Code");
+            codes.Columns.Add("AB02_id", typeof(string));
+            codes.Columns.Add("AB02_activity", typeof(int));
+            codes.Rows.Add("CZ-1", 1);
+            DataTable notes = binder.DataSet.Tables.Add("AB03_Note");
+            notes.Columns.Add("AB03_Text", typeof(string));
+            notes.Columns.Add("AB03_id", typeof(int));
+            notes.Columns.Add("AB03_activity", typeof(int));
+            notes.Columns.Add("AB03_Date", typeof(DateTime));
+            notes.Rows.Add("first", 9, 1, new DateTime(2026, 12, 24));
+
+            Assert.Equal("CZ-1", binder.GetObject("AB02_Code", "CZ-1").PrimaryKey);
+            Assert.Equal(10, binder.NewObject("AB03_Note").PrimaryKey);
+            Assert.Equal(10, binder.GetNewId()); // one more than the largest int key of the three tables
+
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("cs-CZ"); // as the site runs: a decimal comma, dates as 24.12.2026
+            try
+            {
+                Assert.Single(binder["AB03_Note"].Where("AB03_Date={0}", new DateTime(2026, 12, 24)).Objects);
+                Assert.Equal(new[] { "Apple" }, binder["AB01_Item"].Where("AB01_Price={0}", 12.5m).Objects.Select(o => o["Title"].AsString).ToArray());
+                Assert.Single(binder["AB03_Note"].Where("AB03_Text={0} OR AB03_id=9", (object)null).Objects);
+            }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         [Fact]

@@ -93,6 +93,31 @@ namespace StormCMS.Tests
                 html = site.Get("/content/cz/kosik.aspx");
                 Assert.DoesNotContain("Košík na lahev", html);
                 Assert.Contains("Celkem: 3 ks, 600,00 Kč bez DPH, 726,00 Kč s DPH", html);
+
+                html = site.Get("/content/cz/kosik-nv.aspx"); // a count left empty there keeps the item's count
+                site.Post("/content/cz/kosik-nv.aspx", Browser.PostBack(html, "basket", "OnCountBasket", Regex.Match(html, "name=\"(basketCountEdit_3010_\\d+)\"").Groups[1].Value, ""));
+                Assert.Equal(HttpStatusCode.Found, site.Status);
+                Assert.Contains("Celkem: 3 ks, 726,00 Kč s DPH", site.Get("/content/cz/kosik-nv.aspx"));
+            }
+        }
+
+        [Fact]
+        public void Product_WithANetPriceOnly_IsTaxedAtItsOwnRate_AndFedUnderItsName()
+        {
+            string code = "PRG-" + DateTime.Now.Ticks % 100000000;
+            using (Browser editor = new Browser())
+            {
+                editor.LogIn("admin", "admin");
+                string create = AdminTests.Link(editor.Get(AdminTests.Menu(editor, "Produkty")), "<div class=\"newObject\">&nbsp;</div>"), html = editor.Get(create);
+                editor.Post(create, AdminTests.Fields(html, AdminTests.Name(html, "WM05_ModuleKey"), "catalog", AdminTests.Name(html, "WM05_Name"), "Program & CD", AdminTests.Name(html, "WM05_Code"), code,
+                    AdminTests.Name(html, "WM05_Price"), "100", AdminTests.Name(html, "WM05_WM28_id"), "3090", AdminTests.Name(html, "_Button_save"), "Uložit"));
+                Assert.Equal(HttpStatusCode.Found, editor.Status);
+            }
+            string id = Regex.Match(AjaxTests.getObject("ObjectName=WM05_Catalog&DataFilter=" + Uri.EscapeDataString("WM05_Code='" + code + "'")), "'WM05_id' : '(\\d+)'").Groups[1].Value;
+            using (Browser site = new Browser())
+            {
+                Assert.Contains("\"Price\" : \"   112,0\"", addToBasket(site, "Count=1&Id=" + id)); // 100 Kč and its 12 % VAT
+                Assert.Contains("<PRODUCTNAME>Program &amp; CD</PRODUCTNAME>", site.Get("/CMSSystem.aspx?cm_action=zbozi_cz&rebuild=1"));
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Xml.Linq;
 using Xunit;
 
 namespace StormCMS.Tests
@@ -84,6 +85,16 @@ namespace StormCMS.Tests
                 using (Browser site = new Browser()) { site.Get("/cz/o-nas.html"); return site.Status; }
             }).ToArray();
             Assert.All(codes, c => Assert.Equal(HttpStatusCode.OK, c));
+        }
+
+        [Fact]
+        public void NiceUrlRule_PutsAGroupOfTextIntoItsTarget()
+        {
+            CoolUrlHandler.CoolRule rule = new CoolUrlHandler.CoolRule(XElement.Parse("<rule><regex>^/(\\w+)/jazyk\\.html$</regex><targetfile>/content/{#0}/content.aspx?id=21</targetfile>"
+                + "<rulegroup><group>1</group><itemname>lang</itemname></rulegroup></rule>"));
+            Assert.True(rule.DoMatch("/cz/jazyk.html"));
+            Assert.Equal("/content/cz/content.aspx?id=21", rule.TargetFile);
+            Assert.Equal("cz", rule.ContextItems["lang"]);
         }
     }
 }

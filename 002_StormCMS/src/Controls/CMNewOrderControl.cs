@@ -948,6 +948,7 @@ namespace StormCMS.Controls
 
                         if (!order.Save())
                         {
+                            Binder.RollBackTransaction(t);
                             StormCMSSystem.AddClientMessage(Page, order.Binder.GetLastMessage().Replace(Environment.NewLine, ""), "", MessageTimeout);
                             return;
                         }

@@ -214,7 +214,7 @@ namespace StormCMS.Controls
             {
                 string eventArgument = Page.Request.Form["__EVENTARGUMENT"];
                 string eventTarget = Page.Request.Form["__EVENTTARGET"];
-                if (eventTarget.Substring(eventTarget.LastIndexOf("$") + 1) == ID && HasEditorRights("WM40_UniBox"))
+                if (eventTarget != null && eventTarget.Substring(eventTarget.LastIndexOf("$") + 1) == ID && HasEditorRights("WM40_UniBox"))
                 {
                     processPostBack( eventArgument);
                 }

@@ -1043,7 +1043,7 @@ namespace StormCMS.Controls
                     break;
             }
             path = this.Page.MapPath("~/AdminTemplates/" + objectName + ".html");
-            if (language != "" && language != "cz")
+            if (language != "" && language != "cz" && File.Exists(this.Page.MapPath("~/AdminTemplates/" + language + "/" + objectName + ".html")))
             {
                 path = this.Page.MapPath("~/AdminTemplates/" + language + "/" + objectName + ".html");
             }

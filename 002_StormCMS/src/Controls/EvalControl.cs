@@ -173,7 +173,8 @@ namespace StormCMS.Controls {
 
                     break;
                 case EvalType.SecureRequest:
-                    Controls.Add(new LiteralControl(string.Format(format, StormCMSSystem.GetSecureReqest(source))));
+                    // The numeric mask of Numeric has no placeholder; the request is then shown alone.
+                    Controls.Add(new LiteralControl(string.Format(format.Contains("{0") ? format : "{0}", StormCMSSystem.GetSecureReqest(source))));
                     break;
 			}
 			

@@ -421,13 +421,15 @@ namespace StormCMS.Controls {
             CMSHelper.AddControl(this);
             
             // Both partial updates and client callbacks need a ScriptManager. One is created if
-            // absent and stored in Page.Items under its type so later lookups find it.
+            // absent, stored in Page.Items under its type so later lookups find it, and added to
+            // the form once the page's controls are initialised.
             if (allowPartialUpdate || allowClientCallBack) {
-                ScriptManager sm = ScriptManager.GetCurrent(Page);
+                ScriptManager sm = ScriptManager.GetCurrent(Page) ?? (ScriptManager)Page.Items[typeof(ScriptManager)];
                 if (sm == null) {
                     sm = new ScriptManager();
                     sm.Services.Add(new ServiceReference("/CMSService.asmx"));
                     Page.Items[typeof(ScriptManager)] = sm;
+                    Page.InitComplete += (sender, args) => Page.Form.Controls.AddAt(0, sm);
                 } // potrebuje partial update i kdyz manager existuje, jinak se to nikdy nenastavi a partial update ze zakazanym partial updatem nefunguje
                 if (!sm.EnablePartialRendering) sm.EnablePartialRendering = true; // Mono refuses any set once the page's manager is initialised
             }
@@ -652,8 +654,7 @@ namespace StormCMS.Controls {
                 return true;
             }
 
-            // Substring(5) throws for names shorter than five characters.
-            if (arrFields.IndexOf(field.Name.Substring(5)) > -1) {
+            if (field.Name.Length >= 5 && arrFields.IndexOf(field.Name.Substring(5)) > -1) {
                 return true;
             }
 
