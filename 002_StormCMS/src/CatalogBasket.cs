@@ -636,6 +636,19 @@ namespace StormCMS
 
             internal double price = -1;
             /// <summary>
+            /// The product's own tax rate when one is linked, else the default rate from settings.
+            /// </summary>
+            private double Dph
+            {
+                get
+                {
+                    if (Catalog != null && !Catalog["WM28_id"].IsNullOrDBNull)
+                        return Catalog["WM28_id"].LinkObject["WM28_Rate"].AsDoubleN;
+                    return Convert.ToDouble(StormCMSSystem.Settings[CMSSettings.SettingsType.Dph]);
+                }
+            }
+
+            /// <summary>
             /// Cena za produkt(y) bez daně
             /// </summary>
             public double Price
@@ -652,13 +665,6 @@ namespace StormCMS
                     else
                     {
 
-                        // The product's own tax rate replaces the default rate from settings when
-                        // one is linked.
-                        double dph = Convert.ToDouble(StormCMSSystem.Settings[CMSSettings.SettingsType.Dph]);
-                        if (Catalog != null && !Catalog["WM28_id"].IsNullOrDBNull)
-                        {
-                            dph = Catalog["WM28_id"].LinkObject["WM28_Rate"].AsDoubleN;
-                        }
                         if (reservations.Count > 0)
                         {
                             double ret = 0;
@@ -679,7 +685,7 @@ namespace StormCMS
                                 {
                                     double total = count * catalogVariant["PriceWithTax"].AsDoubleN;
                                     // odstraneni dph
-                                    total = total * 100 / (100 + dph);
+                                    total = total * 100 / (100 + Dph);
                                     return countDiscount(total);
                                 }
                                 else
@@ -700,7 +706,7 @@ namespace StormCMS
                         {
                             // Tax is removed with the product's rate. For example, 2 pieces at 242
                             // with 21 percent give 2 * 242 / 121 * 100 = 400.
-                            return countDiscount(count * Catalog["PriceWithTax"].AsDoubleN / (100 + dph) * 100);
+                            return countDiscount(count * Catalog["PriceWithTax"].AsDoubleN / (100 + Dph) * 100);
                         }
                         else
                         {
@@ -767,12 +773,6 @@ namespace StormCMS
                         }
                         else
                         {
-                            // The product's own tax rate replaces the default rate, as in Price.
-                            double dph = Convert.ToDouble(StormCMSSystem.Settings[CMSSettings.SettingsType.Dph]);
-                            if (Catalog != null && !Catalog["WM28_id"].IsNullOrDBNull)
-                            {
-                                dph = Catalog["WM28_id"].LinkObject["WM28_Rate"].AsDoubleN;
-                            }
                             if (catalogVariant != null)
                             {
 
@@ -782,7 +782,7 @@ namespace StormCMS
                                     {
                                         // Only a net variant price is known, so tax is added. For
                                         // example, 100 at 21 percent gives 121.
-                                        return countDiscount(catalogVariant["Price"].AsDoubleN * (100 + dph) / 100);
+                                        return countDiscount(catalogVariant["Price"].AsDoubleN * (100 + Dph) / 100);
                                     }
                                     else
                                     {
@@ -798,7 +798,7 @@ namespace StormCMS
                                     // product itself carries only a net price.
                                     if (Catalog["PriceWithTax"].AsDoubleN == 0 && Catalog["Price"].AsDoubleN != 0)
                                     {
-                                        return countDiscount(productVariant.FinalPrice * (100 + dph) / 100);
+                                        return countDiscount(productVariant.FinalPrice * (100 + Dph) / 100);
                                     }
                                     else
                                     {
@@ -809,7 +809,7 @@ namespace StormCMS
 
                             if (Catalog["PriceWithTax"].AsDoubleN == 0 && Catalog["Price"].AsDoubleN != 0)
                             {
-                                return countDiscount(Catalog["Price"].AsDoubleN * (100 + dph) / 100);
+                                return countDiscount(Catalog["Price"].AsDoubleN * (100 + Dph) / 100);
                             }
                             else
                             {
