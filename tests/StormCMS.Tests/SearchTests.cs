@@ -38,7 +38,7 @@ namespace StormCMS.Tests
                 Assert.Contains("<h1>Nová kolekce deštníků</h1>", site.Get(Regex.Match(html, "<a href=\"([^\"]+)\">\\d+\\. Nová kolekce deštníků<").Groups[1].Value));
                 html = site.Get("/content/cz/hledani.aspx?searchstring=cykl");
                 Assert.Contains("Produktů: 3 ", site.Get(Regex.Match(html, "<a href=\"([^\"]+)\">\\d+\\. Cyklistické doplňky<").Groups[1].Value));
-                Assert.Contains("Kód: LAH-01", site.Get(Regex.Match(html, "<a href=\"([^\"]+)\">\\d+\\. Cyklolahev Proud<").Groups[1].Value));
+                Assert.Contains("Kód: LAH-02", site.Get(Regex.Match(html, "<a href=\"([^\"]+)\">\\d+\\. Cyklolahev Tok<").Groups[1].Value)); // not Proud, whose clicks ShopTests counts
             }
         }
     }
