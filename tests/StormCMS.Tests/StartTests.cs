@@ -8,6 +8,7 @@ using Xunit;
 namespace StormCMS.Tests
 {
     /// <summary>The site starts on PostgreSQL and serves its pages by nice URL.</summary>
+    [Collection("alone")]
     public class StartTests
     {
         const string menu = "<a href=\"/content/cz/uvod.html\">Úvod</a>";
@@ -72,7 +73,7 @@ namespace StormCMS.Tests
             {
                 site.Get("/cz/uvod.html");
                 site.Get("/cz/uvod.html");
-                // other tests' pages may compile meanwhile, so one of a few views must add nothing
+                // one of a few views must add nothing
                 Assert.Contains(0, Enumerable.Range(0, 5).Select(_ => { int before = compiledAssemblies(); site.Get("/cz/uvod.html"); return compiledAssemblies() - before; }).ToList());
             }
         }
@@ -97,4 +98,8 @@ namespace StormCMS.Tests
             Assert.Equal("cz", rule.ContextItems["lang"]);
         }
     }
+
+    /// <summary>StartTests counts the templates that the whole site compiles, so no other class runs beside it.</summary>
+    [CollectionDefinition("alone", DisableParallelization = true)]
+    public class AloneCollection { }
 }
