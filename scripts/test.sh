@@ -47,6 +47,8 @@ set +e
 mono "$runner" tests/StormCMS.Tests/bin/Debug/net48/StormCMS.Tests.dll -noshadow -nologo | tee "$RUN_DIR/xunit.log"
 rc=${PIPESTATUS[0]}
 set -e
+# what the site's host reported of a request that failed in it, or of its own stop
+grep -A4 -E "ERROR PROCESSING REQUEST|Failed to process connection|Unhandled Exception|Native Crash" "$RUN_DIR/nginx-$SITE_PORT/fastcgi.log" | tail -n 20 || true
 summary=$(grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$RUN_DIR/xunit.log" | tail -n 1)
 read -r total errors failed skipped <<<"$(echo "$summary" | grep -oE '[0-9]+' | tr '\n' ' ')"
 echo "$((total - errors - failed - skipped)) passed, $((failed + errors)) failed, ${skipped} skipped"
