@@ -995,9 +995,11 @@ namespace StormCMS
             if (!File.Exists(imgFile))
                 return "file not found: " + imgUrl;
 
+            Image im = null;
             try
             {
-                Image im = new Bitmap(Image.FromFile(imgFile));
+                using (Image source = Image.FromFile(imgFile))
+                    im = new Bitmap(source);
                 //original, desired image size
                 if (oversize)
                 {
@@ -1010,7 +1012,8 @@ namespace StormCMS
                         imgHeight = (int)(imgWidth / ratioOrig);
                 }
 
-                im = ResizeImage(im, imgWidth, imgHeight);
+                using (Image original = im)
+                    im = ResizeImage(original, imgWidth, imgHeight);
 
                 int minimageWaterMarkSize = 400;
                 if (string.IsNullOrEmpty(watermark) && watermark != "none" && !string.IsNullOrEmpty(Settings["Watermark.Text"]))
@@ -1139,6 +1142,7 @@ namespace StormCMS
                         gr.DrawString(watermark, font, blackBrush, new PointF(textX + 1, textY + 1), drawFormat);
                         gr.DrawString(watermark, font, whiteBrush, new PointF(textX , textY), drawFormat);
                     }
+                    gr.Dispose();
                 }
 
                 EncoderParameters ep = new EncoderParameters(1);
@@ -1165,6 +1169,11 @@ namespace StormCMS
             {
                 LogException(new Exception("Chyba obrázku: '" + imgFile + "'", ex));
                 return GetCachedImageURL("notfound", imgWidth, imgHeight);
+            }
+            finally
+            {
+                if (im != null)
+                    im.Dispose();
             }
             return cacheUrl.ToLower();
         }
@@ -2655,7 +2664,7 @@ namespace StormCMS
             if (!string.IsNullOrEmpty(post))
             {
                 wr.Method = "POST";
-                wr.ContentLength = post.Length;
+                wr.ContentLength = Encoding.UTF8.GetByteCount(post);
                 using (StreamWriter sw = new StreamWriter(wr.GetRequestStream()))
                 {
                     sw.Write(post);

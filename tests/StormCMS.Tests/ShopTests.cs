@@ -174,6 +174,8 @@ namespace StormCMS.Tests
                 editor.LogIn("admin", "admin");
                 string html = editor.Get("/content/cz/objednavky.aspx");
                 string page = "/content/cz/objednavky.aspx?id=" + Regex.Match(html, "<a href=\"\\?id=(\\d+)\">[^<]*</a> [^<]* Eva Malá " + email).Groups[1].Value;
+                html = editor.Post(page, Browser.PostBack(editor.Get(page), "order", "SendClick", "order$Edit_OrderState", "odeslaná"));
+                Assert.Contains("Chybně zadaná hodnota pro 'Stav objednávky'", html);
                 html = editor.Post(page, Browser.PostBack(editor.Get(page), "order", "SendClick", "order$Edit_OrderState", "20"));
                 Assert.Contains("je uložena.\")", html);
                 Assert.NotNull(Servers.WaitForMail(m => m.EnvelopeTo == email && m.Subject.EndsWith(" byla odeslána")));

@@ -1282,7 +1282,8 @@ namespace StormCMS.Controls {
             string errors = "";
             
             
-            DObjectDetail.UpdateObject(this, obj, ref errors, new string[] { prefix });
+            if (!DObjectDetail.UpdateObject(this, obj, ref errors, new string[] { prefix }))
+                throw new Exception(errors);
 
         }
 
