@@ -255,3 +255,29 @@ INSERT INTO WM17_Rezervation (WM17_id, WM17_WM17_id, WM17_Title, WM17_Left, WM17
 INSERT INTO WM13_Property (WM13_id, WM13_ObjectName, WM13_Name, WM13_Required) VALUES
   (3070, 'WM07_Order', 'Name', 1),
   (3071, 'WM07_Order', 'Email', 1);
+-- The nice URLs that the site makes at the first view of the pages, articles, galleries, categories and
+-- products above (StormCMSSystem.GetCoolUrl), made ahead, so that two first views at once don't both make one.
+INSERT INTO WM24_NiceUrl (WM24_id, WM24_L_id, WM24_Object, WM24_NiceUrl) VALUES
+  (9100, 1010, 'WM01_Menu', 'oteviraci-doba'),
+  (9101, 1011, 'WM01_Menu', 'kde-nas-najdete'),
+  (9102, 1101, 'WM02_Article', 'novy-web'),
+  (9103, 1102, 'WM02_Article', 'oteviraci-doba'),
+  (9104, 1103, 'WM02_Article', 'nove-kategorie'),
+  (9105, 1104, 'WM02_Article', 'pripravovany-clanek'),
+  (9106, 1105, 'WM02_Article', 'letni-provoz'),
+  (9107, 4000, 'WM02_Article', 'nova-kolekce-destniku'),
+  (9108, 4030, 'WM03_Gallery', 'mesto-v-desti'),
+  (9109, 4031, 'WM03_Gallery', 'les-po-desti'),
+  (9110, 1201, 'WM04_Tree', 'knihy'),
+  (9111, 1202, 'WM04_Tree', 'hudba'),
+  (9112, 1203, 'WM04_Tree', 'romany'),
+  (9113, 1204, 'WM04_Tree', 'poezie'),
+  (9114, 1205, 'WM04_Tree', 'historicke-romany'),
+  (9115, 3002, 'WM04_Tree', 'vstupenky'),
+  (9116, 4010, 'WM04_Tree', 'doplnky-do-deste'),
+  (9117, 7001, 'WM04_Tree', 'jizdni-kola'),
+  (9118, 3013, 'WM05_Catalog', 'cyklolahev-vodopad'),
+  (9119, 3020, 'WM05_Catalog', 'koncert-jaro'),
+  (9120, 4020, 'WM05_Catalog', 'skladaci-destnik-mini'),
+  (9121, 8010, 'WM05_Catalog', 'konvice-lednacek'),
+  (9122, 8011, 'WM05_Catalog', 'kavovar-ledovec');
