@@ -106,9 +106,7 @@ http {
   }
 }
 NGINX
-  # preemptive suspend: under Mono 6.8's default (hybrid), a Response.End's thread abort now and then
-  # outlives its Thread.ResetAbort and fails a later request ("Unable to reset abort because no abort was requested")
-  (cd "$site" && MONO_IOMAP=all MONO_THREADS_SUSPEND=preemptive exec fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:$fcgi \
+  (cd "$site" && MONO_IOMAP=all exec fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:$fcgi \
      > "$conf/fastcgi.log" 2>&1) &
   echo $! > "$conf/fastcgi.pid"
   nginx -c "$conf/nginx.conf"

@@ -128,7 +128,7 @@ namespace StormCMS
 			}
 			catch (System.Threading.ThreadAbortException)
 			{
-				return true;
+				throw;
 			}
 			catch (Exception ex)
 			{
